@@ -1,0 +1,4 @@
+namespace TordaTia.Studio.Views;
+
+/// <summary>One side-by-side row; a line number is null where that line does not exist on that side.</summary>
+internal sealed record DiffRow(int? OldNumber, int? NewNumber, string Left, string Right, DiffRowKind Kind);

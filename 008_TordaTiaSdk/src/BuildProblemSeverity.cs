@@ -1,0 +1,3 @@
+namespace TordaTia.Sdk;
+
+public enum BuildProblemSeverity { Error, Warning, Message }

@@ -1,0 +1,1 @@
+namespace TordaTia.Plugin.Ai;

@@ -1,0 +1,4 @@
+namespace TordaTia.Plugin.Database;
+
+/// What an import settled: the entries it wrote and the entries it skipped.
+internal sealed record ImportResult(IReadOnlyList<string> Written, IReadOnlyList<string> Skipped);
