@@ -20,7 +20,7 @@ public static class Dialogs
     /// substitution can be a space). By default the answer is trimmed and a blank one asks
     /// again, which is what you want for a name or a number.
     public static async Task<string?> PromptAsync(Window owner, string title, string message,
-        string initial, string okLabel, bool exact = false)
+        string initial, string okLabel = "OK", bool exact = false)
     {
         // Only Accept sets this, so Cancel, Escape or the frame's close button all give null.
         string? result = null;

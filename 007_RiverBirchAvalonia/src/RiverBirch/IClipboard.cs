@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace RiverBirch;
+
+/// The system clipboard's text
+public interface IClipboard
+{
+    Task SetTextAsync(string text);
+
+    Task<string?> GetTextAsync();
+}
