@@ -19,6 +19,7 @@ public enum CompletionItemKind
     Keyword = 14,
     Snippet,
     Folder = 19,
+    EnumMember = 20,
     Constant = 21,
     Struct = 22,
 }

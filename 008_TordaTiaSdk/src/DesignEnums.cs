@@ -11,7 +11,16 @@ public enum DesignControlKind
     TextBox, CheckBox, RadioButton, ComboBox, ListBox, ListView, TreeView, Table,
     Image, ProgressBar, Slider, Spinner, DatePicker,
     MenuBar, ToolBar, StatusBar, BarItem,
-    ScrollBar, Splitter, Custom, Separator, Shape, Chart
+    ScrollBar, Splitter, Custom, Separator, Shape, Chart,
+    Form, Border, TabControl, Menu, MenuItem, TreeNode,
+    CalendarDatePicker, Canvas, Column, Combo, Command, Component, Container, ContentControl,
+    DataGrid, DateCalendar, DateTime, DateTimePicker, Divider, Dock, DockSplitter, Ellipse,
+    Field, Frame, GlyphIcon, Grid, HeaderedContentControl, HorizontalRule, LinkLabel, List,
+    ListItem, ListViewItem, MediaPlayer, MenuStrip, Number, NumericField, NumericUpDown, Other,
+    Pane, PasswordBox, Picture, PngImage, Popup, Progress, Radio, Range, Root, Rule, SchemaMap,
+    Scroll, Segment, SelectInput, StatusStrip, Swatch, Tab, TabItem, Text, TextBlock, TextField,
+    TextInput, Titled, Toggle, ToolStrip, ToolStripMenuItem, Trackbar, Tree, Unknown,
+    Unrecognized, VerticalRule, Wrap
 }
 
 /// <summary>The panels the drop button can name, and where each opens.</summary>
@@ -23,7 +32,8 @@ public enum DesignDock
     Left,
     Top,
     Right,
-    Bottom
+    Bottom,
+    None
 }
 
 /// <summary>How a design control's size is given: taken from its content, in pixels, or shared out.</summary>
@@ -34,7 +44,8 @@ public enum DesignGridUnit
     /// </summary>
     Auto,
     Pixel,
-    Star
+    Star,
+    Percent
 }
 
 /// <summary>How two controls in a form line up where one is short of the other.</summary>
@@ -62,5 +73,11 @@ public enum DesignLayoutKind
     Grid,
     Dock,
     Tabs,
-    Flow
+    Flow,
+    Border,
+    Fill,
+    None,
+    Overlay,
+    TextFlow,
+    UniformGrid
 }

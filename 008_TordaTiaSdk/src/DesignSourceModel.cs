@@ -27,25 +27,3 @@ public sealed record DesignDocument(DesignElement Root) {
         return Walk(Root).Concat(Components);
     }
 }
-
-public enum DesignControlKind {
-    Form,
-    Label,
-    Button,
-    CheckBox,
-    ComboBox,
-    ListBox,
-    TextBox,
-    Image,
-    ProgressBar,
-    GroupBox,
-    Panel,
-    Border,
-    TabControl,
-    TabPage,
-    Menu,
-    MenuItem,
-    TreeView,
-    TreeNode,
-    Shape
-}

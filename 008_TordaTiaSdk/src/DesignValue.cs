@@ -4,25 +4,9 @@ namespace TordaTia.Sdk;
 /// Defines the abstract base record for all typed design document values.
 /// Each derived record carries a human-readable Source string for diagnostic tracing.
 /// </summary>
-public abstract record DesignValue
+public abstract partial record DesignValue
 {
-    /// <summary>
-    /// Record equality compares this field as well, so two values with the same payload but
-    /// different Source strings are not equal. The constructors do not set this required member, so
-    /// every construction must set Source in an object initializer. A with expression copies it.
-    /// </summary>
-    readonly string source;
-
-    /// <summary>
-    /// The human-readable source expression used to build this value, for diagnostic tracing.
-    /// </summary>
-    public required string Source
-    {
-        get => source;
-        // An init accessor may assign a readonly field, so the value is fixed once construction or
-        // with-expression cloning finishes. The same pattern backs every property below.
-        init=>source=value;
-    }
+    // Source (optional, for diagnostic tracing) is declared in KotlinUiSpec.cs.
 }
 
 /// <summary>

@@ -18,7 +18,7 @@ namespace TordaTia.Sdk;
 /// <param name="Name">
 ///     The human label for the device, shown in the run surface's device dropdown and the run banner (RR.0002 §15.3). For a
 ///     stopped emulator entry, the AVD's name — the provider's <see cref="IDeviceProvider.FindDevicesAsync" /> lists AVDs as
-///     <see cref="DeviceState.Disconnected" /> entries whose <see cref="Id" /> is the AVD name, which <see cref="IDeviceProvider.StartAsync" /> can then bring up (RR.0002 §15.3, §19 item 36).
+///     <see cref="DeviceState.Stopped" /> entries whose <see cref="Id" /> is the AVD name, which <see cref="IDeviceProvider.StartAsync" /> can then bring up (RR.0002 §15.3, §19 item 36).
 /// </param>
 /// <param name="Kind">Whether it's a physical device or an emulator/simulator (RR.0002 §15.3).</param>
 /// <param name="Platform">What the device runs — "Android" or "iOS" (RR.0002 §15.3).</param>

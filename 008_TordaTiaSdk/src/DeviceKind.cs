@@ -6,5 +6,6 @@ public enum DeviceKind
     /// Emulator is 0, so an unset kind reads as an emulator.
     /// </summary>
     Emulator,
-    Physical
+    Physical,
+    Server
 }

@@ -78,7 +78,7 @@ public interface IDeviceProvider
     /// <summary>Starts <paramref name="device" /> when it names an emulator or simulator that isn't running (RR.0002 §15.3).</summary>
     /// <remarks>
     ///     <paramref name="device" /> is a <see cref="DeviceInfo" /> with <see cref="DeviceInfo.State" />
-    ///     <see cref="DeviceState.Disconnected" />, as <see cref="FindDevicesAsync" /> reports a managed emulator the platform
+    ///     <see cref="DeviceState.Stopped" />, as <see cref="FindDevicesAsync" /> reports a managed emulator the platform
     ///     knows but that isn't running; an already-running device is a no-op a host need not even route here over (RR.0002
     ///     §15.3). Returns once the start has been initiated — the run surface reruns its device listing then, whose
     ///     <see cref="DeviceInfo.State" /> shift the surface observes (RR.0002 §15.4). The default refuses — a provider only
@@ -98,7 +98,7 @@ public interface IDeviceProvider
     ///     the default refuses — a provider that overrides <see cref="FindDevicesAsync" /> and <see cref="RunAsync" /> fully
     ///     labels its own listed device entries and implements this override for the device states those entries may reach
     ///     (RR.0002 §15.1, §15.3, §19 item 15) — so a <see cref="DeviceInfo" /> with
-    ///     <see cref="DeviceInfo.State" /> <see cref="DeviceState.Disconnected" /> is an offer the host lists, not a runtime it
+    ///     <see cref="DeviceInfo.State" /> <see cref="DeviceState.Stopped" /> is an offer the host lists, not a runtime it
     ///     names: a provider overriding it resolves <paramref name="device" />'s <see cref="DeviceInfo.Id" />, which for a
     ///     listed emulator is its AVD name (RR.0002 §15.3, §19 item 36).
     /// </remarks>

@@ -3,7 +3,7 @@ namespace TordaTia.Sdk;
 
 #region Kotlin UI Specification
 
-public abstract record DesignValue
+public abstract partial record DesignValue
 {
     public string? Source { get; init; }
 }

@@ -16,5 +16,8 @@ public enum ProjectNodeKind
     File,
     /// <summary>The scripts a project system found in its project file.</summary>
     Scripts,
-    Script
+    Script,
+    Package,
+    Executable,
+    MidletClass
 }

@@ -13,5 +13,18 @@ public enum ProjectTemplateIcon
     Window,
     Script,
     Database,
-    Solution
+    Solution,
+    Application,
+    DotNet,
+    Mobile,
+    Module,
+    Page,
+    Powershell,
+    Project,
+    Avalonia,
+    AvaloniaWindow,
+    AvaloniaChart,
+    AvaloniaDatabase,
+    AvaloniaForms,
+    AvaloniaSpreadsheet
 }

@@ -15,19 +15,6 @@ public sealed record TestCase(
     public int Line { get; init; }
 }
 
-/// <summary>Observes a test run as results come in.</summary>
-public interface ITestRunSink
-{
-    /// <summary>Optional: a run's whole verdict at once. Default lifts per-test results.</summary>
-    void Replay(TestRun run) { foreach (var result in run.Results) Reported(result); }
-    /// <summary>
-    /// The default Replay calls only Reported, so a sink cannot rely on Started having been called
-    /// for every result.
-    /// </summary>
-    void Started(TestCase test);
-    void Reported(TestResult result);
-}
-
 /// <summary>
 /// Id matches the TestCase.Id the provider reported the test under.
 /// </summary>
@@ -45,8 +32,6 @@ public sealed record TestResult(
     public int Line { get; init; }
     public string? Output { get; init; }
 }
-
-public enum TestOutcome { Passed, Failed, Skipped, Inconclusive }
 
 /// <summary>
 /// Discovers and runs one kind of project's tests behind one interface.

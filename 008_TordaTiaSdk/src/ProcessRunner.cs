@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace TordaTia.Sdk;
+
+/// <summary>
+/// Runs a tool to its end, writing each line it prints (stdout and stderr) to the output pane, and
+/// hands back its exit code. Cancelling kills the tool and its children.
+/// </summary>
+public static class ProcessRunner
+{
+    public static Task<int> RunAsync(
+        string file,
+        IEnumerable<string> args,
+        string? workingDirectory,
+        IOutputPane? output,
+        CancellationToken cancellationToken = default)
+        => RunAsync(file, args, workingDirectory, null, output, cancellationToken);
+
+    /// <summary>
+    /// The environment, when given, is laid over the IDE's own: the tool sees both.
+    /// </summary>
+    public static async Task<int> RunAsync(
+        string file,
+        IEnumerable<string> args,
+        string? workingDirectory = null,
+        IReadOnlyDictionary<string, string>? environment = null,
+        IOutputPane? output = null,
+        CancellationToken cancellationToken = default)
+    {
+        var start = new ProcessStartInfo(file)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8,
+            CreateNoWindow = true,
+        };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        if (!string.IsNullOrEmpty(workingDirectory)) start.WorkingDirectory = workingDirectory;
+        if (environment is not null)
+            foreach (var (name, value) in environment) start.Environment[name] = value;
+
+        cancellationToken.ThrowIfCancellationRequested();
+        using var process = Process.Start(start)!;
+        var reading = Task.WhenAll(Pump(process.StandardOutput, output), Pump(process.StandardError, output));
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
+        await reading;
+        return process.ExitCode;
+    }
+
+    private static async Task Pump(StreamReader reader, IOutputPane? output)
+    {
+        while (await reader.ReadLineAsync() is { } line)
+            output?.WriteLine(line);
+    }
+}
