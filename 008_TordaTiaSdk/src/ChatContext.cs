@@ -29,13 +29,13 @@ public sealed record ChatContext
   public int SelectionLine { get; init; }
 
   /// <summary>The other open documents, by name only: their contents are not sent.</summary>
-  public IReadOnlyList<string> OpenDocuments { get; init; } = Array.Empty<string>();
+  public IReadOnlyList<string> OpenDocuments { get; set; } = Array.Empty<string>();
 
   /// <summary>What the agent may change.</summary>
-  public AgentAbilities Allowed { get; init; }
+  public AgentAbilities Allowed { get; set; }
 
   /// <summary>Where <see cref="Allowed"/> applies within the project; null for the whole project.</summary>
-  public string? AllowedFor { get; init; }
+  public string? AllowedFor { get; set; }
 
   /// <summary>What to tell a model about this context, appended to the conversation.</summary>
   public string Describe()

@@ -27,13 +27,13 @@ public sealed record DebugAdapter
 
     public static DebugAdapter Process(
         string fileName,
-        IReadOnlyList<string> arguments,
+        IReadOnlyList<string>? arguments = null,
         string? workingDirectory = null,
         IReadOnlyDictionary<string, string>? environment = null) =>
         new()
         {
             FileName = fileName,
-            Arguments = arguments,
+            Arguments = arguments ?? [],
             WorkingDirectory = workingDirectory,
             Environment = environment
         };

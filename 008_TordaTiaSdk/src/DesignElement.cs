@@ -15,6 +15,7 @@ public sealed record DesignElement(
     IReadOnlyDictionary<string, DesignValue> Properties,
     IReadOnlyList<DesignElement> Children)
 {
+    public IReadOnlyList<DesignElement> Children { get; set; } = Children;
     public bool FirstChildOnTop { get; init; }
     public DesignLayout? Layout { get; init; }
     public DesignSlot? Slot { get; init; }

@@ -13,8 +13,8 @@ public sealed record DesignDocument(DesignElement Root) {
     /// <summary>
     /// Components are held apart from the element tree that hangs off Root.
     /// </summary>
-    public IReadOnlyList<DesignElement> Components { get; init; } = [];
-    public IReadOnlyList<string> Problems { get; init; } = [];
+    public IReadOnlyList<DesignElement> Components { get; set; } = [];
+    public IReadOnlyList<string> Problems { get; set; } = [];
     public DesignFont Font { get; init; } = new DesignFont("Segoe UI", 9);
 
     /// <summary>

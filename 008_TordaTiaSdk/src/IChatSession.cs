@@ -12,4 +12,7 @@ public interface IChatSession
     /// <see cref="ChatException"/> when the model can't be reached.
     /// </summary>
     Task SendAsync(string message, ChatContext context, Action<ChatEvent> report, CancellationToken cancellationToken);
+
+    /// <summary>The kind of agent the session talks to, or null when it doesn't say.</summary>
+    IAgentKind? Kind => null;
 }

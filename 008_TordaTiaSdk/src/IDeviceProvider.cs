@@ -88,7 +88,7 @@ public interface IDeviceProvider
     /// <exception cref="NotSupportedException">
     ///     This provider doesn't implement starting runtimes — a supports question the surface guards on (RR.0002 §15.4).
     /// </exception>
-    Task StartAsync(DeviceInfo device, CancellationToken cancellationToken)
+    Task StartAsync(DeviceInfo device, CancellationToken cancellationToken = default)
         => throw new NotSupportedException(Name + " can't start " + device.Name + ".");
 
     /// <summary>Stops a device or emulator the app was launched on (RR.0002 §15.3).</summary>
@@ -105,7 +105,7 @@ public interface IDeviceProvider
     /// <exception cref="NotSupportedException">
     ///     This provider doesn't implement stopping emulators.
     /// </exception>
-    Task StopAsync(DeviceInfo device, CancellationToken cancellationToken)
+    Task StopAsync(DeviceInfo device, CancellationToken cancellationToken = default)
         => throw new NotSupportedException(Name + " can't stop " + device.Name + ".");
 
     /// <summary>

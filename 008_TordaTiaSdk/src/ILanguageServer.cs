@@ -8,7 +8,7 @@ public sealed record LanguageServerLaunch(
     IReadOnlyList<string> Arguments)
 {
     /// Startup protocol data.
-    public object? InitializationOptions { get; init; }
+    public object? InitializationOptions { get; set; }
 
     public IReadOnlyDictionary<string, string>? Environment { get; init; }
 

@@ -4,7 +4,7 @@ namespace TordaTia.Sdk;
 
 public sealed record DesignLayout(DesignLayoutKind Kind)
 {
-    public bool Horizontal { get; init; }
+    public bool Horizontal { get; set; }
     public double Spacing { get; init; }
     public double LineSpacing { get; init; }
     public DesignAlignment ContentAlignment { get; init; }

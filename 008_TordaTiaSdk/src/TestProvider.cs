@@ -30,7 +30,7 @@ public sealed record TestResult(
     /// Stays 0 when the result has no source line.
     /// </summary>
     public int Line { get; init; }
-    public string? Output { get; init; }
+    public string? Output { get; set; }
 }
 
 /// <summary>
