@@ -13,9 +13,10 @@ public sealed record DesignElement(
     DesignControlKind Kind,
     DesignRect Bounds,
     IReadOnlyDictionary<string, DesignValue> Properties,
-    IReadOnlyList<DesignElement> Children)
+    IReadOnlyList<DesignElement>? Children = null)
 {
-    public IReadOnlyList<DesignElement> Children { get; set; } = Children;
+    /// <summary>Settable, so a tree can be put together after its elements are made; none when not given.</summary>
+    public IReadOnlyList<DesignElement> Children { get; set; } = Children ?? [];
     public bool FirstChildOnTop { get; init; }
     public DesignLayout? Layout { get; init; }
     public DesignSlot? Slot { get; init; }
