@@ -70,7 +70,7 @@ public interface IDocument
 
 	/// <summary>Where the cursor sits, for a helper that links back into the text
 	/// (#461) — line 1, column 1 where the host doesn't track it.</summary>
-	(string Primary, int Line, int Column) Selection => ("", 1, 1);
+	(string Text, int Line, int Column) Selection => ("", 1, 1);
 
 	/// <summary>Puts the cursor on this spot — what a helper's link back into the
 	/// text lands on.</summary>
