@@ -9,6 +9,8 @@ namespace TordaTia.Sdk;
 /// </summary>
 public static class ProcessRunner
 {
+    private static readonly TimeSpan DrainTime = TimeSpan.FromSeconds(2);
+
     public static Task<int> RunAsync(
         string file,
         IEnumerable<string> args,
@@ -54,7 +56,9 @@ public static class ProcessRunner
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw;
         }
-        await reading;
+        // A child the tool leaves running (a build server, a daemon) may hold the pipes open:
+        // the lines written before the exit are read, then the wait for the rest is cut short.
+        await Task.WhenAny(reading, Task.Delay(DrainTime, CancellationToken.None));
         return process.ExitCode;
     }
 

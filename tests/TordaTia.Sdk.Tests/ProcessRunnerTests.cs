@@ -46,6 +46,21 @@ public class ProcessRunnerTests
     }
 
     [Fact]
+    public async Task RunAsync_ends_when_the_tool_ends_though_a_child_it_left_holds_the_output()
+    {
+        Assert.SkipUnless(File.Exists("/bin/sh"), "needs a POSIX shell");
+        var pane = new CollectingPane();
+        var started = DateTime.UtcNow;
+
+        var exit = await ProcessRunner.RunAsync("sh", ["-c", "sleep 30 & echo done"], null, pane,
+            TestContext.Current.CancellationToken);
+
+        Assert.Equal(0, exit);
+        Assert.Equal(["done"], pane.Lines);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task Cancelling_stops_the_tool()
     {
         Assert.SkipUnless(File.Exists("/bin/sh"), "needs a POSIX shell");
