@@ -10,6 +10,8 @@ public enum LicenseState
     Expired,
     Registered,
     Unregistered,
+    /// <summary>A free product: nothing to register or subscribe to.</summary>
+    Free,
 }
 
 public enum ExpiredReason

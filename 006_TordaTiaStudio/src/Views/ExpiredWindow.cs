@@ -113,11 +113,11 @@ internal static class ExpiredWindow
     }
 
     /// <summary>
-    /// Any reason other than Subscription is reported as an ended trial.
+    /// Any reason other than Lapsed is reported as an ended trial.
     /// </summary>
     private static string Explain(ExpiredReason reason) => reason switch
     {
-        ExpiredReason.Subscription => "Your MelvoDex subscription has ended.",
+        ExpiredReason.Lapsed => "Your MelvoDex subscription has ended.",
         _ => "Your free trial of MelvoDex has ended.",
     };
 }

@@ -180,7 +180,7 @@ internal sealed partial class LicenseFlow
                 await RegisterCommandAsync();
                 break;
 
-            case LicenseState.Subscribed:
+            case LicenseState.Active:
                 // With no paid-through date, the sentence is left out; the date is in the current
                 // culture's short form.
                 string paidThrough = _license.Status?.PaidThrough is { } paid
