@@ -46,35 +46,73 @@ internal sealed partial class AcpChatSession : IChatSession, IAsyncDisposable
     public async Task SendAsync(string message, ChatContext context,
         Action<ChatEvent> report, CancellationToken cancellationToken)
     {
-        // A new conversation starts when the project changes, and only then.
-        await SessionAsync(report, cancellationToken);
+        // What the agent asks of the editor during this turn reports to it and stops with it.
+        _client.Report = report;
+        _client.Cancellation = cancellationToken;
+        try
+        {
+            // A new conversation starts when the project changes, and only then.
+            await SessionAsync(report, cancellationToken);
 
-        // SessionAsync either leaves a connection in place or throws.
-        var result = await _connection!.RequestAsync("session/prompt",
-            new
+            // SessionAsync either leaves a connection in place or throws. A stop doesn't abandon
+            // the prompt: the agent is asked to end its turn, and one that hasn't within
+            // CancelWait is stopped with its program.
+            var connection = _connection!;
+            var prompt = connection.RequestAsync("session/prompt",
+                new
+                {
+                    sessionId = _sessionId,
+                    prompt = new object[] { new { type = "text", text = message } },
+                }, CancellationToken.None);
+            using var stopping = cancellationToken.Register(() => _ = StopAsync(connection, prompt, _sessionId));
+            var result = await prompt.WaitAsync(cancellationToken);
+
+            var why = AcpAuthMethod.Text(result, "stopReason");
+
+            string? reason = why switch
             {
-                sessionId = _sessionId,
-                prompt = new object[] { new { type = "text", text = message } },
-            }, cancellationToken);
+                "max_tokens" => $"{_chat.Name} stopped because the answer hit its token limit.",
+                "refusal" => $"{_chat.Name} declined to answer that.",
+                _ => null,
+            };
+            if (reason != null)
+            {
+                report(new ChatEvent.Activity(reason, true));
+            }
 
-        var why = AcpAuthMethod.Text(result, "stopReason");
-
-        string? reason = why switch
-        {
-            "max_tokens" => $"{_chat.Name} stopped because the answer hit its token limit.",
-            "refusal" => $"{_chat.Name} declined to answer that.",
-            _ => null,
-        };
-        if (reason != null)
-        {
-            report(new ChatEvent.Activity(reason, true));
+            // Cancelled is not failed: the turn stopped because the person did.
+            if (why == "cancelled")
+            {
+                // This is thrown even when the token itself was never cancelled.
+                throw new OperationCanceledException(cancellationToken);
+            }
         }
-
-        // Cancelled is not failed: the turn stopped because the person did.
-        if (why == "cancelled")
+        catch (Exception ex) when (ex is not OperationCanceledException && Explain(ex) is { } problem)
         {
-            // This is thrown even when the token itself was never cancelled.
-            throw new OperationCanceledException(cancellationToken);
+            report(new ChatEvent.Error(problem));
+        }
+        finally
+        {
+            _client.Report = null;
+        }
+    }
+
+    /// <summary>Asks the agent to end its turn (<c>session/cancel</c>), and stops its program when the turn
+    /// hasn't ended within <see cref="CancelWait"/>; the next message starts it again.</summary>
+    private async Task StopAsync(AcpConnection connection, Task prompt, string? sessionId)
+    {
+        try
+        {
+            await connection.NotifyAsync("session/cancel", new { sessionId });
+            await prompt.WaitAsync(CancelWait);
+        }
+        catch (TimeoutException)
+        {
+            await connection.DisposeAsync();
+        }
+        catch (Exception)
+        {
+            // The turn ended some other way, or the program is already gone.
         }
     }
 

@@ -6,5 +6,5 @@ namespace TordaTia.Plugin.Ai;
 /// of reusing one started earlier.
 /// </summary>
 /// <param name="Folder">The agent's working folder (<c>""</c> when none).</param>
-/// <param name="Tools">What tools the agent should use.</param>
-internal sealed record AcpLaunch(string Folder, AgentToolServer Tools);
+/// <param name="Tools">What tools the agent should use; null for a launch that only checks the sign-in.</param>
+internal sealed record AcpLaunch(string Folder, AgentToolServer? Tools);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using TordaTia.Sdk;
 
 namespace TordaTia.Plugin.Ai;

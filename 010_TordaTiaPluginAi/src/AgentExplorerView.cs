@@ -528,8 +528,8 @@ internal sealed partial class AgentExplorerView : DockPanel
             // The abilities and the ask-before-commands choice are read once here, when the
             // conversation opens.
             _session = _store.Open(agent, _tools, _permissions.Abilities != AgentAbilities.None,
-                ask: _permissions.AskBeforeCommands);
-            _sessionKind = _session.Kind;
+                ask: _permissions.AsksBeforeCommands);
+            _sessionKind = AgentStore.Kind(agent.Kind);
             _transcript.Children.Add(Note($"New chat with {agent.Name} ({ModelName(agent)})" +
                 (AgentStore.Kind(agent.Kind)?.Caveat is { } caveat ? " " + caveat : "")
                 + ". It sees the open project and what's selected, and can read the project's" +

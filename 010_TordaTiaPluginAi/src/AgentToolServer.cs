@@ -232,7 +232,7 @@ internal sealed class AgentToolServer : IAsyncDisposable
         var arguments = parameters?["arguments"] as JsonObject ?? new JsonObject();
         // Arguments are reserialized and flattened into strings; if that yields null, the tool
         // gets an empty dictionary.
-        var args = ClaudeChatSession.Arguments(arguments.ToJsonString()) ?? new Dictionary<string, string>();
+        var args = WorkspaceFunction.Input(arguments.ToJsonString()) ?? new Dictionary<string, string>();
 
         // The call is reported before the tool runs; a change also reports its outcome afterwards.
         var report = _report();

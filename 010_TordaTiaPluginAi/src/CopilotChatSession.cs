@@ -11,7 +11,7 @@ namespace TordaTia.Plugin.Ai;
 /// sign-in is given (a GitHub token), the agent's model and what it offers are read at the start of each
 /// message, so switching agent or editing them ends the session.
 /// </summary>
-internal sealed class CopilotChatSession(RegisteredAgent agent, string token, WorkspaceTools tools, CopilotRuntime runtime) : IChatSession
+internal sealed class CopilotChatSession(RegisteredAgent agent, string? token, WorkspaceTools tools, CopilotRuntime runtime) : IChatSession, IAsyncDisposable
 {
     /// <summary>No access to the model, with a text to show: no sign-in at all.</summary>
     private sealed class CopilotSignInException(string message) : Exception(message);
@@ -269,6 +269,22 @@ internal sealed class WorkspaceFunction(
             string text => text,
             var other => Convert.ToString(other, System.Globalization.CultureInfo.InvariantCulture),
         })!;
+
+    /// <summary>A tool call's arguments written as JSON, by the same rule; null when they aren't a JSON object.</summary>
+    internal static IReadOnlyDictionary<string, string>? Input(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                ? Input(document.RootElement.EnumerateObject().Select(p => KeyValuePair.Create(p.Name, (object?)p.Value.Clone())))
+                : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
 
     public override string Name => definition.Name;
     public override string Description => definition.Description;

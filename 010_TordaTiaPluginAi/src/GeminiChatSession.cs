@@ -12,7 +12,7 @@ namespace TordaTia.Plugin.Ai;
 /// thought signature the model sent, since thinking models (2.5 and 3) must see their
 /// function-call turns handed back unchanged or answer a tool result with an empty one.
 /// </remarks>
-internal sealed class GeminiChatSession(RegisteredAgent agent, string? key, WorkspaceTools tools, Func<HttpClient>? http = null, string? baseUrl = null) : IChatSession
+internal sealed class GeminiChatSession(RegisteredAgent agent, string? key, WorkspaceTools tools, Func<HttpClient>? http = null, string? baseUrl = null) : IChatSession, IAsyncDisposable
 {
     private readonly Client _client = GeminiAgentKind.Client(key, http, baseUrl);
     private readonly List<Content> _history = [];
@@ -57,7 +57,7 @@ internal sealed class GeminiChatSession(RegisteredAgent agent, string? key, Work
                 {
                     var name = call.Name ?? "";
                     var json = JsonSerializer.Serialize(call.Args ?? new Dictionary<string, object>());
-                    var args = ClaudeChatSession.Arguments(json);
+                    var args = WorkspaceFunction.Input(json);
                     if (args is not null)
                     {
                         report(new ChatEvent.Activity(WorkspaceTools.Describe(name, args), !WorkspaceTools.Changes(name)));
@@ -168,7 +168,7 @@ internal sealed class GeminiChatSession(RegisteredAgent agent, string? key, Work
                 {
                     Name = t.Name,
                     Description = t.Description,
-                    ParametersJsonSchema = new { type = "object", properties = t.Properties, required = t.Required },
+                    ParametersJsonSchema = new { type = "object", properties = t.Parameters, required = t.Required },
                 }).ToList(),
             }];
         }
@@ -224,7 +224,7 @@ internal sealed class GeminiChatSession(RegisteredAgent agent, string? key, Work
         ClientError { StatusCode: 429 } =>
             "The Gemini API's rate limit or quota was reached (the free tier's is small); try again later.",
         ServerError => "The Gemini API had a problem; try again in a moment.",
-        ApiException api => "Gemini: " + api.Message,
+        ClientError api => "Gemini: " + api.Message,
         HttpRequestException or IOException => "Couldn't reach the Gemini API. Check the network connection.",
         _ => null,
     };

@@ -116,7 +116,7 @@ internal sealed class OpenAiChatSession : IChatSession
                 {
                     // A call streamed with no arguments is taken as an empty object, which is how
                     // a tool without parameters may be called.
-                    var arguments = ClaudeChatSession.Arguments(tool.Arguments.Length == 0 ? "{}" : tool.Arguments);
+                    var arguments = WorkspaceFunction.Input(tool.Arguments.Length == 0 ? "{}" : tool.Arguments);
                     if (arguments is not null)
                     {
                         report(new ChatEvent.Activity(WorkspaceTools.Describe(tool.Name, arguments), !WorkspaceTools.Changes(tool.Name)));

@@ -114,7 +114,7 @@ internal sealed class UnlockAgentDialog : Window
                 abilities,
                 length,
                 untilTurnEnds,
-                AskBeforeEachCommand: _ask.IsChecked != false);
+                AskBeforeCommands: _ask.IsChecked != false);
             // _result is assigned before closing, so it is already set when ShowDialog's task
             // completes in ShowAsync.
             Close();

@@ -133,10 +133,10 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
                 "list_files" => (List(input.GetValueOrDefault("path")!), false),
                 "read_file" => (Read(input.GetValueOrDefault("path") ?? "", Number(input, "start_line"), Number(input, "end_line")), false),
                 "search_files" => (Search(input.GetValueOrDefault("pattern") ?? "", input.GetValueOrDefault("path")!), false),
-                "write_file" => Change(AgentAbilities.Files, () => WriteFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("content"))),
-                "edit_file" => Change(AgentAbilities.Files, () => EditFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("old_text"), input.GetValueOrDefault("new_text"))),
+                "write_file" => Change(AgentAbilities.Edit, () => WriteFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("content"))),
+                "edit_file" => Change(AgentAbilities.Edit, () => EditFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("old_text"), input.GetValueOrDefault("new_text"))),
                 "delete_file" => Change(AgentAbilities.Delete, () => DeleteFile(input.GetValueOrDefault("path") ?? "")),
-                "run_command" => Permissions.Allows(AgentAbilities.Commands)
+                "run_command" => Permissions.Allows(AgentAbilities.Run)
                     ? Commands.Run(input.GetValueOrDefault("command") ?? "", Resolve(""), Number(input, "timeout_seconds"), cancellationToken)
                     : (NotAllowed, true),
                 _ => ("There's no tool named " + name + ".", true)
@@ -425,7 +425,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
     /// </remarks>
     public string WriteText(string fullPath, string? content)
     {
-        if (!Permissions.Allows(AgentAbilities.Files))
+        if (!Permissions.Allows(AgentAbilities.Edit))
         {
             throw new InvalidOperationException(NotAllowed);
         }
@@ -510,7 +510,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
         IEnumerable<KeyValuePair<string, string>>? environment, int? outputLimit,
         bool askedAlready, CancellationToken cancellationToken)
     {
-        if (!Permissions.Allows(AgentAbilities.Commands))
+        if (!Permissions.Allows(AgentAbilities.Run))
         {
             throw new InvalidOperationException(NotAllowed);
         }
@@ -1009,13 +1009,13 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
     /// <summary>The tools that change the project, each with the ability the user must allow for it.</summary>
     public static IReadOnlyList<(AgentAbilities Ability, (string Name, string Description, IReadOnlyDictionary<string, object> Parameters, string[] Required) Definition)> ChangeDefinitions { get; } =
     [
-        (AgentAbilities.Files, ("write_file", "Create a text file in the open project, or replace a file's whole text. For a change to part of a file, use edit_file. " +
+        (AgentAbilities.Edit, ("write_file", "Create a text file in the open project, or replace a file's whole text. For a change to part of a file, use edit_file. " +
             "Files that hold secrets, build output, dependencies, version control, what .agentignore excludes and .agentignore itself can't be written. " +
             "A file open in the editor is changed there, unsaved.",
             new Dictionary<string, object> { ["path"] = new { type = "string", description = "File relative to the project root; missing folders are created." },
                 ["content"] = new { type = "string", description = "The file's whole text." } }, ["path", "content"])),
 
-        (AgentAbilities.Files, ("edit_file", "Change part of a text file of the open project: old_text is replaced by new_text. old_text must appear in the file exactly once, " +
+        (AgentAbilities.Edit, ("edit_file", "Change part of a text file of the open project: old_text is replaced by new_text. old_text must appear in the file exactly once, " +
             "as it is now (include lines around it to make it unique); read the file first. A file open in the editor is changed there, unsaved.",
             new Dictionary<string, object> { ["path"] = new { type = "string", description = "File relative to the project root." },
                 ["old_text"] = new { type = "string", description = "The text to replace, exactly as it is in the file." },
@@ -1024,7 +1024,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
         (AgentAbilities.Delete, ("delete_file", "Delete a file of the open project (not a folder). A file open in the editor with unsaved changes isn't deleted.",
             new Dictionary<string, object> { ["path"] = new { type = "string", description = "File relative to the project root." } }, ["path"])),
 
-        (AgentAbilities.Commands, ("run_command", "Run a command in the open project's root folder, through the system's shell (cmd on Windows, sh elsewhere), " +
+        (AgentAbilities.Run, ("run_command", "Run a command in the open project's root folder, through the system's shell (cmd on Windows, sh elsewhere), " +
             "as a build, a test run or a script. The user may be asked before it runs. It gets no input; its output and exit code come back, cut at " +
             $"{30_000:N0} characters. It's stopped at its timeout ({AgentCommands.DefaultTimeout.TotalSeconds:0} seconds unless asked for longer, " +
             $"at most {AgentCommands.MaxTimeout.TotalSeconds:0}). Run only what the user's request needs.",
