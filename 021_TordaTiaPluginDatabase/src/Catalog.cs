@@ -59,7 +59,7 @@ internal sealed class LiveCatalog(
                     if (open >= 0) name = name[..open];
                     // On these platforms the name is never split at a dot: the schema stays null
                     // and the whole name is kept.
-                    var dot = connection.Platform is DatabasePlatform.SqlServer or DatabasePlatform.Oracle or DatabasePlatform.Sqlite or DatabasePlatform.Firebird
+                    var dot = connection.Platform is DatabasePlatform.SqlServer or DatabasePlatform.Oracle or DatabasePlatform.Sqlite
                         ? -1
                         : name.IndexOf('.');
                     entries.Add(new SqlCatalogEntry(Entry(item.Kind), dot < 0 ? null : name[..dot],

@@ -425,10 +425,13 @@ internal sealed class ConnectDialog : Window
             ShowError("There's no file at " + path + ". Use New… to create a database there.");
             return;
         }
-        DatabaseConnection connection = new() { Id = _id, Platform = DatabasePlatform.Sqlite, Host = path, User = "" }; // a SQLite file has no sign-in
-        // A file that is still to be made is never opened read-only, whatever the box says.
-        connection.ReadOnly = !creating && _readOnly.IsChecked == true;
-        connection.CreateFile = creating; // the file is made on connecting, after the path's been checked
+        DatabaseConnection connection = new()
+        {
+            Id = _id, Platform = DatabasePlatform.Sqlite, Host = path, User = "", // a SQLite file has no sign-in
+            // A file that is still to be made is never opened read-only, whatever the box says.
+            ReadOnly = !creating && _readOnly.IsChecked == true,
+            CreateFile = creating, // the file is made on connecting, after the path's been checked
+        };
         _error.IsVisible = false;
         _connect.IsEnabled = false;
         _connect.Content = "Opening…";

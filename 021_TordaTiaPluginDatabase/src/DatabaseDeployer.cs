@@ -33,7 +33,7 @@ internal static class DatabaseDeployer
 
     // A project with an unknown platform may go to any target; otherwise the platforms have to
     // match.
-    if (project.Platform != DatabasePlatform.Unknown && project.Platform != target.Platform)
+    if (project.Platform != DatabasePlatform.Iso && project.Platform != target.Platform)
     {
       error = $"{project.Name} is a {project.PlatformName} project; it can't be published to a {DatabasePlatforms.Get(target.Platform).DisplayName} server.";
       return null;
@@ -408,6 +408,83 @@ internal static class DatabaseDeployer
     including.Remove(full);
 
     return expanded;
+  }
+
+  /// Runs a plan against its target: creates the database when the plan says so, stops when a
+  /// pre-check finds rows, then runs the pre-deployment script, the planned statements and the
+  /// post-deployment script – in one transaction where the platform can roll schema changes back.
+  public static async Task<bool> PublishAsync(DeploymentPlan plan, IOutputPane output, CancellationToken cancellationToken)
+  {
+    var target = plan.Target;
+    var driver = DriverFor(plan.Project, target.Connection, out var blocked);
+
+    if (driver is null)
+    {
+      output.WriteLine(blocked!);
+      return false;
+    }
+
+    var platform = target.Connection.Platform;
+    var connection = target.Connection;
+
+    if (plan.CreateDatabase)
+    {
+      if (platform == DatabasePlatform.Sqlite)
+      {
+        // The file is the database: opening it with CreateFile makes it.
+        connection = connection with { CreateFile = true };
+      }
+      else
+      {
+        output.WriteLine($"Creating {target.Database} on {connection.ServerName}…");
+
+        await using var server = await driver.OpenAsync(connection, target.Password, null, cancellationToken);
+        await ExecuteAsync(server, null, driver.ScriptCreateDatabase(target.Database), cancellationToken);
+      }
+    }
+
+    output.WriteLine($"Updating {target}…");
+
+    await using var database = await driver.OpenAsync(connection, target.Password, target.Database, cancellationToken);
+    await using var transaction = driver.TransactionalSchemaChanges
+      ? await database.BeginTransactionAsync(cancellationToken)
+      : null;
+
+    var statements = plan.Comparison.PlannedStatements();
+
+    // Pre-checks run first, before anything they look at has changed.
+    foreach (var check in statements.Where(s => s.StopMessage is not null))
+    {
+      if (await ReturnsRowsAsync(database, transaction, check.Sql, cancellationToken))
+      {
+        output.WriteLine("error: " + check.StopMessage);
+        return false;
+      }
+    }
+
+    foreach (var sql in Split(plan.PreDeployment, platform))
+    {
+      await ExecuteAsync(database, transaction, sql, cancellationToken);
+    }
+
+    foreach (var statement in statements.Where(s => s.StopMessage is null))
+    {
+      await ExecuteAsync(database, transaction, statement.Sql, cancellationToken);
+    }
+
+    foreach (var sql in Split(plan.PostDeployment, platform))
+    {
+      await ExecuteAsync(database, transaction, sql, cancellationToken);
+    }
+
+    if (transaction is not null)
+    {
+      await transaction.CommitAsync(cancellationToken);
+    }
+
+    output.WriteLine($"Update complete: {target} is up to date with {plan.Project.Name}.");
+
+    return true;
   }
 
   private static IEnumerable<string> Split(string? script, DatabasePlatform platform) =>

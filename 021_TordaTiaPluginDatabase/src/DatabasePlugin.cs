@@ -30,7 +30,7 @@ public sealed class DatabasePlugin : IPlugin
         {
             Order = 20,
             Icon = "database",
-            Default = ToolWindowDefault.Hidden,
+            Default = ToolWindowDefault.Closed,
         });
         context.Commands.Register(new CommandDefinition("database.connect", "Connect Db E_xplorer…",
             async () => { context.ToolWindows.Show("databaseExplorer"); await Explorer().ConnectAsync(null); })
@@ -54,5 +54,5 @@ public sealed class DatabasePlugin : IPlugin
     /// triggers a refresh.
     /// </summary>
     private static bool ChangesSchema(string script, DatabasePlatform platform) =>
-        SqlLexer.Tokenize(script, platform).Any(t => t.Kind == SqlTokenKind.Keyword && (t.Is("CREATE") || t.Is("ALTER") || t.Is("DROP") || t.Is("RENAME")));
+        SqlLexer.Tokenize(script, platform).Any(t => t.Kind == SqlTokenKind.Word && (t.Is("CREATE") || t.Is("ALTER") || t.Is("DROP") || t.Is("RENAME")));
 }

@@ -213,7 +213,7 @@ internal sealed class DatabaseProjectSystem : IProjectSystem
                               IsExpanded = true,
                           },
                           SolutionProjectEntry project => ProjectNodeFor(project.Path, allProjects),
-                          _ => new ProjectNode(entry.Name, ProjectNodeKind.Item) { Path = ((SolutionItemEntry)entry).Path },
+                          _ => new ProjectNode(entry.Name, ProjectNodeKind.File) { Path = ((SolutionItemEntry)entry).Path },
                       })
                       .ToList();
     }
@@ -246,9 +246,9 @@ internal sealed class DatabaseProjectSystem : IProjectSystem
         var children = new List<ProjectNode>();
         // The References node appears only when there is at least one reference.
         if (project.References.Count > 0)
-            children.Add(new ProjectNode("References", ProjectNodeKind.ProjectReferences)
+            children.Add(new ProjectNode("References", ProjectNodeKind.Dependencies)
             {
-                Children = project.References.Select(r => new ProjectNode(r.Name, ProjectNodeKind.ProjectReference) { Detail = r.Kind, Path = r.Path }).ToList(),
+                Children = project.References.Select(r => new ProjectNode(r.Name, ProjectNodeKind.Dependency) { Detail = r.Kind, Path = r.Path }).ToList(),
             });
         return new ProjectNode(name, ProjectNodeKind.Project) { Path = path, Detail = project.PlatformName, Children = children, ContentDirectory = directory, ExcludedDirectories = excluded, IsExpanded = true };
     }

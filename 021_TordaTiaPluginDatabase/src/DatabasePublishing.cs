@@ -28,9 +28,9 @@ internal sealed class DatabasePublishing
 
     public IReadOnlyList<ProjectCommand> CommandsFor(ProjectNode node)
     {
-        // Only files that are SQL projects and still exist on disk get commands; anything else
+        // Only SQL project nodes whose file still exists on disk get commands; anything else
         // gets an empty list.
-        if (node.Kind != ProjectNodeKind.File || node.Path is not { } path || !SqlProject.IsProjectFile(path) || !File.Exists(path))
+        if (node.Kind != ProjectNodeKind.Project || node.Path is not { } path || !SqlProject.IsProjectFile(path) || !File.Exists(path))
             return Array.Empty<ProjectCommand>();
         return
         [
@@ -49,8 +49,17 @@ internal sealed class DatabasePublishing
             return;
         var output = Output;
         context.Shell.SetStatus($"Importing {project.Name}…");
-        var result = await Task.Run(() => DatabaseImporter.ImportAsync(project, request.Source,
-            request.Structure, output, CancellationToken.None));
+        ImportResult result;
+        try
+        {
+            result = await Task.Run(() => DatabaseImporter.ImportAsync(project, request.Source,
+                request.Structure, output, CancellationToken.None));
+        }
+        catch (Exception e) when (e is DbException or IOException or InvalidOperationException or TimeoutException)
+        {
+            output.WriteLine("error DatabaseImporter: " + e.Message);
+            result = new ImportResult([], []) { Completed = false };
+        }
         context.Shell.SetStatus(result.Completed ? "Import succeeded" : "Import failed");
     }
 

@@ -333,6 +333,9 @@ internal sealed class DbExplorerView : DockPanel
         // The providers pool opened connections, so their pools are cleared; the node drops its children.
         Npgsql.NpgsqlConnection.ClearAllPools();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        MySqlConnector.MySqlConnection.ClearAllPools();
+        Microsoft.Data.SqlClient.SqlConnection.ClearAllPools();
+        Oracle.ManagedDataAccess.Client.OracleConnection.ClearAllPools();
         // The node drops its children, and a later expand or refresh loads them again through the
         // connecting loader.
         server.Reset();

@@ -45,14 +45,14 @@ internal static class MySqlSchemaCompare
                 continue;
             }
 
-            (List<PlannedStatement> statements, bool destructive) = AlterTable(table, existing, options);
+            (List<PlannedStatement> alterations, bool destructive) = AlterTable(table, existing, options);
             Record(
                 ChangeAction.Change,
                 "Table",
                 table.Name,
                 CreateTable(table, sourceIndexes[table.Name], true),
                 CreateTable(existing, targetIndexes[existing.Name], true),
-                statements,
+                alterations,
                 destructive ? "Possible data loss: a column is dropped or changes type." : null);
         }
 
@@ -61,7 +61,7 @@ internal static class MySqlSchemaCompare
             // Left out unless DropObjectsNotInSource is set; when included, the data-loss guard
             // runs before the DROP TABLE.
             Record(
-                ChangeAction.Drop,
+                ChangeAction.Delete,
                 "Table",
                 table.Name,
                 null,
@@ -92,7 +92,7 @@ internal static class MySqlSchemaCompare
             {
                 // Unlike other objects found only in the database, an index on a shared table is
                 // dropped without a note and is included by default.
-                Record(ChangeAction.Drop, "Index", name, null, existing.Definition,
+                Record(ChangeAction.Delete, "Index", name, null, existing.Definition,
                     [new PlannedStatement(DropIndexes, $"ALTER TABLE {table} DROP INDEX {existing.Sql}")]);
             }
             else if (index.Definition != existing.Definition)
@@ -115,7 +115,7 @@ internal static class MySqlSchemaCompare
             }
             else if (sequence is null)
             {
-                Record(ChangeAction.Drop, "Sequence", name, null, existing.Definition,
+                Record(ChangeAction.Delete, "Sequence", name, null, existing.Definition,
                     [new PlannedStatement(DropSequences, $"DROP SEQUENCE {existing.Sql}")],
                     "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             }
@@ -143,7 +143,7 @@ internal static class MySqlSchemaCompare
             }
             else if (routine is null)
             {
-                Record(ChangeAction.Drop, kind, name, null, existing.Definition,
+                Record(ChangeAction.Delete, kind, name, null, existing.Definition,
                     [new PlannedStatement(DropRoutines, drop)],
                     "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             }
@@ -163,7 +163,7 @@ internal static class MySqlSchemaCompare
             }
             else if (view is null)
             {
-                Record(ChangeAction.Drop, "View", name, null, existing.Definition,
+                Record(ChangeAction.Delete, "View", name, null, existing.Definition,
                     [new PlannedStatement(DropViews, $"DROP VIEW {existing.Sql}")],
                     "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             }
@@ -191,7 +191,7 @@ internal static class MySqlSchemaCompare
                 if (sourceTables.ContainsKey(existing.Table))
                 {
                     // A trigger in a table that was itself dropped goes with the table.
-                    Record(ChangeAction.Drop, "Trigger", name, null, existing.Definition,
+                    Record(ChangeAction.Delete, "Trigger", name, null, existing.Definition,
                         [new PlannedStatement(DropTriggers, $"DROP TRIGGER IF EXISTS {existing.Sql}")]);
                 }
             }

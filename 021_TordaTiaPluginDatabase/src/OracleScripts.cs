@@ -20,7 +20,7 @@ internal static class OracleScripts
 
         foreach (var r in schema.Routines.Where(r => r.Kind is null)) // Kind null = PROCEDURE/FUNCTION, standalone
             objects.Add(new ScriptedObject(r.IsProcedure ? "Stored Procedures" : "Functions",
-                r.IsProcedure ? SqlObjectKind.StoredProcedure : SqlObjectKind.Function, null, r.Name, JoinStatements(new[] { r.Definition })));
+                r.IsProcedure ? SqlObjectKind.Procedure : SqlObjectKind.Function, null, r.Name, JoinStatements(new[] { r.Definition })));
 
         // OrderBy on a bool sorts false before true, so the specification comes ahead of the
         // PACKAGE BODY, and ties keep their order because OrderBy is stable.

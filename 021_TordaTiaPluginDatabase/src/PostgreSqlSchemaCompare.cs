@@ -39,7 +39,7 @@ internal static partial class PostgreSqlSchemaCompare
             Add(ChangeAction.Add, "Schema", s, "CREATE SCHEMA " + Quote(s), null, [new PlannedStatement(CreateSchemas, "CREATE SCHEMA " + Quote(s))]);
         // Except is a set difference, so a schema listed twice yields one entry.
         foreach (var s in target.Schemas.Except(source.Schemas))
-            Add(ChangeAction.Drop, "Schema", s, null, "CREATE SCHEMA " + Quote(s), [new PlannedStatement(DropSchemas, "DROP SCHEMA " + Quote(s))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+            Add(ChangeAction.Delete, "Schema", s, null, "CREATE SCHEMA " + Quote(s), [new PlannedStatement(DropSchemas, "DROP SCHEMA " + Quote(s))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
 
         Pair(source.Extensions.ToList(), target.Extensions.ToList(), e => e.Name, Extension);
         Pair(source.Types.ToList(), target.Types.ToList(), t => (t.Schema, t.Name), Types);
@@ -66,7 +66,7 @@ internal static partial class PostgreSqlSchemaCompare
         // The row guard is listed ahead of DROP TABLE in the same phase, so it runs against the
         // table before the table is dropped.
         foreach (var t in target.Tables.Where(t => !sourceTables.ContainsKey((t.Schema, t.Name))))
-            Add(ChangeAction.Drop, "Table", Display(t.Schema, t.Name), null, CreateTable(t, true),
+            Add(ChangeAction.Delete, "Table", Display(t.Schema, t.Name), null, CreateTable(t, true),
                 new List<PlannedStatement>(Guard(DropTables, t.Sql, options)) { new(DropTables, "DROP TABLE " + t.Sql) },
                 "In the database only: dropped with \"Drop objects not in the project\". Possible data loss.", options.DropObjectsNotInSource);
 
@@ -84,7 +84,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (existing == null)
                 Add(ChangeAction.Add, "Extension", name, CreateExtension(e!), null, [new(CreateExtensions, CreateExtension(e!))]);
             else if (e == null)
-                Add(ChangeAction.Drop, "Extension", name, null, CreateExtension(existing), [new(DropExtensions, "DROP EXTENSION " + Quote(name))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+                Add(ChangeAction.Delete, "Extension", name, null, CreateExtension(existing), [new(DropExtensions, "DROP EXTENSION " + Quote(name))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
         }
 
         void Types(DbType? t, DbType? existing)
@@ -93,7 +93,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (existing == null)
                 Add(ChangeAction.Add, "Type", display, t!.Definition, null, [new(CreateTypes, t!.Definition)]);
             else if (t == null)
-                Add(ChangeAction.Drop, "Type", display, null, existing.Definition, [new(DropTypes, "DROP TYPE " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+                Add(ChangeAction.Delete, "Type", display, null, existing.Definition, [new(DropTypes, "DROP TYPE " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             else if (t.Definition != existing.Definition)
             {
                 // Values can be appended to an enum in place; anything else needs dropping where it is used.
@@ -113,7 +113,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (existing == null)
                 Add(ChangeAction.Add, "Sequence", display, s!.Definition, null, [new(Sequences, s!.Definition)]);
             else if (s == null)
-                Add(ChangeAction.Drop, "Sequence", display, null, existing.Definition, [new(DropSequences, "DROP SEQUENCE " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+                Add(ChangeAction.Delete, "Sequence", display, null, existing.Definition, [new(DropSequences, "DROP SEQUENCE " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             else if (s.Definition != existing.Definition)
                 Add(ChangeAction.Change, "Sequence", display, s.Definition, existing.Definition, [new(Sequences, AlterSequence(s))]);
         }
@@ -128,7 +128,7 @@ internal static partial class PostgreSqlSchemaCompare
                 // When the table itself is gone from the source, DROP TABLE removes its indexes,
                 // so no separate drop is planned.
                 if (sourceTables.ContainsKey((existing.Schema, existing.Table)))
-                    Add(ChangeAction.Drop, "Index", display, null, existing.Definition, [new(DropIndexes, "DROP INDEX " + existing.Sql)]);
+                    Add(ChangeAction.Delete, "Index", display, null, existing.Definition, [new(DropIndexes, "DROP INDEX " + existing.Sql)]);
             }
             else if (i.Definition != existing.Definition)
                 Add(ChangeAction.Change, "Index", display, i.Definition, existing.Definition, [new(DropIndexes, "DROP INDEX " + existing.Sql), new(Indexes, i.Definition)]);
@@ -141,7 +141,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (existing == null)
                 Add(ChangeAction.Add, kind, display, r!.Definition, null, [new(Routines, r.Definition)]);
             else if (r == null)
-                Add(ChangeAction.Drop, kind, display, null, existing.Definition, [new(DropRoutines, "DROP " + kind.ToUpperInvariant() + " " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+                Add(ChangeAction.Delete, kind, display, null, existing.Definition, [new(DropRoutines, "DROP " + kind.ToUpperInvariant() + " " + existing.Sql)], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             else if (r.Definition != existing.Definition)
                 Add(ChangeAction.Change, kind, display, r.Definition, existing.Definition, [new(Routines, r.Definition)]);
         }
@@ -153,7 +153,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (existing == null)
                 Add(ChangeAction.Add, kind, display, CreateView(v!), null, [new(Views, CreateView(v!))]);
             else if (v == null)
-                Add(ChangeAction.Drop, kind, display, null, CreateView(existing), [new(DropViews, DropView(existing))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
+                Add(ChangeAction.Delete, kind, display, null, CreateView(existing), [new(DropViews, DropView(existing))], "In the database only: dropped with \"Drop objects not in the project\".", options.DropObjectsNotInSource);
             else if (v.Definition != existing.Definition || v.Materialized != existing.Materialized)
                 Add(ChangeAction.Change, kind, display, CreateView(v), CreateView(existing), [new(DropViews, DropView(existing)), new(Views, CreateView(v))]);
         }
@@ -169,7 +169,7 @@ internal static partial class PostgreSqlSchemaCompare
             {
                 // As with indexes, triggers on a dropped table go with the table.
                 if (sourceTables.ContainsKey((existing.Schema, existing.Table)))
-                    Add(ChangeAction.Drop, "Trigger", display, null, existing.Definition, [new(DropTriggers, "DROP TRIGGER " + existing.Sql + " ON " + existing.TableSql)]);
+                    Add(ChangeAction.Delete, "Trigger", display, null, existing.Definition, [new(DropTriggers, "DROP TRIGGER " + existing.Sql + " ON " + existing.TableSql)]);
             }
             else if (t.Definition != existing.Definition)
                 Add(ChangeAction.Change, "Trigger", display, t.Definition, existing.Definition, [new(DropTriggers, "DROP TRIGGER " + existing.Sql + " ON " + existing.TableSql), new(Triggers, t.Definition)]);
@@ -179,6 +179,27 @@ internal static partial class PostgreSqlSchemaCompare
     /// <summary>
     /// Single quotes are doubled, e.g. O'Brien becomes 'O''Brien'.
     /// </summary>
+    /// <summary>
+    /// The ALTER TYPE … ADD VALUE statements that turn <paramref name="existing"/>'s enum into <paramref name="type"/>'s,
+    /// each new value placed after the one before it; null when the old values aren't all kept in their order.
+    /// </summary>
+    internal static IReadOnlyList<string>? AddEnumValues(DbType type, DbType existing)
+    {
+        if (type.Kind != 'e' || existing.Kind != 'e' || type.Values is not { } values || existing.Values is not { } old)
+            return null;
+        if (!values.Where(old.Contains).SequenceEqual(old))
+            return null;
+        var statements = new List<string>();
+        for (int i = 0; i < values.Count; i++)
+        {
+            if (old.Contains(values[i]))
+                continue;
+            string place = i > 0 ? " AFTER " + Literal(values[i - 1]) : old.Count > 0 ? " BEFORE " + Literal(old[0]) : "";
+            statements.Add("ALTER TYPE " + type.Sql + " ADD VALUE " + Literal(values[i]) + place);
+        }
+        return statements;
+    }
+
     static string Literal(string value) => "'" + value.Replace("'", "''") + "'";
 
     /// <summary>

@@ -34,9 +34,8 @@ internal static class PostgreSqlScripts
             // in the same order.
             var stripped = t with
             {
-                Constraints = new NameCollection<DbConstraint>(
-                    t.Constraints.OrderBy(c => PrimaryKeyFirst(c.Type))
-                        .ThenBy(c => c.Name, StringComparer.Ordinal).ToList()),
+                Constraints = t.Constraints.OrderBy(c => PrimaryKeyFirst(c.Type))
+                        .ThenBy(c => c.Name, StringComparer.Ordinal).ToList(),
             };
             return new ScriptedObject("Tables", SqlObjectKind.Table, t.Schema, t.Name,
                 Body(t.Schema, t.Name, PostgreSqlSchemaCompare.CreateTable(stripped, true)));
@@ -46,7 +45,7 @@ internal static class PostgreSqlScripts
             Body(v.Schema, v.Name, PostgreSqlSchemaCompare.CreateView(v)))));
         objects.AddRange(schema.Routines.Select(r => new ScriptedObject(
             r.IsProcedure ? "Stored Procedures" : "Functions",
-            r.IsProcedure ? SqlObjectKind.StoredProcedure : SqlObjectKind.Function,
+            r.IsProcedure ? SqlObjectKind.Procedure : SqlObjectKind.Function,
             r.Schema, r.Name[..r.Name.IndexOf('(', StringComparison.Ordinal)],
             Terminated(r.Definition) + "\n")));
         return objects;

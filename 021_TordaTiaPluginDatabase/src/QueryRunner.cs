@@ -95,7 +95,7 @@ internal static class QueryRunner
             }
             catch (Exception ex) when (IsCanceled(ex, driver, cancellationToken))
             {
-                sink.Message(new QueryMessage("Query was canceled by user.", Error: true));
+                sink.Message(new QueryMessage("Query was canceled by user.", IsError: true));
                 // Later batches are not run. The rows total includes only result sets that were
                 // read to the end.
                 return new QueryOutcome(false, true, rows, timer.Elapsed);
@@ -118,7 +118,7 @@ internal static class QueryRunner
                 if (sqlError?.Hint is { } hint)
                     text.Append("\nHINT: ").Append(hint);
 
-                sink.Message(new QueryMessage(text.ToString(), Error: true, Line: line, Column: column));
+                sink.Message(new QueryMessage(text.ToString(), IsError: true, Line: line, Column: column));
                 return new QueryOutcome(false, false, rows, timer.Elapsed);
             }
         }
@@ -154,7 +154,7 @@ internal static class QueryRunner
                 // only of the marker stays intact.
                 if (suffix > 0)
                     message = message[..suffix];
-                messages.Add(new QueryMessage($"Msg, Line {line}\n{message}", Error: true, Line: line, Column: column));
+                messages.Add(new QueryMessage($"Msg, Line {line}\n{message}", IsError: true, Line: line, Column: column));
             }
         }
         return messages;

@@ -30,7 +30,7 @@ internal sealed partial class QueryWindows(IPluginContext context)
 	public event Action<QueryWindow, string>? Executed;
 
 	/// <summary>Open a query document on an existing connection.</summary>
-	public async Task<QueryWindow?> OpenAsync(DatabaseConnection connection, string? password, string? serverVersion, string? database, string? text = "")
+	public async Task<QueryWindow?> OpenAsync(DatabaseConnection connection, string? password, string? serverVersion, string? database = null, string? text = "")
 	{
 		// The counter increments even when no document is created, so numbering can skip, e.g.
 		// SQLQuery1.sql then SQLQuery3.sql.
@@ -45,6 +45,19 @@ internal sealed partial class QueryWindows(IPluginContext context)
 		// Reopening a file that already has a window returns that window instead of attaching a
 		// second one.
 		return document is null ? null : _windows.TryGetValue(document, out QueryWindow? window) ? window : Attach(document, connection, password, null, database);
+	}
+
+	/// <summary>Make <paramref name="document"/> a query window on <paramref name="connection"/>, kept until the
+	/// document closes.</summary>
+	public QueryWindow Attach(IDocument document, DatabaseConnection connection, string? password, string? serverVersion, string? database)
+	{
+		QueryWindow window = new(context, document, connection, password!, serverVersion, database, Connected);
+		_windows[document] = window;
+		document.Closed += (_, _) => _windows.Remove(document);
+		window.Executed += (sender, script) => Executed?.Invoke(sender, script);
+		window.StateChanged += context.Commands.InvalidateCanExecute;
+		context.Commands.InvalidateCanExecute();
+		return window;
 	}
 
 	private async Task ConnectAsync()

@@ -275,7 +275,7 @@ internal sealed partial class SchemaBuilder
             // or more parts, only the last two count.
             string schema = name.Parts.Count > 1
                 ? SqlNames.Key(_platform, name.Parts[^2])
-                : defaultSchema is not null ? SqlNames.Key(_platform, defaultSchema, named: false) : "";
+                : defaultSchema is not null ? SqlNames.Key(_platform, defaultSchema, quoted: false) : "";
             return schema + "." + SqlNames.Key(_platform, name.Last);
         }
 
@@ -418,7 +418,7 @@ internal sealed partial class SchemaBuilder
                         {
                             // IndexColumnsAsWritten is filled only for indexes, so a trigger is
                             // checked for its table alone.
-                            foreach ((string column, SqlToken? at) in item.IndexColumnsAsWritten.Where(c => !HasColumn(table, c.Column)))
+                            foreach ((string column, SqlToken? at) in item.IndexColumnsAsWritten.Where(c => !HasColumn(table, c.Name)))
                             {
                                 Report(item.File, at ?? named.Parts[0], BuildProblemSeverity.Error, UnresolvedColumn,
                                     $"{column} isn't a column of {table.QualifiedName}.");
@@ -473,7 +473,7 @@ internal sealed partial class SchemaBuilder
     /// by their exact text.
     /// </summary>
     private bool HasColumn(SqlObject table, string column) =>
-        table.Columns is null || table.Columns.Any(c => SqlNames.Key(_platform, c.Name, named: false) == SqlNames.Key(_platform, column, named: false) || c.Name == column);
+        table.Columns is null || table.Columns.Any(c => SqlNames.Key(_platform, c.Name, quoted: false) == SqlNames.Key(_platform, column, quoted: false) || c.Name == column);
 
     /// <summary>A column expression's column name, when it is one: as written, or the last part of a qualified one.</summary>
     private static string? ColumnOf(Expression expression) => expression switch

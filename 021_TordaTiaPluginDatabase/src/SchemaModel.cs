@@ -135,7 +135,7 @@ internal static class SqlNames
     /// </summary>
     public static string Key(DatabasePlatform platform, string value, bool quoted) => platform switch
     {
-        DatabasePlatform.SqlServer or DatabasePlatform.Oracle or DatabasePlatform.Firebird or DatabasePlatform.Sqlite
+        DatabasePlatform.SqlServer or DatabasePlatform.Oracle or DatabasePlatform.Sqlite
             => value.ToUpperInvariant(),
         _ when quoted => value,
         DatabasePlatform.PostgreSql => value.ToLowerInvariant(),

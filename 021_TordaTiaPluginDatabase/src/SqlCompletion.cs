@@ -195,7 +195,7 @@ internal static partial class SqlCompletion
         for (var i = 0; i < before.Count; i++)
         {
             var t = before[i];
-            if (t.Kind != SqlTokenKind.Name) continue;
+            if (t.Kind != SqlTokenKind.Word) continue;
             if (TableClauses.Contains(t.Text) || ProcedureClauses.Contains(t.Text) || ColumnClauses.Contains(t.Text))
             {
                 clause = t.Text.ToUpperInvariant();
@@ -258,11 +258,11 @@ internal static partial class SqlCompletion
         for (var i = 0; i < tokens.Count; i++)
         {
             var t = tokens[i];
-            if (t.Kind == SqlTokenKind.Name && TableClauses.Contains(t.Text))
+            if (t.Kind == SqlTokenKind.Word && TableClauses.Contains(t.Text))
                 inList = t.Is("FROM");
             else if (inList && t.IsSymbol(","))
             { /* still in the FROM list */ }
-            else if (t.Kind != SqlTokenKind.Name || !NotAliases.Contains(t.Text) || t.Is("AS"))
+            else if (t.Kind != SqlTokenKind.Word || !NotAliases.Contains(t.Text) || t.Is("AS"))
                 continue;
             else
             {

@@ -84,7 +84,7 @@ internal static class SqlServerSchemaCompare
         foreach (string schema in target.Schemas.Except(source.Schemas))
         {
             Add(
-                ChangeAction.Drop,
+                ChangeAction.Delete,
                 "Schema",
                 schema,
                 null,
@@ -111,7 +111,7 @@ internal static class SqlServerSchemaCompare
             else if (type is null)
             {
                 Add(
-                    ChangeAction.Drop,
+                    ChangeAction.Delete,
                     "Type",
                     display,
                     null,
@@ -183,7 +183,7 @@ internal static class SqlServerSchemaCompare
             plan.Add(new(DropTables, "DROP TABLE " + table.Sql));
 
             Add(
-                ChangeAction.Drop,
+                ChangeAction.Delete,
                 "Table",
                 Display(table.Schema, table.Name),
                 null,
@@ -208,7 +208,7 @@ internal static class SqlServerSchemaCompare
             else if (sequence is null)
             {
                 Add(
-                    ChangeAction.Drop,
+                    ChangeAction.Delete,
                     "Sequence",
                     Display(existing.Schema, existing.Name),
                     null,
@@ -252,7 +252,7 @@ internal static class SqlServerSchemaCompare
                 if (sourceTables.ContainsKey((existing.Schema, existing.Table)))
                 {
                     Add(
-                        ChangeAction.Drop,
+                        ChangeAction.Delete,
                         "Index",
                         display,
                         null,
@@ -294,7 +294,7 @@ internal static class SqlServerSchemaCompare
             else if (routine is null)
             {
                 Add(
-                    ChangeAction.Drop,
+                    ChangeAction.Delete,
                     kind,
                     display,
                     null,
@@ -332,7 +332,7 @@ internal static class SqlServerSchemaCompare
             else if (view is null)
             {
                 Add(
-                    ChangeAction.Drop,
+                    ChangeAction.Delete,
                     "View",
                     display,
                     null,
@@ -373,7 +373,7 @@ internal static class SqlServerSchemaCompare
                 if (sourceTables.ContainsKey((existing.Schema, existing.Table)))
                 {
                     Add(
-                        ChangeAction.Drop,
+                        ChangeAction.Delete,
                         "Trigger",
                         display,
                         null,

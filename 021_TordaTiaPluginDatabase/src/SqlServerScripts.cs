@@ -50,7 +50,7 @@ internal static class SqlServerScripts
             // A lookup gives an empty sequence for a missing key, so a table with no indexes or
             // triggers gets its CREATE alone.
             return new ScriptedObject("Tables", SqlObjectKind.Table, t.Schema, t.Name,
-                Wrap([Terminated(SqlServerSchemaCompare.CreateTable(stripped, withConstraints: true)), .. parts[(t.Schema, t.Name)]]));
+                Wrap([Terminated(SqlServerSchemaCompare.CreateTable(stripped, withForeignKeys: true)), .. parts[(t.Schema, t.Name)]]));
         }));
 
         objects.AddRange(schema.Views.Select(v => new ScriptedObject("Views", SqlObjectKind.View, v.Schema, v.Name,

@@ -50,7 +50,7 @@ internal static class SqliteSchemaCompare
 
             if (existing is null)
             {
-                Add(ChangeAction.Create, "Index", name, Statement(index!.Definition), null,
+                Add(ChangeAction.Add, "Index", name, Statement(index!.Definition), null,
                     [new(Indexes, index.Definition)]);
             }
             else if (index is null)
@@ -83,7 +83,7 @@ internal static class SqliteSchemaCompare
 
             if (existing is null)
             {
-                Add(ChangeAction.Create, "View", name, Statement(view!.Definition), null,
+                Add(ChangeAction.Add, "View", name, Statement(view!.Definition), null,
                     [new(Views, view.Definition)]);
             }
             else if (view is null)
@@ -143,7 +143,7 @@ internal static class SqliteSchemaCompare
                 return;
             }
 
-            ChangeAction action = existing is null ? ChangeAction.Create
+            ChangeAction action = existing is null ? ChangeAction.Add
                                 : trigger is null ? ChangeAction.Delete : ChangeAction.Change;
             // A trigger on a table the project no longer has goes with that table's DROP.
             if (action == ChangeAction.Delete && !SourceTables.ContainsKey(existing!.Table))
@@ -172,7 +172,7 @@ internal static class SqliteSchemaCompare
         {
             if (!existingTables.TryGetValue(table.Name, out DbTable? existing))
             {
-                mutation.Add(ChangeAction.Create, "Table", table.Name, Create(table), null,
+                mutation.Add(ChangeAction.Add, "Table", table.Name, Create(table), null,
                     [new(Tables, Create(table))]);
                 continue;
             }
