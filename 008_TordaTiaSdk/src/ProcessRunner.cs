@@ -5,7 +5,7 @@ namespace TordaTia.Sdk;
 
 /// <summary>
 /// Runs a tool to its end, writing each line it prints (stdout and stderr) to the output pane, and
-/// hands back its exit code. Cancelling kills the tool and its children.
+/// hands back its exit code, or -1 when the tool can't be started. Cancelling kills the tool and its children.
 /// </summary>
 public static class ProcessRunner
 {
@@ -45,7 +45,15 @@ public static class ProcessRunner
             foreach (var (name, value) in environment) start.Environment[name] = value;
 
         cancellationToken.ThrowIfCancellationRequested();
-        using var process = Process.Start(start)!;
+        using var process = new Process { StartInfo = start };
+        try
+        {
+            process.Start();
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return -1;
+        }
         var reading = Task.WhenAll(Pump(process.StandardOutput, output), Pump(process.StandardError, output));
         try
         {

@@ -74,7 +74,6 @@ public class ProcessRunnerTests
     }
 
     [Fact]
-    public async Task A_missing_tool_throws() =>
-        await Assert.ThrowsAnyAsync<System.ComponentModel.Win32Exception>(
-            () => ProcessRunner.RunAsync("tordatia-no-such-tool", []));
+    public async Task A_missing_tool_gives_minus_one() =>
+        Assert.Equal(-1, await ProcessRunner.RunAsync("tordatia-no-such-tool", []));
 }
