@@ -10,9 +10,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TordaTia.Sdk;
@@ -202,7 +204,7 @@ internal sealed class CacheExplorerView : DockPanel
             {
                 await EnsureConnectedAsync(node!, token);
                 var databases = await session.DatabasesAsync();
-                return databases.Select(d => DatabaseNode(session, d.index, d.keys)).ToArray();
+                return databases.Select(d => DatabaseNode(session, d.Index, d.Keys)).ToArray();
             })
         { Session = session };
         Describe(node);
@@ -219,7 +221,7 @@ internal sealed class CacheExplorerView : DockPanel
         node.Text = session.Connection.ServerName;
         var server = session.Shape is null ? session.ServerVersion : $"{session.ServerVersion}, {session.Shape}";
         // Redis connections omit the kind. Other kinds show their enum name in lowercase.
-        node.Detail = session.IsConnected ? $"({server})" : session.Connection.Kind == CacheServerKind.Redis ? "(not connected)" : $"({session.Connection.Kind.ToString().ToLowerInvariant()}, not connected)";
+        node.Detail = session.IsConnected ? $"({server})" : session.Connection.Kind == CacheServerKind.Server ? "(not connected)" : $"({session.Connection.Kind.ToString().ToLowerInvariant()}, not connected)";
         node.Tip = $"{session.Connection.ServerName} · {(session.IsConnected ? server : "not connected")} · {security}";
         node.IsDimmed = !session.IsConnected;
     }
@@ -494,14 +496,14 @@ internal sealed class CacheExplorerView : DockPanel
         var owner = Owner();
         var ask = await CacheInputDialog.ShowAsync(owner, "New Key",
             memcached ? $"A new item on {session.Connection.ServerName}." : $"A new key in db{database} on {session.Connection.ServerName}.",
-            [new CacheInputField("_Name:", node.Kind == CacheNodeKind.Folder ? node.Key ?? "" : "", Watermark: null)],
+            [new CacheInputField("_Name:", node.Kind == CacheNodeKind.Folder ? node.Key ?? "" : "", Placeholder: null)],
             "_Next", ("_Type:", memcached ? new[] { "string" } : NewKeyTypes), (value, _) => value[0].Length > 0 ? memcached ? MemcachedClient.KeyProblem(value[0]) : null : "Enter the key's name.");
         if (ask is not { } prompted)
             return;
-        var type = prompted.chosen;
+        var type = prompted.Choice;
         if (type is null)
             return;
-        var key = prompted.values[0];
+        var key = prompted.Values[0];
         IReadOnlyList<CacheInputField> fields = type switch
         {
             "string" => [new CacheInputField("_Value:", "")],
@@ -509,19 +511,19 @@ internal sealed class CacheExplorerView : DockPanel
             "list" => [new CacheInputField("_Item:", "")],
             "set" => [new CacheInputField("_Member:", "")],
             "zset" => [new CacheInputField("_Member:", ""), new CacheInputField("_Score:", "0")],
-            _ => [new CacheInputField("_Fields:", "", Watermark: "field=value field2=\"a value\"")],
+            _ => [new CacheInputField("_Fields:", "", Placeholder: "field=value field2=\"a value\"")],
         };
         var values = await CacheInputDialog.ShowAsync(owner, "New Key",
             $"{key}'s first value: a {type} has at least one.", fields, "_Create", null, (value, _) => type switch
             {
                 "hash" when value[0].Length == 0 => "Enter the field's name.",
                 "zset" when CacheEditing.Score(value[1]) is null => "The score is a number.",
-                "stream" => CacheEditing.StreamEntry(value[0]).message,
+                "stream" => CacheEditing.StreamEntry(value[0]).Error,
                 _ => null,
             });
         if (values is null)
             return;
-        var input = values.Value.values;
+        var input = values.Value.Values;
         NewKey value = type switch
         {
             "string" => new NewKey.String(input[0]),
@@ -529,7 +531,7 @@ internal sealed class CacheExplorerView : DockPanel
             "list" => new NewKey.List(input[0]),
             "set" => new NewKey.Set(input[0]),
             "zset" => new NewKey.SortedSet(input[0], CacheEditing.Score(input[1])!.Value),
-            _ => new NewKey.Stream(CacheEditing.StreamEntry(input[0]).pairs),
+            _ => new NewKey.Stream(CacheEditing.StreamEntry(input[0]).Entry),
         };
         try
         {

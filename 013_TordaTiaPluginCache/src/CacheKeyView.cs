@@ -142,12 +142,12 @@ internal sealed class CacheKeyView : DockPanel
         if (session is null || !session.IsConnected || node!.Kind == CacheNodeKind.Note)
         {
             _title.Text = "";
-            ShowMessage(node is { Kind: CacheNodeKind.Connection }
+            ShowMessage(node is { Kind: CacheNodeKind.Server }
                 ? $"{node.Text} isn't connected."
                 : "Select a key in Cache Explorer to see its value.");
             return;
         }
-        _title.Text = node.Kind != CacheNodeKind.Connection ? node.Key ?? node.Text : node.Text;
+        _title.Text = node.Kind != CacheNodeKind.Server ? node.Key ?? node.Text : node.Text;
         _detail.Text = "Reading…";
         try
         {
@@ -159,7 +159,7 @@ internal sealed class CacheKeyView : DockPanel
                     _detail.Text = string.Join(" · ", new[] { session.ServerVersion, session.Shape,
                         session.Connection.ReadOnly ? "read-only" : "changes allowed" }.OfType<string>());
                     ShowGrid(["Section", "Name", "Value"],
-                        info.Select(i => new[] { i.Section, i.Name, i.Value }).ToList(), -1);
+                        info.Select(i => new[] { i.Section, i.Property, i.Value }).ToList(), -1);
                     break;
                 case CacheNodeKind.Key:
                     var value = await Task.Run(() => session.ReadAsync(node.Database!.Value, node.Key!, RowLimit));
@@ -354,9 +354,9 @@ internal sealed class CacheKeyView : DockPanel
             case "hash":
                 var field = await CacheInputDialog.ShowAsync(owner, "Add Field", "A new field of " + key + ".",
                     [new CacheInputField("_Field:"), new CacheInputField("_Value:")], "_Add",
-                    validate: (v, _) => v[0].Length == 0 ? "Enter the field's name." : null);
+                    check: (v, _) => v[0].Length == 0 ? "Enter the field's name." : null);
                 if (field is { } added)
-                    await ChangeAsync("Add Field", () => session.SetHashFieldAsync(database, key, added.Values[0], added.Values[1]),
+                    await ChangeAsync("Add Field", () => session.SetHashFieldAsync(database, key, added.Values[0], added.Values[1], expected: null),
                         key + " has a field " + added.Values[0] + " already, or is gone. It's shown again as it is now.");
                 break;
             case "list":
@@ -375,7 +375,7 @@ internal sealed class CacheKeyView : DockPanel
                 var scored = await CacheInputDialog.ShowAsync(owner, "Add Member",
                     "A new member of " + key + ", with its score.",
                     [new CacheInputField("_Member:"), new CacheInputField("_Score:", "0")], "_Add",
-                    validate: (v, _) => CacheEditing.Score(v[1]) is null ? "The score is a number." : null);
+                    check: (v, _) => CacheEditing.Score(v[1]) is null ? "The score is a number." : null);
                 if (scored is { } added2)
                     await ChangeAsync("Add Member", () => session.AddSortedSetMemberAsync(
                         database, key, added2.Values[0], CacheEditing.Score(added2.Values[1])!.Value),
@@ -385,10 +385,10 @@ internal sealed class CacheKeyView : DockPanel
                 var entry = await CacheInputDialog.ShowAsync(owner, "Add Entry",
                     "A new entry at the end of " + key + "; the server gives its id.",
                     [new CacheInputField("_Fields:", "", "field=value field2=\"a value\"")], "_Add",
-                    validate: (v, _) => CacheEditing.StreamEntry(v[0]).Error);
+                    check: (v, _) => CacheEditing.StreamEntry(v[0]).Error);
                 if (entry is { } entered)
                     await ChangeAsync("Add Entry", async () => await session.AddStreamEntryAsync(
-                        database, key, CacheEditing.StreamEntry(entered.Values[0]).Fields!) is not null,
+                        database, key, CacheEditing.StreamEntry(entered.Values[0]).Entry) is not null,
                         key + " is gone.");
                 break;
         }
@@ -443,9 +443,9 @@ internal sealed class CacheKeyView : DockPanel
             ? ((long)Math.Ceiling(ttl.TotalSeconds)).ToString(CultureInfo.InvariantCulture) : "";
         if (await CacheInputDialog.ShowAsync(owner, "Expiry", "When " + target.key + " expires, from now: seconds, or 15m, 2h, 7d. Blank for no expiry.",
             [new CacheInputField("_Expires in:", shown, "no expiry")], "_Set",
-            validate: (v, _) => CacheEditing.Expiry(v[0]).Error) is not { } answer) return;
+            check: (v, _) => CacheEditing.Expiry(v[0]).Error) is not { } answer) return;
         // The answer is parsed again here. Validation already accepted it.
-        var timeToLive = CacheEditing.Expiry(answer.Values[0]).TimeToLive;
+        var timeToLive = CacheEditing.Expiry(answer.Values[0]).Expiry;
         await ChangeAsync("Expiry", () => target.session.SetExpiryAsync(target.database, target.key, timeToLive),
             target.key + " is gone.");
     }
@@ -461,7 +461,7 @@ internal sealed class CacheKeyView : DockPanel
         if (await CacheInputDialog.ShowAsync(owner, "Rename Key", "A new name for " + target.key
                     + ". It isn't renamed over a key that has the name already.",
                 [new CacheInputField("_Name:", target.key)], "_Rename",
-                validate: (v, _) => v[0].Length == 0 ? "Enter the new name." : v[0] == target.key ? "That's its name now." : null
+                check: (v, _) => v[0].Length == 0 ? "Enter the new name." : v[0] == target.key ? "That's its name now." : null
                 ) is not { } answer) return;
         string name = answer.Values[0];
         try

@@ -69,7 +69,7 @@ internal sealed class CacheSession : IAsyncDisposable
         // was deleted meanwhile.
         transaction.AddCondition(Condition.StringEqual(key, expected));
         // keepTtl keeps the key's expiry, which a plain SET would clear.
-        transaction.StringSetAsync(key, value, keepTtl: true);
+        transaction.StringSetAsync(key, value, expiry: null, keepTtl: true);
         return await transaction.ExecuteAsync();
     }
 
@@ -283,7 +283,7 @@ internal sealed class CacheSession : IAsyncDisposable
             : null
         : $"cluster of {Primaries().Count}";
 
-    public async Task ConnectAsync(CancellationToken cancellationToken)
+    public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
         // Connecting again drops any earlier connection first, so a session never holds two.
         await DisconnectAsync();
