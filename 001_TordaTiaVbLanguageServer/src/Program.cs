@@ -7,6 +7,11 @@ using Microsoft.CodeAnalysis.VisualBasic.Syntax;
 
 namespace TordaTia.VbLanguageServer;
 
+internal static class Program
+{
+    private static Task Main() => new VbLanguageServer(Console.OpenStandardInput(), Console.OpenStandardOutput()).RunAsync();
+}
+
 internal static class DocumentSymbols
 {
     /// <summary>

@@ -254,13 +254,13 @@ internal sealed class VbLanguageServer : IDisposable
     [JsonRpcMethod("textDocument/completion", UseSingleObjectParameterDeserialization = true)]
     private async Task<object?> CompletionAsync(JsonElement parameters, CancellationToken cancellationToken)
     {
-        // Null when the document is not in the workspace or no completion service exists for it.
-        if (await AtAsync(parameters, cancellationToken) is not var (document, text, position) || CompletionService.GetService(document) is not { } service)
+        // Null when the document is not in the workspace.
+        if (await AtAsync(parameters, cancellationToken) is not var (document, text, position))
         {
             return null;
         }
 
-        var list = await service.GetCompletionsAsync(document, position, cancellationToken: cancellationToken);
+        var list = await Recommendations.CompletionsAsync(document, position, cancellationToken);
         var uri = parameters.GetProperty("textDocument").GetProperty("uri").GetString()!;
         // The uri, position and item index sent in each item's data are matched against this cache
         // when the item is resolved.
@@ -294,8 +294,7 @@ internal sealed class VbLanguageServer : IDisposable
             && data.GetProperty("position").GetInt32() == last.position
             && data.GetProperty("index").GetInt32() is var index
             && index < last.list.ItemsList.Count
-            && CompletionService.GetService(last.document) is { } service
-            && await service.GetDescriptionAsync(last.document, last.list.ItemsList[index], cancellationToken) is { Text.Length: > 0 } description)
+            && await Recommendations.DescriptionAsync(last.document, last.list.ItemsList[index], cancellationToken) is { Text.Length: > 0 } description)
         {
             // The first line becomes detail and the rest becomes documentation. For example, "Sub
             // F()\r\nRuns it" gives detail "Sub F()" and documentation "Runs it".
@@ -318,13 +317,13 @@ internal sealed class VbLanguageServer : IDisposable
     [JsonRpcMethod("textDocument/hover", UseSingleObjectParameterDeserialization = true)]
     private async Task<object?> HoverAsync(JsonElement parameters, CancellationToken cancellationToken)
     {
-        if (await AtAsync(parameters, cancellationToken) is not var (document, text, position) || QuickInfoService.GetService(document) is not { } service)
+        if (await AtAsync(parameters, cancellationToken) is not var (document, text, position))
         {
             return null;
         }
 
         // No hover is returned when there are no sections.
-        if (await service.GetQuickInfoAsync(document, position, cancellationToken) is not { Sections.IsEmpty: false } item)
+        if (await Recommendations.QuickInfoAsync(document, position, cancellationToken) is not { Sections.IsEmpty: false } item)
         {
             return null;
         }
