@@ -15,6 +15,7 @@ using AvaloniaEdit.TextMate;
 using Dock.Model.Avalonia.Controls;
 using TordaTia.Core;
 using TordaTia.Sdk;
+using IDocument = TordaTia.Sdk.IDocument;
 
 namespace TordaTia.Studio.Services;
 

@@ -75,6 +75,31 @@ internal sealed class ParsingOutputPane(
         }
     }
 
+    /// <summary>
+    /// Ends the output: a last line left without a line break is parsed, then the parser hands
+    /// over whatever it still held back.
+    /// </summary>
+    public void Complete()
+    {
+        List<BuildProblem>? problems = null;
+        lock (_gate)
+        {
+            string last = _partialLine.ToString();
+            _partialLine.Clear();
+            if (last.Length > 0)
+            {
+                Collect(ref problems, () => parser.ParseLine(last.TrimEnd('\r')));
+            }
+
+            Collect(ref problems, parser.Complete);
+        }
+
+        if (problems is not null)
+        {
+            found(problems);
+        }
+    }
+
     public void Clear() => inner.Clear();
 
     public void Activate() => inner.Activate();

@@ -261,14 +261,14 @@ internal sealed class CodeIntelligence
     /// </summary>
     public event Action<IHierarchySource, IReadOnlyList<LspHierarchyItem>, bool>? HierarchyFound;
 
-    public async Task ShowHierarchyAsync(EditorDocument document, bool types)
+    public async Task ShowHierarchyAsync(EditorDocument document, bool typeHierarchy)
     {
-        var what = types ? "Type Hierarchy" : "Call Hierarchy";
+        var what = typeHierarchy ? "Type Hierarchy" : "Call Hierarchy";
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         (IHierarchySource Source, List<LspHierarchyItem> Roots)? prepared;
         try
         {
-            prepared = await _servers.PrepareHierarchyAsync(document, document.Editor.CaretOffset, types, timeout.Token);
+            prepared = await _servers.PrepareHierarchyAsync(document, document.Editor.CaretOffset, typeHierarchy, timeout.Token);
         }
         catch (OperationCanceledException)
         {
@@ -286,12 +286,12 @@ internal sealed class CodeIntelligence
         }
         if (roots.Count == 0)
         {
-            _shell.SetStatus(types
+            _shell.SetStatus(typeHierarchy
                 ? "Put the caret on a class, interface or other type."
                 : "Put the caret on a method or function.");
             return;
         }
-        HierarchyFound?.Invoke(source, roots, types);
+        HierarchyFound?.Invoke(source, roots, typeHierarchy);
     }
 
     /// <summary>Open where a hierarchy entry lives — or, for one inside an assembly, its decompiled source.</summary>

@@ -10,7 +10,6 @@ using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Editing;
 using AvaloniaEdit.Rendering;
-using TordaTia.Studio.UI;
 
 namespace TordaTia.Studio.Services.Lsp;
 
@@ -419,7 +418,7 @@ internal sealed partial class InheritanceMarkers : IDisposable
                 Add(member, isInterface, baseIsInterface: overrides.Any(m => m.Base.Kind == 11),
                     bases: overrides.Select(m => new InheritanceTarget(
                         Title: $"{BaseName(m.Base)}.{DisplayName(m.Member)} ({Path.GetFileName(m.Base.Path)}:{m.Member.SelectionRange.Start.Line + 1})",
-                        Path: m.Base.Path!, SelectionRange: m.Member.SelectionRange)).ToList(),
+                        Path: m.Base.Path!, Range: m.Member.SelectionRange)).ToList(),
                     derived: memberDerived);
             }
         }
@@ -526,16 +525,15 @@ internal sealed partial class InheritanceMarkers : IDisposable
         /// </summary>
         private async Task<List<BaseType>> BaseTypesAsync(LspDocumentSymbol type)
         {
-            var prepared = await _servers.PrepareHierarchyAsync(_document, OffsetOf(type.SelectionRange.Start), typeHierarchy: true, _cancellationToken);
+            var prepared = await _servers.PrepareHierarchyAsync(_document, OffsetOf(type.SelectionRange.Start), types: true, _cancellationToken);
             // No server at all: the source's own class list.
             if (prepared is null) return await DeclaredBasesAsync(type);
             // A server that prepares no item means no bases; only the absence of any server falls
             // back to reading the declaration.
             if (prepared is not (var hierarchy, [var item, ..])) return [];
 
-            // includeIndirect asks for all ancestors, not just the direct ones. A null answer
-            // counts as none.
-            var supers = (await hierarchy.TypesAsync(item, includeIndirect: true, cancellationToken: _cancellationToken) ?? [])
+            // The supertypes the server gives for the type. A null answer counts as none.
+            var supers = (await hierarchy.TypesAsync(item, supertypes: true, cancellationToken: _cancellationToken) ?? [])
                 .Where(s => !ImplicitBases.Contains(s.Name));
             return [.. supers.Select(s => new BaseType(
                 s.Name, s.Kind, s.Path!, s.SelectionRange, Title(s), hierarchy, s))];
