@@ -60,6 +60,8 @@ static class WinFormsDrawing
 
             using Bitmap bitmap = new Bitmap(size.Width, size.Height);
             form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, size));
+            // Mono's DrawToBitmap paints the form alone, without its children: each is drawn over it, back to front.
+            using (Graphics graphics = Graphics.FromImage(bitmap)) DrawChildren(form, form, graphics);
 
             Dictionary<string, double[]> bounds = new(StringComparer.Ordinal);
             foreach (var (id, element) in controls)
@@ -99,7 +101,9 @@ static class WinFormsDrawing
                 foreach (Node child in node.Children)
                 {
                     var subitems = dropDown.DropDownItems;
-                    subitems.Add(Create<ToolStripItem>(child.Type) ?? new ToolStripMenuItem(child.Id));
+                    ToolStripItem subitem = Create<ToolStripItem>(child.Type) ?? new ToolStripMenuItem(child.Id);
+                    SetProperties(subitem, child.Properties);
+                    subitems.Add(subitem);
                 }
             return;
         }
@@ -119,9 +123,24 @@ static class WinFormsDrawing
         control.SendToBack();
     }
 
+    static void DrawChildren(Forms.Control parent, Form form, Graphics graphics)
+    {
+        for (int i = parent.Controls.Count - 1; i >= 0; i--)
+        {
+            Forms.Control child = parent.Controls[i];
+            if (!child.Visible || child.Width <= 0 || child.Height <= 0) continue;
+            using (Bitmap part = new Bitmap(child.Width, child.Height))
+            {
+                child.DrawToBitmap(part, new Rectangle(Point.Empty, child.Size));
+                graphics.DrawImage(part, form.PointToClient(parent.PointToScreen(child.Location)));
+            }
+            DrawChildren(child, form, graphics);
+        }
+    }
+
     static T? Create<T>(string type) where T : class
     {
-        string full = type.Contains('.') ? type : "System.Windows.Forms." + type;   // bare names are the built-ins's own
+        string full = type.Contains(".") ? type : "System.Windows.Forms." + type;   // bare names are the built-ins's own
         Type? candidate = typeof(Forms.Control).Assembly.GetType(full);
         if (candidate is null || !typeof(T).IsAssignableFrom(candidate) || candidate.GetConstructor(Type.EmptyTypes) is null) return null;
         return (T)Activator.CreateInstance(candidate)!;
@@ -147,10 +166,10 @@ static class WinFormsDrawing
             {
                 object owner = target;
                 string[] path = name.Split('.');
-                foreach (string segment in path[..^1])
+                foreach (string segment in path.Take(path.Length - 1))
                     owner = owner.GetType().GetProperty(segment)?.GetValue(owner)
                             ?? throw new MissingMemberException(segment);
-                PropertyInfo? property = owner.GetType().GetProperty(path[^1],
+                PropertyInfo? property = owner.GetType().GetProperty(path[path.Length - 1],
                                               BindingFlags.Public | BindingFlags.Instance);
                 if (property is null || !property.CanWrite) continue;
                 object? converted = ConvertValue(value, property.PropertyType);
@@ -176,8 +195,8 @@ static class WinFormsDrawing
             "number" when numbers.Length > 0 && (type.IsPrimitive || type == typeof(decimal))
                 => Convert.ChangeType(numbers[0], type, System.Globalization.CultureInfo.InvariantCulture),
             "enum" when type.IsEnum && value.Text is { } name => Enum.Parse(type, name),
-            "color" when type == typeof(Color) && numbers.Length == 4 && value.Text is { } named =>
-            Color.FromName(named) is { IsKnownColor: true } known ? known
+            "color" when type == typeof(Color) && numbers.Length == 4 =>
+            Color.FromName(value.Text ?? "") is { IsKnownColor: true } known ? known
                 : Color.FromArgb((int)numbers[0], (int)numbers[1], (int)numbers[2], (int)numbers[3]),
             "font" when type == typeof(Font) && numbers.Length == 4 && value.Text is { } family =>
                 new Font(family, (float)numbers[0],
