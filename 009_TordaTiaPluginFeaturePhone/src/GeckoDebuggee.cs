@@ -501,10 +501,10 @@ internal sealed class GeckoDebuggee : IAsyncDisposable
     {
         var packet = await _connection.RequestAsync(objectActor, "prototypeAndProperties");
         var properties = new List<(string, JsonNode?)>();
-        foreach (var (name, descriptor) in packet["ownProperties"] as JsonObject ?? [])
+        foreach (var (name, descriptor) in packet["ownProperties"] as JsonObject ?? new JsonObject())
             properties.Add((name, Descriptor(descriptor)));
         // An own property wins over a safe getter value of the same name.
-        foreach (var (name, value) in packet["safeGetterValues"] as JsonObject ?? [])
+        foreach (var (name, value) in packet["safeGetterValues"] as JsonObject ?? new JsonObject())
             if (!properties.Any(p => p.Item1 == name))
                 properties.Add((name, (value as JsonObject)?["getterValue"]));
         // Only an object prototype is listed, so a null prototype adds no `__proto__`.

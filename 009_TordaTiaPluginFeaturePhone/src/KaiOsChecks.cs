@@ -199,7 +199,7 @@ static partial class KaiOsChecks
                     "KaiOS 2.5 needs a 56×56 icon (\"56\" in icons).");
             if (!icons.ContainsKey("112"))
                 yield return ProblemAt(
-                    "icons", BuildProblemSeverity.Info, "KO104",
+                    "icons", BuildProblemSeverity.Message, "KO104",
                     "A 112×112 icon (\"112\" in icons) is recommended, and KaiStore asks for one.");
 
             // A { "56": "/icons/56.png" } map names its size by the key.
@@ -358,7 +358,7 @@ static partial class KaiOsChecks
                     "KaiOS 3 shows a 56×56 icon: add one with \"sizes\": \"56x56\".");
             if (!sizes.Contains("112x112"))
                 yield return ProblemAt(
-                    "icons", BuildProblemSeverity.Info, "KO203",
+                    "icons", BuildProblemSeverity.Message, "KO203",
                     "A 112×112 icon (\"sizes\": \"112x112\") is recommended too.");
         }
 

@@ -141,7 +141,7 @@ internal sealed class KaiOsDebugAdapter : IAsyncDisposable
                 var filters = (arguments["filters"] as JsonArray)?
                     .Select(f => f?.GetValue<string>()).ToList() ?? [];
                 await Debuggee.SetExceptionsAsync(
-                    all: filters.Contains("all") || filters.Contains("uncaught"),
+                    pause: filters.Contains("all") || filters.Contains("uncaught"),
                     ignoreCaught: !filters.Contains("all"));
                 return (null, false);
 
@@ -381,9 +381,9 @@ internal sealed class KaiOsDebugAdapter : IAsyncDisposable
         }
         if (type == "exception")
         {
-            // whenNull: false is passed here and in ExceptionInfo, so the two describe the same
+            // quoteStrings: false is passed here and in ExceptionInfo, so the two describe the same
             // exception value with the same text.
-            body["text"] = GeckoValues.Text(packet["why"]?["exception"], whenNull: false);
+            body["text"] = GeckoValues.Text(packet["why"]?["exception"], quoteStrings: false);
         }
 
         await SendEventAsync("stopped", body);
@@ -636,7 +636,7 @@ internal sealed class KaiOsDebugAdapter : IAsyncDisposable
     private JsonObject ExceptionInfo()
     {
         var exception = _lastPause?["why"]?["exception"];
-        var text = GeckoValues.Text(exception, whenNull: false);
+        var text = GeckoValues.Text(exception, quoteStrings: false);
 
         // Gecko's text is "Type: message".
         var separator = text.IndexOf(':');

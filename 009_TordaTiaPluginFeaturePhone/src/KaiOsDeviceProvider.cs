@@ -81,13 +81,13 @@ internal sealed class KaiOsDeviceProvider(IShell shell, IOutputService output, D
   private DeviceInfo Info(KaiOsSimulator simulator)
   {
     // Stopping takes precedence over Ready. An entry that is neither is still booting, which is
-    // reported as ConnectingToTool.
+    // reported as Starting.
     DeviceState state = _running.TryGetValue(simulator.Id, out Running? running)
       ? running.Stopping ? DeviceState.Stopping
-      : running.Ready ? DeviceState.Active
-      : DeviceState.ConnectingToTool
-      : DeviceState.NotRunning;
-    return new(simulator.Id, simulator.Name, DeviceKind.Phone, Platform)
+      : running.Ready ? DeviceState.Ready
+      : DeviceState.Starting
+      : DeviceState.Stopped;
+    return new(simulator.Id, simulator.Name, DeviceKind.Emulator, Platform)
     {
       Detail = $"{simulator.Engine} · in Docker" + (_images.IsDownloaded(simulator) ? "" : " · downloaded when first started"),
       State = state,

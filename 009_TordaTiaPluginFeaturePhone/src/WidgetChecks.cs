@@ -57,7 +57,7 @@ internal static partial class WidgetChecks
             "Cloud Phone ignores a media element's volume; navigator.volumeManager.requestUp() and requestDown() change the phone's."),
         new("CP108",
             Persist(),
-            BuildProblemSeverity.Info,
+            BuildProblemSeverity.Message,
             "navigator.storage.persist() is always false on Cloud Phone, and users can clear a widget's data."),
         // Cloud Phone doesn't load HTTP (cloudphone.tech): TLS 1.2 or 1.3 only.
         new("CP110",
@@ -67,7 +67,7 @@ internal static partial class WidgetChecks
         // Dark-scheme styles, which the engine never applies.
         new("CP111",
             DarkScheme(),
-            BuildProblemSeverity.Info,
+            BuildProblemSeverity.Message,
             "Cloud Phone always reports prefers-color-scheme: light, so these styles never apply there."),
     ];
 
@@ -234,7 +234,7 @@ internal static partial class WidgetChecks
 
         if (widget.Url is null)
         {
-            yield return new(widget.File, 1, 1, BuildProblemSeverity.Info,
+            yield return new(widget.File, 1, 1, BuildProblemSeverity.Message,
                 "The widget has no URL yet: register it at https://www.cloudphone.tech/my with the HTTPS address it's served at, and put that address in cloudphone.json.")
             { Code = "CP122" };
         }

@@ -21,7 +21,7 @@ internal sealed class WidgetProjectSystem : IProjectSystem
 	public Task<ProjectNode> LoadAsync(string folder, CancellationToken cancellationToken)
 	{
 		Widget widget = Widget.Read(folder);
-		ProjectNode node = new(widget.Name, ProjectNodeKind.Widget)
+		ProjectNode node = new(widget.Name, ProjectNodeKind.Project)
 		{
 			Path = widget.File,
 			Detail = widget.Url is { } url ? $"Cloud Phone widget · {url}" : "Cloud Phone widget",
