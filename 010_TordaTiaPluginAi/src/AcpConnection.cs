@@ -36,11 +36,17 @@ internal sealed class AcpConnection : IAsyncDisposable
     private readonly StringBuilder _errors = new();
     private int _disposed;
 
+    /// <summary>What the program asks is handled one message at a time, in the order it was sent.</summary>
+    private readonly Microsoft.VisualStudio.Threading.NonConcurrentSynchronizationContext _incoming = new(sticky: false);
+
     public AcpConnection(Process process, AcpClient client)
     {
         _process = process;
         _client = client;
-        _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(process.StandardInput.BaseStream, process.StandardOutput.BaseStream, new SystemTextJsonFormatter()));
+        _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(process.StandardInput.BaseStream, process.StandardOutput.BaseStream, new SystemTextJsonFormatter()))
+        {
+            SynchronizationContext = _incoming,
+        };
         Completion = process.WaitForExitAsync();
         _ = Task.Run(ReadErrorsAsync);
     }
@@ -89,10 +95,17 @@ internal sealed class AcpConnection : IAsyncDisposable
                 && Property(mcp, "http") is { ValueKind: JsonValueKind.True });
     }
 
-    /// <summary>One request and its result. A cancelled request is no longer waited for; the program isn't told,
-    /// as ACP has no such message: a turn is stopped with <c>session/cancel</c>.</summary>
+    /// <summary>One request and its result, once what the program sent before the result has been handled (the
+    /// answer's last words come before the end of the turn). A cancelled request is no longer waited for; the program
+    /// isn't told, as ACP has no such message: a turn is stopped with <c>session/cancel</c>.</summary>
     public async Task<JsonElement> RequestAsync(string method, object? parameters, CancellationToken cancellationToken)
-        => await _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters, CancellationToken.None).WaitAsync(cancellationToken);
+    {
+        var result = await _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters, CancellationToken.None).WaitAsync(cancellationToken);
+        var handled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _incoming.Post(_ => handled.SetResult(), null);
+        await handled.Task.WaitAsync(cancellationToken);
+        return result;
+    }
 
     /// <summary>One notification, which has no answer.</summary>
     public Task NotifyAsync(string method, object? parameters) => _rpc.NotifyWithParameterObjectAsync(method, parameters);

@@ -15,6 +15,9 @@ sealed partial class CopilotRuntime(string folder, string version, string platfo
 {
 	public static string BaseFolder { get; } = Path.Combine(Environment.GetFolderPath(
 		Environment.SpecialFolder.LocalApplicationData), "TordaTia", "copilot");
+	public static string SdkRuntimeVersion { get; } = typeof(CopilotRuntime).Assembly
+		.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(
+			a => a.Key == "CopilotCliVersion")?.Value ?? "";
 	public static CopilotRuntime Default { get; } = new(
 		Path.Combine(BaseFolder, "runtime"), SdkRuntimeVersion,
 		PlatformOf(RuntimeInformation.RuntimeIdentifier, RuntimeInformation.OSArchitecture));
@@ -29,9 +32,6 @@ sealed partial class CopilotRuntime(string folder, string version, string platfo
 	/// </summary>
 	const string CompleteMarker = ".pinhoti-complete";
 
-	public static string SdkRuntimeVersion { get; } = typeof(CopilotRuntime).Assembly
-		.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(
-			a => a.Key == "CopilotCliVersion")?.Value ?? "";
 	public string Version { get; } = version;
 	public string? Platform { get; } = platform;
 	/// <summary>

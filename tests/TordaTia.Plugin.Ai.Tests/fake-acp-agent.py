@@ -1,0 +1,61 @@
+#!/usr/bin/env python3
+# A plain stand-in for an ACP agent program (Gemini CLI, OpenCode): JSON-RPC, one message a line, over stdio. It is
+# not a model: asked something ending in a file name, it reads that file through the client (fs/read_text_file) and,
+# when it was given an HTTP MCP server, through that server's read_file tool too, then answers with what it read.
+import json, sys, urllib.request
+
+def send(message):
+    sys.stdout.write(json.dumps(message) + "\n")
+    sys.stdout.flush()
+
+def read():
+    line = sys.stdin.readline()
+    return json.loads(line) if line else None
+
+session = {}
+
+def ask_client(method, params):
+    send({"jsonrpc": "2.0", "id": "c1", "method": method, "params": params})
+    while True:
+        message = read()
+        if message is None:
+            sys.exit(0)
+        if message.get("id") == "c1" and "method" not in message:
+            return message
+
+def mcp_read(server, path):
+    headers = {h["name"]: h["value"] for h in server.get("headers", [])}
+    headers["Content-Type"] = "application/json"
+    body = json.dumps({"jsonrpc": "2.0", "id": 1, "method": "tools/call", "params": {"name": "read_file", "arguments": {"path": path}}})
+    request = urllib.request.Request(server["url"], data=body.encode(), headers=headers, method="POST")
+    with urllib.request.urlopen(request) as response:
+        return json.loads(response.read())["result"]["content"][0]["text"]
+
+while True:
+    message = read()
+    if message is None:
+        break
+    method, id, params = message.get("method"), message.get("id"), message.get("params") or {}
+    if id is None:
+        continue
+    if method == "initialize":
+        result = {"protocolVersion": 1, "agentInfo": {"name": "Fake ACP agent"}, "authMethods": [],
+                  "agentCapabilities": {"mcpCapabilities": {"http": True}}, "_meta": {"SignedIn": True}}
+    elif method == "session/new":
+        session = {"cwd": params["cwd"], "servers": params.get("mcpServers", [])}
+        result = {"sessionId": "s1"}
+    elif method == "session/prompt":
+        text = params["prompt"][0]["text"]
+        name = text.split()[-1].strip(".?")
+        answer = ask_client("fs/read_text_file", {"sessionId": "s1", "path": session["cwd"] + "/" + name})
+        said = answer["result"]["content"] if "result" in answer else "error: " + answer["error"]["message"]
+        reply = "Through fs: " + said.strip()
+        for server in session["servers"]:
+            reply += " Through " + server["name"] + ": " + mcp_read(server, name).strip()
+        send({"jsonrpc": "2.0", "method": "session/update", "params": {"sessionId": "s1", "update": {
+            "sessionUpdate": "agent_message_chunk", "content": {"type": "text", "text": reply}}}})
+        result = {"stopReason": "end_turn"}
+    else:
+        send({"jsonrpc": "2.0", "id": id, "error": {"code": -32601, "message": "no method " + str(method)}})
+        continue
+    send({"jsonrpc": "2.0", "id": id, "result": result})
