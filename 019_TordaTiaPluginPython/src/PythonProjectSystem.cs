@@ -32,10 +32,10 @@ internal sealed class PythonProjectSystem : IProjectSystem
         // The "main" group comes first, then the other groups alphabetically, ignoring case.
         foreach (var group in project.Dependencies.GroupBy(d => d.Group).OrderBy(g => g.Key == "main" ? 0 : 1).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
         {
-            children.Add(new ProjectNode(group.Key == "main" ? "Dependencies" : $"Dependencies ({group.Key})", ProjectNodeKind.Directory)
+            children.Add(new ProjectNode(group.Key == "main" ? "Dependencies" : $"Dependencies ({group.Key})", ProjectNodeKind.Dependencies)
             {
                 Children = [.. group.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
-                    .Select(d => new ProjectNode(d.Name, ProjectNodeKind.Concept) { Detail = d.Specifier })]
+                    .Select(d => new ProjectNode(d.Name, ProjectNodeKind.Dependency) { Detail = d.Specifier })]
             });
         }
 
