@@ -116,7 +116,7 @@ public class App : Avalonia.Application
 
         if (TermsNeeded(settings))
         {
-            bool agreed = await TermsWindow.ShowAsync(null, LegalTerms.Current, canDecline: false);
+            bool agreed = await TermsWindow.ShowAsync(null, LegalTerms.Current);
             if (!agreed)
             {
                 Quit(desktop);

@@ -169,6 +169,108 @@ sealed class Ide : IShell
         _switcher = new WindowSwitcher(window.SwitcherHost);
     }
 
+    /// <summary>
+    /// Brings the IDE up in its window: the shell's commands, options and tool windows, the plugins, the
+    /// menus, the dock with the saved layout, the event wiring, and then what to open (the first argument,
+    /// else the last session, else the start page). <paramref name="uncleanExit"/> is the last session's
+    /// unclean end, if it had one.
+    /// </summary>
+    public void Start(string[] args, UncleanExit? uncleanExit)
+    {
+        // The safe-mode switch is taken out; the first remaining argument is what to open.
+        SafeMode = args.Contains(SafeModeArgument);
+        args = [.. args.Where(a => a != SafeModeArgument)];
+        // Dialogs and the chooser wait for this, so nothing shows before the window does.
+        _window.Opened += (_, _) => _windowOpened.TrySetResult();
+        _window.Closing += OnMainWindowClosing;
+
+        ShellCommands.Register(this);
+        BuiltInOptions.Register(Options, Settings.Current);
+        RegisterToolWindows();
+        LoadPlugins();
+
+        // A chord the focused document handles itself goes to the document, not to its command.
+        _menus.DocumentKeyHandler = (window, gesture) =>
+        {
+            var focused = window.FocusManager?.GetFocusedElement() as Visual;
+            return Documents.Open.Select(d => d.KeyHandlerFor(gesture, focused)).FirstOrDefault(h => h is not null);
+        };
+        _menus.Rebuild();
+        Commands.CommandsChanged += (_, _) => Ui.Thread.Post(_menus.Rebuild);
+
+        // Floating windows take the same keys and the switcher, and close through the IDE.
+        Dock.HostWindowOpened += window =>
+        {
+            _menus.AddKeyTarget(window);
+            ObserveCtrlRelease(window);
+            window.Closing += OnFloatingWindowClosing;
+        };
+        Dock.FloatingWindowCloseGuard = CanCloseFloatingWindow;
+        ObserveCtrlRelease(_window);
+        Dock.Attach(_window.DockArea, Settings.Current.Layout, () => _startPage);
+
+        Workspace.RootChanged += (_, _) => OnWorkspaceChanged();
+        Documents.ActiveDocumentChanged += (_, _) => OnActiveDocumentChanged();
+        Documents.DocumentStateChanged += (_, _) => UpdateTitle();
+        Documents.DocumentOpened += document => document.Editor.ContextMenu = _menus.EditorMenu;
+        Output.ActivationRequested += _ => Ui.Thread.Post(() => Dock.Show("output"));
+        DocumentTabMenu.Attach(Avalonia.Application.Current,
+            dockable => Documents.FindByDockable(dockable)?.FilePath is { } path && DocumentPreview.KindOf(path) is not null ? path : null,
+            (path, toSide) => _ = PreviewFileAsync(path, toSide));
+
+        if (Product.Current.Git)
+        {
+            Git.StatusChanged += () => Ui.Thread.Post(OnGitStatusChanged);
+            _changeBars = new GitChangeBars(Git, Documents, CompareWithCommitAsync);
+            _blame = new GitBlame(Git, Documents, (path, commit) => ShowFileHistoryAsync(path, commit));
+            _explorer.GitStateOf = Git.StateOf;
+            _explorer.IsInRepository = Git.Contains;
+        }
+        _explorer.FileActivated += path => _ = OpenPathAsync(path);
+        _explorer.SelectionChanged += path => _properties.Show(path);
+        _explorer.PropertiesRequested += project => _ = ShowProjectPropertiesAsync(project);
+        _explorer.HistoryRequested += path => _ = ShowFileHistoryAsync(path);
+        _explorer.PreviewRequested += (path, toSide) => _ = PreviewFileAsync(path, toSide);
+        _explorer.RunSettingsRequested += project => _ = ShowRunSettingsAsync(project);
+        _explorer.NewProjectRequested += solution => _ = AddNewProjectAsync(solution);
+        _explorer.ExistingProjectRequested += (solution, extensions) => _ = AddExistingProjectAsync(solution, extensions);
+
+        // While a debug session is paused, a hover shows the value of the name under the pointer.
+        Intelligence.DebugHover = async (document, offset, cancellation) =>
+        {
+            if (!Debug.IsPaused || WordAt(document.Editor.Document, offset) is not { } word) return null;
+            var value = await Debug.EvaluateAsync(word, "hover");
+            return value.IsError ? null : word + " = " + value.Value;
+        };
+
+        UpdateTitle();
+        _ = OpenInitialContentAsync(args, uncleanExit);
+    }
+
+    /// <summary>The identifier (letters, digits, underscores, dotted members) around an offset, or null.</summary>
+    private static string? WordAt(TextDocument document, int offset)
+    {
+        static bool Part(char c) => char.IsLetterOrDigit(c) || c is '_' or '.';
+        if (offset < 0 || offset > document.TextLength) return null;
+        var start = offset;
+        while (start > 0 && Part(document.GetCharAt(start - 1))) start--;
+        var end = offset;
+        while (end < document.TextLength && Part(document.GetCharAt(end))) end++;
+        var word = document.GetText(start, end - start).Trim('.');
+        return word.Length > 0 && !char.IsDigit(word[0]) ? word : null;
+    }
+
+    /// <summary>Open Preview, when the active document is one the preview draws (Markdown, HTML, SVG).</summary>
+    public Func<Task>? ShowPreviewCommand => PreviewOfActive(toSide: false);
+
+    /// <summary>Open Preview to the Side, likewise.</summary>
+    public Func<Task>? ShowPreviewSideCommand => PreviewOfActive(toSide: true);
+
+    private Func<Task>? PreviewOfActive(bool toSide)
+        => Documents.Active?.FilePath is { } path && DocumentPreview.KindOf(path) is not null
+            ? () => PreviewFileAsync(path, toSide)
+            : null;
+
     private async Task OpenPathAsync(string path)
     {
         try
@@ -229,7 +331,7 @@ sealed class Ide : IShell
         });
     }
     /// <summary>Show the terminal panel (Terminal › New Terminal / Show Terminal); a new session when asked or when there are none.</summary>
-    public void ShowTerminal(bool newSession)
+    public void ShowTerminal(bool newSession = false)
     {
         Dock.Show("terminal");
         if (_terminal is null) return;
@@ -277,10 +379,10 @@ sealed class Ide : IShell
     private bool IsThirdParty(LoadedPlugin plugin) => PluginManager.IsThirdParty(plugin);
 
     /// <summary>Show the Plugins window: installed plugins, third-party plugins found in the user's folder, and where to find more.</summary>
-    public void ShowPlugins(int tab)
+    public void ShowPlugins(int initialTab = 0)
     {
         Dock.Show("plugins");
-        _pluginsView.ShowTab(tab);
+        _pluginsView.ShowTab(initialTab);
     }
 
     public async Task InstallPluginFromFileAsync()
@@ -459,7 +561,7 @@ sealed class Ide : IShell
         Log.Write($"The previous session (started {exit.StartedAt:o}) didn't shut down; report: {exit.ReportPath ?? "none"}");
         // Only third-party plugins that were active are named as suspects. In safe mode, or with
         // none, the report is just a line in Output and a status note.
-        var suspects = _plugins.Where(p => p.State == PluginState.Active && IsThirdParty(p)).ToList();
+        var suspects = _plugins.Where(p => p.State == PluginState.Loaded && IsThirdParty(p)).ToList();
         if (SafeMode || suspects.Count == 0)
         {
             Output.General.WriteLine(exit.ReportPath is { } reportPath
@@ -744,7 +846,7 @@ sealed class Ide : IShell
         var documents = Documents.MostRecentlyUsed.Concat(Documents.Open.Except(Documents.MostRecentlyUsed))
             .Select(d => new SwitcherEntry(d.Title, d.FilePath ?? d.SourceUri, () => Documents.Show(d))).ToList();
         var toolWindows = Dock.OpenToolWindows()
-            .Select(t => new SwitcherEntry(t.Name, null, () => Dock.Show(t.Id))).ToList();
+            .Select(t => new SwitcherEntry(t.Title, null, () => Dock.Show(t.Id))).ToList();
         // An empty switcher is never shown.
         if (documents.Count + toolWindows.Count > 0)
             _switcher.Show(toolWindows, documents, backwards);
@@ -969,9 +1071,9 @@ sealed class Ide : IShell
 
     private void RegisterCodeNavigation()
     {
-        Dock.Register(new ToolWindowDefinition("outline", "Outline", ToolWindowLocation.LeftTop, () => _outline) { Order = 10, Icon = "outline" });
+        Dock.Register(new ToolWindowDefinition("outline", "Outline", ToolWindowLocation.Left, () => _outline) { Order = 10, Icon = "outline" });
         var references = new ReferencesView(() => Workspace.RootPath, NavigateAsync, LineText);
-        Dock.Register(new ToolWindowDefinition("references", "References", ToolWindowLocation.BottomLeft, () => references) { Order = 20, Icon = "find" });
+        Dock.Register(new ToolWindowDefinition("references", "References", ToolWindowLocation.Bottom, () => references) { Order = 20, Icon = "find" });
         Intelligence.ReferencesFound += (symbol, locations) =>
         {
             references.Show(symbol, locations);
@@ -980,7 +1082,7 @@ sealed class Ide : IShell
         var hierarchy = new HierarchyView(
             (source, item, range) => Intelligence.GoToHierarchyItemAsync(source, item, range),
             () => Workspace.RootPath);
-        Dock.Register(new ToolWindowDefinition("hierarchy", "Hierarchy", ToolWindowLocation.BottomLeft, () => hierarchy) { Order = 21, Icon = "outline" });
+        Dock.Register(new ToolWindowDefinition("hierarchy", "Hierarchy", ToolWindowLocation.Bottom, () => hierarchy) { Order = 21, Icon = "outline" });
         Intelligence.HierarchyFound += (source, items, types) =>
         {
             hierarchy.Show(source, items, types);
@@ -993,30 +1095,30 @@ sealed class Ide : IShell
         var product = Product.Current;
         if (product.Folders)
         {
-            Dock.Register(new ToolWindowDefinition("projectExplorer", "Project Explorer", ToolWindowLocation.LeftTop,
-                () => _explorer) { Icon = "solution", Default = ToolWindowDefault.Dockable });
+            Dock.Register(new ToolWindowDefinition("projectExplorer", "Project Explorer", ToolWindowLocation.Left,
+                () => _explorer) { Icon = "solution", Default = ToolWindowDefault.Open });
         }
         if (product.Testing)
         {
-            Dock.Register(new ToolWindowDefinition("testExplorer", "Test Explorer", ToolWindowLocation.LeftTop,
+            Dock.Register(new ToolWindowDefinition("testExplorer", "Test Explorer", ToolWindowLocation.Left,
                 () => new TestExplorerView(Tests, (path, line) => NavigateAsync(path, line, 1))) { Order = 15, Icon = "test" });
         }
         if (product.Folders && product.Git)
         {
-            Dock.Register(new ToolWindowDefinition("gitChanges", "Git Changes", ToolWindowLocation.LeftTop,
+            Dock.Register(new ToolWindowDefinition("gitChanges", "Git Changes", ToolWindowLocation.Left,
                 () => new GitChangesView(Git, this,
                     path => Documents.OpenAsync(path),
                     change => ShowDiffAsync(change),
                     () => FetchAsync(), () => PullAsync(), () => PushAsync(), () => SyncAsync()))
-            { Order = 5, Icon = "branch", Default = ToolWindowDefault.Dockable });
+            { Order = 5, Icon = "branch", Default = ToolWindowDefault.Open });
         }
         if (product.PropertiesWindow)
         {
-            Dock.Register(new ToolWindowDefinition("properties", "Properties", ToolWindowLocation.RightTop, () => _properties) { Icon = "properties" });
+            Dock.Register(new ToolWindowDefinition("properties", "Properties", ToolWindowLocation.Right, () => _properties) { Icon = "properties" });
         }
 
         if (product.Designer)
-            Dock.Register(new ToolWindowDefinition("toolbox", "Toolbox", ToolWindowLocation.LeftTop, () => _toolbox) { Order = 5, Icon = "layout", Default = ToolWindowDefault.Dockable });
+            Dock.Register(new ToolWindowDefinition("toolbox", "Toolbox", ToolWindowLocation.Left, () => _toolbox) { Order = 5, Icon = "layout", Default = ToolWindowDefault.Open });
 
         // The designer in the active document tab is the one the Code and Preview commands act on.
         void FollowDesigner(IDockable? dockable)
@@ -1040,14 +1142,14 @@ sealed class Ide : IShell
 
         if (product.Preview)
         {
-            Dock.Register(new ToolWindowDefinition(PreviewToolWindow, "Preview", ToolWindowLocation.RightTop, () => new PreviewPane(Documents)) { Order = 20, Icon = "preview" });
+            Dock.Register(new ToolWindowDefinition(PreviewToolWindow, "Preview", ToolWindowLocation.Right, () => new PreviewPane(Documents)) { Order = 20, Icon = "preview" });
         }
-        Dock.Register(new ToolWindowDefinition("output", "Output", ToolWindowLocation.BottomLeft, () => new OutputView(Output)) { Icon = "output", Default = ToolWindowDefault.Dockable });
+        Dock.Register(new ToolWindowDefinition("output", "Output", ToolWindowLocation.Bottom, () => new OutputView(Output)) { Icon = "output", Default = ToolWindowDefault.Open });
         if (product.ErrorListWindow)
         {
-            Dock.Register(new ToolWindowDefinition("errorList", "Error List", ToolWindowLocation.BottomLeft,
+            Dock.Register(new ToolWindowDefinition("errorList", "Error List", ToolWindowLocation.Bottom,
                 () => new ErrorListView(LanguageServers, BuildProblems, () => Workspace.RootPath, NavigateAsync))
-            { Order = 10, Icon = "error-list", Default = ToolWindowDefault.Dockable });
+            { Order = 10, Icon = "error-list", Default = ToolWindowDefault.Open });
         }
         Build.ErrorsFound += () => Dock.Show("errorList");
         if (product.CodeNavigation)
@@ -1057,12 +1159,12 @@ sealed class Ide : IShell
 
         if (product.Plugins)
         {
-            Dock.Register(new ToolWindowDefinition("plugins", "Plugins", ToolWindowLocation.BottomLeft, () => _pluginsView) { Order = 100, Icon = "plugin" });
+            Dock.Register(new ToolWindowDefinition("plugins", "Plugins", ToolWindowLocation.Bottom, () => _pluginsView) { Order = 100, Icon = "plugin" });
         }
 
         if (product.Terminal)
         {
-            Dock.Register(new ToolWindowDefinition("terminal", "Terminal", ToolWindowLocation.BottomLeft,
+            Dock.Register(new ToolWindowDefinition("terminal", "Terminal", ToolWindowLocation.Bottom,
                 () =>
                 {
                     _terminal = new TerminalView(Settings, () => Workspace.RootPath);
@@ -1080,10 +1182,10 @@ sealed class Ide : IShell
         if (!product.Debugging)
             return;
 
-        Dock.Register(new ToolWindowDefinition("locals", "Locals", ToolWindowLocation.BottomLeft, () => new LocalsView(Debug, AddWatch)) { Order = 30, Icon = "locals" });
-        Dock.Register(new ToolWindowDefinition("watch", "Watch", ToolWindowLocation.BottomLeft, () => new WatchView(Debug)) { Order = 31, Icon = "watch" });
-        Dock.Register(new ToolWindowDefinition("immediate", "Immediate", ToolWindowLocation.BottomLeft, () => new ImmediateView(Debug)) { Order = 32, Icon = "immediate" });
-        Dock.Register(new ToolWindowDefinition("callStack", "Call Stack", ToolWindowLocation.RightTop, () => new CallStackView(Debug)) { Order = 10, Icon = "call-stack" });
+        Dock.Register(new ToolWindowDefinition("locals", "Locals", ToolWindowLocation.Bottom, () => new LocalsView(Debug, AddWatch)) { Order = 30, Icon = "locals" });
+        Dock.Register(new ToolWindowDefinition("watch", "Watch", ToolWindowLocation.Bottom, () => new WatchView(Debug)) { Order = 31, Icon = "watch" });
+        Dock.Register(new ToolWindowDefinition("immediate", "Immediate", ToolWindowLocation.Bottom, () => new ImmediateView(Debug)) { Order = 32, Icon = "immediate" });
+        Dock.Register(new ToolWindowDefinition("callStack", "Call Stack", ToolWindowLocation.Right, () => new CallStackView(Debug)) { Order = 10, Icon = "call-stack" });
         // The call stack and locals open on the first pause of a debug session only. The flag
         // resets when the session ends, so the next session shows them again.
         var shownThisSession = false;
@@ -1105,7 +1207,7 @@ sealed class Ide : IShell
         // The choice survives restarts.
         Devices.PreferredTarget = Settings.Current.DeviceTarget is { Length: > 0 } saved ? saved : null;
         DeviceManagerView? manager = null;
-        Dock.Register(new ToolWindowDefinition(DeviceManagerToolWindow, "Target Manager", ToolWindowLocation.BottomLeft,
+        Dock.Register(new ToolWindowDefinition(DeviceManagerToolWindow, "Target Manager", ToolWindowLocation.Bottom,
             () => manager ??= new DeviceManagerView(Devices, SetStatus)) { Order = 40, Icon = "device" });
         Devices.TargetChanged += (_, _) => Ui.Thread.Post(() =>
         {
@@ -1188,7 +1290,7 @@ sealed class Ide : IShell
         foreach (var plugin in _plugins)
         {
             var description = plugin.Manifest.Name + " " + plugin.Manifest.Version;
-            if (plugin.State == PluginState.Active)
+            if (plugin.State == PluginState.Loaded)
             {
                 if (ActivatePlugin(plugin) is not null)
                     Output.General.WriteLine("Loaded plugin " + description);
@@ -1197,7 +1299,7 @@ sealed class Ide : IShell
             {
                 Output.General.WriteLine("Plugin " + description + " failed to load: " + plugin.Error);
             }
-            else if (plugin.State == PluginState.SkippedSafeMode)
+            else if (plugin.State == PluginState.SafeMode)
             {
                 Output.General.WriteLine("Plugin " + description + " isn't loaded in safe mode");
             }
@@ -1250,11 +1352,11 @@ sealed class Ide : IShell
 
         if (!enabled)
         {
-            if (plugin.State == PluginState.Active && !await UnloadPluginAsync(plugin)) return false;
+            if (plugin.State == PluginState.Loaded && !await UnloadPluginAsync(plugin)) return false;
             if (plugin.State == PluginState.Failed) plugin.Unload(); // a failed load never ran
             SetStatus(name + " is disabled");
         }
-        else if (plugin.State is PluginState.DisabledByUser or PluginState.Failed)
+        else if (plugin.State is PluginState.Disabled or PluginState.Failed)
         {
             // In safe mode a third-party plugin is only marked enabled. It loads at the next
             // normal start.
@@ -1263,7 +1365,7 @@ sealed class Ide : IShell
             else
             {
                 PluginLoader.Load(plugin);
-                var context = plugin.State == PluginState.Active ? ActivatePlugin(plugin) : null;
+                var context = plugin.State == PluginState.Loaded ? ActivatePlugin(plugin) : null;
                 if (context is not null)
                 {
                     Log.Write("Plugin " + plugin.Manifest.Id + " enabled");
@@ -1378,7 +1480,7 @@ sealed class Ide : IShell
         // Only a third-party copy is replaced here. A bundled plugin with the same id is left in
         // the list.
         var existing = _plugins.FirstOrDefault(p => string.Equals(p.Manifest.Id, id, StringComparison.OrdinalIgnoreCase) && IsThirdParty(p));
-        if (existing is not null && existing.State == PluginState.Active
+        if (existing is not null && existing.State == PluginState.Loaded
             && !await UnloadPluginAsync(existing))
         {
             return false; // the copy stays pending for the next restart
@@ -1405,7 +1507,7 @@ sealed class Ide : IShell
             if (PluginLoader.Open(directory, Settings.Current.DisabledPlugins, SafeMode, others, null) is { } updated)
             {
                 _plugins.Add(updated);
-                if (updated.State == PluginState.Active && ActivatePlugin(updated) is { } context)
+                if (updated.State == PluginState.Loaded && ActivatePlugin(updated) is { } context)
                 {
                     Output.General.WriteLine("Loaded plugin " + updated.Manifest.Name + " " + updated.Manifest.Version);
                     await RefreshAfterPluginChangeAsync(context.Contributes);
@@ -2080,7 +2182,7 @@ sealed class Ide : IShell
             Git.Dispose();
             SetStatus("Stopping language servers…");
             await LanguageServers.ShutdownAsync();
-            foreach (var plugin in _plugins.Where(p => p.State == PluginState.Active))
+            foreach (var plugin in _plugins.Where(p => p.State == PluginState.Loaded))
             {
                 try { plugin.Instance?.Deactivate(); }
                 catch (Exception ex) { Trace.WriteLine($"Plugin {plugin.Manifest.Id} failed to deactivate: {ex}"); }

@@ -381,7 +381,7 @@ internal static class ShellCommands
         commands.Register(new CommandDefinition("view.viewDesigner", "View Desi_gner", ide.ShowDesignerAsync)
         {
             Icon = "designer", Menu = "View", Group = "preview", Order = 840, Gesture = "Shift+F7",
-            CanExecute = () => ide.ActiveDesigner is not null
+            CanExecute = () => documents.Active?.FilePath is { } path && ide.UiFrameworks.Find(path) is not null
         });
         if (product.Preview)
         {
@@ -563,13 +563,13 @@ internal static class ShellCommands
         commands.Register(new CommandDefinition("devices.startTarget", "_Start Target", () => RunOnTargetAsync(t => t.Provider.StartAsync(t.Device, CancellationToken.None), "Starting"))
         {
             Icon = "run", Menu = "Targets", Group = "target", Order = 11,
-            CanExecute = () => TargetIs(DeviceKind.Emulator, DeviceState.Disconnected),
+            CanExecute = () => TargetIs(DeviceKind.Emulator, DeviceState.Stopped),
         });
         // Stop is offered for an emulator that is online or still booting.
         commands.Register(new CommandDefinition("devices.stopTarget", "Sto_p Target", () => RunOnTargetAsync(t => t.Provider.StopAsync(t.Device, CancellationToken.None), "Stopping"))
         {
             Icon = "stop", Menu = "Targets", Group = "target", Order = 12,
-            CanExecute = () => TargetIs(DeviceKind.Emulator, DeviceState.Online, DeviceState.Booting),
+            CanExecute = () => TargetIs(DeviceKind.Emulator, DeviceState.Ready, DeviceState.Starting),
         });
     }
 
@@ -934,8 +934,8 @@ internal static class ShellCommands
         {
             // Only active plugins are counted. A count of 1 gives "1 plugin loaded"; 0 or 3 give
             // "0 plugins loaded" and "3 plugins loaded".
-            var plugins = ide.Plugins.Count(p => p.State == PluginState.Active);
-            await Dialogs.ShowAboutAsync(ide.MainWindow, plugins == 1 ? "1 plugin loaded" : $"{plugins} plugins loaded", AboutContacts);
+            var plugins = ide.Plugins.Count(p => p.State == PluginState.Loaded);
+            await Dialogs.ShowAboutAsync(ide.MainWindow, [plugins == 1 ? "1 plugin loaded" : $"{plugins} plugins loaded"], AboutContacts);
         })
         {
             Icon = "info", Menu = "Help", Group = "about", Order = 100
@@ -955,7 +955,7 @@ internal static class ShellCommands
             Menu = "Help", Group = "about", Order = 98, CanExecute = () => ide.Licensing.License.IsRegistered
         });
         // The subscription entry appears only for product ids that are not free.
-        if (!Registration.ProductIds.IsFree(TordaTia.Core.Product.Current.Id))
+        if (!Core.Registration.ProductIds.IsFree(TordaTia.Core.Product.Current.Id))
         {
             commands.Register(new CommandDefinition("help.subscription", "_Subscription…", ide.Licensing.ShowAsync)
             {
@@ -963,7 +963,7 @@ internal static class ShellCommands
             });
         }
 
-        commands.Register(new CommandDefinition("help.terms", "Terms and _Conditions", () => TermsWindow.ShowAsync(ide.MainWindow, LegalTerms.Current, acceptance: true))
+        commands.Register(new CommandDefinition("help.terms", "Terms and _Conditions", () => TermsWindow.ShowAsync(ide.MainWindow, LegalTerms.Current, readOnly: true))
         {
             Menu = "Help", Group = "about", Order = 102
         });

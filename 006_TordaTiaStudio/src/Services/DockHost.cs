@@ -600,7 +600,7 @@ internal sealed class DockHost : IToolWindowRegistry
                 Factory.HideDockable(entry.Tool);
                 break;
 
-            case ToolWindowDefault.Pinned:
+            case ToolWindowDefault.AutoHide:
                 Factory.PinDockable(entry.Tool);
                 var size = DefaultPinnedSizes[entry.Definition.Location];
                 // The same size is used for both axes, and PinnedSize reads back the axis that
