@@ -20,6 +20,4 @@ public sealed record ProjectTemplate(
     public int Order { get; set; }
     /// <summary>Whether the project goes into a solution, so the dialog asks for one.</summary>
     public bool UsesSolution { get; set; }
-    /// <summary>Whether a project made from it can be added to a solution that already exists.</summary>
-    public bool Editable { get; set; } = true;
 }
