@@ -246,7 +246,7 @@ internal sealed class AndroidGradleProvider : IBuildProvider, IDebugProvider
 
         // An available device is preferred, then any emulator whatever its state. Devices that are
         // neither available nor emulators are never picked.
-        var target = devices.FirstOrDefault(d => d.Device.State == DeviceState.Available);
+        var target = devices.FirstOrDefault(d => d.Device.State == DeviceState.Ready);
         if (target.Device is null)
             target = devices.FirstOrDefault(d => d.Device.Kind == DeviceKind.Emulator);
 

@@ -8,7 +8,7 @@ internal sealed class AndroidSigning(IPluginContext context, GradleBuildProvider
 {
 	private IOutputPane Output => context.Output.GetPane("Java");
 
-	private (string Root, GradleModule Module)? App()
+	internal (string Root, GradleModule Module)? App()
 	{
 		var root = context.Workspace.RootPath;
 		// With no folder open or no Gradle build root, there is no app.

@@ -4,4 +4,4 @@ namespace TordaTia.Plugin.Java;
 internal enum AndroidTemplate { Compose, KotlinViews, JavaViews, Library, KeypadCompose }
 
 // Queries the model of the Gradle build at the given root.
-internal delegate Task<string> GradleModelQuery(string root, CancellationToken cancellationToken);
+internal delegate Task<string?> GradleModelQuery(string root, CancellationToken cancellationToken);

@@ -75,7 +75,7 @@ internal static class AndroidTemplates
             // For example, "(Android Gradle Plugin 9.4.1, API 24–36)" is appended to the
             // description.
             Description = $"{description} (Android Gradle Plugin {AndroidGradlePlugin}, API {MinSdk}–{CompileSdk})",
-            Icon = kind == AndroidTemplate.Library ? ProjectTemplateIcon.Library : ProjectTemplateIcon.Default,
+            Icon = kind == AndroidTemplate.Library ? ProjectTemplateIcon.Library : ProjectTemplateIcon.Console,
             Badge = badge,
             DefaultName = kind == AndroidTemplate.Library ? "AndroidLibrary"
                 : kind == AndroidTemplate.KeypadCompose ? "KeypadApp" : "AndroidApp"

@@ -488,12 +488,12 @@ internal sealed class FxmlDesign : IUiFramework
                     TileHeight = Positive(node["prefTileHeight"]),
                     Inset = inset,
                 },
-            "TextFlow" => new DesignLayout(DesignLayoutKind.Text)
+            "TextFlow" => new DesignLayout(DesignLayoutKind.TextFlow)
             {
                 LineSpacing = Number(node["lineSpacing"]),
                 ContentAlignment = node["textAlignment"] switch
                 {
-                    "CENTER" => DesignAlignment.Centre,
+                    "CENTER" => DesignAlignment.Center,
                     "RIGHT" => DesignAlignment.End,
                     _ => DesignAlignment.Start
                 },
@@ -515,7 +515,7 @@ internal sealed class FxmlDesign : IUiFramework
                 Inset = inset,
             },
             "BorderPane" => new DesignLayout(DesignLayoutKind.Border) { Inset = inset },
-            "Pane" or "AnchorPane" or "Group" => new DesignLayout(DesignLayoutKind.Free) { Inset = inset },
+            "Pane" or "AnchorPane" or "Group" => new DesignLayout(DesignLayoutKind.Canvas) { Inset = inset },
             // These hold their children on top of one another in a single cell.
             "SubScene" or "StackPane" or "ScrollPane" or "Tab" => new DesignLayout(DesignLayoutKind.Grid) { Inset = inset },
             // The title and its arrow are drawn above the content with a
@@ -537,8 +537,8 @@ internal sealed class FxmlDesign : IUiFramework
     {
         text ??= "TOP_LEFT";
         var across = text.EndsWith("LEFT", StringComparison.Ordinal) ? DesignAlignment.Start
-            : text.EndsWith("RIGHT", StringComparison.Ordinal) ? DesignAlignment.End : DesignAlignment.Centre;
-        var along = text.StartsWith("CENTER", StringComparison.Ordinal) ? DesignAlignment.Centre
+            : text.EndsWith("RIGHT", StringComparison.Ordinal) ? DesignAlignment.End : DesignAlignment.Center;
+        var along = text.StartsWith("CENTER", StringComparison.Ordinal) ? DesignAlignment.Center
             : text.StartsWith("BOTTOM", StringComparison.Ordinal) ? DesignAlignment.End : DesignAlignment.Start;
         // The first item, named Along, is the horizontal part and comes from the suffix. Across is
         // the vertical part and comes from the prefix. "BOTTOM_RIGHT" gives (End, End) and
@@ -626,7 +626,7 @@ internal sealed class FxmlDesign : IUiFramework
                 RowSpan = Math.Max(1, (int)Number(node["GridPane.rowSpan"], 1)),
                 ColumnSpan = Math.Max(1, (int)Number(node["GridPane.columnSpan"], 1)),
                 HorizontalAlignment = node["GridPane.halignment"] is { } h ? ParseAlignment(h) : slot.HorizontalAlignment,
-                VerticalAlignment = node["GridPane.valignment"] is { } v ? ParseAlignment(v) : (growsHeight ? DesignAlignment.Stretch : DesignAlignment.Centre),
+                VerticalAlignment = node["GridPane.valignment"] is { } v ? ParseAlignment(v) : (growsHeight ? DesignAlignment.Stretch : DesignAlignment.Center),
             },
             "BorderPane" => slot with
             {
@@ -681,10 +681,10 @@ internal sealed class FxmlDesign : IUiFramework
                 {
                     HorizontalAlignment = growsWidth ? DesignAlignment.Stretch
                         : alignment.Contains("LEFT") ? DesignAlignment.Start
-                        : alignment.Contains("RIGHT") ? DesignAlignment.End : DesignAlignment.Centre,
+                        : alignment.Contains("RIGHT") ? DesignAlignment.End : DesignAlignment.Center,
                     VerticalAlignment = growsHeight ? DesignAlignment.Stretch
                         : alignment.StartsWith("TOP") ? DesignAlignment.Start
-                        : alignment.StartsWith("BOTTOM") ? DesignAlignment.End : DesignAlignment.Centre,
+                        : alignment.StartsWith("BOTTOM") ? DesignAlignment.End : DesignAlignment.Center,
                 };
             }))(),
             _ => slot,
@@ -700,7 +700,7 @@ internal sealed class FxmlDesign : IUiFramework
     internal static DesignAlignment ParseAlignment(string text) => text switch
     {
         "LEFT" or "TOP" => DesignAlignment.Start,
-        "CENTER" => DesignAlignment.Centre,
+        "CENTER" => DesignAlignment.Center,
         "RIGHT" or "BOTTOM" => DesignAlignment.End,
         _ => DesignAlignment.Stretch,
     };

@@ -11,7 +11,7 @@ namespace TordaTia.Plugin.Java;
 /// </summary>
 internal sealed partial class GradleOutputParser(string? root) : IBuildOutputParser
 {
-    private readonly JavacOutputParser _javac = new(root, columnOffset: 0);
+    private readonly JavacOutputParser _javac = new(root, reprintIndent: 0);
 
     public IEnumerable<BuildProblem> ParseLine(string line)
     {

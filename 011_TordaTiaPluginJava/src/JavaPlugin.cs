@@ -46,7 +46,7 @@ public sealed class JavaPlugin : IPlugin
         context.BuildProviders.Register(gradle);
         // Asking Gradle for its model configures the build, scripts and all, so the option
         // can turn the step off.
-        var tooling = new GradleModelQuery(async (root, cancellationToken) =>
+        var gradleProjects = new GradleProjectSystem(async (root, cancellationToken) =>
         {
             // Null means no model. Either the gradleModel option is off, no Gradle was found for
             // the root, or the query below failed.
@@ -64,7 +64,6 @@ public sealed class JavaPlugin : IPlugin
                 : "Project Explorer now shows the build as Gradle configured it.");
             return model;
         }, Path.Combine(context.DataDirectory, "gradle-models"));
-        var gradleProjects = new GradleProjectSystem(tooling);
         context.ProjectSystems.Register(gradleProjects);
         // One debug provider serves JUnit, Android, web, Spring Boot, Linux and MIDlet runs. It is
         // registered as a debug provider only once, further down.
@@ -220,7 +219,7 @@ public sealed class JavaPlugin : IPlugin
             Menu = "Build",
             Group = "android",
             Order = 410,
-            CanExecute = () => signing.HasApp,
+            CanExecute = () => signing.App() is not null,
         });
         // The cast below relies on FreeJ2ME-Plus being second. Reordering the array makes the cast
         // throw InvalidCastException.

@@ -89,9 +89,7 @@ internal sealed class MicroEmulatorProvider : JavaMeEmulatorProvider
         // properties; anything else is opened as its jad.
         if (suite is { Midlets: { Count: 1 } midlets })
         {
-            arguments.AddRange([jar!, midlets[0].ClassName, jad!] is var _
-                ? ["--appclasspath", jar!, midlets[0].ClassName, "--propertiesjad", jad!]
-                : []);
+            arguments.AddRange(["--appclasspath", jar!, midlets[0].ClassName, "--propertiesjad", jad!]);
         }
         else if (jad is not null)
         {

@@ -66,7 +66,7 @@ internal sealed class MidletProjectSystem : IProjectSystem
         // A library has no MIDlets to list, so its tree starts with the device APIs.
         if (!project.IsLibrary)
         {
-            var midlets = new ProjectNode("MIDlets", ProjectNodeKind.Group)
+            var midlets = new ProjectNode("MIDlets", ProjectNodeKind.DependencyGroup)
             {
                 Children = [.. project.Midlets.Select(m => new ProjectNode(m.Name, ProjectNodeKind.MidletClass) { Detail = m.ClassName })],
                 IsExpanded = true
@@ -80,10 +80,10 @@ internal sealed class MidletProjectSystem : IProjectSystem
         {
             Children =
             [
-                new ProjectNode(project.Configuration.Replace('-', ' '), ProjectNodeKind.Reference) { Detail = "configuration" },
-                new ProjectNode(project.Profile.Replace('-', ' '), ProjectNodeKind.Reference) { Detail = "profile" },
-                .. project.OptionalApis.Select(a => new ProjectNode(a.Name, ProjectNodeKind.Reference) { Detail = a.OnMicroEmulator ? "optional" : "optional · FreeJ2ME-Plus" }),
-                .. project.Libraries.Select(l => new ProjectNode(Path.GetFileName(l), ProjectNodeKind.Reference) { Path = l, Detail = "lib" })
+                new ProjectNode(project.Configuration.Replace('-', ' '), ProjectNodeKind.Dependency) { Detail = "configuration" },
+                new ProjectNode(project.Profile.Replace('-', ' '), ProjectNodeKind.Dependency) { Detail = "profile" },
+                .. project.OptionalApis.Select(a => new ProjectNode(a.Name, ProjectNodeKind.Dependency) { Detail = a.OnMicroEmulator ? "optional" : "optional · FreeJ2ME-Plus" }),
+                .. project.Libraries.Select(l => new ProjectNode(Path.GetFileName(l), ProjectNodeKind.Dependency) { Path = l, Detail = "lib" })
             ]
         };
         children.Add(apis);

@@ -40,7 +40,7 @@ internal static class MidletTemplates
     internal static ProjectTemplateResult Create(ProjectTemplateRequest request, JavaMeToolkit? toolkit, bool library)
     {
         var directory = request.ProjectDirectory;
-        var package = JavaTemplates.PackageName(request.Name);
+        var package = AndroidTemplates.PackageName(request.Name);
         // Used when the user name is empty.
         var vendor = Environment.UserName is { Length: > 0 } user ? user : "Vendor";
 

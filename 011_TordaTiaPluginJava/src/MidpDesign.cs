@@ -123,7 +123,7 @@ sealed class MidpDesign : IUiFramework
                         parts.Add(CreatePart("content", "ChoiceGroup", DesignControlKind.Popup, item.Elements.FirstOrDefault() ?? "", 24));
                     else
                         parts.AddRange(item.Elements.Select((element, i) => CreatePart($"element{i}", "Element",
-                            type.Contains("MULTIPLE", System.StringComparison.Ordinal) ? DesignControlKind.Checkbox : DesignControlKind.RadioButton,
+                            type.Contains("MULTIPLE", System.StringComparison.Ordinal) ? DesignControlKind.CheckBox : DesignControlKind.RadioButton,
                             element, 20, ("selected", new DesignBool(i == 0 && !type.Contains("MULTIPLE", System.StringComparison.Ordinal))))));
                     break;
                 }

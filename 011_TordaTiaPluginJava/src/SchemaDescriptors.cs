@@ -13,10 +13,10 @@ internal sealed record DescriptorElement(
     public DescriptorElement(
         string name,
         string documentation,
-    string children = "",
-        string text = "",
-        params DescriptorAttribute[] attributes)
-    : this(name, documentation, Split(children), attributes, Split(text))
+    string Children = "",
+        string TextValues = "",
+        params DescriptorAttribute[] Attributes)
+    : this(name, documentation, Split(Children), Attributes, Split(TextValues))
     {
     }
 

@@ -247,8 +247,8 @@ internal sealed class SwingDesign : IUiFramework
                     // the line, while a stacking one aligns them to the top.
                     bool wraps = manager != "org.netbeans.modules.form.compat2.layouts.DesignBoxLayout" && Layout(container) is { Kind: DesignLayoutKind.Wrap };
                     slot = new DesignSlot { Width = width1, Height = height1,
-                        HorizontalAlignment = DesignAlignment.Leading,
-                        VerticalAlignment = wraps ? DesignAlignment.Center : DesignAlignment.Leading };
+                        HorizontalAlignment = DesignAlignment.Start,
+                        VerticalAlignment = wraps ? DesignAlignment.Center : DesignAlignment.Start };
                 }
                 break;
         }
@@ -390,7 +390,7 @@ internal sealed class SwingDesign : IUiFramework
                 .Children.FirstOrDefault(p => p["name"] == "axis")?["value"] is null or "0" or "2" },
             _ => Gap("alignment", 1) switch
             {
-                0 or 3 => DesignAlignment.Leading, 2 or 4 => DesignAlignment.Trailing, _ => DesignAlignment.Center
+                0 or 3 => DesignAlignment.Start, 2 or 4 => DesignAlignment.End, _ => DesignAlignment.Center
             } is { } alignment
                 ? new DesignLayout(DesignLayoutKind.Wrap) { Horizontal = true, Spacing = x, LineSpacing = y,
                     ContentAlignment = alignment, Inset = new(x, y, x, y) } : null,
@@ -420,7 +420,7 @@ internal sealed class SwingDesign : IUiFramework
             DesignControlKind.Progress or DesignControlKind.Slider => (146.0, 20.0),
             DesignControlKind.MenuBar => (100.0, 22.0),
             DesignControlKind.Divider => Properties(component).GetValueOrDefault("orientation") is DesignNumber { Value: 1 } ? (2.0, 20.0) : (100.0, 2.0),
-            DesignControlKind.Scrollbar => Properties(component).GetValueOrDefault("orientation") is DesignNumber { Value: 0 } ? (100.0, 17.0) : (17.0, 100.0),
+            DesignControlKind.ScrollBar => Properties(component).GetValueOrDefault("orientation") is DesignNumber { Value: 0 } ? (100.0, 17.0) : (17.0, 100.0),
             _ => (100.0, 100.0),
         };
         // A bean of an unlisted kind is 100 x 100.
@@ -656,7 +656,7 @@ internal sealed class SwingDesign : IUiFramework
         ["JProgressBar"] = DesignControlKind.Progress,
         ["JSlider"] = DesignControlKind.Slider,
         ["JSpinner"] = DesignControlKind.Spinner,
-        ["JScrollBar"] = DesignControlKind.Scrollbar,
+        ["JScrollBar"] = DesignControlKind.ScrollBar,
         ["JSeparator"] = DesignControlKind.Divider,
         ["JPanel"] = DesignControlKind.Panel,
         ["JScrollPane"] = DesignControlKind.Panel,

@@ -50,7 +50,7 @@ internal sealed class TomcatProvider : IDeviceProvider
         var device = new DeviceInfo("tomcat", "Tomcat " + version, DeviceKind.Server, Platform)
         {
             State = server?.IsStarted == true ? DeviceState.Ready
-                : server is not null || _isStarting ? DeviceState.Loading : DeviceState.Offline,
+                : server is not null || _isStarting ? DeviceState.Starting : DeviceState.Offline,
             Detail = server is null
                 ? _install.Home ==
                     null ? "this folder's server · downloaded when first started"
