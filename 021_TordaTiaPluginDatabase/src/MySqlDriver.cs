@@ -179,7 +179,7 @@ WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table AND INDEX_NAME = @index 
         MySqlInfoMessageEventHandler handler = (_, e) =>
         {
             foreach (var error in e.Errors)
-                message($"{error.Level} {error.Code}: {error.Message}");
+                message($"{error.Level} {error.ErrorCode}: {error.Message}");
         };
         conn.InfoMessage += handler;
         return new Unsubscribe(() => conn.InfoMessage -= handler);

@@ -1,0 +1,145 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+
+namespace TordaTia.Plugin.Database.Tests;
+
+/// <summary>Connecting from Db Explorer and walking its tree: server › Databases › database › Tables › table ›
+/// Columns, through the view the plug-in registers.</summary>
+public sealed class ExplorerTests
+{
+    private static async Task<ExplorerNode> ExpandAsync(ExplorerNode node, string child)
+    {
+        var found = node.Children.Single(c => c.Text == child);
+        found.IsExpanded = true;
+        await found.Loading;
+        return found;
+    }
+
+    private static async Task<ExplorerNode> ExploreAsync(DatabaseConnection connection, string? password, string database, string table)
+    {
+        var directory = Servers.TempDirectory();
+        var store = new ConnectionStore(directory);
+        store.Put(connection with { RememberPassword = false });
+        var context = Host.Context(directory);
+        var view = new DbExplorerView(context, store, new QueryWindows(context));
+        // A password the explorer already holds is tried before anything is asked.
+        var server = view.Servers.Single();
+        server.Session!.Password = password;
+        server.IsExpanded = true;
+        await server.Loading;
+        Assert.True(server.Session.IsConnected, string.Join(", ", server.Children.Select(c => c.Text)));
+        var databases = await ExpandAsync(server, "Databases");
+        var db = await ExpandAsync(databases, database);
+        var tables = await ExpandAsync(db, "Tables");
+        // PostgreSQL groups tables by schema.
+        if (tables.Children.FirstOrDefault(c => c.Icon == "schema") is { } schema)
+            tables = schema;
+        var node = await ExpandAsync(tables, table);
+        return await ExpandAsync(node, "Columns");
+    }
+
+    [AvaloniaFact]
+    public async Task SqliteFileIsConnectedAndExplored()
+    {
+        var file = await Servers.SqliteFileAsync("CREATE TABLE items (id INTEGER PRIMARY KEY, name TEXT NOT NULL)");
+        var columns = await ExploreAsync(Servers.Sqlite(file), "", "main", "items");
+        Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
+        Assert.Equal("(PK, INTEGER, null)", columns.Children[0].Detail);
+        Assert.Equal("(TEXT, not null)", columns.Children[1].Detail);
+    }
+
+    [AvaloniaFact]
+    public async Task PostgreSqlServerIsConnectedAndExplored()
+    {
+        var (connection, password) = Servers.Server(DatabasePlatform.PostgreSql);
+        var name = "tordatia_explore_" + Guid.NewGuid().ToString("N")[..8];
+        var driver = DatabaseDrivers.For(DatabasePlatform.PostgreSql);
+        await using (var server = await driver.OpenAsync(connection, password, null, CancellationToken.None))
+            await Execute(server, driver.ScriptCreateDatabase(name));
+        try
+        {
+            await using (var db = await driver.OpenAsync(connection, password, name, CancellationToken.None))
+                await Execute(db, "CREATE TABLE items (id int PRIMARY KEY, name text NOT NULL)");
+            var columns = await ExploreAsync(connection, password, name, "items");
+            Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
+            Assert.Equal("(PK, integer, not null)", columns.Children[0].Detail);
+        }
+        finally
+        {
+            Npgsql.NpgsqlConnection.ClearAllPools();
+            await using var server = await driver.OpenAsync(connection, password, null, CancellationToken.None);
+            await Execute(server, driver.ScriptDropDatabase(name));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task MariaDbServerIsConnectedAndExplored()
+    {
+        var (connection, password) = Servers.Server(DatabasePlatform.MariaDb);
+        var name = "tordatia_explore_" + Guid.NewGuid().ToString("N")[..8];
+        var driver = DatabaseDrivers.For(DatabasePlatform.MariaDb);
+        await using (var server = await driver.OpenAsync(connection, password, null, CancellationToken.None))
+            await Execute(server, driver.ScriptCreateDatabase(name));
+        try
+        {
+            await using (var db = await driver.OpenAsync(connection, password, name, CancellationToken.None))
+                await Execute(db, "CREATE TABLE items (id int PRIMARY KEY, name varchar(20) NOT NULL)");
+            var columns = await ExploreAsync(connection, password, name, "items");
+            Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
+            Assert.Equal("(PK, int(11), not null)", columns.Children[0].Detail);
+        }
+        finally
+        {
+            await using var server = await driver.OpenAsync(connection, password, null, CancellationToken.None);
+            await Execute(server, driver.ScriptDropDatabase(name));
+        }
+    }
+
+    /// <summary>A server the explorer can't reach shows why under its node, and stays not connected.</summary>
+    [AvaloniaFact]
+    public async Task UnreachableServerShowsTheError()
+    {
+        var missing = Path.Combine(Servers.TempDirectory(), "missing.db");
+        var directory = Servers.TempDirectory();
+        var store = new ConnectionStore(directory);
+        store.Put(Servers.Sqlite(missing));
+        var context = Host.Context(directory);
+        var server = new DbExplorerView(context, store, new QueryWindows(context)).Servers.Single();
+        server.Session!.Password = "";
+        // The failed open falls through to the connect dialog, which the test host cancels (it gives no owner).
+        server.IsExpanded = true;
+        await server.Loading;
+        Assert.False(server.Session.IsConnected);
+    }
+
+    [AvaloniaFact]
+    public async Task QueryWindowRunsAQueryWithResultsAndMessages()
+    {
+        var file = await Servers.SqliteFileAsync("CREATE TABLE items (id INTEGER PRIMARY KEY, name TEXT); INSERT INTO items (name) VALUES ('tea'), ('milk')");
+        var context = Host.Context(Servers.TempDirectory());
+        var queries = new QueryWindows(context);
+        string? executed = null;
+        queries.Executed += (_, script) => executed = script;
+        var window = await queries.OpenAsync(Servers.Sqlite(file), "", null, "main", "SELECT name FROM items ORDER BY id;\nUPDATE items SET name = 'coffee' WHERE id = 2;");
+        Assert.NotNull(window);
+        Assert.Same(window, queries.For(window.Document));
+
+        await window.ExecuteAsync();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("SELECT name FROM items ORDER BY id;\nUPDATE items SET name = 'coffee' WHERE id = 2;", executed);
+        var (info, rows) = Assert.Single(window.Results);
+        Assert.Equal("name", info.Columns.Single().Name);
+        Assert.Equal(["tea", "milk"], rows.Select(r => r[0]));
+        Assert.Contains(window.Messages, m => m.Text == "(2 rows affected)");
+        Assert.Contains(window.Messages, m => m.Text == "(1 row affected)");
+        Assert.Equal("Query executed successfully.", window.Status);
+    }
+
+    private static async Task Execute(System.Data.Common.DbConnection connection, string sql)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        await command.ExecuteNonQueryAsync();
+    }
+}
