@@ -211,7 +211,7 @@ internal sealed class UserTemplates
         output.WriteLine($"Copied {copied} file(s) from the template, with '{info.SourceName}' renamed to '{request.Name}'.");
         // Renamed the same way as the paths, so it points at the file as it was created.
         string? file = info.FileToOpen is { } open ? Path.Combine(request.ProjectDirectory, Rename(open, info.SourceName, request.Name)) : null;
-        return new ProjectTemplateResult(Succeeded: true, OpenFile: file);
+        return new ProjectTemplateResult(Succeeded: true, FileToOpen: file);
     }
 
     // Both spellings of the name are renamed: the name as written and its all-lower form, which is how it

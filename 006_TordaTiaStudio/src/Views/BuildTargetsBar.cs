@@ -67,7 +67,7 @@ internal sealed class BuildTargetsBar : StackPanel
             // Automatic first: it is the default and the escape back to the
             // active-file heuristic once a project has been pinned.
             var items = new List<ComboBoxItem> { new() { Content = Automatic, Tag = null } };
-            items.AddRange(_targets.RunnableProjects.Select(p => new ComboBoxItem { Content = p.name, Tag = p.path }));
+            items.AddRange(_targets.RunnableProjects.Select(p => new ComboBoxItem { Content = p.Name, Tag = p.Path }));
             _startup.ItemsSource = items;
             // Falls back to Automatic when no listed project is the startup one.
             _startup.SelectedItem = items.FirstOrDefault(i => _targets.IsStartupProject(i.Tag as string)) ?? items[0];

@@ -232,7 +232,7 @@ internal sealed class DeviceManagerView : DockPanel
         var isTarget = _devices.Target is { } picked && DeviceRegistry.Key(picked) == DeviceRegistry.Key(target);
         var state = info.State switch
         {
-            DeviceState.Running => info.Kind == DeviceKind.Emulator ? "running" : "connected",
+            DeviceState.Ready => info.Kind == DeviceKind.Emulator ? "running" : "connected",
             DeviceState.Starting => "starting…",
             DeviceState.Stopping => "stopping…",
             DeviceState.Offline => "offline",
@@ -282,9 +282,9 @@ internal sealed class DeviceManagerView : DockPanel
     {
         var device = SelectedDevice?.Device;
         // Start is offered only from `Stopped`, but Stop is offered while the emulator is still
-        // `Starting` as well as `Running`.
+        // `Starting` as well as `Ready`.
         _start.IsEnabled = device is { Kind: DeviceKind.Emulator, State: DeviceState.Stopped };
-        _stop.IsEnabled = device is { Kind: DeviceKind.Emulator, State: DeviceState.Running or DeviceState.Starting };
+        _stop.IsEnabled = device is { Kind: DeviceKind.Emulator, State: DeviceState.Ready or DeviceState.Starting };
         _target.IsEnabled = device is not null;
         ShowActions(Actions());
     }

@@ -152,7 +152,7 @@ internal sealed class DeviceTargetPicker : StackPanel
 
             // Only connected devices are listed, and the target itself, so the picker never shows a blank while something is selected.
             List<DeviceTarget> all = _found
-                .Where(t => t.Device.State == DeviceState.Connected || DeviceRegistry.Key(t) == key)
+                .Where(t => t.Device.State == DeviceState.Ready || DeviceRegistry.Key(t) == key)
                 .ToList();
 
             // A target that no provider reported this time (disconnected, failed or timed out) is

@@ -39,7 +39,7 @@ internal sealed class FileHistoryView : DockPanel
 
         // A null item gets an empty panel. Rows aren't recycled, so each one is built from its own
         // commit.
-        _commits.ItemTemplate = new FuncDataTemplate<GitCommit>(commit => commit is null ? new Panel() : Row(commit), false);
+        _commits.ItemTemplate = new FuncDataTemplate<GitCommit>((commit, _) => commit is null ? new Panel() : Row(commit), false);
         _commits.SelectionChanged += (_, _) =>
         {
             // Clearing the selection leaves the last diff showing.
@@ -107,7 +107,7 @@ internal sealed class FileHistoryView : DockPanel
         var was = Path.GetFileName(commit.OldPath ?? commit.Path);
         _diff.Content = new DiffView(
             $"{was} before {commit.ShortHash}", $"{at} at {commit.ShortHash}: {commit.Subject}",
-            before, after, _grammar, _highlighting);
+            before, after, _grammar, _highlighting, null);
     }
     private static Control Row(GitCommit commit)
     {

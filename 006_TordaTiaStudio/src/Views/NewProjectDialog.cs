@@ -450,13 +450,13 @@ internal sealed class NewProjectDialog : Window
 
     private static Control Right(Control control)
     {
-        DockPanel.SetDock(control, Dock.Right);
+        DockPanel.SetDock(control, global::Avalonia.Controls.Dock.Right);
         return control;
     }
 
     private static Control Bottom(Control control, Thickness margin)
     {
-        DockPanel.SetDock(control, Dock.Bottom);
+        DockPanel.SetDock(control, global::Avalonia.Controls.Dock.Bottom);
         control.Margin = margin;
         return control;
     }

@@ -446,7 +446,7 @@ sealed class ProjectExplorerView : DockPanel
 			// Handlers from the previous opening are detached here too, in case the Closed
 			// callback posted earlier hasn't run yet.
 			ClearPluginClicks();
-			var owner = node.Owner;
+			var owner = node.OwningProject;
 			// On a solution node, the node itself is the solution. Otherwise its owner is used.
 			var solution = node.Project?.Kind == ProjectNodeKind.Solution ? node.Project : owner;
 			IReadOnlyList<string> extensions = solution is null ? [] : AddableProjectExtensionsFor(solution);

@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using TordaTia.Sdk;
 using TordaTia.Studio.Services;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TordaTia.Studio.Views;
 

@@ -105,7 +105,7 @@ internal sealed class TestService
                         // run is interrupted goes back to not started rather than to an outcome it never had.
                         if (previous.TryGetValue(item.Key, out TestItem? seen))
                         {
-                            item.Outcome = seen.Outcome == TestOutcome.Running ? TestOutcome.NotStarted : seen.Outcome;
+                            item.Outcome = seen.Outcome == TestOutcome.Running ? TestOutcome.NotRun : seen.Outcome;
                             item.Result = seen.Result;
                         }
                         found.Add(item);
@@ -184,7 +184,7 @@ internal sealed class TestService
         // of them.
         await _ui.YieldAsync();
         // Anything still marked running here got no result from its provider.
-        foreach (TestItem test in tests.Where(t => t.Outcome == TestOutcome.Running)) test.Outcome = TestOutcome.NotStarted;
+        foreach (TestItem test in tests.Where(t => t.Outcome == TestOutcome.Running)) test.Outcome = TestOutcome.NotRun;
 
         int passed = tests.Count(t => t.Outcome == TestOutcome.Passed);
         int failed = tests.Count(t => t.Outcome == TestOutcome.Failed);

@@ -236,7 +236,7 @@ internal sealed class DesignSurface : Control
   /// <summary>A move or resize inside a laid-out parent is recorded in the parent's own term, as a slot.</summary>
   private DesignEdit Translate(DesignEdit edit) =>
     edit is SetBoundsEdit { ElementId: var id } bounds &&
-    Find(id) is { Element.Parent: { } parent } moved &&
+    Find(id) is { Parent: { } parent } moved &&
     LayoutOf(parent) is { } layout
       ? new SetSlotEdit(id, SlotFor(moved.Element, parent, layout, bounds.Bounds))
       : edit;

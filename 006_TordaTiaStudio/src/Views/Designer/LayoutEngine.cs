@@ -3,7 +3,6 @@ namespace TordaTia.Studio.Views.Designer;
 
 using Avalonia;
 using TordaTia.Sdk;
-using TordaTia.Sdk.Structures;
 
 /// <summary>
 /// The canonical layout engine. It decides where every child goes from nothing but the

@@ -140,7 +140,7 @@ internal static partial class TextFlowLayout
         : layout.ContentAlignment switch
         {
           DesignAlignment.Center => freeSpace / 2,
-          DesignAlignment.Far => freeSpace,
+          DesignAlignment.End => freeSpace,
           _ => 0
         };
       foreach (Piece piece in visible)
