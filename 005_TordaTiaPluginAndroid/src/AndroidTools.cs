@@ -86,7 +86,7 @@ sealed class AndroidTools
         {
             // Runs until the session ends; disposing the registration afterwards keeps a later
             // stop from calling StopAsync on a finished run.
-            await run.SessionTask;
+            await run.Completion;
         }
     }
 
@@ -111,7 +111,7 @@ sealed class AndroidTools
             return null;
         }
         // OrderBy is stable, so booted devices come first and the rest keep their provider order.
-        devices = [.. devices.OrderBy(d => d.Device.State == DeviceState.Booted ? 0 : 1)];
+        devices = [.. devices.OrderBy(d => d.Device.State == DeviceState.Ready ? 0 : 1)];
         var chosen = await Context.Shell.ChooseAsync(
             "Run on which Android device? (Targets › Choose Target sets one for every run)",
             [.. devices.Select(d => new ChoiceItem(d.Device.Name, d.Device.Detail, d.Device.State.ToString()))]);

@@ -114,8 +114,8 @@ internal static class Avds
       Abi: config.GetValueOrDefault("abi.type"),
       SystemImage: config.GetValueOrDefault("image.sysdir.1")?.TrimEnd('\\', '/'),
       Target: target ?? config.GetValueOrDefault("target"),
-      WidthPx: width,
-      HeightPx: height,
+      Width: width,
+      Height: height,
       string.Equals(
         config.GetValueOrDefault("hw.screen"),
         "no-touch",

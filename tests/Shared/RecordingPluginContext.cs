@@ -27,6 +27,9 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
         ProjectTemplates = Record<IProjectTemplateRegistry>();
         Output = Record<IOutputService>();
         Documents = Record<IDocumentService>();
+        Devices = Record<IDeviceRegistry>();
+        UiFrameworks = Record<IUiFrameworkRegistry>();
+        Agents = Record<IAgentRegistry>();
     }
 
     /// <summary>Everything passed to a Register method, in order.</summary>
@@ -53,6 +56,9 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
     public IOutputService Output { get; }
     public IWorkspace Workspace => this;
     public IDocumentService Documents { get; }
+    public IDeviceRegistry Devices { get; }
+    public IUiFrameworkRegistry UiFrameworks { get; }
+    public IAgentRegistry Agents { get; }
 
     public void RegisterPage(OptionsPage page)
     {
