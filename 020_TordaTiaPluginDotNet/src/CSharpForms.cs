@@ -409,7 +409,7 @@ internal sealed class CSharpForms : FormLanguage
 		return offset;
 	}
 
-	public override (string codeText, int bodyOffset) EnsureMethod(
+	public override (string Text, int BodyOffset) EnsureMethod(
 		string codeText, string className, string method, string argsType, string handles)
 	{
 		if (FindMethod(codeText, className, method) is { } existing)

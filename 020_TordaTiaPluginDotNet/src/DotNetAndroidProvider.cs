@@ -643,7 +643,7 @@ internal sealed class DotNetAndroidProvider(IPluginContext context) : IBuildProv
         }
 
         // A connected device comes first, then any emulator, connected or not.
-        var fallback = devices.FirstOrDefault(d => d.Item2.State == DeviceState.Connected);
+        var fallback = devices.FirstOrDefault(d => d.Item2.State == DeviceState.Ready);
         // A default tuple has a null device, which marks "none found".
         fallback = fallback.Item2 is null ? devices.FirstOrDefault(d => d.Item2.Kind == DeviceKind.Emulator) : fallback;
 

@@ -156,6 +156,47 @@ namespace TordaTia.Plugin.DotNet
         }
 
         /// <summary>
+        /// Builds the app for the chosen device (or a simulator) and runs it there; a debug run asks the device's
+        /// provider for Mono's debugger. Null, with the reason in the output, when nothing was started.
+        /// </summary>
+        private async Task<DeviceRun?> StartAsync(BuildContext buildContext, bool debug, IOutputPane output, CancellationToken cancellationToken)
+        {
+            (string project, string framework) = Target(buildContext)!.Value;
+            string name = Path.GetFileNameWithoutExtension(project);
+            if (!OperatingSystem.IsMacOS())
+            {
+                output.WriteLine(NeedsMac(name, run: true));
+                return null;
+            }
+
+            if (await DeviceAsync(output, quiet: false, cancellationToken) is not var (provider, device))
+                return null;
+
+            string rid = Rid(device);
+            if (await BuildForAsync(project, framework, rid, buildContext, output, cancellationToken) != 0)
+            {
+                output.WriteLine($"{name} didn't build, so it wasn't {(debug ? "debugged" : "run")}.");
+                return null;
+            }
+
+            if (await AppAsync(project, framework, rid, Configuration(buildContext), output, cancellationToken) is not { } app)
+                return null;
+
+            output.WriteLine($"Running {Path.GetFileName(app)} on {device.Name}{(debug ? ", waiting for the debugger" : "")}");
+            try
+            {
+                return await provider.RunAsync(device,
+                    new DeviceRunRequest(app) { Debug = debug, Output = output, Settings = debug ? new Dictionary<string, string> { ["debugger"] = "mono" } : new Dictionary<string, string>() },
+                    cancellationToken);
+            }
+            catch (Exception e) when (e is IOException or InvalidOperationException or InvalidDataException or TimeoutException or UnauthorizedAccessException)
+            {
+                output.WriteLine($"{name} couldn't run on {device.Name}: {e.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
         /// TordaTia Studio debugs Mono runtimes; a CoreCLR iOS app waits for Microsoft's own
         /// debugger, which isn't open. And `Release` builds carry no debug information at all, so
         /// there'd be nothing in the app to view or step through.
@@ -263,8 +304,8 @@ namespace TordaTia.Plugin.DotNet
 
             // Only simulators are picked automatically. A connected iPhone or iPad is used only
             // when it is chosen as the target.
-            var simulators = devices.Where(d => d.Device.Kind == DeviceKind.Simulator).ToList();
-            var chosen = simulators.FirstOrDefault(d => d.Device.State == DeviceState.Booted);
+            var simulators = devices.Where(d => d.Device.Kind == DeviceKind.Emulator).ToList();
+            var chosen = simulators.FirstOrDefault(d => d.Device.State == DeviceState.Ready);
             // With no match, FirstOrDefault gives the default tuple, whose Device is null.
             if (chosen.Device is null)
                 chosen = simulators.FirstOrDefault(d => d.Device.Name.StartsWith("iPhone", StringComparison.Ordinal));

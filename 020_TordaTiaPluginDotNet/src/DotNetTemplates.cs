@@ -21,15 +21,15 @@ internal static class DotNetTemplates
             Template("mvc", "ASP.NET Core Web App (Model-View-Controller)", CSharp, "/Web", ProjectTemplateIcon.Web, "WebApplication", "Program", 20, "An ASP.NET Core web application with controllers and Razor views"),
             Template("webapp", "ASP.NET Core Web App (Razor Pages)", CSharp, "/Web", ProjectTemplateIcon.Web, "WebApplication", "Program", 30, "An ASP.NET Core web application of Razor Pages"),
             Template("blazor", "Blazor Web App", CSharp, "/Web", ProjectTemplateIcon.Web, "BlazorApp", "Program", 40, "A web application of Blazor components, rendered on the server"),
-            Template("xunit", "xUnit Test Project", CSharp, "/Test", ProjectTemplateIcon.Tests, "TestProject", "UnitTest1", 0, "A project of xUnit tests, which Test Explorer runs"),
-            Template("mstest", "MSTest Test Project", CSharp, "/Test", ProjectTemplateIcon.Tests, "TestProject", "Test1", 10, "A project of MSTest tests, which Test Explorer runs"),
-            Template("nunit", "NUnit Test Project", CSharp, "/Test", ProjectTemplateIcon.Tests, "TestProject", "UnitTest1", 20, "A project of NUnit tests, which Test Explorer runs"),
+            Template("xunit", "xUnit Test Project", CSharp, "/Test", ProjectTemplateIcon.Test, "TestProject", "UnitTest1", 0, "A project of xUnit tests, which Test Explorer runs"),
+            Template("mstest", "MSTest Test Project", CSharp, "/Test", ProjectTemplateIcon.Test, "TestProject", "Test1", 10, "A project of MSTest tests, which Test Explorer runs"),
+            Template("nunit", "NUnit Test Project", CSharp, "/Test", ProjectTemplateIcon.Test, "TestProject", "UnitTest1", 20, "A project of NUnit tests, which Test Explorer runs"),
 
             Template("console", "Console Application", VisualBasic, "", ProjectTemplateIcon.Console, "ConsoleApplication", "Program", 0, "A project for creating a command-line application"),
             Template("classlib", "Class Library", VisualBasic, "", ProjectTemplateIcon.Library, "ClassLibrary", "Class1", 10, "A project for creating a Visual Basic class library (.dll)"),
-            Template("xunit", "xUnit Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Tests, "TestProject", "UnitTest1", 0, "A project of xUnit tests, which Test Explorer runs"),
-            Template("mstest", "MSTest Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Tests, "TestProject", "Test1", 10, "A project of MSTest tests, which Test Explorer runs"),
-            Template("nunit", "NUnit Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Tests, "TestProject", "UnitTest1", 20, "A project of NUnit tests, which Test Explorer runs")
+            Template("xunit", "xUnit Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Test, "TestProject", "UnitTest1", 0, "A project of xUnit tests, which Test Explorer runs"),
+            Template("mstest", "MSTest Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Test, "TestProject", "Test1", 10, "A project of MSTest tests, which Test Explorer runs"),
+            Template("nunit", "NUnit Test Project", VisualBasic, "/Test", ProjectTemplateIcon.Test, "TestProject", "UnitTest1", 20, "A project of NUnit tests, which Test Explorer runs")
         };
 
         // The desktop templates only build on Windows, and aren't offered anywhere else.

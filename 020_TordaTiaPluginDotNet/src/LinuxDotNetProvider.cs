@@ -148,6 +148,54 @@ internal sealed partial class LinuxDotNetProvider : IBuildProvider, IDebugProvid
     }
 
     /// <summary>
+    /// Publishes the project for the chosen Linux device, stages netcoredbg beside it when it's debugged, writes
+    /// the launch script and runs that on the device. Null, with the reason in the output, when nothing was started.
+    /// </summary>
+    async Task<(DeviceRun Run, StagedApp App)?> StartAsync(BuildContext buildContext, bool debug, IOutputPane output,
+            CancellationToken cancellationToken)
+    {
+        if (context.Devices.TargetFor(Platform) is not { } target)
+            return null;
+        if (Project(buildContext) is not { } project)
+        {
+            output.WriteLine("No runnable project found (an ASP.NET Core or worker project, or one with <OutputType>Exe</OutputType> or WinExe).");
+            return null;
+        }
+
+        var rid = Rid(target.Device.Architecture);
+        if (await PublishAsync(buildContext, project, rid, output, cancellationToken) is not { } app)
+            return null;
+        if (debug && !await StageNetCoreDbgAsync(rid, app.Folder, output, cancellationToken))
+            return null;
+
+        // The run settings' environment wins over the launch profile's, as in a debug launch.
+        var profile = LaunchProfile.Read(Path.GetDirectoryName(project));
+        var environment = new Dictionary<string, string>(profile.Environment);
+        foreach (var (key, value) in buildContext.Run.Environment)
+            environment[key] = value;
+        // Written without a byte order mark, which would put bytes ahead of the script's first line.
+        await File.WriteAllTextAsync(Path.Combine(app.Folder, LaunchScript.FileName),
+            LaunchScript.Text(app.Name, environment, Arguments(buildContext, profile), debug ? DebugPort : null),
+            new System.Text.UTF8Encoding(false), cancellationToken);
+
+        var settings = new Dictionary<string, string> { ["executable"] = LaunchScript.FileName };
+        if (debug)
+            settings["debugPort"] = $"{DebugPort}";
+        try
+        {
+            output.WriteLine($"Running {app.Name} on {target.Device.Name}{(debug ? ", waiting for the debugger" : "")}.");
+            var run = await target.Provider.RunAsync(target.Device,
+                new DeviceRunRequest(app.Folder) { Debug = debug, Output = output, Settings = settings }, cancellationToken);
+            return (run, app);
+        }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException or UnauthorizedAccessException)
+        {
+            output.WriteLine($"{app.Name} couldn't run on {target.Device.Name}: {exception.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Builds and publishes the project for a device, into a folder of the project's own.
     /// </summary>
     async Task<StagedApp?> PublishAsync(BuildContext buildContext, string project, string rid,

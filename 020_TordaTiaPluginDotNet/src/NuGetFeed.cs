@@ -25,7 +25,7 @@ internal sealed class NuGetFeed : IDisposable
             new CredentialService(new AsyncLazy<IEnumerable<ICredentialProvider>>(async () =>
                 await new SecurePluginCredentialProviderBuilder(PluginManager.Instance, canShowDialog: false,
                     NullLogger.Instance).BuildAllAsync()),
-                nonInteractive: true, handlerTryHttpBasicAuth: true));
+                nonInteractive: true, handlesDefaultCredentials: true));
         return true;
     });
 

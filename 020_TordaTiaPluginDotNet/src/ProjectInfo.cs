@@ -7,7 +7,7 @@ namespace TordaTia.Plugin.DotNet;
 internal sealed record ProjectInfo(
     IReadOnlyList<string> TargetFrameworks,
     string? OutputType,
-    IReadOnlyList<(string Name, string Version)> Packages,
+    IReadOnlyList<(string Id, string? Version)> Packages,
     IReadOnlyList<string> ProjectReferences,
     IReadOnlyList<string> FrameworkReferences)
 {
@@ -26,6 +26,6 @@ internal sealed record ProjectInfo(
     /// With a null OutputType, IsRunnable is always false.
     /// </summary>
     public static readonly ProjectInfo Empty = new(
-        Array.Empty<string>(), null, Array.Empty<(string, string)>(),
+        Array.Empty<string>(), null, Array.Empty<(string, string?)>(),
         Array.Empty<string>(), Array.Empty<string>());
 }

@@ -484,7 +484,7 @@ internal sealed class VisualBasicForms : FormLanguage
 
 	// Visual Basic's identifiers are case-insensitive, so the match is too.
 	/// <inheritdoc />
-	public override (string newText, int bodyOffset) EnsureMethod(string codeText, string className, string method, string argsType, string? handles)
+	public override (string Text, int BodyOffset) EnsureMethod(string codeText, string className, string method, string argsType, string? handles)
 	{
 		var type = FindClass(Parse(codeText), className) ?? throw new DesignEditException($"There's no class {className} in the code file.");
 

@@ -15,6 +15,12 @@ internal sealed class WpfDesign : XamlFramework
     /// </summary>
     private DesignHost? host;
 
+    public WpfDesign(DesignHost host)
+        : base(XamlDialect.Wpf)
+    {
+        this.host = host;
+    }
+
     /// <inheritdoc />
     public override IDesignRenderer? Renderer => host is { Available: true } ? new WpfRenderer(host, this) : null;
 
