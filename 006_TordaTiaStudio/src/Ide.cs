@@ -359,7 +359,7 @@ sealed class Ide : IShell
             return;
         }
         var text = await File.ReadAllTextAsync(path);
-        Documents.OpenReadOnly("tordatia:third-party-notices", "THIRD-PARTY-NOTICES.txt", text);
+        Documents.OpenReadOnly("tordatia:third-party-notices", "THIRD-PARTY-NOTICES.txt", text, null);
     }
 
     public async Task OpenWebPageAsync(string address)
@@ -768,7 +768,7 @@ sealed class Ide : IShell
             "folder under the solution's folder");
         if (choice is null) return;
         var (template, request) = choice.Value;
-        if (!template.Editable) return;
+        if (!template.UsesSolution) return;
         Settings.Save();
 
         var pane = Output.GetPane("New Project");

@@ -13,8 +13,11 @@ internal static partial class MenuIcons
     /// path data, and null comes back when it is neither. <paramref name="ink"/> paints every layer in one
     /// brush (a status bar's white); without it the foreground layers follow the text colour around them.
     /// </summary>
-    public static Control? Create(string icon, IBrush? ink = null)
+    public static Control? Create(string? icon, IBrush? ink = null)
     {
+        // No name is no icon, as in the shared model.
+        if (icon is null)
+            return null;
         if (!Icons.TryGetValue(icon, out var layers))
         {
             // Only text that parses as path geometry is drawn; any other unknown name has no icon.
