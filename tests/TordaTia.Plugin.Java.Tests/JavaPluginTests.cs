@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text.Json.Nodes;
 using TordaTia.Sdk;
 using TordaTia.Tests;
+using TestResult = TordaTia.Sdk.TestResult;
 
 namespace TordaTia.Plugin.Java.Tests;
 
@@ -63,5 +64,108 @@ public sealed class JavaPluginTests : IDisposable
         pane = new RecordingPane();
         Assert.Equal(0, await javac.RunAsync(build with { Run = new RunSettings { Arguments = "Java" } }, pane, default));
         Assert.Contains("Hello, Java", pane.Text);
+    }
+
+    /// <summary>
+    /// A Maven project that builds offline against Debian's Maven repository (.mvn/maven.config), its plug-ins
+    /// pinned to the versions Debian packages.
+    /// </summary>
+    string MavenProject()
+    {
+        Write(".mvn/maven.config", "-o -Dmaven.repo.local=" + DebianMavenRepository);
+        Write("src/main/java/demo/App.java", """
+            package demo;
+
+            public class App {
+                static int two() { return 2; }
+
+                public static void main(String[] args) {
+                    System.out.println("Hello from Maven, " + args[0]);
+                }
+            }
+            """);
+        Write("src/test/java/demo/AppTest.java", """
+            package demo;
+
+            import static org.junit.Assert.assertEquals;
+            import org.junit.Test;
+
+            public class AppTest {
+                @Test public void two() { assertEquals(2, App.two()); }
+                @Test public void three() { assertEquals(3, App.two()); }
+            }
+            """);
+        return Write("pom.xml", """
+            <project xmlns="http://maven.apache.org/POM/4.0.0">
+              <modelVersion>4.0.0</modelVersion>
+              <groupId>demo</groupId>
+              <artifactId>demo</artifactId>
+              <version>1.0</version>
+              <name>Demo</name>
+              <properties>
+                <maven.compiler.source>17</maven.compiler.source>
+                <maven.compiler.target>17</maven.compiler.target>
+                <exec.mainClass>demo.App</exec.mainClass>
+              </properties>
+              <profiles><profile><id>fast</id></profile></profiles>
+              <dependencies>
+                <dependency><groupId>junit</groupId><artifactId>junit</artifactId><version>4.13.2</version><scope>test</scope></dependency>
+              </dependencies>
+              <build>
+                <plugins>
+                  <plugin>
+                    <artifactId>maven-clean-plugin</artifactId><version>3.2.0</version>
+                    <dependencies><dependency><groupId>org.codehaus.plexus</groupId><artifactId>plexus-utils</artifactId><version>3.4.2</version></dependency></dependencies>
+                  </plugin>
+                  <plugin><artifactId>maven-surefire-plugin</artifactId><version>2.22.3</version></plugin>
+                  <plugin><groupId>org.codehaus.mojo</groupId><artifactId>exec-maven-plugin</artifactId><version>3.1.0</version></plugin>
+                </plugins>
+              </build>
+            </project>
+            """);
+    }
+
+    const string DebianMavenRepository = "/usr/share/maven-repo";
+
+    static void NeedsMaven() =>
+        Assert.SkipUnless(OnPath("mvn") && OnPath("javac") && Directory.Exists(DebianMavenRepository + "/org/apache/maven/plugins/maven-surefire-plugin/2.22.3")
+            && Directory.Exists(DebianMavenRepository + "/org/codehaus/mojo/exec-maven-plugin/3.1.0") && Directory.Exists(DebianMavenRepository + "/junit/junit/4.13.2"),
+            "needs maven, libmaven-compiler-plugin-java, libmaven-clean-plugin-java, libsurefire-java, libexec-maven-plugin-java and junit4");
+
+    sealed class Results : ITestRunSink
+    {
+        public List<TestResult> Finished { get; } = [];
+        public void Started(string id) { }
+        void ITestRunSink.Finished(TestResult result) { lock (Finished) Finished.Add(result); }
+    }
+
+    [Fact]
+    public async Task AMavenProjectOpensWithItsProfilesBuildsRunsAndRunsItsTests()
+    {
+        NeedsMaven();
+        var pom = MavenProject();
+        var system = _context.Get<IProjectSystem>("maven");
+        Assert.True(system.CanLoad(_context.Work));
+        var tree = await system.LoadAsync(_context.Work, default);
+        Assert.Equal(("Demo", pom, true), (tree.Name, tree.Path, tree.IsRunnable));
+        Assert.Equal(["Default", "fast"], tree.Configurations);
+        Assert.Contains(tree.Children, c => c.Name == "Test Dependencies");
+
+        var maven = _context.Get<IBuildProvider>("maven");
+        var build = new BuildContext(_context.Work, Path.Combine(_context.Work, "src/main/java/demo/App.java")) { Configuration = "fast" };
+        var pane = new RecordingPane();
+        Assert.Equal(0, await maven.BuildAsync(build, pane, default));
+        Assert.True(File.Exists(Path.Combine(_context.Work, "target/classes/demo/App.class")));
+        pane = new RecordingPane();
+        Assert.Equal(0, await maven.RunAsync(build with { Run = new RunSettings { Arguments = "Studio" } }, pane, default));
+        Assert.Contains("Hello from Maven, Studio", pane.Text);
+
+        var junit = _context.Get<ITestProvider>("junit");
+        var tests = await junit.DiscoverAsync(_context.Work, pane, default);
+        Assert.Equal(["demo.AppTest#three", "demo.AppTest#two"], tests.Select(t => t.Id).Order());
+        var results = new Results();
+        await junit.RunAsync(_context.Work, tests, results, pane, default);
+        Assert.Equal([("demo.AppTest#three", TestOutcome.Failed), ("demo.AppTest#two", TestOutcome.Passed)],
+            results.Finished.Select(r => (r.Id, r.Outcome)).Order());
     }
 }
