@@ -15,7 +15,7 @@ public sealed class AcpTests : IDisposable
         Assert.SkipUnless((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Any(d => File.Exists(Path.Combine(d, "python3"))),
             "The stand-in ACP agent needs python3.");
         var program = Path.Combine(_home.Path, "fake-acp-agent");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "fake-acp-agent.py"), program);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "acp-agent.py"), program);
         File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return program;
     }

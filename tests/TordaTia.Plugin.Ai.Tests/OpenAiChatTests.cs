@@ -1,5 +1,7 @@
 using TordaTia.Sdk;
 
+using ModelServer;
+
 namespace TordaTia.Plugin.Ai.Tests;
 
 public sealed class OpenAiChatTests

@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
-# A plain stand-in for an ACP agent program (Gemini CLI, OpenCode): JSON-RPC, one message a line, over stdio. It is
-# not a model: asked something ending in a file name, it reads that file through the client (fs/read_text_file) and,
-# when it was given an HTTP MCP server, through that server's read_file tool too, then answers with what it read.
+# A plain stand-in for an ACP agent program (the Gemini CLI, OpenCode): JSON-RPC, one message a line, over stdio.
+# Found on PATH as `gemini` and `opencode` (the links beside it) with PATH=stubs/AcpAgent:$PATH. It is not a model:
+# asked something ending in a file name, it reads that file through the client (fs/read_text_file) and, when it was
+# given an HTTP MCP server, through that server's read_file tool too, then answers with what it read.
 import json, sys, urllib.request
 
 def send(message):
