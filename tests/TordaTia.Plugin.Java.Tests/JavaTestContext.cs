@@ -24,7 +24,7 @@ public sealed class JavaTestContext : IPluginContext, IDeviceRegistry, IUiFramew
 
     /// <summary>The registered object of type T whose Id is <paramref name="id"/>.</summary>
     public T Get<T>(string id) where T : class =>
-        Recording.All<T>().Single(p => (string)p.GetType().GetProperty("Id")!.GetValue(p)! == id);
+        Recording.All<T>().Distinct().Single(p => (string)p.GetType().GetProperty("Id")!.GetValue(p)! == id);
 
     public void Dispose()
     {
