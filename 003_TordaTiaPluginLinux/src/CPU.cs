@@ -3,8 +3,9 @@ using System.Runtime.InteropServices;
 namespace TordaTia.Plugin.Linux;
 
 /// <summary>The processors Linux devices emulate: the host's is fast, the other one's is a software
-/// emulation (slow, but the point of such a device).</summary>
-internal enum LinuxArchitecture { Amd64, Arm64 }
+/// emulation (slow, but the point of such a device). Explicit values keep each member's number fixed if
+/// members are added or reordered.</summary>
+internal enum LinuxArchitecture { Amd64 = 0, Arm64 = 1 }
 
 /// <summary>
 /// Any host that isn't Arm64, a 32-bit x86 one included, is treated as Amd64.

@@ -280,10 +280,9 @@ internal sealed class LinuxDeviceProvider : IDeviceProvider
         await running.Ssh.RunAsync("rm -rf " + Quote(remote) + " && mkdir -p ixsavia", cancellationToken);
         await running.Ssh.CopyAsync(program, remote, cancellationToken);
         // The program runs with the environment of the phone's Phosh session, so it sees the Wayland display and the session bus.
-        var script = Path.Combine(FolderOf(device.Id), "session-run.sh");
-        await File.WriteAllTextAsync(script,
-            "#!/bin/sh\r\n# TordaTia Studio: runs a program in the phone's Phosh session.\r\npid=$(pgrep -u \"$(id -u)\" -nx phosh)\r\nif [ -n \"$pid\" ]; then\r\n  for name in WAYLAND_DISPLAY DISPLAY XDG_RUNTIME_DIR DBUS_SESSION_BUS_ADDRESS XDG_SESSION_TYPE XDG_CURRENT_DESKTOP; do\r\n    value=$(tr '\\0' '\\n' < \"/proc/$pid/environ\" | sed -n \"s/^$name=//p\")\r\n    [ -n \"$value\" ] && export \"$name=$value\"\r\n  done\r\nfi\r\nexec \"$@\"\r\n".ReplaceLineEndings("\n"), cancellationToken);
-        await running.Ssh.CopyAsync(script, "ixsavia/session-run.sh", cancellationToken);
+        var script = Path.Combine(FolderOf(device.Id), SessionScript.FileName);
+        await File.WriteAllTextAsync(script, SessionScript.Text.ReplaceLineEndings("\n"), cancellationToken);
+        await running.Ssh.CopyAsync(script, "ixsavia/" + SessionScript.FileName, cancellationToken);
         var directory = isFolder ? remote : "ixsavia";
         // The program's process id is noted in a file, so stopping it later can reach it.
         var pidFile = "ixsavia/" + name + ".pid";
@@ -291,7 +290,7 @@ internal sealed class LinuxDeviceProvider : IDeviceProvider
         // $$ is the login shell's pid. exec replaces that shell, and the script execs the program,
         // so the saved pid ends up being the program's. The arguments are added unquoted, so the
         // remote shell splits and expands them.
-        var command = $"cd {Quote(directory)} && chmod +x {Quote(executable)} && echo $$ > ~/{Quote(pidFile)} && exec sh ~/ixsavia/{"session-run.sh"} ./{Quote(executable)}{arguments}";
+        var command = $"cd {Quote(directory)} && chmod +x {Quote(executable)} && echo $$ > ~/{Quote(pidFile)} && exec sh ~/ixsavia/{SessionScript.FileName} ./{Quote(executable)}{arguments}";
         // The "Running" line is written only to this provider's own pane.
         if (request.Output is null)
             output.WriteLine($"Running {name} on {device.Name}.");
