@@ -109,4 +109,35 @@ public sealed class JavaMeTests : IDisposable
         Assert.StartsWith("A MIDlet whose description is long enough", built.Attributes["MIDlet-Description"]);
         Assert.True(File.Exists(Path.Combine(_context.Work, ".classpath")));
     }
+
+    [Fact]
+    public async Task ASuiteRunsOnAnEmulatorDeviceWithItsJadBesideItsJar()
+    {
+        Assert.SkipUnless(File.Exists("/usr/bin/javac"), "needs a JDK");
+        // FreeJ2ME-Plus's jar as its download would leave it: here a stand-in that prints what it's given.
+        var emulator = Path.Combine(_context.Root, "emulator");
+        Write(emulator, "Main.java", "public class Main { public static void main(String[] args) { System.out.println(\"emulating \" + String.join(\" \", args)); } }");
+        Assert.Equal(0, await ProcessRunner.RunAsync("javac", ["-d", "classes", "Main.java"], emulator));
+        Write(emulator, "classes/META-INF/MANIFEST.MF", "Manifest-Version: 1.0\nMain-Class: Main\n");
+        var install = Path.Combine(_context.DataDirectory, "javame", "freej2me-plus-1.52");
+        Directory.CreateDirectory(install);
+        ZipFile.CreateFromDirectory(Path.Combine(emulator, "classes"), Path.Combine(install, "freej2me.jar"));
+
+        var dist = Path.Combine(_context.Work, "dist");
+        Directory.CreateDirectory(dist);
+        using (var suite = ZipFile.Open(Path.Combine(dist, "Game.jar"), ZipArchiveMode.Create))
+        using (var manifest = new StreamWriter(suite.CreateEntry("META-INF/MANIFEST.MF").Open()))
+            manifest.Write("Manifest-Version: 1.0\r\nMIDlet-Name: Game\r\nMIDlet-1: Game, , demo.Game\r\n\r\n");
+        var jad = Write(_context.Work, "Game.jad", "MIDlet-Name: Game\nMIDlet-Jar-URL: dist/Game.jar\n");
+
+        var freeJ2me = _context.Get<IDeviceProvider>("freej2me-plus");
+        var device = (await freeJ2me.FindDevicesAsync(default))[0];
+        Assert.Equal(("freej2me.240x320", "javame"), (device.Id, device.Platform));
+        var pane = new RecordingPane();
+        var run = await freeJ2me.RunAsync(device, new DeviceRunRequest(jad) { Output = pane }, default);
+        await run.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains($"emulating {new Uri(Path.Combine(dist, "Game.jar")).AbsoluteUri} 0 240 320 2", pane.Text);
+        Assert.Null(run.DebugPort);
+        Assert.Equal(Path.Combine(dist, "Game.jar"), MidletSuite.Load(Path.Combine(dist, "Game.jad")).JarPath);
+    }
 }
