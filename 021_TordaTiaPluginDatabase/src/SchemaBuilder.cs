@@ -507,10 +507,14 @@ internal sealed partial class SchemaBuilder
             // matched alone. Starting at after skips the view's own name, which may be spelled
             // like a table it reads.
             if (tokens[index].Offset >= after && tokens[index].IsName &&
-                SqlStatements.ReadName(tokens, ref index) is { } found &&
-                found.Parts.Count == name.Values.Count && found.Parts.Zip(name.Values).All(p => p.First.Value == p.Second.Value))
+                SqlStatements.ReadName(tokens, ref index) is { } found)
             {
-                return found;
+                if (found.Parts.Count == name.Values.Count && found.Parts.Zip(name.Values).All(p => p.First.Value == p.Second.Value))
+                {
+                    return found;
+                }
+                // ReadName left index on the token after the name, which the loop's step would skip.
+                index--;
             }
         }
         return null;
