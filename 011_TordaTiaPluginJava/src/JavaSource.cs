@@ -106,9 +106,10 @@ internal static class JavaSource
         if (indent.Length <= classIndent.Length) indent = classIndent + unit;
         // The method goes on the lines before the class's closing brace.
         var lineStart = code.LastIndexOf('\n', Math.Max(0, close - 1)) + 1;
-        var insertAt = code[lineStart..close].Trim().Length == 0 ? lineStart : close;
+        var ownLine = code[lineStart..close].Trim().Length == 0;
+        var insertAt = ownLine ? lineStart : close;
         var before = code[..insertAt].TrimEnd(' ', '\t');
-        var text = new StringBuilder(insertAt == close ? newline : "");
+        var text = new StringBuilder(ownLine ? "" : newline);
         if (!before.EndsWith('{') && !before.EndsWith(newline + newline, StringComparison.Ordinal))
         {
             text.Append(newline);
@@ -127,7 +128,7 @@ internal static class JavaSource
             }
             text.Append(newline);
         }
-        if (insertAt == close)
+        if (!ownLine)
         {
             text.Append(classIndent);
         }

@@ -49,7 +49,7 @@ public sealed class JavaTestContext : IPluginContext, IDeviceRegistry, IUiFramew
     public IProjectTemplateRegistry ProjectTemplates => Recording.ProjectTemplates;
     public IOutputService Output => Recording.Output;
     public IWorkspace Workspace => Recording;
-    public IDocumentService Documents => Recording.Documents;
+    public IDocumentService Documents { get; } = new NoDocuments();
     public IDeviceRegistry Devices => this;
     public IUiFrameworkRegistry UiFrameworks => this;
 
@@ -69,4 +69,14 @@ public sealed class TestDocument(string path, string text) : IDocument
     public LanguageDefinition Language => new("xml", "XML", [".xml"]);
     public bool IsDirty => false;
     public string Text => text;
+}
+
+/// <summary>Test helper: the editor with no document open.</summary>
+public sealed class NoDocuments : IDocumentService
+{
+    public IDocument? ActiveDocument => null;
+    public IReadOnlyList<IDocument> Documents => [];
+    public event EventHandler? ActiveDocumentChanged { add { } remove { } }
+    public Task<IDocument> OpenAsync(string path, int? line = null) => throw new NotSupportedException();
+    public Task<bool> SaveAllAsync() => Task.FromResult(true);
 }
