@@ -112,7 +112,7 @@ internal sealed partial class CMakeProjectSystem : IProjectSystem
             try
             {
                 // A non-zero exit code is a failed configure. Its diagnostics are left to Build.
-                if (await _cmake.ConfigureAsync(root, configuration, _output) != 0)
+                if (await _cmake.ConfigureAsync(root, configuration, _output, CancellationToken.None) != 0)
                     _output.WriteLine("CMake couldn't configure the project; Build shows why in the Error List.");
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
@@ -178,7 +178,7 @@ internal sealed partial class CMakeProjectSystem : IProjectSystem
                    .ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
                    .Select(t => TargetNode(root, t))
                    .ToList()
-            : declared.Select(d => new ProjectNode(d.Name, ProjectNodeKind.Collapsed)
+            : declared.Select(d => new ProjectNode(d.Name, ProjectNodeKind.Project)
                       {
                           // The nodes carry the target's identity, as the
                           // configured ones do.
@@ -189,7 +189,7 @@ internal sealed partial class CMakeProjectSystem : IProjectSystem
                       .ToList();
         // The title is the codemodel's project name, then the declared one, then the folder's
         // name.
-        var node = new ProjectNode(model?.ProjectName ?? name ?? Path.GetFileName(root), ProjectNodeKind.Collapsed)
+        var node = new ProjectNode(model?.ProjectName ?? name ?? Path.GetFileName(root), ProjectNodeKind.Project)
         {
             Path = project, Detail = "CMake",
             Children = targets.Count > 0 ? [new ProjectNode("Targets", ProjectNodeKind.Folder)
@@ -212,7 +212,7 @@ internal sealed partial class CMakeProjectSystem : IProjectSystem
     {
         // Keyed the same way as the unconfigured nodes, from the listing file in the target's
         // source directory, so the two kinds of node can match.
-        var node = new ProjectNode(target.Name, ProjectNodeKind.Collapsed)
+        var node = new ProjectNode(target.Name, ProjectNodeKind.Project)
         {
             Path = TargetKey(Path.Combine(target.SourceDirectory, "CMakeLists.txt"), target.Name),
             Detail = target.Description,

@@ -143,7 +143,7 @@ internal sealed class CppDebugger : IDebugProvider
             return null;
         }
 
-        (string? program, string configuration) = await build.BuildProgramAsync(buildContext, output, cancellationToken);
+        (string? program, int exitCode) = await build.BuildProgramAsync(buildContext, output, cancellationToken);
         if (program is null)
         {
             return null;
@@ -274,7 +274,7 @@ internal sealed class CppDebugger : IDebugProvider
         _download ??= new(context, $"CodeLLDB {CodeLldbVersion}", url, sha256, CodeLldbDirectory, FindCodeLldb);
         // The adapter is looked up again after the install, so a finished download without the
         // adapter still gives null.
-        return await _download.InstallAsync() ? FindCodeLldb(CodeLldbDirectory) : null;
+        return await _download.InstallAsync(false) ? FindCodeLldb(CodeLldbDirectory) : null;
     }
 
     private PinnedDownload? _download;

@@ -93,7 +93,7 @@ internal sealed class NodeProjectSystem : IProjectSystem
         // recursion when workspace folders lead back to each other.
         List<string> workspaces = depth < MaxWorkspaceDepth ? package.WorkspaceFolders() : [];
         if (workspaces.Count > 0)
-            children.Add(new ProjectNode("Workspaces", ProjectNodeKind.Workspaces) {
+            children.Add(new ProjectNode("Workspaces", ProjectNodeKind.Folder) {
                 IsExpanded = depth == 0,
                 Children = [.. workspaces.Select(w => NodeFor(Path.Combine(w, "package.json"), workspaceRoot, depth + 1))],
             });
@@ -103,7 +103,7 @@ internal sealed class NodeProjectSystem : IProjectSystem
         // at the root or where the package declares its own, so a nested "1.2.0" with neither
         // shows just "1.2.0". Workspaces are excluded from the content because the Workspaces node
         // already shows them.
-        return new ProjectNode(package.Name ?? Path.GetFileName(folder), ProjectNodeKind.Folder) {
+        return new ProjectNode(package.Name ?? Path.GetFileName(folder), ProjectNodeKind.Project) {
             Path = packageJson,
             Detail = string.Join(" · ", new[] { package.Version, depth == 0 || package.PackageManager != null ? manager : null }.Where(s => s != null)),
             Children = children,

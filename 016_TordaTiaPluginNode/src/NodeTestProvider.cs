@@ -261,7 +261,7 @@ internal sealed partial class NodeTestProvider : ITestProvider
         }
         // The colour variables keep escape codes out of the output; StripAnsi still removes any
         // that reach failure messages.
-        environment = NodeTools.Environment(_versions.Current, new() { ["NO_COLOR"] = "1", ["FORCE_COLOR"] = "0", ["CI"] = "1" });
+        environment = NodeTools.Environment(_versions.Current, new Dictionary<string, string> { ["NO_COLOR"] = "1", ["FORCE_COLOR"] = "0", ["CI"] = "1" });
         try
         {
             await ProcessRunner.RunAsync(executable, arguments, package.Directory, environment, output, cancellationToken);
