@@ -85,10 +85,13 @@ public class TerminalControl : TemplatedControl
         IsLive = true;
         connection.ProcessExited += (_, e) =>
         {
+            if (!IsLive) return;
             IsLive = false;
             ProcessExited?.Invoke(this, new ProcessExitedEventArgs(e.ExitCode));
         };
         _ = Task.Run(() => ReadAsync(connection));
+        // The pseudo-terminal reports the exit from a wait for it.
+        _ = Task.Run(() => connection.WaitForExit(int.MaxValue));
     }
 
     /// <summary>Ends the process.</summary>
