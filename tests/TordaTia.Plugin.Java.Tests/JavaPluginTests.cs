@@ -168,4 +168,94 @@ public sealed class JavaPluginTests : IDisposable
         Assert.Equal([("demo.AppTest#three", TestOutcome.Failed), ("demo.AppTest#two", TestOutcome.Passed)],
             results.Finished.Select(r => (r.Id, r.Outcome)).Order());
     }
+
+    /// <summary>A Tomcat home made of Debian's Tomcat (tomcat10-common, libtomcat10-java) and a plain configuration.</summary>
+    string TomcatHome()
+    {
+        var home = Path.Combine(_context.Root, "tomcat");
+        Directory.CreateDirectory(Path.Combine(home, "conf"));
+        Directory.CreateSymbolicLink(Path.Combine(home, "bin"), "/usr/share/tomcat10/bin");
+        Directory.CreateSymbolicLink(Path.Combine(home, "lib"), "/usr/share/tomcat10/lib");
+        File.WriteAllText(Path.Combine(home, "conf", "server.xml"), """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <Server port="8005" shutdown="SHUTDOWN">
+              <Service name="Catalina">
+                <Connector port="8080" protocol="HTTP/1.1"/>
+                <Engine name="Catalina" defaultHost="localhost">
+                  <Host name="localhost" appBase="webapps" autoDeploy="true"/>
+                </Engine>
+              </Service>
+            </Server>
+            """);
+        File.WriteAllText(Path.Combine(home, "conf", "web.xml"), """
+            <web-app xmlns="https://jakarta.ee/xml/ns/jakartaee" version="6.0">
+              <servlet><servlet-name>default</servlet-name><servlet-class>org.apache.catalina.servlets.DefaultServlet</servlet-class></servlet>
+              <servlet-mapping><servlet-name>default</servlet-name><url-pattern>/</url-pattern></servlet-mapping>
+              <welcome-file-list><welcome-file>index.html</welcome-file></welcome-file-list>
+            </web-app>
+            """);
+        File.WriteAllText(Path.Combine(home, "conf", "logging.properties"), "handlers = java.util.logging.ConsoleHandler\n.level = INFO\n");
+        return home;
+    }
+
+    [Fact]
+    public async Task AWebAppIsBuiltDeployedToTomcatAndServesItsPages()
+    {
+        NeedsMaven();
+        Assert.SkipUnless(File.Exists("/usr/share/tomcat10/lib/catalina.jar") && Directory.Exists(DebianMavenRepository + "/org/apache/tomcat/tomcat-servlet-api/10.1.60")
+            && Directory.Exists(DebianMavenRepository + "/org/apache/maven/plugins/maven-war-plugin/3.3.2"), "needs tomcat10-common, libtomcat10-java and libmaven-war-plugin-java");
+        _context.Recording.Values["tomcatHome"] = TomcatHome();
+        Write(".mvn/maven.config", "-o -Dmaven.repo.local=" + DebianMavenRepository);
+        Write("pom.xml", """
+            <project xmlns="http://maven.apache.org/POM/4.0.0">
+              <modelVersion>4.0.0</modelVersion>
+              <groupId>demo</groupId>
+              <artifactId>shop</artifactId>
+              <version>1.0</version>
+              <packaging>war</packaging>
+              <properties>
+                <maven.compiler.source>17</maven.compiler.source>
+                <maven.compiler.target>17</maven.compiler.target>
+              </properties>
+              <dependencies>
+                <dependency><groupId>org.apache.tomcat</groupId><artifactId>tomcat-servlet-api</artifactId><version>10.1.60</version><scope>provided</scope></dependency>
+              </dependencies>
+              <build>
+                <plugins>
+                  <plugin>
+                    <artifactId>maven-clean-plugin</artifactId><version>3.2.0</version>
+                    <dependencies><dependency><groupId>org.codehaus.plexus</groupId><artifactId>plexus-utils</artifactId><version>3.4.2</version></dependency></dependencies>
+                  </plugin>
+                  <plugin><artifactId>maven-war-plugin</artifactId><version>3.3.2</version></plugin>
+                </plugins>
+              </build>
+            </project>
+            """);
+        Write("src/main/webapp/index.html", "<html><body>The shop's front page</body></html>");
+        var servlet = Write("src/main/java/demo/Hello.java", """
+            package demo;
+
+            import java.io.IOException;
+            import jakarta.servlet.annotation.WebServlet;
+            import jakarta.servlet.http.*;
+
+            @WebServlet("/hello")
+            public class Hello extends HttpServlet {
+                @Override
+                protected void doGet(HttpServletRequest request, HttpServletResponse response) throws IOException {
+                    response.getWriter().print("Hello from " + request.getContextPath());
+                }
+            }
+            """);
+
+        var web = _context.Get<IBuildProvider>("java-web");
+        var build = new BuildContext(_context.Work, servlet);
+        Assert.Equal(130, web.GetAffinity(build));
+        var pane = new RecordingPane();
+        Assert.Equal(0, await web.RunAsync(build, pane, default));
+        var url = System.Text.RegularExpressions.Regex.Match(pane.Text, @"is running at (http://localhost:\d+/shop/)").Groups[1].Value;
+        using var http = new HttpClient();
+        Assert.Equal("Hello from /shop", await http.GetStringAsync(url + "hello"));
+        Assert.Contains("The shop's front page", await http.GetStringAsync(url));
+    }
 }
