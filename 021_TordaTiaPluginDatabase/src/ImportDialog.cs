@@ -12,7 +12,6 @@ internal sealed record ImportRequest(DeploymentTarget Source, FolderStructure St
 /// structure the scripts are written in.</summary>
 internal sealed class ImportDialog : Window
 {
-    private readonly SqlProject _project;
     private readonly TargetSelector _source;
     private readonly ComboBox _structure = new()
     {
@@ -29,7 +28,6 @@ internal sealed class ImportDialog : Window
 
     private ImportDialog(SqlProject project, ConnectionStore store, Func<ConnectResult, Task> connected)
     {
-        _project = project;
         _source = new TargetSelector(this, store, connected);
         Title = $"Import Database into {project.Name}";
         SizeToContent = SizeToContent.WidthAndHeight;
