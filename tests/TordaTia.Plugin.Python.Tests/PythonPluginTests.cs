@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using TordaTia.Plugin.Python;
@@ -142,7 +140,7 @@ public sealed class PythonPluginTests : IDisposable
 
         using var adapter = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(launch.Adapter.FileName!, launch.Adapter.Arguments)
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false })!;
-        var dap = new Dap(adapter.StandardInput.BaseStream, adapter.StandardOutput.BaseStream);
+        var dap = MessagePeer.Start(adapter);
         try
         {
             await dap.RequestAsync("initialize", new JsonObject { ["adapterID"] = launch.AdapterId, ["linesStartAt1"] = true });
@@ -234,62 +232,5 @@ public sealed class PythonPluginTests : IDisposable
         public Dictionary<string, TestResult> Finished { get; } = [];
         void ITestRunSink.Started(string id) => Started.Add(id);
         void ITestRunSink.Finished(TestResult result) => Finished[result.Id] = result;
-    }
-
-    /// <summary>Just enough of the Debug Adapter Protocol's framing to drive an adapter in a test.</summary>
-    sealed class Dap(Stream input, Stream output)
-    {
-        int _seq;
-        readonly List<JsonNode> _unread = [];
-
-        public async Task<JsonNode> RequestAsync(string command, JsonObject arguments)
-        {
-            var seq = Interlocked.Increment(ref _seq);
-            var body = Encoding.UTF8.GetBytes(new JsonObject { ["seq"] = seq, ["type"] = "request", ["command"] = command, ["arguments"] = arguments.DeepClone() }.ToJsonString());
-            lock (input)
-            {
-                input.Write(Encoding.ASCII.GetBytes($"Content-Length: {body.Length}\r\n\r\n"));
-                input.Write(body);
-                input.Flush();
-            }
-            var response = await NextAsync(m => (string?)m["type"] == "response" && (int?)m["request_seq"] == seq);
-            Assert.True((bool?)response["success"], response.ToJsonString());
-            return response;
-        }
-
-        public Task<JsonNode> EventAsync(string name) => NextAsync(m => (string?)m["type"] == "event" && (string?)m["event"] == name);
-
-        readonly SemaphoreSlim _reading = new(1);
-
-        async Task<JsonNode> NextAsync(Func<JsonNode, bool> wanted)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            while (true)
-            {
-                await _reading.WaitAsync(timeout.Token);
-                try
-                {
-                    var found = _unread.FirstOrDefault(wanted);
-                    if (found is not null) { _unread.Remove(found); return found; }
-                    _unread.Add(await ReadAsync(timeout.Token));
-                }
-                finally { _reading.Release(); }
-            }
-        }
-
-        async Task<JsonNode> ReadAsync(CancellationToken cancellationToken)
-        {
-            var header = new StringBuilder();
-            var one = new byte[1];
-            while (!header.ToString().EndsWith("\r\n\r\n"))
-            {
-                if (await output.ReadAsync(one, cancellationToken) == 0) throw new EndOfStreamException();
-                header.Append((char)one[0]);
-            }
-            var length = int.Parse(header.ToString().Split(':')[1].Trim());
-            var body = new byte[length];
-            await output.ReadExactlyAsync(body, cancellationToken);
-            return JsonNode.Parse(body)!;
-        }
     }
 }
