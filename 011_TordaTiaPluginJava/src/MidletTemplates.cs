@@ -68,7 +68,7 @@ internal static class MidletTemplates
         {
             // The generated split counts separators plus one, so "a,,b" gives ["a", "", "b"] and
             // "" gives [""].
-            file = Write(directory, "src/" + package + "/Text.java",
+            file = Write(directory, "src/" + package.Replace('.', '/') + "/Text.java",
                 $"package {package};\r\n\r\n"
                 + "/**\r\n * Text helpers for MIDlets. CLDC's String has no split, so here is one.\r\n */\r\n"
                 + "public final class Text {\r\n"
@@ -97,7 +97,7 @@ internal static class MidletTemplates
         }
         else
         {
-            file = Write(directory, "src/" + package + "/HelloMIDlet.java",
+            file = Write(directory, "src/" + package.Replace('.', '/') + "/HelloMIDlet.java",
                 $"package {package};\r\n\r\n"
                 + "import javax.microedition.lcdui.Display;\r\n"
                 + "import javax.microedition.midlet.MIDlet;\r\n\r\n"
