@@ -6,7 +6,7 @@ namespace TordaTia.Plugin.Database.Tests;
 
 /// <summary>A host service that answers every call with nothing: null, zero, a finished task; an interface-typed
 /// property with another such service. <see cref="Answers"/> overrides a member by name.</summary>
-public class Host : DispatchProxy
+public partial class Host : DispatchProxy
 {
     public Dictionary<string, Func<object?[]?, object?>> Answers { get; } = [];
 
@@ -38,15 +38,27 @@ public class Host : DispatchProxy
     }
 
     /// <summary>A plug-in context whose data folder is <paramref name="directory"/> and whose new documents are
-    /// <see cref="Document"/>s holding the text they were opened with.</summary>
-    public static IPluginContext Context(string directory) => Create<IPluginContext>(new()
+    /// <see cref="Document"/>s holding the text they were opened with;
+    /// its registries keep what they are given in <paramref name="registered"/>.</summary>
+    public static IPluginContext Context(string directory, List<object>? registered = null) => Create<IPluginContext>(new()
     {
         ["DataDirectory"] = _ => directory,
+        ["ProjectSystems"] = _ => Registry<IProjectSystemRegistry>(registered),
+        ["ProjectTemplates"] = _ => Registry<IProjectTemplateRegistry>(registered),
+        ["ToolWindows"] = _ => Registry<IToolWindowRegistry>(registered),
+        ["Commands"] = _ => Registry<ICommandRegistry>(registered),
         ["Documents"] = _ => Create<IDocumentService>(new()
         {
             ["NewAsync"] = args => Task.FromResult<IDocument?>(new Document((string)args![0]!, (string)args[1]!)),
         }),
     });
+}
+
+public partial class Host
+{
+    /// <summary>A registry that keeps what it is given in <paramref name="registered"/>.</summary>
+    private static T Registry<T>(List<object>? registered) where T : class =>
+        Create<T>(new() { ["Register"] = args => { registered?.Add(args![0]!); return null; } });
 }
 
 /// <summary>An editor document: its text, and nothing selected.</summary>
