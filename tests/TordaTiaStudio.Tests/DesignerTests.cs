@@ -1,0 +1,90 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using TordaTia.Core;
+using TordaTia.Sdk;
+using TordaTia.Studio.Services;
+using TordaTia.Studio.Views.Designer;
+using Xunit;
+
+namespace TordaTia.Studio.Tests;
+
+public sealed class DesignerTests
+{
+    /// <summary>
+    /// A design language of one line per button, "id=Caption", on a 300×200 form; handlers are lines
+    /// "id.Click=Method" in the code file.
+    /// </summary>
+    private sealed class Buttons : IUiFramework
+    {
+        public string Id => "buttons";
+        public string DisplayName => "Buttons";
+        public bool CanEdit => true;
+        public string? FindDesignFile(string path) => path.EndsWith(".buttons", StringComparison.Ordinal) ? path : null;
+
+        public DesignDocument Parse(string designFile, string text)
+        {
+            var buttons = text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select((line, i) =>
+            {
+                var (id, caption) = (line.Split('=')[0], line.Split('=')[1]);
+                return new DesignElement(id, "Button", DesignControlKind.Button, new DesignRect(10, 10 + i * 30, 80, 24),
+                    new Dictionary<string, DesignValue> { ["Text"] = new DesignText(caption) });
+            }).ToList();
+            return new DesignDocument(new DesignElement("form", "Form", DesignControlKind.Form, new DesignRect(0, 0, 300, 200),
+                new Dictionary<string, DesignValue>(), buttons));
+        }
+
+        public string Apply(string designFile, string text, IReadOnlyList<DesignEdit> edits)
+        {
+            foreach (var edit in edits)
+            {
+                if (edit is not SetPropertyEdit { Property: "Text", Value: DesignText caption } set)
+                    throw new DesignEditException("Only captions change here.");
+                text = string.Join('\n', text.Split('\n').Select(l => l.StartsWith(set.ElementId + "=", StringComparison.Ordinal) ? set.ElementId + "=" + caption.Value : l));
+            }
+            return text;
+        }
+
+        public IReadOnlyList<DesignEventInfo> Events(DesignElement element) => [new("Click", IsDefault: true)];
+
+        public IReadOnlyList<DesignHandler> Handlers(string designFile, string designText, string codeText) =>
+            [.. codeText.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('=')).Select(p => new DesignHandler(p[0].Split('.')[0], p[0].Split('.')[1], p[1]))];
+
+        public DesignHandlerChange SetHandler(string designFile, string designText, string codeText, string elementId, string eventName, string method)
+        {
+            var code = codeText + elementId + "." + eventName + "=" + method + "\n";
+            return new DesignHandlerChange(designText, code, code.Length - method.Length - 1);
+        }
+    }
+
+    private static EditorDocument Document(string name, string text) =>
+        new(Path.Combine(Path.GetTempPath(), name), "", text, new UTF8Encoding(false), new EditorSettings(), new SyntaxHighlighting());
+
+    [AvaloniaFact]
+    public void DesignIsShownAndEditsGoBackToItsText()
+    {
+        var design = Document("main.buttons", "ok=OK\ncancel=Cancel");
+        var code = Document("main.code", "");
+        var view = new DesignerView(new Buttons(), design, code);
+        Assert.True(view.Surface.IsEditable);
+        Assert.Equal(["ok", "cancel"], view.Surface.Document!.Root.Children.Select(c => c.Id));
+
+        view.ApplyEdits([new SetPropertyEdit("ok", "Text", new DesignText("Go"))]);
+        Assert.Equal("ok=Go\ncancel=Cancel", design.Editor.Text);
+        // The text changed, so the surface shows the design parsed again.
+        Assert.Equal("Go", ((DesignText)view.Surface.Document!.Root.Children[0]["Text"]!).Value);
+        design.Editor.Undo();
+        Assert.Equal("OK", ((DesignText)view.Surface.Document!.Root.Children[0]["Text"]!).Value);
+
+        // An edit the framework refuses leaves the text alone.
+        view.ApplyEdits([new SetBoundsEdit("ok", new DesignRect(0, 0, 1, 1))]);
+        Assert.Equal("ok=OK\ncancel=Cancel", design.Editor.Text);
+
+        // A handler is written into the code, and the code is shown at it.
+        int? shownAt = null;
+        view.HandlerRequested += (_, offset) => shownAt = offset;
+        view.SetHandler("cancel", "Click", view.HandlerName(view.Surface.Document!.Root.Children[1], "Click"));
+        Assert.Equal("cancel.Click=cancel_Click\n", code.Editor.Text);
+        Assert.Equal("cancel_Click", view.HandlerOf("cancel", "Click"));
+        Assert.Equal(code.Editor.Text.IndexOf("cancel_Click", StringComparison.Ordinal), shownAt);
+    }
+}
