@@ -1,10 +1,12 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 
 namespace TordaTia.Plugin.Database.Tests;
 
 /// <summary>Connecting from Db Explorer and walking its tree: server › Databases › database › Tables › table ›
-/// Columns, through the view the plug-in registers.</summary>
+/// Columns, and a table scripted from its menu, through the view the plug-in registers.</summary>
 public sealed class ExplorerTests
 {
     private static async Task<ExplorerNode> ExpandAsync(ExplorerNode node, string child)
@@ -15,12 +17,15 @@ public sealed class ExplorerTests
         return found;
     }
 
-    private static async Task<ExplorerNode> ExploreAsync(DatabaseConnection connection, string? password, string database, string table)
+    /// <summary>Walks to <paramref name="table"/>'s columns, then scripts the table's CREATE into a new query window
+    /// from its menu; the script is the last document's text.</summary>
+    private static async Task<(ExplorerNode Columns, string Script)> ExploreAsync(DatabaseConnection connection, string? password, string database, string table)
     {
         var directory = Servers.TempDirectory();
         var store = new ConnectionStore(directory);
         store.Put(connection with { RememberPassword = false });
-        var context = Host.Context(directory);
+        var documents = new List<Document>();
+        var context = Host.Context(directory, documents: documents);
         var view = new DbExplorerView(context, store, new QueryWindows(context));
         // A password the explorer already holds is tried before anything is asked.
         var server = view.Servers.Single();
@@ -35,15 +40,26 @@ public sealed class ExplorerTests
         if (tables.Children.FirstOrDefault(c => c.Icon == "schema") is { } schema)
             tables = schema;
         var node = await ExpandAsync(tables, table);
-        return await ExpandAsync(node, "Columns");
+        var columns = await ExpandAsync(node, "Columns");
+
+        var script = view.Menu(node).OfType<MenuItem>().Single(m => ((string)m.Header!).StartsWith("_Script Table"));
+        var create = ((MenuItem)script.Items[0]!).Items.OfType<MenuItem>().First();
+        create.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        for (var i = 0; i < 300 && documents.Count == 0; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        return (columns, Assert.Single(documents).Text);
     }
 
     [AvaloniaFact]
     public async Task SqliteFileIsConnectedAndExplored()
     {
         var file = await Servers.SqliteFileAsync("CREATE TABLE items (id INTEGER PRIMARY KEY, name TEXT NOT NULL)");
-        var columns = await ExploreAsync(Servers.Sqlite(file), "", "main", "items");
+        var (columns, script) = await ExploreAsync(Servers.Sqlite(file), "", "main", "items");
         Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
+        Assert.Contains("CREATE TABLE items (id INTEGER PRIMARY KEY, name TEXT NOT NULL);", script);
         Assert.Equal("(PK, INTEGER, null)", columns.Children[0].Detail);
         Assert.Equal("(TEXT, not null)", columns.Children[1].Detail);
     }
@@ -60,9 +76,10 @@ public sealed class ExplorerTests
         {
             await using (var db = await driver.OpenAsync(connection, password, name, CancellationToken.None))
                 await Execute(db, "CREATE TABLE items (id int PRIMARY KEY, name text NOT NULL)");
-            var columns = await ExploreAsync(connection, password, name, "items");
+            var (columns, script) = await ExploreAsync(connection, password, name, "items");
             Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
             Assert.Equal("(PK, integer, not null)", columns.Children[0].Detail);
+            Assert.Contains("CREATE TABLE public.items (\n    id integer NOT NULL,", script);
         }
         finally
         {
@@ -84,9 +101,10 @@ public sealed class ExplorerTests
         {
             await using (var db = await driver.OpenAsync(connection, password, name, CancellationToken.None))
                 await Execute(db, "CREATE TABLE items (id int PRIMARY KEY, name varchar(20) NOT NULL)");
-            var columns = await ExploreAsync(connection, password, name, "items");
+            var (columns, script) = await ExploreAsync(connection, password, name, "items");
             Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
             Assert.Equal("(PK, int(11), not null)", columns.Children[0].Detail);
+            Assert.Contains("CREATE TABLE `items` (\n  `id` int(11) NOT NULL,", script);
         }
         finally
         {

@@ -39,8 +39,9 @@ public partial class Host : DispatchProxy
 
     /// <summary>A plug-in context whose data folder is <paramref name="directory"/> and whose new documents are
     /// <see cref="Document"/>s holding the text they were opened with;
-    /// its registries keep what they are given in <paramref name="registered"/>.</summary>
-    public static IPluginContext Context(string directory, List<object>? registered = null) => Create<IPluginContext>(new()
+    /// its registries keep what they are given in <paramref name="registered"/>, and the documents it
+    /// opens go into <paramref name="documents"/>.</summary>
+    public static IPluginContext Context(string directory, List<object>? registered = null, List<Document>? documents = null) => Create<IPluginContext>(new()
     {
         ["DataDirectory"] = _ => directory,
         ["ProjectSystems"] = _ => Registry<IProjectSystemRegistry>(registered),
@@ -49,7 +50,12 @@ public partial class Host : DispatchProxy
         ["Commands"] = _ => Registry<ICommandRegistry>(registered),
         ["Documents"] = _ => Create<IDocumentService>(new()
         {
-            ["NewAsync"] = args => Task.FromResult<IDocument?>(new Document((string)args![0]!, (string)args[1]!)),
+            ["NewAsync"] = args =>
+            {
+                var document = new Document((string)args![0]!, (string)args[1]!);
+                documents?.Add(document);
+                return Task.FromResult<IDocument?>(document);
+            },
         }),
     });
 }
