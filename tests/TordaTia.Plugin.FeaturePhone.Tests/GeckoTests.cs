@@ -117,4 +117,66 @@ public sealed class GeckoTests
         await Assert.ThrowsAnyAsync<IOException>(() => waiting);
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
+
+    /// <summary>A DAP client: requests in, and every message out kept until asked for.</summary>
+    sealed class Dap(Stream stream)
+    {
+        int _seq;
+
+        public async Task SendAsync(string command, JsonObject? arguments = null)
+        {
+            var json = Encoding.UTF8.GetBytes(new JsonObject { ["seq"] = ++_seq, ["type"] = "request", ["command"] = command, ["arguments"] = arguments ?? [] }.ToJsonString());
+            await stream.WriteAsync(Encoding.ASCII.GetBytes($"Content-Length: {json.Length}\r\n\r\n"));
+            await stream.WriteAsync(json);
+        }
+
+        /// <summary>The next message that's the response to <paramref name="command"/> or the event named so.</summary>
+        public async Task<JsonObject> NextAsync(string name)
+        {
+            while (true)
+            {
+                var header = new StringBuilder();
+                while (!header.ToString().EndsWith("\r\n\r\n"))
+                    header.Append((char)stream.ReadByte());
+                var body = new byte[int.Parse(header.ToString().Split(':')[1])];
+                await stream.ReadExactlyAsync(body);
+                var message = (JsonObject)JsonNode.Parse(body)!;
+                if ((message["command"] ?? message["event"])!.GetValue<string>() == name)
+                    return message;
+            }
+        }
+    }
+
+    [Fact]
+    public async Task The_debug_adapter_speaks_DAP_in_front_of_the_Gecko_debugger()
+    {
+        await using var gecko = new FakeGecko(KaiOs3);
+        using var folder = new TempFolder();
+        var script = folder.Write("app.js", "var count = 42;\n");
+        await using var adapter = new KaiOsDebugAdapter(token => GeckoDebuggee.AttachAsync("127.0.0.1", gecko.Port, false, "http://myapp.localhost/manifest.webmanifest", token),
+            folder.Path, "My App");
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, adapter.Port);
+        var dap = new Dap(client.GetStream());
+
+        await dap.SendAsync("initialize", new JsonObject { ["adapterID"] = KaiOsDebugAdapter.AdapterId });
+        await dap.SendAsync("attach");
+        await dap.NextAsync("initialized");
+        await dap.SendAsync("setBreakpoints", new JsonObject { ["source"] = new JsonObject { ["path"] = script }, ["breakpoints"] = new JsonArray(new JsonObject { ["line"] = 3 }) });
+        var set = (await dap.NextAsync("setBreakpoints"))["body"]!["breakpoints"]![0]!;
+        Assert.True(set["verified"]!.GetValue<bool>());
+        Assert.Equal(4, set["line"]!.GetValue<int>());
+        await dap.SendAsync("configurationDone");
+        await dap.NextAsync("configurationDone");
+
+        await gecko.SendAsync(P("""{"from":"thread1","type":"paused","why":{"type":"breakpoint"},"frame":{"actor":"frame1"}}"""));
+        Assert.Equal("breakpoint", (await dap.NextAsync("stopped"))["body"]!["reason"]!.GetValue<string>());
+        await dap.SendAsync("stackTrace", new JsonObject { ["threadId"] = 1 });
+        var frame = (await dap.NextAsync("stackTrace"))["body"]!["stackFrames"]![0]!;
+        Assert.Equal("tick", frame["name"]!.GetValue<string>());
+        Assert.Equal(script, frame["source"]!["path"]!.GetValue<string>());
+        Assert.Equal((4, 3), (frame["line"]!.GetValue<int>(), frame["column"]!.GetValue<int>()));
+        await dap.SendAsync("evaluate", new JsonObject { ["expression"] = "count", ["frameId"] = frame["id"]!.DeepClone() });
+        Assert.Equal("42", (await dap.NextAsync("evaluate"))["body"]!["result"]!.GetValue<string>());
+    }
 }
