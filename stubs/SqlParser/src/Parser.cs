@@ -135,13 +135,14 @@ public sealed class Parser
         return null;
     }
 
-    private Statement ParseCreateTable()
+    private Statement? ParseCreateTable()
     {
         bool ifNotExists = AcceptIfNotExists();
         ObjectName name = ParseObjectName();
-        // CREATE TABLE … AS SELECT and CREATE TABLE … LIKE name say nothing of their columns here.
+        // CREATE TABLE … AS SELECT, … LIKE name, … OF type and … PARTITION OF say nothing of their columns here,
+        // so they give no statement rather than a table without columns.
         if (Peek.Is("AS") || Peek.Is("LIKE") || Peek.Is("OF") || Peek.Is("PARTITION"))
-            return new Statement.CreateTable(new Ast.CreateTable(name, [], null, ifNotExists) { });
+            return null;
         ExpectSymbol("(");
         var columns = new List<ColumnDef>();
         var constraints = new List<TableConstraint>();
