@@ -287,4 +287,41 @@ public sealed class DebugTests
         await debug.StartAsync("prog", (pane, cancellationToken) => Task.FromResult<DebugLaunch?>(null));
         Assert.False(debug.IsActive);
     }
+
+    private static string? OnPath(string name) => (Environment.GetEnvironmentVariable("PATH") ?? "")
+        .Split(Path.PathSeparator).Select(d => Path.Combine(d, name)).FirstOrDefault(File.Exists);
+
+    [AvaloniaFact]
+    public async Task SessionWithLldb()
+    {
+        // Debian's lldb-14 ships the adapter under its old name.
+        var lldb = OnPath("lldb-vscode-14") ?? OnPath("lldb-dap");
+        var gcc = OnPath("gcc");
+        Assert.SkipWhen(lldb is null || gcc is null, "lldb-vscode-14 (Debian lldb-14) and gcc are needed");
+        var folder = Path.GetFullPath(Directory.CreateTempSubdirectory("studio-lldb").FullName);
+        var source = Path.Combine(folder, "prog.c");
+        File.WriteAllText(source, "int main(void) {\n    int count = 41;\n    count++;\n    return count - 42;\n}\n");
+        var program = Path.Combine(folder, "prog");
+        using (var compile = System.Diagnostics.Process.Start(gcc!, ["-g", "-O0", "-o", program, source]))
+            await compile.WaitForExitAsync();
+
+        var shell = new Shell();
+        var (debug, breakpoints) = Create(shell);
+        breakpoints.SetRoot(folder);
+        breakpoints.Toggle(source, 4);
+        var paused = 0;
+        debug.Paused += () => paused++;
+        var start = debug.StartAsync("prog", (pane, cancellationToken) => Task.FromResult<DebugLaunch?>(
+            new DebugLaunch(DebugAdapter.Process(lldb!, []), "lldb", new JsonObject { ["program"] = program, ["cwd"] = folder })));
+        await Until(() => start.IsCompleted && paused == 1);
+
+        var frame = debug.Frames[debug.SelectedFrame];
+        Assert.Equal(("main", source, 4), (frame.Name, frame.Path, frame.Line));
+        var locals = await debug.GetVariablesAsync((await debug.GetScopesAsync())[0].Reference);
+        Assert.Equal("42", locals.Single(v => v.Name == "count").Value);
+        Assert.Equal("84", (await debug.EvaluateAsync("count * 2", "watch")).Value);
+
+        await debug.ContinueAsync();
+        await Until(() => !debug.IsActive);
+    }
 }
