@@ -515,7 +515,7 @@ internal sealed class GitChangesView : DockPanel
 	/// Runs one Git operation at a time, showing its error when it fails.
 	/// </summary>
 	/// <returns>Whether it ran and succeeded.</returns>
-	private async Task<bool> RunAsync(string title, Func<Task<GitResult>> operation)
+	private async Task<bool> RunAsync(string title, Func<Task<GitResult?>> operation)
 	{
 		// A second operation while one runs is refused with no message and counts as not
 		// succeeded.
