@@ -83,15 +83,19 @@ public class TerminalControl : TemplatedControl
         var connection = Task.Run(() => PtyProvider.SpawnAsync(options, CancellationToken.None)).GetAwaiter().GetResult();
         _connection = connection;
         IsLive = true;
-        connection.ProcessExited += (_, e) =>
+        connection.ProcessExited += (_, e) => Exited(e.ExitCode);
+        _ = Task.Run(() => ReadAsync(connection));
+    }
+
+    /// <summary>Reported once, whichever of the exit event and the end of the output comes first.</summary>
+    private void Exited(int exitCode)
+    {
+        lock (_gate)
         {
             if (!IsLive) return;
             IsLive = false;
-            ProcessExited?.Invoke(this, new ProcessExitedEventArgs(e.ExitCode));
-        };
-        _ = Task.Run(() => ReadAsync(connection));
-        // The pseudo-terminal reports the exit from a wait for it.
-        _ = Task.Run(() => connection.WaitForExit(int.MaxValue));
+        }
+        ProcessExited?.Invoke(this, new ProcessExitedEventArgs(exitCode));
     }
 
     /// <summary>Ends the process.</summary>
@@ -113,6 +117,10 @@ public class TerminalControl : TemplatedControl
         {
             // The pseudo-terminal closes with the process.
         }
+
+        // The output ends when the process has gone; the wait collects its exit code.
+        connection.WaitForExit(2000);
+        Exited(connection.ExitCode);
     }
 
     private void Send(string text)
