@@ -29,7 +29,7 @@ internal sealed class DesignHost
 
     public DesignHost(string pluginDirectory) => _pluginDirectory = pluginDirectory;
 
-    private string Helper => Path.Combine(_pluginDirectory, "design-host", "TordaTia.DesignHost.dll");
+    private string Helper => Path.Combine(_pluginDirectory, "design-host", "TordaTia.DesignHost.exe");
 
     public bool Available => OperatingSystem.IsWindows() && File.Exists(Helper);
 
@@ -84,9 +84,8 @@ internal sealed class DesignHost
         // A running helper is reused across drawings; one that has exited is replaced on the next
         // call.
         if (_process is { HasExited: false }) return _process;
-        // The argument list form passes the path as one argument, so spaces in the plug-in
-        // directory need no quoting.
-        var info = new ProcessStartInfo("dotnet", new[] { Helper })
+        // The helper is a .NET Framework program, which Windows runs as it is.
+        var info = new ProcessStartInfo(Helper)
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
