@@ -36,8 +36,13 @@ internal static class RedisCommands
                 return ["(integer) " + ((long)result).ToString(CultureInfo.InvariantCulture)];
             case ResultType.SimpleString:
                 return [result.ToString()];
-            case ResultType.Error:
+            case ResultType.Error or ResultType.BlobError:
                 return ["(error) " + result.ToString()];
+            case ResultType.BigInteger:
+                return ["(big number) " + result.ToString()];
+            case ResultType.VerbatimString:
+                // Text meant to be read as it is (INFO, CLIENT LIST), shown without quotes.
+                return [.. result.ToString()!.ReplaceLineEndings("\n").TrimEnd('\n').Split('\n')];
             case ResultType.Double:
                 return ["(double) " + ((double)result).ToString("R", CultureInfo.InvariantCulture)];
             case ResultType.Boolean:

@@ -119,13 +119,15 @@ public sealed class ExplorerTests
         ((Document)window!.Document).Text = $"SET {key} \"a b\"\n# a comment\nGET {key}\nHGETALL {key}:none";
         await window.RunAsync();
         var watcher = await new CacheCommandWindows(context).OpenAsync(readOnly, Servers.Database);
-        ((Document)watcher!.Document).Text = $"GET {key}\nDEL {key}";
+        ((Document)watcher!.Document).Text = $"GET {key}\nDEL {key}\nINFO server";
         await watcher.RunAsync();
 
         Assert.Equal($"> SET {key} \"a b\"\nOK\n\n> GET {key}\n\"a b\"\n\n> HGETALL {key}:none\n(empty hash)\n\n",
             string.Join("", window.Output.Split('\n').Select(l => l.Contains("> ") ? l[l.IndexOf("> ")..] : l).Select(l => l + "\n"))[..^1]);
         Assert.Contains("\"a b\"", watcher.Output);
         Assert.Contains($"(refused) DEL changes data", watcher.Output);
+        // INFO's text is shown as it reads, not as a quoted string.
+        Assert.Contains("\nredis_version:", watcher.Output);
         Assert.Equal("string", (await session.ReadAsync(Servers.Database, key, 10)).Type);
     }
 }
