@@ -258,4 +258,38 @@ public sealed class JavaPluginTests : IDisposable
         Assert.Equal("Hello from /shop", await http.GetStringAsync(url + "hello"));
         Assert.Contains("The shop's front page", await http.GetStringAsync(url));
     }
+
+    [Fact]
+    public async Task AGradleBuildOpensFromItsFilesThenAsGradleConfiguresIt()
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows(), "the Gradle stand-in is a shell script");
+        Write("settings.gradle.kts", "rootProject.name = \"store\"\ninclude(\":app\")\n");
+        Write("app/build.gradle.kts", "plugins {\n    application\n}\n");
+        // The build's wrapper, a stand-in for Gradle: it answers the model query with a project the
+        // build's scripts add (":generated"), which the files alone don't show.
+        var wrapper = Write("gradlew", $$"""
+            #!/bin/sh
+            for argument in "$@"; do
+              case "$argument" in -PtordaTiaModel=*) model="${argument#-PtordaTiaModel=}" ;; esac
+            done
+            cat > "$model" <<'JSON'
+            {"name": "store", "projects": [
+              {"path": ":", "directory": "{{_context.Work}}", "buildFile": "{{_context.Work}}/settings.gradle.kts", "dependencies": [], "application": false},
+              {"path": ":app", "directory": "{{_context.Work}}/app", "buildFile": "{{_context.Work}}/app/build.gradle.kts", "dependencies": [], "application": true},
+              {"path": ":generated", "directory": "{{_context.Work}}/generated", "buildFile": null, "dependencies": [], "application": false}]}
+            JSON
+            """);
+        File.SetUnixFileMode(wrapper, File.GetUnixFileMode(wrapper) | UnixFileMode.UserExecute);
+
+        var gradle = _context.Get<IProjectSystem>("gradle");
+        var changed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gradle.TreeChanged += folder => changed.TrySetResult(folder);
+        static IEnumerable<string> Names(ProjectNode node) => node.Children.SelectMany(Names).Prepend(node.Name);
+
+        var fromFiles = await gradle.LoadAsync(_context.Work, default);
+        Assert.Contains("app", Names(fromFiles));
+        Assert.DoesNotContain("generated", Names(fromFiles));
+        Assert.Equal(_context.Work, await changed.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains("generated", Names(await gradle.LoadAsync(_context.Work, default)));
+    }
 }
