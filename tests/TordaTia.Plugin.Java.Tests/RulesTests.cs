@@ -1,5 +1,6 @@
 using System.Text;
 using TordaTia.Sdk;
+using TestResult = TordaTia.Sdk.TestResult;
 
 namespace TordaTia.Plugin.Java.Tests;
 
@@ -206,5 +207,55 @@ public sealed class RulesTests : IDisposable
         Write("jdk-8/bin/" + (OperatingSystem.IsWindows() ? "java.exe" : "java"), "");
         var found = JavaRuntimes.Find(detect: false, [Path.Combine(_root, "jdk-8"), jdk, jdk, Path.Combine(_root, "none")]);
         Assert.Equal(["JavaSE-1.8", "JavaSE-17"], found.Where(r => r.Path.StartsWith(_root, StringComparison.Ordinal)).Select(r => r.Name));
+    }
+
+    sealed class Sink : ITestRunSink
+    {
+        public List<string> Events { get; } = [];
+        public void Started(string id) => Events.Add("started " + id);
+        public void Finished(TestResult result) => Events.Add($"{result.Outcome} {result.Id} {result.Line}");
+    }
+
+    [Fact]
+    public void TestSourcesGradleEventsAndServerLinesAreReadAsTheRunsNeedThem()
+    {
+        var tests = JUnitProvider.ParseTestClass(
+            "package shop;\n\nclass CartTest {\n    @Test\n    void adds() { }\n    void helper() { }\n    @ParameterizedTest @ValueSource(ints = 1)\n    void counts(int n) { }\n}\n",
+            "/p/src/test/java/shop/CartTest.java", "shop");
+        Assert.Equal([("shop.CartTest#adds", 5), ("shop.CartTest#counts", 8)], tests.Select(t => (t.Id, t.Line)));
+
+        // Gradle's events: a parameterized test's runs merge into one result, failed if any failed.
+        var sink = new Sink();
+        Write("src/test/java/shop/CartTest.java", "");
+        var events = new JUnitProvider.GradleEvents(sink, _root);
+        foreach (var line in new[]
+        {
+            """{"event": "started", "className": "shop.CartTest", "name": "counts(int)[1]"}""",
+            """{"event": "finished", "className": "shop.CartTest", "name": "counts(int)[1]", "outcome": "SUCCESS"}""",
+            """{"event": "started", "className": "shop.CartTest", "name": "counts(int)[2]"}""",
+            """{"event": "finished", "className": "shop.CartTest", "name": "counts(int)[2]", "outcome": "FAILURE", "stackTrace": "java.lang.AssertionError\n\tat shop.CartTest.counts(CartTest.java:8)"}""",
+            "not json",
+            """{"event": "finished", "className": "shop.CartTest", "name": "adds()", "outcome": "SKIPPED"}""",
+        })
+            events.Read(line);
+        events.Complete();
+        Assert.Equal(["started shop.CartTest#counts", "Failed shop.CartTest#counts 8", "Skipped shop.CartTest#adds 0"], sink.Events);
+
+        Assert.Equal("http://localhost:8081/api/", SpringBootProvider.StartedUrl("o.s.b.w.e.tomcat.TomcatWebServer : Tomcat started on port 8081 (http) with context path '/api/'"));
+        Assert.Equal("http://localhost:8080/", SpringBootProvider.StartedUrl("Netty started on port(s): 8080 (http)"));
+        Assert.Null(SpringBootProvider.StartedUrl("Tomcat initialized with port 8080 (http)"));
+
+        var server = TomcatInstance.ServerXml("""
+            <Server port="8005" shutdown="SHUTDOWN">
+              <Service name="Catalina">
+                <Connector port="8080" protocol="HTTP/1.1"/>
+                <Connector port="8009" protocol="AJP/1.3"/>
+                <Engine name="Catalina" defaultHost="localhost"/>
+              </Service>
+            </Server>
+            """, new TomcatPorts(9090, 9005, 9000));
+        Assert.Contains("port=\"9005\"", server);
+        Assert.Contains("port=\"9090\"", server);
+        Assert.DoesNotContain("AJP", server);
     }
 }
