@@ -18,6 +18,12 @@ internal sealed class DesignerView : DockPanel
     private readonly EditorDocument _design;
     private readonly TextBlock _problems = new() { Margin = new Thickness(8, 4), TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Firebrick, IsVisible = false };
     private int _version;
+    /// <summary>
+    /// Where a live view is laid out before it's drawn: in the window's tree, so it takes the app's styles and
+    /// templates like any control, yet unseen.
+    /// </summary>
+    private readonly Canvas _liveHost = new() { Opacity = 0, Height = 0, ClipToBounds = true, IsHitTestVisible = false };
+    private readonly TaskCompletionSource _attached = new();
 
     public DesignerView(IUiFramework framework, EditorDocument design, EditorDocument? code)
     {
@@ -41,6 +47,9 @@ internal sealed class DesignerView : DockPanel
 
         SetDock(_problems, global::Avalonia.Controls.Dock.Top);
         Children.Add(_problems);
+        SetDock(_liveHost, global::Avalonia.Controls.Dock.Top);
+        Children.Add(_liveHost);
+        AttachedToVisualTree += (_, _) => _attached.TrySetResult();
         Children.Add(new ScrollViewer
         {
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
@@ -104,7 +113,7 @@ internal sealed class DesignerView : DockPanel
             }
             else if (Framework.Live is { } live)
             {
-                drawing = Render(live.Build(DesignFile, text, document), document.Root.Bounds);
+                drawing = await RenderAsync(live.Build(DesignFile, text, document), document.Root.Bounds, version);
             }
         }
         catch (Exception ex)
@@ -127,18 +136,31 @@ internal sealed class DesignerView : DockPanel
     }
 
     /// <summary>Lays out and draws the framework's live view off-screen, noting where each element landed.</summary>
-    private static DesignSurface.LiveDrawing? Render(DesignLiveView view, DesignRect frame)
+    private async Task<DesignSurface.LiveDrawing?> RenderAsync(DesignLiveView view, DesignRect frame, int version)
     {
-        var size = new Size(Math.Max(1, frame.Width), Math.Max(1, frame.Height));
-        view.Root.Measure(size);
-        view.Root.Arrange(new Rect(size));
-        var bitmap = new RenderTargetBitmap(new PixelSize((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height)));
-        bitmap.Render(view.Root);
-        var bounds = new Dictionary<string, Rect>();
-        foreach (var (id, control) in view.Elements)
-            if (control.TranslatePoint(new Point(0, 0), view.Root) is { } at)
-                bounds[id] = new Rect(at, control.Bounds.Size);
-        return new DesignSurface.LiveDrawing(bitmap, bounds, new Dictionary<string, LayoutEngine.GridLines>());
+        await _attached.Task;
+        if (version != _version) return null;
+        _liveHost.Children.Clear();
+        _liveHost.Children.Add(view.Root);
+        try
+        {
+            // One layout pass styles and templates it.
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
+            var size = new Size(Math.Max(1, frame.Width), Math.Max(1, frame.Height));
+            view.Root.Measure(size);
+            view.Root.Arrange(new Rect(size));
+            var bitmap = new RenderTargetBitmap(new PixelSize((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height)));
+            bitmap.Render(view.Root);
+            var bounds = new Dictionary<string, Rect>();
+            foreach (var (id, control) in view.Elements)
+                if (control.TranslatePoint(new Point(0, 0), view.Root) is { } at)
+                    bounds[id] = new Rect(at, control.Bounds.Size);
+            return new DesignSurface.LiveDrawing(bitmap, bounds, new Dictionary<string, LayoutEngine.GridLines>());
+        }
+        finally
+        {
+            _liveHost.Children.Remove(view.Root);
+        }
     }
 
     /// <summary>Applies edits to the design's text, and the code's where the framework writes code too.</summary>
