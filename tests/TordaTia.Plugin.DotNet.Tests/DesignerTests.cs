@@ -138,4 +138,29 @@ public sealed class DesignerTests
         var edited = designer.Apply(file, xaml, [new SetPropertyEdit(button.Id, "Content", new DesignText("Go"))]);
         Assert.Equal(xaml.Replace("Content=\"OK\"", "Content=\"Go\""), edited);
     }
+
+    [Fact]
+    public void AvaloniaLiveViewLoadsTheDocumentsControls()
+    {
+        var xaml = """
+            <Window xmlns="https://github.com/avaloniaui" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" x:Class="Shop.MainWindow" Title="Shop" Width="400" Height="300">
+                <Grid ColumnDefinitions="*,Auto">
+                    <TextBlock Text="Total" />
+                    <Button Name="ok" Content="OK" Grid.Column="1" Background="Red" />
+                </Grid>
+            </Window>
+            """;
+        var avalonia = Framework("avalonia");
+        var live = ((ILiveDesign)avalonia).Build("MainWindow.axaml", xaml, avalonia.Parse("MainWindow.axaml", xaml));
+        // A window loads as a user control, sized as the window was.
+        var root = Assert.IsType<Avalonia.Controls.UserControl>(live.Root);
+        Assert.Equal((400, 300), (root.Width, root.Height));
+        var button = Assert.IsType<Avalonia.Controls.Button>(live.Elements["ok"]);
+        Assert.Equal("OK", button.Content);
+        Assert.Equal(1, Avalonia.Controls.Grid.GetColumn(button));
+        Assert.Equal(Avalonia.Media.Colors.Red, ((Avalonia.Media.ISolidColorBrush)button.Background!).Color);
+        var grid = Assert.IsType<Avalonia.Controls.Grid>(Assert.IsType<Avalonia.Controls.UserControl>(live.Root).Content);
+        Assert.Equal(2, grid.ColumnDefinitions.Count);
+        Assert.Equal("Total", Assert.IsType<Avalonia.Controls.TextBlock>(grid.Children[0]).Text);
+    }
 }
