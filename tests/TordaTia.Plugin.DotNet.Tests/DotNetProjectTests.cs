@@ -137,6 +137,36 @@ public sealed class DotNetProjectTests(SampleSolution sample) : IClassFixture<Sa
         Assert.Contains("CartTests.cs", results["Rounds"].StackTrace);
     }
 
+    [Fact]
+    public async Task DebuggingLaunchesTheBuiltProgramUnderNetcoredbg()
+    {
+        // netcoredbg isn't packaged here: any existing file stands for it, as the debuggerPath option allows.
+        sample.Context.Values["debuggerPath"] = "/bin/true";
+        var settings = Path.Combine(sample.Root, "App", "Properties", "launchSettings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
+        File.WriteAllText(settings, """{ "profiles": { "App": { "commandName": "Project", "commandLineArgs": "--from-profile", "environmentVariables": { "GREETING": "profile", "MODE": "dev" } } } }""");
+        try
+        {
+            var debug = sample.Context.All<IDebugProvider>().Single(p => p.Id == "dotnet");
+            var context = new BuildContext(sample.Root, Path.Combine(sample.Root, "App", "Program.cs"))
+            {
+                Run = new RunSettings { Environment = new Dictionary<string, string> { ["GREETING"] = "hi" } },
+            };
+            var launch = (await debug.PrepareAsync(context, new RecordingPane(), _cancel))!;
+            Assert.Equal(("/bin/true", "--interpreter=vscode"), (launch.Adapter.FileName, Assert.Single(launch.Adapter.Arguments)));
+            Assert.Equal("coreclr", launch.AdapterId);
+            Assert.Equal(Path.Combine(sample.Root, "App", "bin", "Debug", "net10.0", "App.dll"), (string?)launch.Arguments["program"]);
+            Assert.True(File.Exists((string?)launch.Arguments["program"]));
+            Assert.Equal("--from-profile", (string?)launch.Arguments["args"]![0]);
+            Assert.Equal(("hi", "dev"), ((string?)launch.Arguments["env"]!["GREETING"], (string?)launch.Arguments["env"]!["MODE"]));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(settings)!, true);
+            sample.Context.Values["debuggerPath"] = "";
+        }
+    }
+
     private sealed class Sink : ITestRunSink
     {
         public List<string> Starts { get; } = [];
