@@ -34,6 +34,67 @@ public sealed class EditorTests
         Assert.Equal("x = 1\ny = 2\n", File.ReadAllText(path));
     }
 
+    private sealed class Shell : IShell
+    {
+        public Avalonia.Controls.Window MainWindow { get; } = new();
+        public List<string> Messages { get; } = [];
+        public void SetStatus(string text) { }
+        public Task<string?> ShowMessageAsync(string title, string message, params string[] buttons)
+        {
+            Messages.Add(message);
+            return Task.FromResult<string?>(null);
+        }
+        public Task<string?> PromptAsync(string title, string label, string initialValue = "") => Task.FromResult<string?>(null);
+    }
+
+    private static (DocumentService Documents, SettingsStore Settings, Shell Shell) Documents()
+    {
+        var shell = new Shell();
+        var settings = new SettingsStore(Directory.CreateTempSubdirectory("studio-settings").FullName);
+        return (new DocumentService(new DockHost(new CommandRegistry()), new LanguageRegistry(), new SyntaxHighlighting(), shell, settings),
+            settings, shell);
+    }
+
+    [AvaloniaFact]
+    public async Task DocumentServiceOpensEditsAndSavesAFile()
+    {
+        var (documents, settings, _) = Documents();
+        var path = TempFile("notes.md", "# Notes\n");
+
+        var document = Assert.IsType<EditorDocument>(await documents.OpenAsync(path));
+        Assert.Same(document, documents.Active);
+        Assert.Same(document, await documents.OpenAsync(path));
+        Assert.Equal("Markdown", document.LanguageName);
+        Assert.Equal([path], settings.Current.RecentFiles);
+
+        document.Editor.Document.Insert(document.Text.Length, "more\n");
+        Assert.True(await documents.SaveAllAsync());
+        Assert.False(document.IsDirty);
+        Assert.Equal("# Notes\nmore\n", File.ReadAllText(path));
+    }
+
+    [AvaloniaFact]
+    public async Task SavingKeepsTheByteOrderMarkAndBinaryFilesStayShut()
+    {
+        var (documents, _, shell) = Documents();
+        var marked = TempFile("marked.txt", "");
+        File.WriteAllText(marked, "text", new UTF8Encoding(true));
+        var plain = TempFile("plain.txt", "text");
+
+        foreach (var path in new[] { marked, plain })
+        {
+            var document = (EditorDocument)(await documents.OpenAsync(path))!;
+            document.Editor.Document.Insert(0, "more ");
+            Assert.True(await documents.SaveAsync(document));
+        }
+        Assert.Equal([0xEF, 0xBB, 0xBF, (byte)'m'], File.ReadAllBytes(marked)[..4]);
+        Assert.Equal((byte)'m', File.ReadAllBytes(plain)[0]);
+
+        Assert.Null(await documents.OpenAsync(TempFile("image.bin", "GIF\0\u0001")));
+        Assert.Contains("looks like a binary file", Assert.Single(shell.Messages));
+        Assert.Equal(2, documents.Open.Count);
+    }
+
     [AvaloniaFact]
     public void ReplaceTextIsOneUndoStepAndRefusedWhenReadOnly()
     {
