@@ -142,11 +142,9 @@ public sealed class ProjectTests
         Assert.Null(targets.StartupProject);
         Assert.Empty(targets.TargetFrameworks);
 
-        // Choosing another startup project forgets the framework picked for the last one.
+        // A framework the startup project doesn't declare leaves the choice to the build provider.
         targets.SetStartupProject(Path.Combine(folder, "app.proj"));
-        targets.SetTargetFramework("net10.0");
-        targets.SetStartupProject(null);
-        targets.SetStartupProject(Path.Combine(folder, "app.proj"));
+        targets.SetTargetFramework("net8.0");
         Assert.Null(targets.TargetFramework);
     }
 

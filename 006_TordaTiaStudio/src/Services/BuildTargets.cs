@@ -95,12 +95,7 @@ internal sealed partial class BuildTargets
     public string? StartupProject => Saved?.GetValueOrDefault(StartupKey) is { } chosen
         && RunnableProjects.Any(p => string.Equals(p.Path, chosen, PathComparison)) ? chosen : null;
 
-    public void SetStartupProject(string? project)
-    {
-        Save(StartupKey, project);
-        // A framework chosen for another project means nothing to this one.
-        Save(FrameworkKey, null);
-    }
+    public void SetStartupProject(string? project) => Save(StartupKey, project);
 
     /// <summary>Whether a path is the startup project; null asks about the automatic choice.</summary>
     public bool IsStartupProject(string? path) => string.Equals(path, StartupProject, PathComparison);
