@@ -18,15 +18,17 @@ public sealed class DesignHostTests
     private static string? OnPath(string name) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(d => Path.Combine(d, name)).FirstOrDefault(File.Exists);
 
-    /// <summary>The helper as the plug-in's build ships it, in the plug-in's design-host/ folder.</summary>
-    private static string Helper()
+    /// <summary>The plug-in's folder as its build leaves it, with vb-server/ and design-host/ in it.</summary>
+    internal static string PluginOutput()
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var configuration = output.Parent!.Name;
         var repository = output;
         while (!Directory.Exists(Path.Combine(repository.FullName, "020_TordaTiaPluginDotNet"))) repository = repository.Parent!;
-        return Path.Combine(repository.FullName, "020_TordaTiaPluginDotNet", "bin", configuration, "net10.0", "design-host", "TordaTia.DesignHost.exe");
+        return Path.Combine(repository.FullName, "020_TordaTiaPluginDotNet", "bin", configuration, "net10.0");
     }
+
+    private static string Helper() => Path.Combine(PluginOutput(), "design-host", "TordaTia.DesignHost.exe");
 
     [Fact]
     public async Task FormIsDrawnWithItsControlsUnderMono()
