@@ -764,7 +764,7 @@ sealed class Ide : IShell
     {
         var choice = await NewProjectDialog.ShowAsync(MainWindow, ProjectTemplates.Templates, UserTemplates.Load(), DeleteUserTemplateAsync,
             Settings.Current.NewProject,
-            Path.GetDirectoryName(solution.Path),
+            solution.Path,
             "folder under the solution's folder");
         if (choice is null) return;
         var (template, request) = choice.Value;
