@@ -195,8 +195,14 @@ sealed class Ide : IShell
             var focused = window.FocusManager?.GetFocusedElement() as Visual;
             return Documents.Open.Select(d => d.KeyHandlerFor(gesture, focused)).FirstOrDefault(h => h is not null);
         };
+        // The menus and the start page's links follow the commands registered.
         _menus.Rebuild();
-        Commands.CommandsChanged += (_, _) => Ui.Thread.Post(_menus.Rebuild);
+        _startPage.Refresh();
+        Commands.CommandsChanged += (_, _) => Ui.Thread.Post(() =>
+        {
+            _menus.Rebuild();
+            _startPage.Refresh();
+        });
 
         // Floating windows take the same keys and the switcher, and close through the IDE.
         Dock.HostWindowOpened += window =>

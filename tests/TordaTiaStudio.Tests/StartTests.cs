@@ -113,7 +113,8 @@ public sealed class StartTests
         var layout = Layout(window);
         Assert.Contains(layout, d => d.Id == "projectExplorer");
         Assert.Contains(layout, d => d.Id == "output");
-        Assert.Contains(layout, d => d.Title == "Start Page");
+        var start = Assert.IsType<StartPage>(layout.OfType<Dock.Model.Avalonia.Controls.Document>().Single(d => d.Title == "Start Page").Content);
+        Assert.Contains(start.GetLogicalDescendants().OfType<Button>(), b => b.IsVisible && b.Content as string == "Command Palette…");
 
         // The folder given on the command line is the Project Explorer's root.
         var explorer = layout.OfType<Dock.Model.Avalonia.Controls.Tool>().Single(t => t.Id == "projectExplorer").Content as ProjectExplorerView;
