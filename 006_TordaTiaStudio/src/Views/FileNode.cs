@@ -54,7 +54,8 @@ internal sealed class FileNode : INotifyPropertyChanged
         // Name must be set before the children are built, because each child's constructor reads
         // its Key through this node.
         Name = project.Name;
-        IsDirectory = project.Kind == ProjectNodeKind.Folder;
+        // A folder a project system only groups under (CMake's Targets) has no path: it isn't a folder on disk.
+        IsDirectory = project.Kind == ProjectNodeKind.Folder && project.Path is not null;
         // The pattern binds first, so this reads (Folder or File) && Path is not null: only folder
         // and file nodes that have a path count as disk entries.
         IsFileSystemEntry = project.Kind is ProjectNodeKind.Folder or ProjectNodeKind.File && project.Path is not null;
