@@ -6,14 +6,12 @@ public static class AppMode
     /// <summary>The identity given to <see cref="Initialize"/>; null before it runs.</summary>
     public static AppIdentity? Identity { get; private set; }
 
-    /// <summary>True when the program was started with "--dev" (exact case) or with PREFIX_DEV=1.</summary>
+    /// <summary>True when the program was started with "--dev" (exact case).</summary>
     public static bool IsDevelopment { get; private set; }
 
     public static void Initialize(AppIdentity identity, string[] args)
     {
         Identity = identity;
-        IsDevelopment = args.Contains("--dev")
-            || (identity.EnvironmentPrefix is { Length: > 0 } prefix
-                && Environment.GetEnvironmentVariable(prefix + "_DEV") == "1");
+        IsDevelopment = args.Contains("--dev");
     }
 }
