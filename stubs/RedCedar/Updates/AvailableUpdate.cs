@@ -1,4 +1,4 @@
 // Stand-in for RedCedar.Updates' AvailableUpdate: a release newer than the running one.
 namespace RedCedar.Updates;
 
-public sealed record AvailableUpdate(string Version, string? ReleaseNotes, Uri Download);
+public sealed record AvailableUpdate(string Version, string? ReleaseNotes);
