@@ -1198,6 +1198,8 @@ sealed class Ide : IShell
         Debug.StateChanged += () =>
         {
             if (!Debug.IsActive) shownThisSession = false;
+            // Run, Debug, Build and Stop follow the session.
+            Commands.InvalidateCanExecute();
         };
         Debug.Paused += () =>
         {
