@@ -2,10 +2,8 @@ using System.Runtime.InteropServices;
 
 namespace TordaTia.Plugin.Linux;
 
-/// <summary>The processors Linux devices emulate: the host's is fast, the other one's is a software
-/// emulation (slow, but the point of such a device). Explicit values keep each member's number fixed if
-/// members are added or reordered.</summary>
-internal enum LinuxArchitecture { Amd64 = 0, Arm64 = 1 }
+// The processors Linux devices emulate (LinuxArchitecture, in its own file): the host's is fast, the other
+// one's is a software emulation (slow, but the point of such a device).
 
 /// <summary>
 /// Any host that isn't Arm64, a 32-bit x86 one included, is treated as Amd64.

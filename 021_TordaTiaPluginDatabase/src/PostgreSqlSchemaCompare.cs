@@ -177,9 +177,6 @@ internal static partial class PostgreSqlSchemaCompare
     }
 
     /// <summary>
-    /// Single quotes are doubled, e.g. O'Brien becomes 'O''Brien'.
-    /// </summary>
-    /// <summary>
     /// The ALTER TYPE … ADD VALUE statements that turn <paramref name="existing"/>'s enum into <paramref name="type"/>'s,
     /// each new value placed after the one before it; null when the old values aren't all kept in their order.
     /// </summary>
@@ -200,6 +197,9 @@ internal static partial class PostgreSqlSchemaCompare
         return statements;
     }
 
+    /// <summary>
+    /// Single quotes are doubled, e.g. O'Brien becomes 'O''Brien'.
+    /// </summary>
     static string Literal(string value) => "'" + value.Replace("'", "''") + "'";
 
     /// <summary>

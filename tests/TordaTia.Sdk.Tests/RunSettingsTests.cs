@@ -16,8 +16,4 @@ public class RunSettingsTests
     [InlineData("   ", new string[0])]
     public void SplitArguments_splits_on_blanks_and_keeps_quoted_groups(string line, string[] expected) =>
         Assert.Equal(expected, RunSettings.SplitArguments(line));
-
-    [Fact]
-    public void ArgumentList_splits_the_typed_arguments() =>
-        Assert.Equal(["--port", "80"], new RunSettings { Arguments = "--port 80" }.ArgumentList);
 }

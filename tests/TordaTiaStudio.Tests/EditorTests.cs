@@ -17,23 +17,6 @@ public sealed class EditorTests
         return path;
     }
 
-    [AvaloniaFact]
-    public async Task DocumentIsOpenedEditedAndSaved()
-    {
-        var path = TempFile("notes.py", "x = 1\n");
-        var document = new EditorDocument(path, "", File.ReadAllText(path), new UTF8Encoding(false), new EditorSettings(), new SyntaxHighlighting());
-        Assert.Equal("notes.py", document.Dockable.Title);
-
-        document.Editor.Document.Insert(document.Editor.Document.TextLength, "y = 2\n");
-        Assert.True(document.IsDirty);
-        Assert.Equal("notes.py *", document.Dockable.Title);
-
-        await document.WriteAsync(path);
-        Assert.False(document.IsDirty);
-        Assert.Equal("notes.py", document.Dockable.Title);
-        Assert.Equal("x = 1\ny = 2\n", File.ReadAllText(path));
-    }
-
     private sealed class Shell : IShell
     {
         public Avalonia.Controls.Window MainWindow { get; } = new();
@@ -68,8 +51,11 @@ public sealed class EditorTests
         Assert.Equal([path], settings.Current.RecentFiles);
 
         document.Editor.Document.Insert(document.Text.Length, "more\n");
+        Assert.True(document.IsDirty);
+        Assert.Equal("notes.md *", document.Dockable.Title);
         Assert.True(await documents.SaveAllAsync());
         Assert.False(document.IsDirty);
+        Assert.Equal("notes.md", document.Dockable.Title);
         Assert.Equal("# Notes\nmore\n", File.ReadAllText(path));
     }
 

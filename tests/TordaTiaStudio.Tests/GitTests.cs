@@ -35,9 +35,12 @@ public sealed class GitTests
         File.WriteAllText(file, "one\ntwo\n");
         File.WriteAllText(Path.Combine(folder, ".gitignore"), "*.log\n");
         File.WriteAllText(Path.Combine(folder, "build.log"), "");
+        File.WriteAllText(Path.Combine(folder, "build.log.bak"), "");
         await git.RefreshAsync();
         Assert.Equal(GitFileState.Untracked, git.StateOf(file));
         Assert.Equal(GitFileState.Ignored, git.StateOf(Path.Combine(folder, "build.log")));
+        // An ignored file's name is no folder: a file whose name merely starts with it isn't ignored.
+        Assert.Equal(GitFileState.Untracked, git.StateOf(Path.Combine(folder, "build.log.bak")));
         Assert.Equal("a.txt", git.RelativePath(file));
         Assert.Null(git.RelativePath(Path.GetTempPath()));
 

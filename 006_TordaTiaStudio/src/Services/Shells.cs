@@ -51,7 +51,7 @@ internal static class Shells
     }
 
     /// <summary>The full path of a program: as given when it is a path, else from PATH.</summary>
-    private static string? Find(string program)
+    internal static string? Find(string program)
     {
         if (System.IO.Path.IsPathRooted(program)) return File.Exists(program) ? program : null;
         foreach (var folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(System.IO.Path.PathSeparator,

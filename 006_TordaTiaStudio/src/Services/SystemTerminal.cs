@@ -44,7 +44,7 @@ internal static class SystemTerminal
             start.ArgumentList.Add("Terminal");
             start.ArgumentList.Add(script);
         }
-        else if (LinuxTerminals.Select(Find).FirstOrDefault(p => p is not null) is { } terminal)
+        else if (LinuxTerminals.Select(Shells.Find).FirstOrDefault(p => p is not null) is { } terminal)
         {
             start = new ProcessStartInfo(terminal) { UseShellExecute = false };
             if (Path.GetFileName(terminal) is "x-terminal-emulator" or "xterm")
@@ -52,7 +52,8 @@ internal static class SystemTerminal
                 start.ArgumentList.Add("-T");
                 start.ArgumentList.Add(title);
             }
-            start.ArgumentList.Add(Path.GetFileName(terminal) == "gnome-terminal" ? "--" : "-e");
+            // What comes after it is the program and its arguments: gnome-terminal's "--", xfce4-terminal's "-x".
+            start.ArgumentList.Add(Path.GetFileName(terminal) switch { "gnome-terminal" => "--", "xfce4-terminal" => "-x", _ => "-e" });
             start.ArgumentList.Add(fileName);
             foreach (var argument in arguments) start.ArgumentList.Add(argument);
         }
@@ -72,10 +73,6 @@ internal static class SystemTerminal
             return false;
         }
     }
-
-    private static string? Find(string program)
-        => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(folder => Path.Combine(folder, program)).FirstOrDefault(File.Exists);
 
     private static string Quote(string text) => "'" + text.Replace("'", "'\\''") + "'";
 }

@@ -307,7 +307,7 @@ internal sealed class GitService : IDisposable
             };
         }
         var prefix = full + Path.DirectorySeparatorChar;
-        if (status.Ignored.Any(i => string.Equals(i, full, comparison) || full.StartsWith(i, comparison) || string.Equals(i, prefix, comparison)))
+        if (status.Ignored.Any(i => string.Equals(i, full, comparison) || i.EndsWith(Path.DirectorySeparatorChar) && full.StartsWith(i, comparison) || string.Equals(i, prefix, comparison)))
             return GitFileState.Ignored;
         if (changes.Any(c => c.Path.StartsWith(prefix, comparison)))
             return GitFileState.ContainsChanges;
