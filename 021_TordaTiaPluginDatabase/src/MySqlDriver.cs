@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using MySqlConnector;
+using static TordaTia.Plugin.Database.DriverCommon;
 
 namespace TordaTia.Plugin.Database;
 
@@ -359,20 +360,6 @@ FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() ORDER BY TABLE_N
 
     public bool TransactionalSchemaChanges => false;
 
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> read,
-        CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
-    {
-        await using DbCommand command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach ((string name, object value) in parameters)
-            command.Parameters.Add(new MySqlParameter(name, value));
-        var rows = new List<T>();
-        await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            rows.Add(read(reader));
-        return rows;
-    }
-
     [GeneratedRegex(@"at line (\d+)")]
     private static partial Regex AtLine();
 
@@ -381,9 +368,4 @@ FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() ORDER BY TABLE_N
 
     [GeneratedRegex(@"\s*AUTO_INCREMENT=\d+")]
     private static partial Regex AutoIncrement();
-
-    private sealed class Unsubscribe(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
 }

@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Oracle.ManagedDataAccess.Client;
+using static TordaTia.Plugin.Database.DriverCommon;
 
 namespace TordaTia.Plugin.Database;
 
@@ -339,26 +340,10 @@ AND type IN ('PROCEDURE', 'FUNCTION', 'PACKAGE', 'PACKAGE BODY', 'TRIGGER') ORDE
 
     public bool TransactionalSchemaChanges => false;
 
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> read,
+    private static Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> read,
         CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
-    {
-        await using var command = (OracleCommand)connection.CreateCommand();
-        command.CommandText = sql;
-        command.BindByName = true;
-        foreach ((string name, object value) in parameters)
-            command.Parameters.Add(new OracleParameter(name, value));
-        var rows = new List<T>();
-        await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            rows.Add(read(reader));
-        return rows;
-    }
+        => DriverCommon.QueryAsync(connection, command => ((OracleCommand)command).BindByName = true, sql, read, cancellationToken, parameters);
 
     [GeneratedRegex(@"^\s*CREATE\s+(?:OR\s+REPLACE\s+)?(?:(?:NON)?EDITIONABLE\s+)?(?:PROCEDURE|FUNCTION|PACKAGE|TRIGGER|TYPE\s+BODY)\b", RegexOptions.IgnoreCase)]
     private static partial Regex PlSqlUnit();
-
-    private sealed class Unsubscribe(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
 }

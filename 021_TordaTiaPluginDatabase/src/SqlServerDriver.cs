@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.SqlClient;
+using static TordaTia.Plugin.Database.DriverCommon;
 
 namespace TordaTia.Plugin.Database;
 
@@ -359,23 +360,4 @@ FROM sys.sequences q JOIN sys.schemas s ON s.schema_id = q.schema_id{(id is null
     public string? ScratchSettings => null;
 
     public void ClearPool(DbConnection connection) => SqlConnection.ClearPool((SqlConnection)connection);
-
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> read,
-        CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
-    {
-        await using DbCommand command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach ((string name, object value) in parameters)
-            command.Parameters.Add(new SqlParameter(name, value));
-        var rows = new List<T>();
-        await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            rows.Add(read(reader));
-        return rows;
-    }
-
-    private sealed class Unsubscribe(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
 }

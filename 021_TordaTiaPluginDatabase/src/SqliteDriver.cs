@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
+using static TordaTia.Plugin.Database.DriverCommon;
 
 namespace TordaTia.Plugin.Database;
 
@@ -211,24 +212,4 @@ internal sealed class SqliteDriver : IDatabaseDriver
     public string? ScratchSettings => null;
 
     public void ClearPool(DbConnection connection) => SqliteConnection.ClearPool((SqliteConnection)connection);
-
-    /// <summary>Executes <paramref name="sql"/> and reads every row; the tuples bind as <c>@name</c> parameters.</summary>
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> read,
-        CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
-    {
-        await using DbCommand command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach ((string name, object value) in parameters)
-            command.Parameters.Add(new SqliteParameter(name, value));
-        var rows = new List<T>();
-        await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            rows.Add(read(reader));
-        return rows;
-    }
-
-    private sealed class Unsubscribe(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
 }
