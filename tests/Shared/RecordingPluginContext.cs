@@ -14,6 +14,8 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
         Manifest = new PluginManifest { Id = id, Name = id, Assembly = id + ".dll" };
         RootPath = root!;
         PluginDirectory = AppContext.BaseDirectory;
+        DataDirectory = Path.Combine(
+            [Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TordaTia", "Studio", "plugin-data", id]);
         Shell = Record<IShell>();
         Commands = Record<ICommandRegistry>();
         Languages = Record<ILanguageRegistry>();
@@ -37,10 +39,16 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
 
     public Dictionary<string, object> Values { get; } = [];
 
+    /// <summary>What a host service answers instead of nothing, by interface and member name, for instance
+    /// <c>"IShell.MainWindow"</c> or <c>"IDocumentService.NewAsync"</c>; a Register call is still recorded.</summary>
+    public Dictionary<string, Func<object?[]?, object?>> Answers { get; } = [];
+
     public IEnumerable<T> All<T>() => Registered.OfType<T>();
 
     public PluginManifest Manifest { get; }
     public string PluginDirectory { get; }
+    /// <summary>The host's folder for the plug-in, as a real host gives it, unless a test sets another.</summary>
+    public string DataDirectory { get; set; }
     public IShell Shell { get; }
     public IPluginSettings Settings => this;
     public ICommandRegistry Commands { get; }
@@ -85,7 +93,7 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
         return proxy;
     }
 
-    /// <summary>Keeps what Register is given; any other call does nothing and gives the default.</summary>
+    /// <summary>Keeps what Register is given; any call <see cref="Answers"/> doesn't name does nothing and gives the default.</summary>
     public class Recorder : DispatchProxy
     {
         internal RecordingPluginContext Owner = null!;
@@ -94,6 +102,9 @@ public sealed class RecordingPluginContext : IPluginContext, IPluginSettings, IW
         {
             if (method!.Name == "Register")
                 Owner.Registered.Add(args![0]!);
+            var member = method.Name.StartsWith("get_", StringComparison.Ordinal) ? method.Name[4..] : method.Name;
+            if (Owner.Answers.TryGetValue(method.DeclaringType!.Name + "." + member, out var answer))
+                return answer(args);
             var type = method.ReturnType;
             if (type == typeof(IOutputPane)) return new RecordingPane();
             if (type == typeof(Task)) return Task.CompletedTask;

@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using ModelServer;
 using TordaTia.Sdk;
+using TordaTia.Tests;
 
 namespace TordaTia.Plugin.Ai.Tests;
 
@@ -18,21 +19,15 @@ public sealed class ExplorerTests
         using var server = new FakeOpenAiServer();
         var main = new Window();
         main.Show();
-        var windows = new List<ToolWindowDefinition>();
-        var context = Host.Create<IPluginContext>(new()
-        {
-            ["DataDirectory"] = _ => data.Path,
-            ["Agents"] = _ => NoAgents.Instance,
-            ["Documents"] = _ => Host.Create<IDocumentService>(new() { ["ActiveDocument"] = _ => null, ["Documents"] = _ => Array.Empty<IDocument>() }),
-            ["Shell"] = _ => Host.Create<IShell>(new() { ["MainWindow"] = _ => main, ["CreateMarkdownView"] = _ => null }),
-            ["Workspace"] = _ => Host.Create<IWorkspace>(new() { ["RootPath"] = _ => project.Path }),
-            ["ToolWindows"] = _ => Host.Create<IToolWindowRegistry>(new() { ["Register"] = a => { windows.Add((ToolWindowDefinition)a![0]!); return null; } }),
-        });
+        var context = new RecordingPluginContext("tordatia.ai", project.Path) { DataDirectory = data.Path };
+        context.Answers["IAgentRegistry.Kinds"] = _ => Array.Empty<IAgentKind>();
+        context.Answers["IDocumentService.Documents"] = _ => Array.Empty<IDocument>();
+        context.Answers["IShell.MainWindow"] = _ => main;
         // Answers shown as they come, not redrawn as Markdown a few times a second.
         new AgentStore(data.Path).ShowsFormatted = false;
         var plugin = new AiPlugin { CopilotHome = data.Path };
         plugin.Activate(context);
-        var view = (AgentExplorerView)windows.Single(w => w.Id == "aiExplorer").CreateContent();
+        var view = (AgentExplorerView)context.All<ToolWindowDefinition>().Single(w => w.Id == "aiExplorer").CreateContent();
         main.Content = view;
         Assert.True(view.ShowsNoAgents);
 

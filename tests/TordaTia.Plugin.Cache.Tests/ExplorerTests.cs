@@ -15,8 +15,9 @@ public sealed class ExplorerTests
     {
         var directory = Servers.TempDirectory();
         new CacheConnectionStore(directory).Put(connection);
-        var registered = new List<object>();
-        new CachePlugin().Activate(Host.Context(directory, prompt, registered));
+        var context = Host.Context(directory, prompt);
+        new CachePlugin().Activate(context);
+        var registered = context.Registered;
         var windows = registered.OfType<ToolWindowDefinition>().ToDictionary(w => w.Id);
         return ((CacheExplorerView)windows["cacheExplorer"].CreateContent(), (CacheKeyView)windows["cacheKey"].CreateContent(), registered);
     }

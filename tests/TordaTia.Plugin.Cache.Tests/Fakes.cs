@@ -1,54 +1,21 @@
-using System.Reflection;
 using TordaTia.Sdk;
+using TordaTia.Tests;
 
 namespace TordaTia.Plugin.Cache.Tests;
 
-/// <summary>A host service that answers every call with nothing: null, zero, a finished task; an interface-typed
-/// property with another such service. <see cref="Answers"/> overrides a member by name.</summary>
-public class Host : DispatchProxy
+/// <summary>The host the plug-in is activated in.</summary>
+public static class Host
 {
-    public Dictionary<string, Func<object?[]?, object?>> Answers { get; } = [];
-
-    public static T Create<T>(Dictionary<string, Func<object?[]?, object?>>? answers = null) where T : class
-    {
-        var proxy = DispatchProxy.Create<T, Host>();
-        foreach (var (name, answer) in answers ?? [])
-            ((Host)(object)proxy).Answers[name] = answer;
-        return proxy;
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        var name = method!.Name.StartsWith("get_", StringComparison.Ordinal) ? method.Name[4..] : method.Name;
-        if (Answers.TryGetValue(name, out var answer))
-            return answer(args);
-        var type = method.ReturnType;
-        if (type == typeof(Task)) return Task.CompletedTask;
-        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-        {
-            var result = type.GetGenericArguments()[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
-        }
-        if (type.IsInterface && type.Namespace == "TordaTia.Sdk")
-            return typeof(Host).GetMethod(nameof(Create))!.MakeGenericMethod(type).Invoke(null, [null]);
-        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-    }
-
     /// <summary>A plug-in context whose data folder is <paramref name="directory"/>, whose new documents are
-    /// <see cref="Document"/>s, and whose shell answers a prompt with <paramref name="prompt"/>'s text,
-    /// and whose registries keep what they are given in <paramref name="registered"/>.</summary>
-    public static IPluginContext Context(string directory, Func<string?>? prompt = null, List<object>? registered = null) => Create<IPluginContext>(new()
+    /// <see cref="Document"/>s, and whose shell answers a prompt with <paramref name="prompt"/>'s text;
+    /// it keeps what it is given to register.</summary>
+    public static RecordingPluginContext Context(string directory, Func<string?>? prompt = null)
     {
-        ["DataDirectory"] = _ => directory,
-        ["Shell"] = _ => Create<IShell>(new() { ["PromptAsync"] = _ => Task.FromResult(prompt?.Invoke()) }),
-        ["ToolWindows"] = _ => Create<IToolWindowRegistry>(new() { ["Register"] = args => { registered?.Add(args![0]!); return null; } }),
-        ["Commands"] = _ => Create<ICommandRegistry>(new() { ["Register"] = args => { registered?.Add(args![0]!); return null; } }),
-        ["Documents"] = _ => Create<IDocumentService>(new()
-        {
-            ["NewAsync"] = args => Task.FromResult<IDocument?>(new Document((string)args![0]!, (string)args[1]!)),
-        }),
-    });
+        var context = new RecordingPluginContext("tordatia.cache") { DataDirectory = directory };
+        context.Answers["IShell.PromptAsync"] = _ => Task.FromResult(prompt?.Invoke());
+        context.Answers["IDocumentService.NewAsync"] = args => Task.FromResult<IDocument?>(new Document((string)args![0]!, (string)args[1]!));
+        return context;
+    }
 }
 
 /// <summary>An editor document: its text, and nothing selected.</summary>

@@ -1,70 +1,26 @@
 using System.Data.Common;
-using System.Reflection;
 using TordaTia.Sdk;
+using TordaTia.Tests;
 
 namespace TordaTia.Plugin.Database.Tests;
 
-/// <summary>A host service that answers every call with nothing: null, zero, a finished task; an interface-typed
-/// property with another such service. <see cref="Answers"/> overrides a member by name.</summary>
-public partial class Host : DispatchProxy
+/// <summary>The host the plug-in is activated in.</summary>
+public static class Host
 {
-    public Dictionary<string, Func<object?[]?, object?>> Answers { get; } = [];
-
-    public static T Create<T>(Dictionary<string, Func<object?[]?, object?>>? answers = null) where T : class
-    {
-        var proxy = DispatchProxy.Create<T, Host>();
-        foreach (var (name, answer) in answers ?? [])
-            ((Host)(object)proxy).Answers[name] = answer;
-        return proxy;
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        var name = method!.Name.StartsWith("get_", StringComparison.Ordinal) ? method.Name[4..] : method.Name;
-        if (Answers.TryGetValue(name, out var answer))
-            return answer(args);
-        var type = method.ReturnType;
-        if (type == typeof(Task)) return Task.CompletedTask;
-        if (type == typeof(IOutputPane)) return new Pane();
-        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-        {
-            var result = type.GetGenericArguments()[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
-        }
-        if (type.IsInterface && type.Namespace == "TordaTia.Sdk")
-            return typeof(Host).GetMethod(nameof(Create))!.MakeGenericMethod(type).Invoke(null, [null]);
-        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-    }
-
     /// <summary>A plug-in context whose data folder is <paramref name="directory"/> and whose new documents are
-    /// <see cref="Document"/>s holding the text they were opened with;
-    /// its registries keep what they are given in <paramref name="registered"/>, and the documents it
-    /// opens go into <paramref name="documents"/>.</summary>
-    public static IPluginContext Context(string directory, List<object>? registered = null, List<Document>? documents = null) => Create<IPluginContext>(new()
+    /// <see cref="Document"/>s holding the text they were opened with; it keeps what it is given to register,
+    /// and the documents it opens go into <paramref name="documents"/>.</summary>
+    public static RecordingPluginContext Context(string directory, List<Document>? documents = null)
     {
-        ["DataDirectory"] = _ => directory,
-        ["ProjectSystems"] = _ => Registry<IProjectSystemRegistry>(registered),
-        ["ProjectTemplates"] = _ => Registry<IProjectTemplateRegistry>(registered),
-        ["ToolWindows"] = _ => Registry<IToolWindowRegistry>(registered),
-        ["Commands"] = _ => Registry<ICommandRegistry>(registered),
-        ["Documents"] = _ => Create<IDocumentService>(new()
+        var context = new RecordingPluginContext("tordatia.database") { DataDirectory = directory };
+        context.Answers["IDocumentService.NewAsync"] = args =>
         {
-            ["NewAsync"] = args =>
-            {
-                var document = new Document((string)args![0]!, (string)args[1]!);
-                documents?.Add(document);
-                return Task.FromResult<IDocument?>(document);
-            },
-        }),
-    });
-}
-
-public partial class Host
-{
-    /// <summary>A registry that keeps what it is given in <paramref name="registered"/>.</summary>
-    private static T Registry<T>(List<object>? registered) where T : class =>
-        Create<T>(new() { ["Register"] = args => { registered?.Add(args![0]!); return null; } });
+            var document = new Document((string)args![0]!, (string)args[1]!);
+            documents?.Add(document);
+            return Task.FromResult<IDocument?>(document);
+        };
+        return context;
+    }
 }
 
 /// <summary>An editor document: its text, and nothing selected.</summary>
@@ -75,18 +31,6 @@ public sealed class Document(string title, string text) : IDocument
     public LanguageDefinition Language => new("sql", "SQL", [".sql"]);
     public bool IsDirty => false;
     public string Text { get; set; } = text;
-}
-
-/// <summary>An output pane that keeps what is written.</summary>
-public sealed class Pane : IOutputPane
-{
-    private readonly System.Text.StringBuilder _text = new();
-    public string Name => "test";
-    public string Text { get { lock (_text) return _text.ToString(); } }
-    public void Write(string text) { lock (_text) _text.Append(text); }
-    public void WriteLine(string text = "") { lock (_text) _text.Append(text).Append('\n'); }
-    public void Clear() { lock (_text) _text.Clear(); }
-    public void Activate() { }
 }
 
 /// <summary>What a query run reports.</summary>

@@ -1,4 +1,5 @@
 using TordaTia.Sdk;
+using TordaTia.Tests;
 
 namespace TordaTia.Plugin.Database.Tests;
 
@@ -9,15 +10,16 @@ public sealed class PluginTests
     [Fact]
     public async Task TemplateMakesAProjectWhoseNodeOffersPublishCompareAndImport()
     {
-        var registered = new List<object>();
-        new DatabasePlugin().Activate(Host.Context(Servers.TempDirectory(), registered));
+        var context = Host.Context(Servers.TempDirectory());
+        new DatabasePlugin().Activate(context);
+        var registered = context.Registered;
         Assert.Contains(registered, r => r is ToolWindowDefinition { Id: "databaseExplorer" });
         Assert.Contains(registered, r => r is CommandDefinition { Id: "database.connect" });
         Assert.Equal(7, registered.OfType<ProjectTemplate>().Count());
 
         var folder = Servers.TempDirectory();
         var template = registered.OfType<ProjectTemplate>().Single(t => t.Id == "database.postgresql");
-        var made = await template.Create(new ProjectTemplateRequest("Shop", Path.Combine(folder, "Shop"), "Shop", folder), new Pane(), CancellationToken.None);
+        var made = await template.Create(new ProjectTemplateRequest("Shop", Path.Combine(folder, "Shop"), "Shop", folder), new RecordingPane(), CancellationToken.None);
         Assert.True(made.Succeeded);
 
         var system = registered.OfType<IProjectSystem>().Single(s => s.Id == "database");

@@ -1,3 +1,5 @@
+using TordaTia.Tests;
+
 namespace TordaTia.Plugin.Database.Tests;
 
 /// <summary>A database project built, compared with a database, published to one and filled from one.</summary>
@@ -11,7 +13,7 @@ public sealed class ProjectTests
     {
         var project = Servers.Project(DatabasePlatform.Sqlite, ("Tables/customers.sql", Customers), ("Tables/orders.sql", Orders),
             ("Views/big.sql", "CREATE VIEW big AS SELECT o.id FROM orders o JOIN customers c ON c.id = o.customer WHERE o.total > 100;"));
-        var output = new Pane();
+        var output = new RecordingPane();
 
         Assert.Equal(0, DatabaseBuildProvider.BuildModel(project, "Debug", output));
         var model = File.ReadAllText(SchemaModel.PathFor(project, "Debug"));
@@ -24,7 +26,7 @@ public sealed class ProjectTests
     {
         var project = Servers.Project(DatabasePlatform.Sqlite, ("orders.sql", Orders),
             ("index.sql", "CREATE INDEX by_total ON orders (amount);"));
-        var output = new Pane();
+        var output = new RecordingPane();
 
         Assert.Equal(1, DatabaseBuildProvider.BuildModel(project, "Debug", output));
         Assert.Contains("error MDB020", output.Text);
@@ -38,7 +40,7 @@ public sealed class ProjectTests
         var file = await Servers.SqliteFileAsync(Customers + " CREATE TABLE old (x INTEGER);");
         var project = Servers.Project(DatabasePlatform.Sqlite, ("customers.sql", Customers), ("orders.sql", Orders));
 
-        var plan = await DatabaseDeployer.PlanAsync(project, new DeploymentTarget(Servers.Sqlite(file), "", "main"), new PublishOptions(), new Pane(), CancellationToken.None);
+        var plan = await DatabaseDeployer.PlanAsync(project, new DeploymentTarget(Servers.Sqlite(file), "", "main"), new PublishOptions(), new RecordingPane(), CancellationToken.None);
 
         Assert.NotNull(plan);
         Assert.False(plan.CreateDatabase);
@@ -57,7 +59,7 @@ public sealed class ProjectTests
         File.WriteAllText(project.Path, File.ReadAllText(project.Path).Replace("</Project>",
             "  <ItemGroup><PostDeploy Include=\"Script.PostDeployment.sql\" /></ItemGroup>\n</Project>"));
         project = SqlProject.Read(project.Path);
-        var output = new Pane();
+        var output = new RecordingPane();
 
         var plan = await DatabaseDeployer.PlanAsync(project, new DeploymentTarget(Servers.Sqlite(file), "", "main"), new PublishOptions(), output, CancellationToken.None);
         Assert.NotNull(plan);
@@ -78,7 +80,7 @@ public sealed class ProjectTests
     {
         var file = await Servers.SqliteFileAsync("CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, phone TEXT); INSERT INTO customers (name) VALUES ('kept');");
         var project = Servers.Project(DatabasePlatform.Sqlite, ("customers.sql", Customers));
-        var output = new Pane();
+        var output = new RecordingPane();
 
         var plan = await DatabaseDeployer.PlanAsync(project, new DeploymentTarget(Servers.Sqlite(file), "", "main"), new PublishOptions(), output, CancellationToken.None);
 
@@ -101,7 +103,7 @@ public sealed class ProjectTests
             ("customers.sql", "CREATE TABLE customers (id int PRIMARY KEY, name varchar(40) NOT NULL);"),
             ("orders.sql", "CREATE TABLE orders (id int PRIMARY KEY, customer int REFERENCES customers (id), total decimal(10,2));"),
             ("big.sql", "CREATE VIEW big_orders AS SELECT id, total FROM orders WHERE total > 100;"));
-        var output = new Pane();
+        var output = new RecordingPane();
         var driver = DatabaseDrivers.For(platform);
         var target = new DeploymentTarget(connection, password, name);
         try
@@ -134,7 +136,7 @@ public sealed class ProjectTests
     {
         var file = await Servers.SqliteFileAsync(Customers + Orders + " CREATE INDEX by_total ON orders (total); CREATE VIEW big AS SELECT id FROM orders WHERE total > 100;");
         var project = Servers.Project(DatabasePlatform.Sqlite, ("customers.sql", Customers));
-        var output = new Pane();
+        var output = new RecordingPane();
 
         var result = await DatabaseImporter.ImportAsync(project, new DeploymentTarget(Servers.Sqlite(file), "", "main"), FolderStructure.ObjectType, output, CancellationToken.None);
 

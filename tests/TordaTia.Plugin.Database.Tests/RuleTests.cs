@@ -1,4 +1,5 @@
 using SqlParser.Ast;
+using TordaTia.Tests;
 
 namespace TordaTia.Plugin.Database.Tests;
 
@@ -61,7 +62,7 @@ public sealed class RuleTests
             ("t.sql", "CREATE TABLE t (id int, name text);"),
             ("v.sql", "CREATE VIEW v AS WITH recent AS (SELECT id FROM t) SELECT r.id FROM recent r WHERE r.id IN (SELECT id FROM gone);"),
             ("i.sql", "CREATE INDEX by_name ON t (lower(name)); CREATE INDEX by_nothing ON t (nothing);"));
-        var output = new Pane();
+        var output = new RecordingPane();
 
         Assert.Equal(1, DatabaseBuildProvider.BuildModel(project, null, output));
         Assert.Equal(2, output.Text.Split('\n').Count(l => l.Contains(": error ")));
