@@ -17,8 +17,11 @@ public static class ProductIds
 {
     public const string Studio = "studio";
 
-    /// <summary>True for a product that needs no subscription (registering it is optional).</summary>
-    public static bool IsFree(string product) => !string.Equals(product, Studio, StringComparison.Ordinal);
+    /// <summary>The products that need no subscription: Db Explorer and Cache Explorer.</summary>
+    private static readonly string[] Free = ["dbexplorer", "cacheexplorer"];
+
+    /// <summary>True for a product that needs no subscription (registering it is optional); any other is paid.</summary>
+    public static bool IsFree(string product) => Free.Contains(product, StringComparer.Ordinal);
 }
 
 /// <summary>What the licence allows now: its state, why it expired, and the trial days left.</summary>
