@@ -184,6 +184,8 @@ public sealed class ShellTests
         var studio = ProductIds.Studio;
 
         Assert.Equal(LicenseState.Unregistered, LicenseRules.Decide("dbexplorer", null, null, start, null).State);
+        // Only the named free products are free: an unknown one is on the trial.
+        Assert.Equal(LicenseState.Trial, LicenseRules.Decide("unknown", null, null, start, null).State);
         Assert.Equal(new LicenseDecision(LicenseState.Trial, ExpiredReason.None, 30), LicenseRules.Decide(studio, null, null, start, null));
         Assert.Equal(20, LicenseRules.Decide(studio, null, start, start.AddDays(10), null).TrialDaysLeft);
         Assert.Equal(new LicenseDecision(LicenseState.Expired, ExpiredReason.TrialEnded, 0), LicenseRules.Decide(studio, null, start, start.AddDays(30), null));
