@@ -79,6 +79,8 @@ public sealed class DotNetProjectTests(SampleSolution sample) : IClassFixture<Sa
     {
         var system = sample.Context.All<IProjectSystem>().Single(s => s.Id == "dotnet");
         Assert.True(system.CanLoad(sample.Root));
+        // A test project says so (IsTestProject) through its test packages' props, which a restore brings in.
+        Assert.Equal(0, await ProcessRunner.RunAsync("dotnet", ["restore", Path.Combine(sample.Root, "App.Tests", "App.Tests.csproj")], cancellationToken: _cancel));
         var solution = await system.LoadAsync(sample.Root, _cancel);
         Assert.Equal(ProjectNodeKind.Solution, solution.Kind);
         Assert.Equal(["App", "App.Tests"], solution.Children.Select(c => c.Name));
