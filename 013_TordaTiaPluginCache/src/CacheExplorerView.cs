@@ -318,10 +318,11 @@ internal sealed class CacheExplorerView : DockPanel
         {
             var folderPrefix = child;
             // Each folder's loader captures its own folder variable, assigned before the loader
-            // runs.
+            // runs. It scans the server again with the database's pattern, so a folder's refresh
+            // shows the keys as they stand.
             CacheNode? folder = null;
             folder = new CacheNode(CacheNodeKind.Folder, text, "folder",
-                _ => Task.FromResult<IReadOnlyList<CacheNode>>(Level(session, database, keys, folderPrefix, folder!, false, pattern)))
+                async token => Level(session, database, (await session.ScanAsync(database, pattern, KeyLimit, token)).Keys, folderPrefix, folder!, false, pattern))
             { Session = session, Database = database, Key = folderPrefix, Parent = owner, Detail = $"({count:N0})" };
             nodes.Add(folder);
         }

@@ -31,8 +31,8 @@ public sealed class CachePlugin : IPlugin
                 explorer = new CacheExplorerView(context, store, commands);
                 explorer.SelectionChanged += node =>
                 {
-                    // A cleared selection shows the key window's prompt again.
-                    if (node is not null) KeyView().Post(node);
+                    // A selected node shows the Cache Key window; a cleared selection shows its prompt again.
+                    if (node is not null) { context.ToolWindows.Show("cacheKey"); KeyView().Post(node); }
                     else _ = KeyView().ShowAsync(null);
                 };
             }

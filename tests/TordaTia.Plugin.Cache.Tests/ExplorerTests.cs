@@ -11,15 +11,14 @@ namespace TordaTia.Plugin.Cache.Tests;
 public sealed class ExplorerTests
 {
     /// <summary>The plug-in activated on a data folder holding <paramref name="connection"/>; its two views.</summary>
-    private static (CacheExplorerView Explorer, CacheKeyView Keys, List<object> Registered) Activate(CacheConnection connection, Func<string?>? prompt = null)
+    private static (CacheExplorerView Explorer, CacheKeyView Keys, TordaTia.Tests.RecordingPluginContext Context) Activate(CacheConnection connection, Func<string?>? prompt = null)
     {
         var directory = Servers.TempDirectory();
         new CacheConnectionStore(directory).Put(connection);
         var context = Host.Context(directory, prompt);
         new CachePlugin().Activate(context);
-        var registered = context.Registered;
-        var windows = registered.OfType<ToolWindowDefinition>().ToDictionary(w => w.Id);
-        return ((CacheExplorerView)windows["cacheExplorer"].CreateContent(), (CacheKeyView)windows["cacheKey"].CreateContent(), registered);
+        var windows = context.Registered.OfType<ToolWindowDefinition>().ToDictionary(w => w.Id);
+        return ((CacheExplorerView)windows["cacheExplorer"].CreateContent(), (CacheKeyView)windows["cacheKey"].CreateContent(), context);
     }
 
     private static async Task<CacheNode> ExpandAsync(CacheNode node)
@@ -48,8 +47,10 @@ public sealed class ExplorerTests
             foreach (var key in new[] { ":user:1", ":user:2", ":plain" })
                 await session.CreateAsync(Servers.Database, prefix + key, new NewKey.String("hello"));
         }
-        var (explorer, keys, registered) = Activate(Servers.Connection(CacheServerKind.Server));
-        Assert.Contains(registered, r => r is CommandDefinition { Id: "cache.connect" });
+        var (explorer, keys, context) = Activate(Servers.Connection(CacheServerKind.Server));
+        Assert.Contains(context.Registered, r => r is CommandDefinition { Id: "cache.connect" });
+        var shown = new List<string>();
+        context.Answers["IToolWindowRegistry.Show"] = args => { shown.Add((string)args![0]!); return null; };
         explorer.Filter.Text = prefix + ":*";
 
         var server = await ExpandAsync(explorer.Servers.Single());
@@ -65,6 +66,28 @@ public sealed class ExplorerTests
         await UntilAsync(() => keys.Detail.StartsWith("string"));
         Assert.Equal("string · 5 bytes · no expiry · db" + Servers.Database, keys.Detail);
         Assert.Equal("hello", keys.TextBox.Text);
+        Assert.Equal(["cacheKey"], shown);
+    }
+
+    [AvaloniaFact]
+    public async Task AKeyDeletedInAFolderLeavesItsRow()
+    {
+        var prefix = "t" + Guid.NewGuid().ToString("N")[..8];
+        await using var session = await Servers.SessionAsync(CacheServerKind.Server);
+        foreach (var key in new[] { ":user:1", ":user:2" })
+            await session.CreateAsync(Servers.Database, prefix + key, new NewKey.String("x"));
+        var (explorer, _, context) = Activate(Servers.Connection(CacheServerKind.Server));
+        context.Answers["IShell.ShowMessageAsync"] = _ => Task.FromResult<string?>("Delete");
+        explorer.Filter.Text = prefix + ":*";
+
+        var server = await ExpandAsync(explorer.Servers.Single());
+        var database = await ExpandAsync(server.Children.Single(c => c.Text == "db" + Servers.Database));
+        var user = await ExpandAsync(Assert.Single((await ExpandAsync(Assert.Single(database.Children))).Children));
+        var delete = explorer.Menu(user.Children[0]).OfType<MenuItem>().Single(m => (string?)m.Header == "_Delete Key…");
+        delete.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        await UntilAsync(() => user.Children.Select(c => c.Text).SequenceEqual(["2"]));
+        Assert.Equal("none", (await session.ReadAsync(Servers.Database, prefix + ":user:1", 10)).Type);
     }
 
     [AvaloniaFact]
