@@ -156,9 +156,11 @@ internal static class ShellCommands
             }
 
             // The replace flag is set before Open so the panel opens in the requested mode.
-            // Reactivate after Open refocuses the search box when the panel was already open.
+            // The panel's template is applied before Reactivate, which focuses the search box (the
+            // first time in a document the box is made only then).
             editor.SearchPanel.IsReplaceMode = replace;
             editor.SearchPanel.Open();
+            editor.SearchPanel.ApplyTemplate();
             editor.SearchPanel.Reactivate();
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for TheArtOfDev.HtmlRenderer.Avalonia's HtmlLabel: an HTML page drawn as plain blocks of text,
 // with its headings, emphasis, code, lists, table rows, images and clickable links; stylesheets are
-// asked for through StylesheetLoad but not applied.
+// asked for through StylesheetLoad but not applied; the text takes the colour of a <style> element's body rule, else black.
 using System.Net;
 using System.Text.RegularExpressions;
 using Avalonia;
@@ -21,6 +21,7 @@ public partial class HtmlLabel : Border
     private readonly StackPanel _blocks = new() { Margin = new Thickness(8) };
     private readonly Dictionary<string, Control> _ids = new(StringComparer.Ordinal);
     private string? _text;
+    private IBrush _foreground = Brushes.Black;
 
     public HtmlLabel() => Child = _blocks;
 
@@ -70,6 +71,10 @@ public partial class HtmlLabel : Border
     {
         _blocks.Children.Clear();
         _ids.Clear();
+        // The text takes the colour of the page's body rule, else black, as an unstyled page is drawn.
+        _foreground = BodyColor().Match(html) is { Success: true } rule && Color.TryParse(rule.Groups["color"].Value.Trim(), out var color)
+            ? new SolidColorBrush(color)
+            : Brushes.Black;
 
         var block = new Block();
         int bold = 0, italic = 0, code = 0, pre = 0, skip = 0, quote = 0;
@@ -187,6 +192,7 @@ public partial class HtmlLabel : Border
     {
         TextBlock text = IsSelectionEnabled ? new SelectableTextBlock() : new TextBlock();
         text.TextWrapping = block.Pre ? TextWrapping.NoWrap : TextWrapping.Wrap;
+        text.Foreground = _foreground;
         text.Margin = new Thickness(block.Indent, block.Size > 0 ? 8 : 0, 0, 6);
         if (block.Size > 0) text.FontSize = block.Size;
         if (block.Pre) text.FontFamily = Mono;
@@ -259,11 +265,14 @@ public partial class HtmlLabel : Border
         return null;
     }
 
-    [GeneratedRegex(@"(?<comment><!--.*?-->)|<(?<end>/?)(?<name>[a-zA-Z][a-zA-Z0-9]*)(?<attributes>[^>]*)>|<![^>]*>|[^<]+|<", RegexOptions.Singleline)]
+    [GeneratedRegex(@"(?<comment><!--.*?-->|<![^>]*>)|<(?<end>/?)(?<name>[a-zA-Z][a-zA-Z0-9]*)(?<attributes>[^>]*)>|[^<]+|<", RegexOptions.Singleline)]
     private static partial Regex Tokens();
 
     [GeneratedRegex(@"(?<key>[a-zA-Z_:][-a-zA-Z0-9_:.]*)\s*=\s*(?:""(?<value>[^""]*)""|'(?<value>[^']*)'|(?<value>[^\s>]+))")]
     private static partial Regex Attributes();
+
+    [GeneratedRegex(@"<style[^>]*>[^<]*?\bbody\s*\{[^}]*?(?<![-\w])color\s*:\s*(?<color>[^;}]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex BodyColor();
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Whitespace();

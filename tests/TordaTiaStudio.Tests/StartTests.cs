@@ -136,6 +136,33 @@ public sealed class StartTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void ToolTabsPinnedForWantOfRoomAreSavedInTheirPlace()
+    {
+        // The dock's own theme draws the tab strips whose width the overflow follows.
+        var theme = new Dock.Avalonia.Themes.Fluent.DockFluentTheme();
+        Avalonia.Application.Current!.Styles.Add(theme);
+        try
+        {
+            var (lifetime, _) = Start(Product.Studio, termsAccepted: true);
+            var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+            window.Width = 800;
+            Settle();
+            var host = ((Services.DockHost.TordaTiaDockFactory)((DockControl)window.DockArea.Content!).Layout!.Factory!).Host;
+            var left = host.CaptureState().ToolWindows.Where(t => t.Value is { Location: "Left", Hidden: false }).ToList();
+            Assert.Contains(left, t => Layout(window).All(d => d.Id != t.Key));
+            // Attach lays the tabs out by their saved index, and shows the first.
+            Assert.Equal(["projectExplorer", "gitChanges", "toolbox", "outline", "testExplorer"], left.OrderBy(t => t.Value.Index).Select(t => t.Key));
+            Assert.Equal([0, 1, 2, 3, 4], left.Select(t => t.Value.Index).Order());
+            Assert.All(left, t => Assert.False(t.Value.Pinned));
+            window.Close();
+        }
+        finally
+        {
+            Avalonia.Application.Current.Styles.Remove(theme);
+        }
+    }
+
     [AvaloniaTheory]
     [InlineData("dbexplorer", "databaseExplorer")]
     [InlineData("cacheexplorer", "cacheExplorer")]

@@ -627,7 +627,8 @@ internal sealed class DockHost : IToolWindowRegistry
             state.ToolWindows[id] = new ToolWindowState
             {
                 Location = location.ToString(),
-                Index = dock?.VisibleDockables?.IndexOf(entry.Tool) ?? 0,
+                // A tab the overflow pinned to the panel's edge keeps its place among the panel's tabs.
+                Index = dock is null ? 0 : Overflow.Tabs(dock).IndexOf(entry.Tool),
                 Hidden = Root.HiddenDockables?.Contains(entry.Tool) == true,
                 Pinned = Factory.IsDockablePinned(entry.Tool, Root) && !Overflow.IsOverflowed(entry.Tool),
                 PinnedSize = PinnedSize(entry.Tool, location),

@@ -19,8 +19,8 @@ internal sealed class ToolTabOverflow
     private static readonly List<WeakReference<ToolTabOverflow>> Instances = [];
 
     private readonly DockHost _host;
-    /// <summary>The tools the overflow pinned, with the width their tab took.</summary>
-    private readonly Dictionary<IDockable, double> _overflowed = [];
+    /// <summary>The tools the overflow pinned, with the width their tab took and their place among the panel's tabs.</summary>
+    private readonly Dictionary<IDockable, (double Width, int Index)> _overflowed = [];
 
     public ToolTabOverflow(DockHost host)
     {
@@ -30,6 +30,18 @@ internal sealed class ToolTabOverflow
     }
 
     public bool IsOverflowed(IDockable tool) => _overflowed.ContainsKey(tool);
+
+    /// <summary>The panel's tabs as they stand without the overflow's pins: each back at the place it was taken from.</summary>
+    public List<IDockable> Tabs(IDock dock)
+    {
+        var tabs = dock.VisibleDockables?.ToList() ?? [];
+        foreach (var (tool, (_, index)) in Pins(dock).OrderBy(o => o.Value.Index))
+            tabs.Insert(Math.Min(index, tabs.Count), tool);
+        return tabs;
+    }
+
+    private List<KeyValuePair<IDockable, (double Width, int Index)>> Pins(IDock dock)
+        => _overflowed.Where(o => o.Key.OriginalOwner == dock || o.Key.Owner == dock).ToList();
 
     /// <summary>Forgets the overflow's pins (the layout is being reset and unpins every tool).</summary>
     public void Forget() => _overflowed.Clear();
@@ -73,13 +85,13 @@ internal sealed class ToolTabOverflow
             var tab = tabs.LastOrDefault(t => t.DataContext is IDockable d && d != dock.ActiveDockable);
             if (tab?.DataContext is IDockable tool && visible.Contains(tool))
             {
-                _overflowed[tool] = tab.Bounds.Width;
+                _overflowed[tool] = (tab.Bounds.Width, visible.IndexOf(tool));
                 _host.Factory.PinDockable(tool);
             }
             return;
         }
         // Room again: the overflow's pins of this panel come back while they fit.
-        foreach (var (tool, width) in _overflowed.Where(o => o.Key.OriginalOwner == dock || o.Key.Owner == dock).ToList())
+        foreach (var (tool, (width, _)) in Pins(dock))
         {
             if (used + width > available)
                 break;

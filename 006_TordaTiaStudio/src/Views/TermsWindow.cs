@@ -96,8 +96,8 @@ internal static class TermsWindow
         return accepted;
     }
 
-    /// <summary>The document as HTML: the H1 that ships in the bundled file becomes an H2 (the window's title already names
-    /// it), and any placeholder notice at the top stays.</summary>
+    /// <summary>The document as HTML under its title: an H1 in the bundled file becomes an H2 (the title above is the page's only H1; the file
+    /// names no title of its own), and any placeholder notice at the top stays.</summary>
     internal static string Page(LegalTerms terms)
     {
         // The theme is read once, when the page is built; the page does not follow later theme
