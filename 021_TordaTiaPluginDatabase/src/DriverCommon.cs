@@ -32,6 +32,21 @@ internal static class DriverCommon
         return rows;
     }
 
+    /// <summary>Opens <paramref name="connection"/>; one that fails to open is disposed before the error goes on.</summary>
+    public static async Task<DbConnection> OpenedAsync(DbConnection connection, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await connection.OpenAsync(cancellationToken);
+            return connection;
+        }
+        catch
+        {
+            await connection.DisposeAsync();
+            throw;
+        }
+    }
+
     /// <summary>Adapts a delegate into <see cref="IDisposable"/> for message unsubscription.</summary>
     public sealed class Unsubscribe(Action action) : IDisposable
     {

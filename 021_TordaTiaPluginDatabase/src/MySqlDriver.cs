@@ -39,17 +39,7 @@ internal sealed partial class MySqlDriver(DatabasePlatform platform) : IDatabase
             // Scripts may set and read their own @variables.
             AllowUserVariables = true,
         };
-        var opened = new MySqlConnection(builder.ConnectionString);
-        try
-        {
-            await opened.OpenAsync(cancellationToken);
-            return opened;
-        }
-        catch
-        {
-            await opened.DisposeAsync();
-            throw;
-        }
+        return await OpenedAsync(new MySqlConnection(builder.ConnectionString), cancellationToken);
     }
 
     public async Task<string?> ServerVersionAsync(DbConnection connection, CancellationToken cancellationToken)

@@ -48,17 +48,7 @@ internal sealed class SqlServerDriver : IDatabaseDriver
             builder.UserID = connection.User;
             builder.Password = password;
         }
-        var opened = new SqlConnection(builder.ConnectionString);
-        try
-        {
-            await opened.OpenAsync(cancellationToken);
-            return opened;
-        }
-        catch
-        {
-            await opened.DisposeAsync();
-            throw;
-        }
+        return await OpenedAsync(new SqlConnection(builder.ConnectionString), cancellationToken);
     }
 
     public Task<string?> ServerVersionAsync(DbConnection connection, CancellationToken cancellationToken)

@@ -51,17 +51,7 @@ internal sealed class SqliteDriver : IDatabaseDriver
             Mode = connection.ReadOnly ? SqliteOpenMode.ReadOnly
                 : connection.CreateFile ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
         };
-        var opened = new SqliteConnection(builder.ConnectionString);
-        try
-        {
-            await opened.OpenAsync(cancellationToken);
-            return opened;
-        }
-        catch
-        {
-            await opened.DisposeAsync();
-            throw;
-        }
+        return await OpenedAsync(new SqliteConnection(builder.ConnectionString), cancellationToken);
     }
 
     public Task<string?> ServerVersionAsync(DbConnection connection, CancellationToken cancellationToken)
