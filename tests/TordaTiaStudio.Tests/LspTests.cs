@@ -79,6 +79,33 @@ public sealed class LspTests
     }
 
     [Fact]
+    public async Task AServerThatOnlyPushesDiagnosticsSendsThemToTheClient()
+    {
+        // typescript-language-server has no pull mode: it pushes only to a client that declares publishDiagnostics.
+        Assert.SkipUnless(File.Exists("/usr/bin/typescript-language-server"), "needs typescript-language-server (npm)");
+        var folder = Directory.CreateTempSubdirectory("studio-lsp").FullName;
+        var file = Path.Combine(folder, "index.ts");
+        File.WriteAllText(file, "const count: number = 'three';\n");
+        var events = new Events();
+        var ct = TestContext.Current.CancellationToken;
+        var client = LspClient.Start(new LanguageServerLaunch("typescript-language-server", ["--stdio"]), folder, events);
+        try
+        {
+            await client.InitializeAsync(folder, null, ct);
+            await client.NotifyAsync("textDocument/didOpen",
+                new { textDocument = new { uri = Lsp.ToUri(file), languageId = "typescript", version = 1, text = File.ReadAllText(file) } });
+            var (path, diagnostics) = await events.Diagnostics.Task.WaitAsync(TimeSpan.FromSeconds(60), ct);
+            Assert.Equal(file, path);
+            Assert.Contains("not assignable to type 'number'", Assert.Single(diagnostics).Message);
+        }
+        finally
+        {
+            await client.DisposeAsync();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public void PositionsAndOffsetsConvertBothWaysAndClamp()
     {
         var document = new TextDocument("ab\ncdef\n");

@@ -271,6 +271,8 @@ internal sealed class LspClient : IAsyncDisposable
                 textDocument = new
                 {
                     synchronization = new { didSave = true },
+                    // Servers without a pull mode (typescript-language-server) push diagnostics only to a client that declares this.
+                    publishDiagnostics = new { },
                     completion = new
                     {
                         contextSupport = true,
