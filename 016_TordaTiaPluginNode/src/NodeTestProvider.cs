@@ -273,7 +273,7 @@ internal sealed partial class NodeTestProvider : ITestProvider
                 return [];
             }
             string text = await File.ReadAllTextAsync(report, cancellationToken);
-            return package.Framework == NodeTestFramework.Node ? ParseJUnit(text, root) : ParseJson(text, root, tests);
+            return package.Framework == NodeTestFramework.Node ? ParseJUnit(text, root, tests) : ParseJson(text, root, tests);
         }
         finally
         {
@@ -510,30 +510,32 @@ internal sealed partial class NodeTestProvider : ITestProvider
     private static partial Regex Ansi();
 
     /// <summary>
-    /// node --test's JUnit report: suites nest, and each testcase element carries the file the
-    /// test is declared in.
+    /// node --test's JUnit report: suites nest, and from Node 24 on each testcase element carries
+    /// the file the test is declared in. Node 20's and 22's name no file: a testcase then belongs to
+    /// the one requested test with its suite and test names.
     /// </summary>
-    internal static List<TestResult> ParseJUnit(string xml, string root)
+    internal static List<TestResult> ParseJUnit(string xml, string root, IReadOnlyList<TestCase> requested)
     {
         List<TestResult> results = [];
         // The runner resolves links in its paths; map them back under the root as given.
         Func<string, string> local = InFolder(root);
-        Walk(XDocument.Parse(xml).Root!, [], results, local, root);
+        Walk(XDocument.Parse(xml).Root!, [], results, local, root, requested);
         return results;
 
-        static void Walk(XElement element, IReadOnlyList<string> suites, List<TestResult> results, Func<string, string> local, string root)
+        static void Walk(XElement element, IReadOnlyList<string> suites, List<TestResult> results, Func<string, string> local, string root, IReadOnlyList<TestCase> requested)
         {
             foreach (XElement child in element.Elements())
             {
                 string name = (string?)child.Attribute("name") ?? "";
-                // Elements that are neither testsuite nor testcase, and testcases without a file
-                // attribute, are passed over.
+                // Elements that are neither testsuite nor testcase, and testcases with no file
+                // attribute whose names fit no requested test, or tests in two files, are passed over.
                 if (child.Name.LocalName == "testsuite")
                 {
                     // Nested suites add their names in order, outermost first.
-                    Walk(child, [.. suites, name], results, local, root);
+                    Walk(child, [.. suites, name], results, local, root, requested);
                 }
-                else if (child.Name.LocalName == "testcase" && (string?)child.Attribute("file") is { } file)
+                else if (child.Name.LocalName == "testcase" && ((string?)child.Attribute("file")
+                    ?? (requested.Where(t => NamesOf(t.Id).SequenceEqual([.. suites, name])).Select(t => t.File).Distinct().ToList() is [{ } only] ? only : null)) is { } file)
                 {
                     string path = local(file);
                     XElement? failure = child.Element("failure");

@@ -64,8 +64,9 @@ public sealed class NodePluginTests : IDisposable
     }
 
     [Fact]
-    public async Task NodeTestFindsTheTestsAndReadsItsReport()
+    public async Task NodeTestFindsAndRunsTheTests()
     {
+        // Node 20's and 22's junit report names no test's file (24's does), so the names place each result.
         WritePackage("node --test");
         var file = Write("test/math.test.js", """
             const { describe, it } = require('node:test');
@@ -75,21 +76,8 @@ public sealed class NodePluginTests : IDisposable
               it('is wrong', () => assert.strictEqual(1 + 1, 3));
             });
             """);
-        var tests = await Registered<ITestProvider>().DiscoverAsync(_root, new RecordingPane(), CancellationToken.None);
-        Assert.Equal(["test/math.test.js::math::adds", "test/math.test.js::math::is wrong"], tests.Select(t => t.Id));
+        var tests = await FindAndRun(["test/math.test.js::math::adds", "test/math.test.js::math::is wrong"]);
         Assert.Equal((file, 4), (tests[0].File, tests[0].Line));
-
-        // The junit report of node --test names each test's file from Node 22 on (Node 20's leaves it out).
-        var results = NodeTestProvider.ParseJUnit($$"""
-            <testsuites><testsuite name="math">
-              <testcase name="adds" time="0.0123" file="{{file}}"/>
-              <testcase name="is wrong" file="{{file}}"><failure message="2 !== 3">at TestContext (/{{file}}:5:31)</failure></testcase>
-              <testcase name="no file"/>
-            </testsuite></testsuites>
-            """, _root);
-        Assert.Equal([(tests[0].Id, TestOutcome.Passed), (tests[1].Id, TestOutcome.Failed)], results.Select(r => (r.Id, r.Outcome)));
-        Assert.Equal(TimeSpan.FromMilliseconds(12.3), results[0].Duration);
-        Assert.Equal("2 !== 3", results[1].Message);
     }
 
     [Fact]
@@ -108,7 +96,7 @@ public sealed class NodePluginTests : IDisposable
         await FindAndRun(["sum.test.js::sum::adds", "sum.test.js::sum::is wrong"]);
     }
 
-    async Task FindAndRun(string[] ids)
+    async Task<IReadOnlyList<TestCase>> FindAndRun(string[] ids)
     {
         var provider = Registered<ITestProvider>();
         var tests = await provider.DiscoverAsync(_root, new RecordingPane(), CancellationToken.None);
@@ -118,6 +106,7 @@ public sealed class NodePluginTests : IDisposable
         await provider.RunAsync(_root, tests, sink, pane, CancellationToken.None);
         Assert.True(sink.Finished.Count == 2, pane.Text);
         Assert.Equal([TestOutcome.Passed, TestOutcome.Failed], tests.Select(t => sink.Finished[t.Id].Outcome));
+        return tests;
     }
 
     [Fact]
