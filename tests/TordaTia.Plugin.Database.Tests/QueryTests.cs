@@ -34,6 +34,18 @@ public sealed class QueryTests
     }
 
     [Fact]
+    public void ParseFlagsAMisspeltWordOfAQuery()
+    {
+        var messages = QueryRunner.Parse("SELECT name\n  FRM customers;\nSELEC name FROM customers;\nUPDATE customers SET name = 'x' WHER id = $1;",
+            DatabasePlatform.PostgreSql, 1, 1);
+
+        Assert.Equal([(2, 3), (3, 1), (4, 33)], messages.Select(m => (m.Line, m.Column)));
+        Assert.StartsWith("Msg, Line 2\nExpected a clause or the end of the statement, found: FRM", messages[0].Text);
+        Assert.Empty(QueryRunner.Parse("WITH n AS (SELECT count(*) AS c FROM t) SELECT t.a::text, \"b\" FROM t JOIN n ON n.c > 0 WHERE t.a IN (1, 2) LIMIT 5 OFFSET 1;\n"
+            + "INSERT INTO t (a) VALUES ($1) ON CONFLICT (a) DO NOTHING RETURNING a;\nDELETE FROM t WHERE a IS NOT NULL -- done", DatabasePlatform.PostgreSql, 1, 1));
+    }
+
+    [Fact]
     public async Task CompletionOffersTheTablesAndColumnsOfALiveCatalog()
     {
         var file = await Servers.SqliteFileAsync("CREATE TABLE orders (id INTEGER PRIMARY KEY, total REAL); CREATE TABLE customers (id INTEGER)");

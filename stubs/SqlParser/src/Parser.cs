@@ -1,6 +1,9 @@
 // Stands in for SqlParserCS's Parser and ParserException (namespace SqlParser). It reads CREATE TABLE, CREATE VIEW
-// and CREATE INDEX into the syntax tree, with what a view's query reads; every other statement is passed over
-// without an error and gives no statement.
+// and CREATE INDEX into the syntax tree, with what a view's query reads. SELECT (WITH, VALUES, TABLE), INSERT,
+// REPLACE, UPDATE and DELETE are checked and give no statement: their clause words, parentheses and commas, and in
+// each clause operands alternating with operators (inside a function's parentheses only the parentheses and a
+// subquery are checked). A statement starting with a word that starts no statement is an error; every other
+// statement (GRANT, SET, DROP …) is passed over without an error and gives no statement.
 using SqlParser.Ast;
 using SqlParser.Dialects;
 
@@ -39,6 +42,40 @@ public sealed class Parser
         "WITH", "STRAIGHT_JOIN", "TABLESAMPLE", "PIVOT", "UNPIVOT",
     };
 
+    /// <summary>In a checked statement, more words that end an expression or can't be an alias.</summary>
+    private static readonly HashSet<string> ClauseEnds = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "SET", "RETURNING", "WHEN", "THEN", "ELSE", "END",
+    };
+
+    /// <summary>Words that end an expression once it has an operand: ORDER BY's, OFFSET's, MySQL's hints and locks.</summary>
+    private static readonly HashSet<string> ItemEnds = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "ASC", "DESC", "NULLS", "ROW", "ROWS", "LOCK", "USE", "FORCE", "IGNORE",
+    };
+
+    /// <summary>Words between two operands.</summary>
+    private static readonly HashSet<string> Operators = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "AND", "OR", "XOR", "LIKE", "ILIKE", "RLIKE", "REGEXP", "GLOB", "MATCH", "AGAINST", "SIMILAR", "TO", "ESCAPE",
+        "IN", "BETWEEN", "DIV", "MOD", "COLLATE", "OVERLAPS",
+    };
+
+    /// <summary>Words a statement starts with, in the dialects the product knows.</summary>
+    private static readonly HashSet<string> StatementStarts = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "ABORT", "ALTER", "ANALYZE", "ANALYSE", "ATTACH", "AUDIT", "BACKUP", "BEGIN", "BINLOG", "BREAK", "BULK", "CACHE",
+        "CALL", "CHANGE", "CHECK", "CHECKPOINT", "CHECKSUM", "CLOSE", "CLUSTER", "COMMENT", "COMMIT", "CONTINUE", "COPY",
+        "CREATE", "DBCC", "DEALLOCATE", "DECLARE", "DELETE", "DENY", "DESC", "DESCRIBE", "DETACH", "DISABLE", "DISCARD",
+        "DO", "DROP", "ELSE", "ENABLE", "END", "EXEC", "EXECUTE", "EXPLAIN", "FETCH", "FLASHBACK", "FLUSH", "GET", "GOTO",
+        "GRANT", "HANDLER", "HELP", "IF", "IMPORT", "INSERT", "INSTALL", "KILL", "LISTEN", "LOAD", "LOCK", "MERGE",
+        "MOVE", "NOAUDIT", "NOTIFY", "OPEN", "OPTIMIZE", "PRAGMA", "PREPARE", "PRINT", "PURGE", "RAISERROR", "REASSIGN",
+        "REFRESH", "REINDEX", "RELEASE", "RENAME", "REPAIR", "REPLACE", "RESET", "RESIGNAL", "RESTORE", "RETURN",
+        "REVERT", "REVOKE", "ROLLBACK", "SAVE", "SAVEPOINT", "SECURITY", "SELECT", "SET", "SHOW", "SHUTDOWN", "SIGNAL",
+        "START", "STOP", "TABLE", "THROW", "TRUNCATE", "UNINSTALL", "UNLISTEN", "UNLOCK", "UPDATE", "USE", "VACUUM",
+        "VALUES", "WAITFOR", "WHILE", "WITH", "XA",
+    };
+
     /// <summary>Kinds of object whose CREATE this parser passes over.</summary>
     private static readonly HashSet<string> OtherObjects = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -51,11 +88,15 @@ public sealed class Parser
     private List<Token> _tokens = [];
     private int _at;
     private string _sql = "";
+    private Dialect _dialect = new GenericDialect();
+    // Set while a SELECT, INSERT, UPDATE or DELETE is checked; a view's query is read as before.
+    private bool _strict;
 
     /// <summary>The statements the text holds that this parser reads: CREATE TABLE, VIEW and INDEX.</summary>
     public List<Statement> ParseSql(ReadOnlySpan<char> sql, Dialect dialect)
     {
         _sql = sql.ToString();
+        _dialect = dialect;
         _tokens = Tokenizer.Tokenize(_sql, dialect);
         _at = 0;
         var statements = new List<Statement>();
@@ -69,7 +110,7 @@ public sealed class Parser
         return statements;
     }
 
-    private Token Peek => _tokens[_at];
+    private Token Peek => _tokens[Math.Min(_at, _tokens.Count - 1)];
 
     private Token PeekAt(int ahead) => _tokens[Math.Min(_at + ahead, _tokens.Count - 1)];
 
@@ -77,6 +118,15 @@ public sealed class Parser
 
     private ParserException Expected(string what) =>
         new($"Expected {what}, found: {Peek}", Peek.Line, Peek.Column);
+
+    private static ParserException Unexpected(Token token) =>
+        new($"Expected a clause or the end of the statement, found: {token}", token.Line, token.Column);
+
+    private static bool IsChange(Token token) => token.Is("INSERT") || token.Is("REPLACE") || token.Is("UPDATE") || token.Is("DELETE");
+
+    /// <summary>Whether the word ends an expression that has an operand, so it can't be an alias.</summary>
+    private bool Ends(Token token) => token.Kind == TokenKind.Word && (NotAliases.Contains(token.Value)
+        || _strict && (ClauseEnds.Contains(token.Value) || ItemEnds.Contains(token.Value) || _dialect is MsSqlDialect && StatementStarts.Contains(token.Value)));
 
     private bool Accept(string word)
     {
@@ -117,6 +167,19 @@ public sealed class Parser
 
     private Statement? ParseStatement()
     {
+        // A SQL Server batch may start with a procedure's name alone.
+        if (Peek.Kind == TokenKind.Word && !StatementStarts.Contains(Peek.Value) && !(_at == 0 && _dialect is MsSqlDialect))
+            throw Expected("a SQL statement");
+        if (Peek.IsSymbol("(") || Peek.Is("SELECT") || Peek.Is("WITH") || Peek.Is("VALUES") || Peek.Is("TABLE") || IsChange(Peek))
+        {
+            _strict = true;
+            try { ParseQuery(); }
+            finally { _strict = false; }
+            // A SQL Server batch runs on to its next statement without a semicolon.
+            if (Peek.Kind != TokenKind.End && !Peek.IsSymbol(";") && !(_dialect is MsSqlDialect && Peek.Kind == TokenKind.Word && StatementStarts.Contains(Peek.Value)))
+                throw Unexpected(Peek);
+            return null;
+        }
         if (!Accept("CREATE")) return null;
         // The words before the object's kind: OR REPLACE, TEMPORARY, UNIQUE, CLUSTERED, ALGORITHM = …, DEFINER = ….
         bool orReplace = false, materialized = false, unique = false;
@@ -376,7 +439,10 @@ public sealed class Parser
             while (!Peek.IsSymbol(")"))
             {
                 if (Peek.Kind == TokenKind.End || Peek.IsSymbol(";")) throw Expected(")");
+                // In a checked statement a comma has something on each side.
+                if (_strict && Peek.IsSymbol(",") && _tokens[_at - 1].IsSymbol("(")) throw Expected("an expression");
                 SkipExpressionToken(subqueries);
+                if (_strict && _tokens[_at - 1].IsSymbol(",") && (Peek.IsSymbol(")") || Peek.IsSymbol(","))) throw Expected("an expression");
             }
         }
         ExpectSymbol(")");
@@ -511,6 +577,11 @@ public sealed class Parser
             while (AcceptSymbol(","));
             with = new With(recursive, ctes);
         }
+        if (_strict && IsChange(Peek))
+        {
+            ParseChange();
+            return new Query(with, [], []);
+        }
         var body = new List<SetExpression> { ParseSetTerm() };
         while (Peek.Is("UNION") || Peek.Is("EXCEPT") || Peek.Is("INTERSECT") || Peek.Is("MINUS"))
         {
@@ -520,7 +591,8 @@ public sealed class Parser
         }
         // ORDER BY, LIMIT, OFFSET, FETCH, FOR UPDATE …: read for any subquery they hold.
         var tail = new List<Expression>();
-        while (Peek.Kind == TokenKind.Word && ClauseWords.Contains(Peek.Value))
+        if (_strict) CheckTail();
+        while (!_strict && Peek.Kind == TokenKind.Word && ClauseWords.Contains(Peek.Value))
         {
             _at++;
             tail.Add(ParseRun());
@@ -549,9 +621,19 @@ public sealed class Parser
             return new SetExpression.Select([], [new TableWithJoins(new TableFactor.Table(ParseObjectName(), null, null), [])], []);
         }
         Expect("SELECT");
+        if (_strict && Accept("DISTINCT") && Accept("ON")) ParseParenthesized();
+        // SQL Server's TOP n [PERCENT] [WITH TIES].
+        if (_strict && Peek.Is("TOP") && (PeekAt(1).Kind is TokenKind.Number or TokenKind.Parameter || PeekAt(1).IsSymbol("(")))
+        {
+            _at++;
+            SkipExpressionToken([]);
+            Accept("PERCENT");
+            if (Peek.Is("WITH") && PeekAt(1).Is("TIES")) _at += 2;
+        }
         var projection = new List<Expression>();
-        do projection.Add(ParseRun(stopAtComma: true));
+        do projection.Add(ParseRun(stopAtComma: true, alias: true));
         while (AcceptSymbol(","));
+        if (_strict && Accept("INTO")) ParseRun(loose: true);
         var from = new List<TableWithJoins>();
         var clauses = new List<Expression>();
         if (Accept("FROM"))
@@ -561,8 +643,10 @@ public sealed class Parser
         }
         while (Peek.Is("WHERE") || Peek.Is("GROUP") || Peek.Is("HAVING") || Peek.Is("WINDOW") || Peek.Is("QUALIFY"))
         {
-            _at++;
-            clauses.Add(ParseRun());
+            Token clause = Next();
+            if (_strict && clause.Is("GROUP")) Expect("BY");
+            clauses.Add(ParseRun(loose: clause.Is("WINDOW")));
+            if (_strict && Peek.Is("WITH") && PeekAt(1).Is("ROLLUP")) _at += 2;
         }
         return new SetExpression.Select(projection, from, clauses);
     }
@@ -618,7 +702,7 @@ public sealed class Parser
             args = [];
             if (!Peek.IsSymbol(")"))
             {
-                do args.Add(ParseRun(stopAtComma: true));
+                do args.Add(ParseRun(stopAtComma: true, loose: true));
                 while (AcceptSymbol(","));
             }
             ExpectSymbol(")");
@@ -626,25 +710,38 @@ public sealed class Parser
         TableAlias? alias = ParseAlias();
         // Table hints and samples: WITH (NOLOCK), TABLESAMPLE …, FOR SYSTEM_TIME ….
         if (Peek.Is("WITH") && PeekAt(1).IsSymbol("(")) { _at++; SkipExpressionToken([]); }
+        // MySQL's index hints: USE / FORCE / IGNORE INDEX [FOR JOIN] (…).
+        while (_strict && (Peek.Is("USE") || Peek.Is("FORCE") || Peek.Is("IGNORE")) && (PeekAt(1).Is("INDEX") || PeekAt(1).Is("KEY")))
+        {
+            _at += 2;
+            if (Accept("FOR")) { _at++; Accept("BY"); }
+            ParseParenthesized();
+        }
         return new TableFactor.Table(name, alias, args);
     }
 
     private TableAlias? ParseAlias()
     {
         bool explicitAs = Accept("AS");
-        if (!Peek.IsName || (!explicitAs && Peek.Kind == TokenKind.Word && NotAliases.Contains(Peek.Value)))
+        if (!Peek.IsName || (!explicitAs && Ends(Peek)))
         {
             if (explicitAs) throw Expected("identifier");
             return null;
         }
+        Token aliasToken = Peek;
         Ident name = ParseIdent();
+        if (_strict && !explicitAs) CheckAfterAlias(aliasToken);
         List<Ident> columns = Peek.IsSymbol("(") ? ParseColumnList() : [];
         return new TableAlias(name, columns);
     }
 
-    /// <summary>An expression running up to the next clause, the end of the query, or (when asked) a comma or a join.</summary>
-    private Expression ParseRun(bool stopAtComma = false, bool stopAtJoin = false)
+    /// <summary>
+    /// An expression running up to the next clause, the end of the query, or (when asked) a comma or a join. In a
+    /// checked statement it is checked (with an alias when asked), unless loose: a clause kept as written.
+    /// </summary>
+    private Expression ParseRun(bool stopAtComma = false, bool stopAtJoin = false, bool alias = false, bool loose = false)
     {
+        if (_strict && !loose) return CheckedRun(stopAtComma || stopAtJoin, alias);
         int from = _at;
         var subqueries = new List<Query>();
         while (Peek.Kind != TokenKind.End && !Peek.IsSymbol(";") && !Peek.IsSymbol(")")
@@ -657,5 +754,298 @@ public sealed class Parser
             SkipExpressionToken(subqueries);
         }
         return Single(from, _at, subqueries);
+    }
+
+    /// <summary>A checked query's ORDER BY, LIMIT and OFFSET; FETCH, FOR, LOCK, INTO and OPTION as written.</summary>
+    private void CheckTail()
+    {
+        while (true)
+        {
+            if (Accept("ORDER"))
+            {
+                Expect("BY");
+                do
+                {
+                    ParseRun(stopAtComma: true);
+                    SkipWords("ASC", "DESC");
+                    if (Accept("NULLS")) SkipWords("FIRST", "LAST");
+                }
+                while (AcceptSymbol(","));
+            }
+            else if (Accept("LIMIT") || Accept("OFFSET"))
+            {
+                if (!Accept("ALL")) ParseRun();
+                SkipWords("ROW", "ROWS");
+            }
+            else if (Accept("FETCH") || Accept("FOR") || Accept("LOCK") || Accept("INTO") || Accept("OPTION")) ParseRun(loose: true);
+            else return;
+        }
+    }
+
+    /// <summary>Checks INSERT / REPLACE, UPDATE or DELETE.</summary>
+    private void ParseChange()
+    {
+        bool mySqlOrMsSql = _dialect is MySqlDialect or MsSqlDialect or GenericDialect;
+        if (Accept("UPDATE") || Accept("DELETE"))
+        {
+            bool update = _tokens[_at - 1].Is("UPDATE");
+            SkipWords("LOW_PRIORITY", "QUICK", "IGNORE", "ONLY");
+            // SQLite's UPDATE OR REPLACE.
+            if (Accept("OR")) Next();
+            bool from = !update && Accept("FROM");
+            if (!update && !from)
+            {
+                // MySQL's DELETE t1, t2 FROM …; SQL Server's FROM may be left out.
+                if (_dialect is not MsSqlDialect && !PeekAt(1).Is("FROM") && !PeekAt(1).IsSymbol(",") && !PeekAt(1).IsSymbol("."))
+                    throw Expected("FROM");
+                do
+                {
+                    ParseObjectName();
+                    if (AcceptSymbol(".")) ExpectSymbol("*");
+                }
+                while (AcceptSymbol(","));
+                from = Accept("FROM");
+            }
+            if (update || from)
+            {
+                do ParseTableWithJoins();
+                while (AcceptSymbol(","));
+            }
+            if (update)
+            {
+                Expect("SET");
+                ParseRun();
+                if (Accept("FROM"))
+                {
+                    do ParseTableWithJoins();
+                    while (AcceptSymbol(","));
+                }
+            }
+            else if (Accept("USING"))
+            {
+                do ParseTableWithJoins();
+                while (AcceptSymbol(","));
+            }
+            if (Accept("WHERE")) ParseRun();
+            CheckTail();
+        }
+        else
+        {
+            Next();
+            SkipWords("LOW_PRIORITY", "DELAYED", "HIGH_PRIORITY", "IGNORE");
+            // SQLite's INSERT OR REPLACE / IGNORE / ABORT ….
+            if (Accept("OR")) Next();
+            if (!Accept("INTO") && !mySqlOrMsSql) throw Expected("INTO");
+            ParseObjectName();
+            if (Accept("AS")) ParseIdent();
+            if (Peek.IsSymbol("(") && !PeekAt(1).Is("SELECT") && !PeekAt(1).Is("WITH") && !PeekAt(1).Is("VALUES")) ParseColumnList();
+            if (Accept("DEFAULT")) Expect("VALUES");
+            else if (Accept("SET")) ParseRun();
+            else if (Accept("VALUE"))
+            {
+                do ParseParenthesized();
+                while (AcceptSymbol(","));
+            }
+            else if (Peek.Is("SELECT") || Peek.Is("WITH") || Peek.Is("VALUES") || Peek.IsSymbol("(")) ParseQuery();
+            else throw Expected("VALUES or SELECT");
+            // ON CONFLICT … (PostgreSQL, SQLite), AS new and ON DUPLICATE KEY UPDATE … (MySQL): as written.
+            if (Peek.Is("ON") || Peek.Is("AS"))
+            {
+                while (!Peek.Is("RETURNING") && Peek.Kind != TokenKind.End && !Peek.IsSymbol(";") && !Peek.IsSymbol(")"))
+                    SkipExpressionToken([]);
+            }
+        }
+        if (Accept("RETURNING")) ParseRun(alias: true);
+    }
+
+    /// <summary>
+    /// In a checked statement, an expression (or a list of them) up to the clause's end: operands and operators
+    /// alternate, a comma has an expression on each side, and (when asked) each expression may have an alias.
+    /// </summary>
+    private Expression CheckedRun(bool stopAtComma, bool alias)
+    {
+        int from = _at;
+        var subqueries = new List<Query>();
+        bool operand = false;
+        while (Peek.Kind != TokenKind.End && !Peek.IsSymbol(";") && !Peek.IsSymbol(")"))
+        {
+            Token token = Peek;
+            if (token.IsSymbol(","))
+            {
+                if (stopAtComma) break;
+                if (!operand) throw Expected("an expression");
+                _at++;
+                operand = false;
+            }
+            else if (!operand)
+            {
+                // A clause word here ends the expression before it has begun; LEFT( and RIGHT( are functions.
+                if (token.Kind == TokenKind.Word && (NotAliases.Contains(token.Value) || ClauseEnds.Contains(token.Value))
+                    && !(PeekAt(1).IsSymbol("(") && !ClauseWords.Contains(token.Value)))
+                {
+                    break;
+                }
+                if (token.Is("CASE"))
+                {
+                    ParseCase();
+                    operand = true;
+                }
+                else if (token.Is("INTERVAL") && (PeekAt(1).Kind is TokenKind.Number or TokenKind.String or TokenKind.Parameter || PeekAt(1).IsSymbol("(")))
+                {
+                    // INTERVAL '1' DAY, INTERVAL 2 HOUR_MINUTE, INTERVAL '1-2' YEAR TO MONTH.
+                    _at++;
+                    SkipExpressionToken(subqueries);
+                    while (Peek.Kind == TokenKind.Word && Peek.Value.ToUpperInvariant().Split('_').All(u => Units.Contains(u.TrimEnd('S')))
+                           || Peek.Is("TO") && PeekAt(1).Kind == TokenKind.Word && Units.Contains(PeekAt(1).Value.ToUpperInvariant()))
+                        _at++;
+                    operand = true;
+                }
+                else if (token.Kind == TokenKind.Symbol && !token.IsSymbol("*") && !token.IsSymbol("(") || token.Is("NOT") || token.Is("EXISTS")
+                         || token.Is("DISTINCT") || token.Is("ALL") || token.Is("ANY") || token.Is("SOME"))
+                {
+                    // A prefix: -x, NOT x, EXISTS (…), ANY (…).
+                    _at++;
+                }
+                else
+                {
+                    SkipExpressionToken(subqueries);
+                    // A typed literal: DATE '2024-01-01', _utf8mb4'x'.
+                    if (token.Kind == TokenKind.Word && Peek.Kind == TokenKind.String) _at++;
+                    operand = true;
+                }
+            }
+            else if (token.IsSymbol("(")) SkipExpressionToken(subqueries);
+            else if (token.IsSymbol("["))
+            {
+                // An array's subscript or type: a[1], x::int[].
+                for (int depth = 0; ; _at++)
+                {
+                    if (Peek.Kind == TokenKind.End) throw Expected("]");
+                    if (Peek.IsSymbol("[")) depth++;
+                    else if (Peek.IsSymbol("]") && --depth == 0) break;
+                }
+                _at++;
+            }
+            else if (token.IsSymbol("::"))
+            {
+                // PostgreSQL's cast: x::int, x::varchar(10), x::double precision, x::timestamp with time zone.
+                _at++;
+                ParseIdent();
+                SkipWords("PRECISION", "VARYING");
+                if ((Peek.Is("WITH") || Peek.Is("WITHOUT")) && PeekAt(1).Is("TIME")) { _at += 2; Expect("ZONE"); }
+            }
+            else if (token.Kind == TokenKind.Symbol || token.Text == "?")
+            {
+                // An operator, perhaps written as symbols side by side: ~*, !~, <=>.
+                _at++;
+                while (!token.IsSymbol(".") && Peek.Kind == TokenKind.Symbol && Peek.Offset == _tokens[_at - 1].End && !Peek.IsSymbol("(") && !Peek.IsSymbol(")") && !Peek.IsSymbol(",") && !Peek.IsSymbol(";"))
+                    _at++;
+                operand = false;
+            }
+            else if (token.Is("IS"))
+            {
+                // IS [NOT] NULL / TRUE / DISTINCT FROM ….
+                _at++;
+                Accept("NOT");
+                if (Accept("DISTINCT")) Expect("FROM");
+                operand = false;
+            }
+            else if (token.Is("NOT"))
+            {
+                // NOT IN / LIKE / BETWEEN …, or SQLite's x NOT NULL.
+                _at++;
+                Accept("NULL");
+            }
+            else if (token.Is("ISNULL") || token.Is("NOTNULL")) _at++;
+            else if (token.Is("OVER") || token.Is("FILTER") || token.Is("WITHIN"))
+            {
+                // OVER (…) or OVER w, FILTER (WHERE …), WITHIN GROUP (ORDER BY …).
+                _at++;
+                Accept("GROUP");
+                SkipExpressionToken(subqueries);
+            }
+            else if (token.Is("AT") && PeekAt(1).Is("TIME"))
+            {
+                _at += 2;
+                Expect("ZONE");
+                operand = false;
+            }
+            else if (token.Kind == TokenKind.Word && Operators.Contains(token.Value))
+            {
+                _at++;
+                operand = false;
+            }
+            else if (alias && token.Is("AS"))
+            {
+                _at++;
+                if (Peek.Kind == TokenKind.String) _at++;
+                else ParseIdent();
+                break;
+            }
+            else if (Ends(token)) break;
+            else if (alias && (token.IsName || token.Kind == TokenKind.String))
+            {
+                _at++;
+                CheckAfterAlias(token);
+                break;
+            }
+            else throw Unexpected(token);
+        }
+        if (!operand) throw Expected("an expression");
+        return Single(from, _at, subqueries);
+    }
+
+    /// <summary>Words of an interval's unit: DAY, HOUR_MINUTE, YEAR TO MONTH.</summary>
+    private static readonly HashSet<string> Units = ["MICROSECOND", "MILLISECOND", "SECOND", "MINUTE", "HOUR", "DAY", "WEEK", "MONTH", "QUARTER", "YEAR"];
+
+    /// <summary>CASE [x] WHEN … THEN … [ELSE …] END.</summary>
+    private void ParseCase()
+    {
+        _at++;
+        if (!Peek.Is("WHEN")) CheckedRun(stopAtComma: true, alias: false);
+        Expect("WHEN");
+        do
+        {
+            CheckedRun(stopAtComma: true, alias: false);
+            Expect("THEN");
+            CheckedRun(stopAtComma: true, alias: false);
+        }
+        while (Accept("WHEN"));
+        if (Accept("ELSE")) CheckedRun(stopAtComma: true, alias: false);
+        Expect("END");
+    }
+
+    /// <summary>
+    /// An alias given without AS is followed by a comma or a clause, not another name: one of the two is a misspelt
+    /// keyword (FRM in <c>SELECT name FRM customers</c>, WHER in <c>FROM customers c WHER id = 1</c>), and the error
+    /// is at the one nearer a keyword.
+    /// </summary>
+    private void CheckAfterAlias(Token alias)
+    {
+        if (Peek.Kind is TokenKind.Number or TokenKind.String or TokenKind.QuotedName || Peek.Kind == TokenKind.Word && !Ends(Peek))
+            throw Unexpected(KeywordDistance(alias) < KeywordDistance(Peek) ? alias : Peek);
+    }
+
+    /// <summary>How many letters a word of two or more is from the nearest clause keyword.</summary>
+    private static int KeywordDistance(Token token) =>
+        token.Kind != TokenKind.Word || token.Value.Length < 2 ? int.MaxValue
+            : NotAliases.Concat(ClauseEnds).Min(keyword => Distance(token.Value.ToUpperInvariant(), keyword));
+
+    /// <summary>The edit distance between two words.</summary>
+    private static int Distance(string a, string b)
+    {
+        int[] row = [.. Enumerable.Range(0, b.Length + 1)];
+        for (int i = 1; i <= a.Length; i++)
+        {
+            int diagonal = row[0];
+            row[0] = i;
+            for (int j = 1; j <= b.Length; j++)
+            {
+                int above = row[j];
+                row[j] = Math.Min(Math.Min(above, row[j - 1]) + 1, diagonal + (a[i - 1] == b[j - 1] ? 0 : 1));
+                diagonal = above;
+            }
+        }
+        return row[b.Length];
     }
 }

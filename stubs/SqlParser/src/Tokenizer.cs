@@ -1,5 +1,6 @@
-// Stands in for SqlParserCS's tokenizer: words, delimited names, strings, numbers and symbols, with where each
-// starts. Comments and white space are dropped.
+// Stands in for SqlParserCS's tokenizer: words, delimited names, strings, numbers, parameters ($1, ?1, :x, @x) and
+// symbols, with where each starts. Comments (--, /* */, MySQL's #) and white space are dropped; MySQL's strings take
+// backslash escapes, and SQL Server's #temp names are words.
 using SqlParser.Dialects;
 
 namespace SqlParser;
@@ -42,7 +43,7 @@ internal static class Tokenizer
             void Add(TokenKind kind, string value) => tokens.Add(new Token(kind, sql[start..i], value, start, i, startLine, column));
 
             if (char.IsWhiteSpace(c)) { Advance(i + 1); continue; }
-            if (c == '-' && At(sql, i + 1) == '-')
+            if (c == '-' && At(sql, i + 1) == '-' || c == '#' && dialect is MySqlDialect)
             {
                 int end = sql.IndexOf('\n', i);
                 Advance(end < 0 ? sql.Length : end);
@@ -63,7 +64,7 @@ internal static class Tokenizer
                 while (true)
                 {
                     if (j >= sql.Length) throw Error("Unterminated string literal", start);
-                    if (sql[j] == '\\' && c is 'E' or 'e') { value.Append(At(sql, j + 1)); j += 2; continue; }
+                    if (sql[j] == '\\' && (c is 'E' or 'e' || dialect is MySqlDialect)) { value.Append(At(sql, j + 1)); j += 2; continue; }
                     if (sql[j] == '\'')
                     {
                         if (At(sql, j + 1) == '\'') { value.Append('\''); j += 2; continue; }
@@ -116,7 +117,7 @@ internal static class Tokenizer
                 Add(TokenKind.Number, sql[start..i]);
                 continue;
             }
-            if (char.IsLetter(c) || c == '_' || c == '@' && IsWordChar(At(sql, i + 1)) || c == '$' && IsWordChar(At(sql, i + 1)) || c == ':' && char.IsLetter(At(sql, i + 1)) && At(sql, i - 1) != ':')
+            if (char.IsLetter(c) || c == '_' || c == '#' && dialect is MsSqlDialect && IsWordChar(At(sql, i + 1)) || c == '@' && IsWordChar(At(sql, i + 1)) || c == '$' && IsWordChar(At(sql, i + 1)) || c == ':' && char.IsLetter(At(sql, i + 1)) && At(sql, i - 1) != ':')
             {
                 bool parameter = c is '@' or '$' or ':';
                 int j = i + 1;
@@ -126,7 +127,10 @@ internal static class Tokenizer
                 continue;
             }
             string? symbol = Symbols.FirstOrDefault(s => string.CompareOrdinal(sql, i, s, 0, s.Length) == 0);
-            Advance(i + (symbol?.Length ?? 1));
+            int length = symbol?.Length ?? 1;
+            // SQLite's numbered parameter: ?1.
+            while (c == '?' && char.IsDigit(At(sql, i + length))) length++;
+            Advance(i + length);
             Add(c == '?' ? TokenKind.Parameter : TokenKind.Symbol, sql[start..i]);
         }
         tokens.Add(new Token(TokenKind.End, "", "", sql.Length, sql.Length, line, sql.Length - lineStart + 1));
