@@ -21,7 +21,7 @@ internal sealed partial class VsTestProvider(NetCoreDbg netCoreDbg) : ITestProvi
 
     public string DisplayName => "Unit tests";
 
-    /// <summary>The workspace's test projects: those that reference the test SDK or say they're tests.</summary>
+    /// <summary>The workspace's test projects: those that reference the test SDK or MSTest, or say they're tests.</summary>
     internal static List<string> TestProjects(string root) =>
         Directory.Exists(root)
             ? DotNetBuildProvider.FindProjects(root).Where(p =>
@@ -209,7 +209,7 @@ internal sealed partial class VsTestProvider(NetCoreDbg netCoreDbg) : ITestProvi
         };
     }
 
-    [GeneratedRegex("""Microsoft\.NET\.Test\.Sdk|MSTest\.Sdk|<IsTestProject>\s*true""", RegexOptions.IgnoreCase)]
+    [GeneratedRegex("""Microsoft\.NET\.Test\.Sdk|MSTest\.Sdk|Include\s*=\s*"MSTest"|<IsTestProject>\s*true""", RegexOptions.IgnoreCase)]
     private static partial Regex TestProjectMarker();
 
     [GeneratedRegex(@"[\\()&|=!~]")]
