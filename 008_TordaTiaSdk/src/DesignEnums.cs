@@ -12,15 +12,19 @@ public enum DesignControlKind
     Image, ProgressBar, Slider, Spinner, DatePicker,
     MenuBar, ToolBar, StatusBar, BarItem,
     ScrollBar, Splitter, Custom, Separator, Shape, Chart,
-    Form, Border, TabControl, Menu, MenuItem, TreeNode,
-    CalendarDatePicker, Canvas, Column, Combo, Command, Component, Container, ContentControl,
-    DataGrid, DateCalendar, DateTime, DateTimePicker, Divider, Dock, DockSplitter, Ellipse,
-    Field, Frame, GlyphIcon, Grid, HeaderedContentControl, HorizontalRule, LinkLabel, List,
-    ListItem, ListViewItem, MediaPlayer, MenuStrip, Number, NumericField, NumericUpDown, Other,
-    Pane, PasswordBox, Picture, PngImage, Popup, Progress, Radio, Range, Root, Rule, SchemaMap,
-    Scroll, Segment, SelectInput, StatusStrip, Swatch, Tab, TabItem, Text, TextBlock, TextField,
-    TextInput, Titled, Toggle, ToolStrip, ToolStripMenuItem, Trackbar, Tree, Unknown,
-    Unrecognized, VerticalRule, Wrap
+    Border, TreeNode, Column, Command, Component, Dock, Ellipse, GlyphIcon, Grid, HorizontalRule,
+    ListItem, MediaPlayer, NumericField, PngImage, SchemaMap, Segment, Swatch, TextBlock, VerticalRule, Wrap,
+
+    // The other names the designers give a kind above: each is that kind, so the surface and renderer read it.
+    Form = Window, Frame = Window, Root = Window, ContentControl = Panel, Container = Panel, Pane = Panel, Canvas = Panel,
+    HeaderedContentControl = GroupBox, Titled = GroupBox, TabControl = Tabs, TabItem = TabPage, Tab = TabPage,
+    Text = Label, LinkLabel = Link, TextInput = TextBox, TextField = TextBox, PasswordBox = TextBox, Toggle = CheckBox,
+    Radio = RadioButton, Combo = ComboBox, SelectInput = ComboBox, Popup = ComboBox, List = ListBox, Tree = TreeView,
+    DataGrid = Table, ListViewItem = ListItem, Picture = Image, Progress = ProgressBar, Trackbar = Slider, Range = Slider,
+    NumericUpDown = Spinner, Number = Spinner, DateCalendar = DatePicker, DateTimePicker = DatePicker,
+    CalendarDatePicker = DatePicker, DateTime = DatePicker, Field = DatePicker, Menu = MenuBar, MenuStrip = MenuBar,
+    MenuItem = BarItem, ToolStripMenuItem = BarItem, ToolStrip = ToolBar, StatusStrip = StatusBar, Scroll = ScrollBar,
+    DockSplitter = Splitter, Divider = Separator, Rule = Separator, Other = Custom, Unknown = Custom, Unrecognized = Custom
 }
 
 /// <summary>The panels the drop button can name, and where each opens.</summary>

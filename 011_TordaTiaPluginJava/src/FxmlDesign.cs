@@ -110,7 +110,7 @@ internal sealed class FxmlDesign : IUiFramework
         ["Cylinder"] = DesignControlKind.Shape,
         ["Sphere"] = DesignControlKind.Shape,
         ["MenuBar"] = DesignControlKind.MenuBar,
-        ["Menu"] = DesignControlKind.Column,
+        ["Menu"] = DesignControlKind.MenuItem,
         ["ToolBar"] = DesignControlKind.ToolBar,
     };
 

@@ -297,7 +297,7 @@ internal sealed class SwingDesign : IUiFramework
         // Each entry, by one shape for both kinds: a <b>TableColumn</b> with the column's title
         // or a <b>ListItem</b> with the list's string.
         DesignElement Cell(string suffix, string text, string type, DesignSlot? slot) =>
-            new($"{id}/{suffix}", type, DesignControlKind.Menu,
+            new($"{id}/{suffix}", type, type == "ListItem" ? DesignControlKind.ListItem : DesignControlKind.Column,
                 default(DesignRect), new Dictionary<string, DesignValue> { ["text"] = new DesignText(text) }, [])
             { Slot = slot };
         // Only a JList's string array becomes children; a combo box's stays a property (see
@@ -666,8 +666,8 @@ internal sealed class SwingDesign : IUiFramework
         ["JInternalFrame"] = DesignControlKind.Frame,
         ["JTabbedPane"] = DesignControlKind.Tabs,
         ["JMenuBar"] = DesignControlKind.MenuBar,
-        ["JMenu"] = DesignControlKind.Menu,
-        ["JMenuItem"] = DesignControlKind.Menu,
+        ["JMenu"] = DesignControlKind.MenuItem,
+        ["JMenuItem"] = DesignControlKind.MenuItem,
         ["JToolBar"] = DesignControlKind.Panel,
     };
 

@@ -146,8 +146,8 @@ internal sealed class WinFormsDesign(DesignHost? host = null) : IUiFramework
         ["ToolStripSeparator"] = DesignControlKind.MenuItem,
         ["ToolStripTextBox"] = DesignControlKind.MenuItem,
         ["ToolStripComboBox"] = DesignControlKind.MenuItem,
-        ["HScrollBar"] = DesignControlKind.Dock,
-        ["VScrollBar"] = DesignControlKind.Dock,
+        ["HScrollBar"] = DesignControlKind.ScrollBar,
+        ["VScrollBar"] = DesignControlKind.ScrollBar,
         ["Splitter"] = DesignControlKind.DockSplitter,
     };
 

@@ -87,4 +87,21 @@ public sealed class DesignerTests
         Assert.Equal("cancel_Click", view.HandlerOf("cancel", "Click"));
         Assert.Equal(code.Editor.Text.IndexOf("cancel_Click", StringComparison.Ordinal), shownAt);
     }
+
+    [AvaloniaFact]
+    public void AFormAndPanelNamedAsWinFormsNamesThemAreFramedAndTakeADrop()
+    {
+        // The kinds the WinForms designer gives a form and a panel.
+        var panel = new DesignElement("panel1", "Panel", DesignControlKind.ContentControl, new DesignRect(20, 20, 120, 80), new Dictionary<string, DesignValue>());
+        var surface = new DesignSurface { IsEditable = true, Document = new DesignDocument(new DesignElement("Form1", "Form", DesignControlKind.Window,
+            new DesignRect(0, 0, 300, 200), new Dictionary<string, DesignValue>(), [panel])) };
+        IReadOnlyList<DesignEdit>? edits = null;
+        surface.EditRequested += requested => edits = requested;
+
+        // The form's content sits below its caption, and a button dropped on the panel goes into the panel.
+        var placed = surface.PlacedElements.Single(p => p.Element.Id == "panel1");
+        Assert.Equal(DesignSurface.Gutter + BuiltInRenderer.TitleBar + 20, placed.Bounds.Y);
+        surface.AddTool(new DesignToolboxItem("Button", "Button", DesignControlKind.Button, "Common Controls", new DesignSize(75, 23)), surface.ContainerAt(placed.Bounds.Center));
+        Assert.Equal("panel1", Assert.IsType<AddElementEdit>(Assert.Single(edits!)).ParentId);
+    }
 }

@@ -126,17 +126,17 @@ internal static class BuiltInRenderer
                 DrawCaptionButtons(context, title);
                 break;
 
-            // a label with a border style draws its fill and a solid frame
-            case DesignControlKind.Label when element["BorderStyle"] is DesignEnum border && border.Value is "FixedSingle" or "Fixed3D":
+            // a panel with a border style draws its fill and a solid frame
+            case DesignControlKind.Panel when element["BorderStyle"] is DesignEnum border && border.Value is "FixedSingle" or "Fixed3D":
                 Fill(context, element, bounds, ambient);
                 context.DrawRectangle(new Pen(new SolidColorBrush(FieldBorder)), bounds.Deflate(0.5));
                 break;
 
-            // Reached only by labels without a FixedSingle or Fixed3D border, because the guarded
+            // Reached only by panels without a FixedSingle or Fixed3D border, because the guarded
             // case above is tested first.
-            case DesignControlKind.Label:
-            case DesignControlKind.TabItem:
-                // Other labels and tab pages: their fill with a dashed outline.
+            case DesignControlKind.Panel:
+            case DesignControlKind.TabPage:
+                // Other panels and tab pages: their fill with a dashed outline.
                 Fill(context, element, bounds, ambient);
                 context.DrawRectangle(new Pen(new SolidColorBrush(Color.FromArgb(0x90, 128, 128, 128)), dashStyle: DashStyle.Dash), bounds.Deflate(0.5));
                 break;
@@ -296,9 +296,9 @@ internal static class BuiltInRenderer
 
             // Bar containers (WinForms ToolStrip / WPF ToolBar) draw as a flat control-coloured strip, their items
             // laid left to right, each as wide as its own text.
-            case DesignControlKind.ToolStrip or DesignControlKind.ToolBar:
+            case DesignControlKind.ToolBar:
             {
-                var back = element.Kind == DesignControlKind.ToolBar
+                var back = element.Type != "ToolStrip"
                     ? Color.FromRgb(202, 202, 202)
                     : Color.FromRgb(240, 240, 240);
                 var face = Get(element, "BackColor", "Background") is DesignColor barColor ? ToColor(barColor) : back;
