@@ -552,10 +552,13 @@ internal sealed partial class AgentExplorerView : DockPanel
         // finally clears it.
         _running = new CancellationTokenSource();
         var token = _running.Token;
+        var session = _session;
         try
         {
-            await _session.SendAsync(message, context, e =>
-                Dispatcher.UIThread.Post(() => { answer.Add(e); ScrollToEnd(); }), token);
+            // Off the UI thread, so a tool call that waits for the user's answer doesn't hold the
+            // UI thread that shows the question.
+            await Task.Run(() => session.SendAsync(message, context, e =>
+                Dispatcher.UIThread.Post(() => { answer.Add(e); ScrollToEnd(); }), token));
             answer.Finish();
         }
         catch (OperationCanceledException)
@@ -716,8 +719,8 @@ internal sealed partial class AgentExplorerView : DockPanel
             // the conversation, so it's asked about in its own words.
             var question = $"{agent} wants to run this command in {folder}:\n\n{command}\n\n" +
                 "A command can do anything you can on this computer.";
-            // This blocks the calling thread until the user answers. A tool call waits here for
-            // the yes or no.
+            // This blocks the calling thread, a tool call's and never the UI thread (the chat is
+            // sent off it), until the user answers.
             return _view._context.Shell.Ui.Dialogs.ShowMessageAsync(
                 "Run Command", question, new[] { "_Run", "_Don't Run" }).GetAwaiter().GetResult() == "Run";
         }

@@ -2,7 +2,9 @@
 # A plain stand-in for an ACP agent program (the Gemini CLI, OpenCode): JSON-RPC, one message a line, over stdio.
 # Found on PATH as `gemini` and `opencode` (the links beside it) with PATH=stubs/AcpAgent:$PATH. It is not a model:
 # asked something ending in a file name, it reads that file through the client (fs/read_text_file) and, when it was
-# given an HTTP MCP server, through that server's read_file tool too, then answers with what it read.
+# given an HTTP MCP server, through that server's read_file tool too, then answers with what it read. Asked "Run: X", it
+# runs X in a client terminal (terminal/create, wait_for_exit, output, release); asked "Allow: X", it asks the client's
+# permission for a tool X (session/request_permission); either way it answers with what came back.
 import json, sys, urllib.request
 
 def send(message):
@@ -23,6 +25,21 @@ def ask_client(method, params):
             sys.exit(0)
         if message.get("id") == "c1" and "method" not in message:
             return message
+
+def run(command):
+    created = ask_client("terminal/create", {"sessionId": "s1", "command": command, "args": [], "cwd": session["cwd"]})
+    if "error" in created:
+        return "Not run: " + created["error"]["message"]
+    terminal = {"sessionId": "s1", "terminalId": created["result"]["terminalId"]}
+    ask_client("terminal/wait_for_exit", terminal)
+    output = ask_client("terminal/output", terminal)["result"]["output"]
+    ask_client("terminal/release", terminal)
+    return "Ran it: " + output.strip()
+
+def allow(tool):
+    answer = ask_client("session/request_permission", {"sessionId": "s1", "toolCall": {"toolCallId": "t1", "title": tool},
+        "options": [{"optionId": "yes", "name": "Allow", "kind": "allow_once"}, {"optionId": "no", "name": "Reject", "kind": "reject_once"}]})
+    return "Permission: " + json.dumps(answer["result"]["outcome"])
 
 def mcp_read(server, path):
     headers = {h["name"]: h["value"] for h in server.get("headers", [])}
@@ -47,6 +64,12 @@ while True:
         result = {"sessionId": "s1"}
     elif method == "session/prompt":
         text = params["prompt"][0]["text"]
+        if text.startswith("Run: ") or text.startswith("Allow: "):
+            reply = run(text[5:]) if text.startswith("Run: ") else allow(text[7:])
+            send({"jsonrpc": "2.0", "method": "session/update", "params": {"sessionId": "s1", "update": {
+                "sessionUpdate": "agent_message_chunk", "content": {"type": "text", "text": reply}}}})
+            send({"jsonrpc": "2.0", "id": id, "result": {"stopReason": "end_turn"}})
+            continue
         name = text.split()[-1].strip(".?")
         answer = ask_client("fs/read_text_file", {"sessionId": "s1", "path": session["cwd"] + "/" + name})
         said = answer["result"]["content"] if "result" in answer else "error: " + answer["error"]["message"]

@@ -1,7 +1,8 @@
 // A plain stand-in for the model services the AI plug-in speaks to: an OpenAI-compatible server (/v1/models, streamed
 // /v1/chat/completions with tool calls) and the Gemini API (/v1beta/models, streamed :streamGenerateContent with
 // function calls), on 127.0.0.1. It is not a model: it answers from the request it gets, calling read_file on the file
-// the user's message ends with while tools are offered, then answering with the tool's result and the user's words.
+// the user's message ends with while tools are offered (run_command on what follows "Run: " when that is offered), then
+// answering with the tool's result and the user's words.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -71,6 +72,12 @@ public abstract class LoopbackServer : IDisposable
     /// <summary>The file a message asks about: its last word.</summary>
     protected static string FileAsked(string text) => text.Split(' ').Last().Trim('.', '?');
 
+    /// <summary>The tool a message asks for: run_command on what follows "Run: " when it is offered, else read_file.</summary>
+    protected static (string Name, object Arguments) ToolAsked(string text, IEnumerable<string?> offered)
+        => Said(text).StartsWith("Run: ") && offered.Contains("run_command")
+            ? ("run_command", new { command = Said(text)[5..] })
+            : ("read_file", new { path = FileAsked(text) });
+
     public void Dispose()
     {
         _listener.Stop();
@@ -103,10 +110,11 @@ public sealed class FakeOpenAiServer(int port = 0) : LoopbackServer("v1", port)
             return Events([Delta(new { role = "assistant", content = "The tool said: " }),
                 Delta(new { content = result!.Trim() + ". You asked: " + Said(said) }), Delta(new { }, "stop")], "[DONE]");
         }
-        if (request["tools"] is JsonArray { Count: > 0 })
+        if (request["tools"] is JsonArray { Count: > 0 } tools)
         {
-            var arguments = JsonSerializer.Serialize(new { path = FileAsked(said) });
-            return Events([Delta(new { role = "assistant", tool_calls = new[] { new { index = 0, id = "call_1", type = "function", function = new { name = "read_file", arguments = "" } } } }),
+            var (name, asked) = ToolAsked(said, tools.Select(t => (string?)t!["function"]!["name"]));
+            var arguments = JsonSerializer.Serialize(asked);
+            return Events([Delta(new { role = "assistant", tool_calls = new[] { new { index = 0, id = "call_1", type = "function", function = new { name, arguments = "" } } } }),
                 Delta(new { tool_calls = new[] { new { index = 0, function = new { arguments } } } }), Delta(new { }, "tool_calls")], "[DONE]");
         }
         return Events([Delta(new { role = "assistant", content = said }), Delta(new { }, "stop")], "[DONE]");
@@ -139,9 +147,12 @@ public sealed class FakeGeminiServer(int port = 0) : LoopbackServer("", port)
         var last = contents[^1]!["parts"]!.AsArray()[0]!;
 
         if (last["functionResponse"] is { } response)
-            return Events([Chunk(new { text = "The tool said: " }), Chunk(new { text = ((string?)response["response"]!["output"])!.Trim() + ". You asked: " + Said(said) }, "STOP")]);
-        if (request["tools"] is JsonArray { Count: > 0 })
-            return Events([Chunk(new { functionCall = new { id = "call_1", name = "read_file", args = new { path = FileAsked(said) } } }, "STOP")]);
+            return Events([Chunk(new { text = "The tool said: " }), Chunk(new { text = ((string?)(response["response"]!["output"] ?? response["response"]!["error"]))!.Trim() + ". You asked: " + Said(said) }, "STOP")]);
+        if (request["tools"] is JsonArray { Count: > 0 } tools)
+        {
+            var (name, args) = ToolAsked(said, tools.SelectMany(t => t!["functionDeclarations"]?.AsArray() ?? []).Select(f => (string?)f!["name"]));
+            return Events([Chunk(new { functionCall = new { id = "call_1", name, args } }, "STOP")]);
+        }
         return Events([Chunk(new { text = said }, "STOP")]);
     }
 

@@ -1,5 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ModelServer;
 using TordaTia.Sdk;
@@ -55,5 +58,55 @@ public sealed class ExplorerTests
         Assert.Contains("Read hello.txt", view.TranscriptText);
         plugin.Deactivate();
         main.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_command_the_agent_runs_is_asked_about_first_and_Run_runs_it()
+    {
+        using var project = new TempFolder();
+        using var data = new TempFolder();
+        using var server = new FakeOpenAiServer();
+        new AgentStore(data.Path) { ShowsFormatted = false }.Put(
+            new RegisteredAgent { Name = "Stand-in", Kind = "openai", Model = "fake-model", Provider = "other", Endpoint = server.Address }, null, false);
+        var main = new Window();
+        main.Show();
+        var context = new RecordingPluginContext("tordatia.ai", project.Path) { DataDirectory = data.Path };
+        context.Answers["IAgentRegistry.Kinds"] = _ => Array.Empty<IAgentKind>();
+        context.Answers["IDocumentService.Documents"] = _ => Array.Empty<IDocument>();
+        context.Answers["IShell.MainWindow"] = _ => main;
+        var ui = RiverBirch.Avalonia.AvaloniaUi.For(main);
+        context.Answers["IShell.Ui"] = _ => ui with { Dialogs = new GivingUpDialogs(ui.Dialogs) };
+        var plugin = new AiPlugin { CopilotHome = data.Path };
+        plugin.Activate(context);
+        var view = (AgentExplorerView)context.All<ToolWindowDefinition>().Single(w => w.Id == "aiExplorer").CreateContent();
+        main.Content = view;
+        view.Permissions.Unlock(AgentAbilities.Run, null, chatOnly: false, ask: true);
+
+        view.Ask("Run: echo ran > out.txt");
+        var sending = view.SendAsync();
+        Window? prompt = null;
+        for (var waited = 0; waited < 400 && (prompt = main.OwnedWindows.FirstOrDefault(w => w.Title == "Run Command")) is null; waited++)
+            await Task.Delay(50);
+        Assert.NotNull(prompt);
+        prompt.GetLogicalDescendants().OfType<Button>().First(b => b.Content is AccessText { Text: "_Run" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await sending;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("ran", File.ReadAllText(Path.Combine(project.Path, "out.txt")).Trim());
+        Assert.Contains("The tool said: Exit code 0.", view.TranscriptText);
+        plugin.Deactivate();
+        main.Close();
+    }
+
+    /// <summary>The app's dialogs, given up on after 20 seconds: a prompt that blocks the UI thread showing it would
+    /// otherwise hang the run.</summary>
+    sealed class GivingUpDialogs(RiverBirch.IDialogs dialogs) : RiverBirch.IDialogs
+    {
+        public Task<string?> ShowMessageAsync(string title, string message, params string[] buttons)
+            => dialogs.ShowMessageAsync(title, message, buttons).WaitAsync(TimeSpan.FromSeconds(20));
+
+        public Task<string?> PromptAsync(string title, string message, string initial = "", string okLabel = "OK", bool exact = false)
+            => dialogs.PromptAsync(title, message, initial, okLabel, exact);
     }
 }
