@@ -46,6 +46,10 @@ sealed class RegisterAgentDialog : Window
         _effort.SelectedIndex = existing?.Effort switch { "low" => 0, "high" => 2, _ => 1 };
 
         _key.PlaceholderText = existing == null ? "" : "(unchanged)";
+        // Kept as it's typed, on the UI thread, since Key is also read off it by a model list load.
+        _key.TextChanged += (_, _) => _typedKey = _key.Text;
+        // A key typed may be what the kind needs to list its models, so they're asked for again.
+        _key.LostFocus += (_, _) => { if (!string.IsNullOrWhiteSpace(_typedKey)) _ = LoadModelsAsync(Kind); };
         // This overrides both placeholders above, so the missing store is what the user sees.
         if (!AgentStore.CanKeepKeys)
             _key.PlaceholderText = "This system has no secret store; install libsecret's secret-tool";
@@ -151,12 +155,13 @@ sealed class RegisterAgentDialog : Window
         _ = LoadModelsAsync(kind);
     }
     AgentSetup? _agentSetup;
+    string? _typedKey;
 
     /// <summary>What's typed into <see cref="_key"/> now, or failing that the key already saved for
     /// this agent -- but only when the agent is still the same kind and uses the same service.</summary>
     string? Key()
     {
-        var typed = _key.Text?.Trim();
+        var typed = _typedKey?.Trim();
         if (!string.IsNullOrEmpty(typed))
             return typed;
         // No fallback for a new agent, a changed kind or a different service.

@@ -43,7 +43,10 @@ public sealed class ExplorerTests
         setup.AddressBox.Focus();
         dialog.NameBox.Focus();
         dialog.NameBox.Text = "Stand-in";
-        dialog.ModelBox.Text = "fake-model";
+        // The address left, the models are asked for off the UI thread, and the list fills from the server's.
+        for (var waited = 0; waited < 200 && dialog.ModelBox.ItemCount == 0; waited++)
+            await Task.Delay(50);
+        Assert.Equal(["fake-model"], dialog.ModelBox.Items.Cast<string>());
         dialog.AcceptForTest();
         await registering;
 
