@@ -36,12 +36,7 @@ internal sealed class DotNetAndroidSigning(IPluginContext context)
         if (root != _scannedRoot)
         {
             _scannedRoot = root;
-            _apps = root is not null && Directory.Exists(root)
-                ? DotNetBuildProvider.FindProjects(root)
-                    .Where(p => DotNetAndroidProvider.AndroidFramework(p) is not null
-                             && DotNetBuildProvider.IsExecutable(p))
-                    .ToList()
-                : [];
+            _apps = DotNetBuildProvider.FindApps(root, p => DotNetAndroidProvider.AndroidFramework(p) is not null);
         }
         return _apps;
     }
@@ -61,16 +56,7 @@ internal sealed class DotNetAndroidSigning(IPluginContext context)
             return;
         }
 
-        var project = apps[0];
-        if (apps.Count > 1)
-        {
-            var choice = await context.Shell.ChooseAsync(
-                "App to publish",
-                apps.Select(a => new ChoiceItem(Path.GetFileNameWithoutExtension(a),
-                    Path.GetRelativePath(context.Workspace.RootPath!, a))).ToList());
-            if (choice is null) return;
-            project = apps[choice.Value];
-        }
+        if (await DotNetBuildProvider.ChooseAppAsync(context, apps) is not { } project) return;
 
         var form = AndroidKeystore.SigningForm(
             context,

@@ -373,6 +373,21 @@ internal sealed partial class DotNetBuildProvider : IBuildProvider
     internal static bool IsProjectFile(string path) =>
         ProjectExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The workspace's apps, as the build finds them: executable projects that <paramref name="targets"/> takes.</summary>
+    internal static List<string> FindApps(string? root, Func<string, bool> targets) =>
+        root is not null && Directory.Exists(root) ? FindProjects(root).Where(p => targets(p) && IsExecutable(p)).ToList() : [];
+
+    /// <summary>The app to publish: the only one, or the one the user chooses (null when the choice is cancelled).</summary>
+    internal static async Task<string?> ChooseAppAsync(IPluginContext context, IReadOnlyList<string> apps)
+    {
+        if (apps.Count == 1) return apps[0];
+        var choice = await context.Shell.ChooseAsync(
+            "App to publish",
+            apps.Select(a => new ChoiceItem(Path.GetFileNameWithoutExtension(a),
+                Path.GetRelativePath(context.Workspace.RootPath!, a))).ToList());
+        return choice is null ? null : apps[choice.Value];
+    }
+
     internal static bool IsExecutable(string project)
     {
         try

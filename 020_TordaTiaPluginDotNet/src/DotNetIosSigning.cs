@@ -26,11 +26,7 @@ internal sealed partial class DotNetIosSigning(IPluginContext context)
         if (root != _scannedRoot)
         {
             _scannedRoot = root;
-            _apps = root is not null && Directory.Exists(root)
-                ? DotNetBuildProvider.FindProjects(root)
-                    .Where(p => DotNetIosProvider.IosFramework(p) is not null && DotNetBuildProvider.IsExecutable(p))
-                    .ToList()
-                : [];
+            _apps = DotNetBuildProvider.FindApps(root, p => DotNetIosProvider.IosFramework(p) is not null);
         }
         return _apps;
     }
@@ -47,16 +43,7 @@ internal sealed partial class DotNetIosSigning(IPluginContext context)
             return;
         }
 
-        var project = apps[0];
-        if (apps.Count > 1)
-        {
-            var choice = await context.Shell.ChooseAsync(
-                "App to publish",
-                apps.Select(a => new ChoiceItem(Path.GetFileNameWithoutExtension(a),
-                    Path.GetRelativePath(context.Workspace.RootPath!, a))).ToList());
-            if (choice is null) return;
-            project = apps[choice.Value];
-        }
+        if (await DotNetBuildProvider.ChooseAppAsync(context, apps) is not { } project) return;
 
         var output = Output;
         output.Activate();
