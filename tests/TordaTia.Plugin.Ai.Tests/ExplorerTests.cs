@@ -21,11 +21,7 @@ public sealed class ExplorerTests
         using var data = new TempFolder();
         using var server = new FakeOpenAiServer();
         var main = new Window();
-        main.Show();
-        var context = new RecordingPluginContext("tordatia.ai", project.Path) { DataDirectory = data.Path };
-        context.Answers["IAgentRegistry.Kinds"] = _ => Array.Empty<IAgentKind>();
-        context.Answers["IDocumentService.Documents"] = _ => Array.Empty<IDocument>();
-        context.Answers["IShell.MainWindow"] = _ => main;
+        var context = ContextOver(main, project, data);
         // Answers shown as they come, not redrawn as Markdown a few times a second.
         new AgentStore(data.Path).ShowsFormatted = false;
         var plugin = new AiPlugin { CopilotHome = data.Path };
@@ -72,11 +68,7 @@ public sealed class ExplorerTests
         new AgentStore(data.Path) { ShowsFormatted = false }.Put(
             new RegisteredAgent { Name = "Stand-in", Kind = "openai", Model = "fake-model", Provider = "other", Endpoint = server.Address }, null, false);
         var main = new Window();
-        main.Show();
-        var context = new RecordingPluginContext("tordatia.ai", project.Path) { DataDirectory = data.Path };
-        context.Answers["IAgentRegistry.Kinds"] = _ => Array.Empty<IAgentKind>();
-        context.Answers["IDocumentService.Documents"] = _ => Array.Empty<IDocument>();
-        context.Answers["IShell.MainWindow"] = _ => main;
+        var context = ContextOver(main, project, data);
         var ui = RiverBirch.Avalonia.AvaloniaUi.For(main);
         context.Answers["IShell.Ui"] = _ => ui with { Dialogs = new GivingUpDialogs(ui.Dialogs) };
         var plugin = new AiPlugin { CopilotHome = data.Path };
@@ -100,6 +92,17 @@ public sealed class ExplorerTests
         Assert.Contains("The tool said: Exit code 0.", view.TranscriptText);
         plugin.Deactivate();
         main.Close();
+    }
+
+    /// <summary>The plug-in's context as the shell hands it in, over a shown main window.</summary>
+    static RecordingPluginContext ContextOver(Window main, TempFolder project, TempFolder data)
+    {
+        main.Show();
+        var context = new RecordingPluginContext("tordatia.ai", project.Path) { DataDirectory = data.Path };
+        context.Answers["IAgentRegistry.Kinds"] = _ => Array.Empty<IAgentKind>();
+        context.Answers["IDocumentService.Documents"] = _ => Array.Empty<IDocument>();
+        context.Answers["IShell.MainWindow"] = _ => main;
+        return context;
     }
 
     /// <summary>The app's dialogs, given up on after 20 seconds: a prompt that blocks the UI thread showing it would
