@@ -686,9 +686,9 @@ internal sealed class QueryWindow : IQuerySink
     private void Describe()
     {
         // The label is updated only when the action's content is a StackPanel whose last child is
-        // a TextBlock.
+        // a TextBlock. The toolbar's label is an AccessText, where "__" shows one "_" of the name.
         if (_server.Content is StackPanel { Children: { } children } && children.Count >= 1 && children[^1] is TextBlock serverName)
-            serverName.Text = Connection.ServerName;
+            serverName.Text = serverName is AccessText ? Connection.ServerName.Replace("_", "__") : Connection.ServerName;
         ToolTip.SetTip(_server, $"{Connection.ServerName} ({Connection.User}): change connection");
         // Same guard as in LoadDatabasesAsync: refreshing the dropdown here must not trigger
         // SwitchDatabase.

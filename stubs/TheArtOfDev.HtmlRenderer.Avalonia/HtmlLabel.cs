@@ -1,6 +1,7 @@
 // Stand-in for TheArtOfDev.HtmlRenderer.Avalonia's HtmlLabel: an HTML page drawn as plain blocks of text,
 // with its headings, emphasis, code, lists, table rows, images and clickable links; stylesheets are
-// asked for through StylesheetLoad but not applied; the text takes the colour of a <style> element's body rule, else black.
+// asked for through StylesheetLoad but not applied; the text takes the colour of a <style> element's body rule, else black,
+// and the page that rule's background colour, else none.
 using System.Net;
 using System.Text.RegularExpressions;
 using Avalonia;
@@ -75,6 +76,9 @@ public partial class HtmlLabel : Border
         _foreground = BodyColor().Match(html) is { Success: true } rule && Color.TryParse(rule.Groups["color"].Value.Trim(), out var color)
             ? new SolidColorBrush(color)
             : Brushes.Black;
+        Background = BodyBackground().Match(html) is { Success: true } fill && Color.TryParse(fill.Groups["color"].Value.Trim(), out var back)
+            ? new SolidColorBrush(back)
+            : null;
 
         var block = new Block();
         int bold = 0, italic = 0, code = 0, pre = 0, skip = 0, quote = 0;
@@ -273,6 +277,9 @@ public partial class HtmlLabel : Border
 
     [GeneratedRegex(@"<style[^>]*>[^<]*?\bbody\s*\{[^}]*?(?<![-\w])color\s*:\s*(?<color>[^;}]+)", RegexOptions.IgnoreCase)]
     private static partial Regex BodyColor();
+
+    [GeneratedRegex(@"<style[^>]*>[^<]*?\bbody\s*\{[^}]*?(?<![-\w])background(?:-color)?\s*:\s*(?<color>[^;}]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex BodyBackground();
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Whitespace();

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -152,6 +154,12 @@ public sealed class ExplorerTests
         Assert.Contains(window.Messages, m => m.Text == "(2 rows affected)");
         Assert.Contains(window.Messages, m => m.Text == "(1 row affected)");
         Assert.Equal("Query executed successfully.", window.Status);
+
+        // The connection button shows the file's name as it is, "_" and all.
+        var toolbar = ((Document)window.Document).Panels!.Top!;
+        new Window { Content = toolbar }.Show();
+        var label = toolbar.GetLogicalDescendants().OfType<AccessText>().First();
+        Assert.Equal("test_items.db", string.Concat(label.TextLayout.TextLines.SelectMany(l => l.TextRuns).Select(r => r.Text.ToString())));
     }
 
     private static async Task Execute(System.Data.Common.DbConnection connection, string sql)

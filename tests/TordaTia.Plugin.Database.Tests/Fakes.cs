@@ -31,6 +31,8 @@ public sealed class Document(string title, string text) : IDocument
     public LanguageDefinition Language => new("sql", "SQL", [".sql"]);
     public bool IsDirty => false;
     public string Text { get; set; } = text;
+    public DocumentPanels? Panels { get; private set; }
+    public void SetPanels(DocumentPanels panels) => Panels = panels;
 }
 
 /// <summary>What a query run reports.</summary>
@@ -79,7 +81,7 @@ internal static class Servers
     /// <summary>A SQLite file holding <paramref name="sql"/>'s objects.</summary>
     public static async Task<string> SqliteFileAsync(string sql)
     {
-        var file = Path.Combine(TempDirectory(), "test.db");
+        var file = Path.Combine(TempDirectory(), "test_items.db");
         var driver = DatabaseDrivers.For(DatabasePlatform.Sqlite);
         await using var connection = await driver.OpenAsync(Sqlite(file, create: true), "", null, CancellationToken.None);
         await using var command = connection.CreateCommand();

@@ -104,4 +104,42 @@ public sealed class DesignerTests
         surface.AddTool(new DesignToolboxItem("Button", "Button", DesignControlKind.Button, "Common Controls", new DesignSize(75, 23)), surface.ContainerAt(placed.Bounds.Center));
         Assert.Equal("panel1", Assert.IsType<AddElementEdit>(Assert.Single(edits!)).ParentId);
     }
+
+    /// <summary>Every text a drawing holds, in drawn order.</summary>
+    private static IEnumerable<string> Texts(Avalonia.Media.Drawing drawing) => drawing switch
+    {
+        Avalonia.Media.DrawingGroup group => group.Children.SelectMany(Texts),
+        Avalonia.Media.GlyphRunDrawing { GlyphRun: { } run } => [run.Characters.ToString()],
+        _ => [],
+    };
+
+    [AvaloniaFact]
+    public void BarItemsAndTableColumnsAreDrawnOnceByTheirBarOrTableAndStillSelectable()
+    {
+        static DesignElement Item(string id, string type, DesignControlKind kind, string property, string text) =>
+            new(id, type, kind, default, new Dictionary<string, DesignValue> { [property] = new DesignText(text) });
+        var props = new Dictionary<string, DesignValue>();
+        // The kinds the WinForms, WPF and Swing designers give these bars' items and a table's columns.
+        var menu = new DesignElement("menu", "Menu", DesignControlKind.MenuStrip, new DesignRect(0, 0, 300, 24), props,
+            [Item("file", "MenuItem", DesignControlKind.ToolStripMenuItem, "Header", "_File"), Item("edit", "JMenu", DesignControlKind.MenuItem, "text", "Edit")]);
+        var tools = new DesignElement("tools", "ToolStrip", DesignControlKind.ToolStrip, new DesignRect(0, 24, 300, 25), props,
+            [Item("open", "ToolStripButton", DesignControlKind.MenuItem, "Text", "&Open")]);
+        var status = new DesignElement("status", "StatusBar", DesignControlKind.StatusStrip, new DesignRect(0, 176, 300, 24), props,
+            [Item("ready", "StatusBarItem", DesignControlKind.ToolStripMenuItem, "Content", "Ready")]);
+        var table = new DesignElement("table", "JTable", DesignControlKind.DataGrid, new DesignRect(10, 60, 200, 100), props,
+            [Item("table/column0", "TableColumn", DesignControlKind.Column, "text", "Name")]);
+        var surface = new DesignSurface { IsEditable = true, Document = new DesignDocument(new DesignElement("Form1", "Form", DesignControlKind.Window,
+            new DesignRect(0, 0, 300, 200), props, [menu, tools, status, table])) };
+
+        var drawing = new Avalonia.Media.DrawingGroup();
+        using (var context = drawing.Open())
+            surface.Render(context);
+        var texts = Texts(drawing).ToList();
+        foreach (var text in new[] { "File", "Edit", "Open", "Ready", "Name" })
+            Assert.Single(texts, text);
+        Assert.DoesNotContain(texts, t => t is "MenuItem" or "JMenu" or "ToolStripButton" or "StatusBarItem" or "TableColumn");
+
+        var edit = surface.PlacedElements.Single(p => p.Element.Id == "edit");
+        Assert.Equal("edit", surface.HitTest(edit.Bounds.Center)?.Id);
+    }
 }

@@ -303,32 +303,24 @@ internal static class BuiltInRenderer
                     : Color.FromRgb(240, 240, 240);
                 var face = Get(element, "BackColor", "Background") is DesignColor barColor ? ToColor(barColor) : back;
                 context.DrawRectangle(new SolidColorBrush(face), new Pen(new SolidColorBrush(Border)), bounds.Deflate(0.5));
-                foreach (var (child, item) in BarItems(element, bounds, ambient))
-                {
-                    // Separators get a vertical line and no text.
-                    if (child.Type == "ToolStripSeparator")
-                    {
-                        context.DrawLine(new Pen(new SolidColorBrush(Border)), new Point(item.Center.X, item.Y + 3), new Point(item.Center.X, item.Bottom - 3));
-                        continue;
-                    }
-                    var ci = ambient.For(child);
-                    // Each item is dimmed by its own enabled state, not the bar's.
-                    var childFore = Enabled(child) ? ci.Fore : Disabled;
-                    DrawString(context, Text(child), item.Deflate(new Thickness(6, 0)), ci, childFore, centerVertically: true);
-                }
+                DrawBarItems(context, element, bounds, ambient);
                 break;
             }
 
             case DesignControlKind.ListViewItem:
-                // items are drawn by their list
+            case DesignControlKind.BarItem:
+            case DesignControlKind.Column:
+                // items are drawn by their list, bar or table
                 break;
 
             case DesignControlKind.StatusStrip:
                 context.FillRectangle(new SolidColorBrush(Color.FromRgb(240, 240, 240)), bounds);
+                DrawBarItems(context, element, bounds, ambient);
                 break;
 
             case DesignControlKind.MenuStrip:
                 context.FillRectangle(new SolidColorBrush(Color.FromRgb(224, 224, 224)), bounds);
+                DrawBarItems(context, element, bounds, ambient);
                 break;
 
             case DesignControlKind.Separator:
@@ -365,6 +357,24 @@ internal static class BuiltInRenderer
                 // Drawn with the default ambient, whatever the element's font.
                 DrawString(context, element.Type, bounds.Deflate(4), Ambient.Default, Color.FromRgb(96, 96, 96), centerVertically: true);
                 break;
+        }
+    }
+
+    /// <summary>Each item's text where <see cref="BarItems"/> places it; a separator is a vertical line.</summary>
+    private static void DrawBarItems(DrawingContext context, DesignElement bar, Rect bounds, Ambient ambient)
+    {
+        foreach (var (child, item) in BarItems(bar, bounds, ambient))
+        {
+            // Separators get a vertical line and no text.
+            if (child.Type == "ToolStripSeparator")
+            {
+                context.DrawLine(new Pen(new SolidColorBrush(Border)), new Point(item.Center.X, item.Y + 3), new Point(item.Center.X, item.Bottom - 3));
+                continue;
+            }
+            var ci = ambient.For(child);
+            // Each item is dimmed by its own enabled state, not the bar's.
+            var childFore = Enabled(child) ? ci.Fore : Disabled;
+            DrawString(context, Text(child), item.Deflate(new Thickness(6, 0)), ci, childFore, centerVertically: true);
         }
     }
 
