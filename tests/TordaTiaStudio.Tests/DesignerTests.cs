@@ -123,9 +123,9 @@ public sealed class DesignerTests
         var menu = new DesignElement("menu", "Menu", DesignControlKind.MenuStrip, new DesignRect(0, 0, 300, 24), props,
             [Item("file", "MenuItem", DesignControlKind.ToolStripMenuItem, "Header", "_File"), Item("edit", "JMenu", DesignControlKind.MenuItem, "text", "Edit")]);
         var tools = new DesignElement("tools", "ToolStrip", DesignControlKind.ToolStrip, new DesignRect(0, 24, 300, 25), props,
-            [Item("open", "ToolStripButton", DesignControlKind.MenuItem, "Text", "&Open")]);
+            [Item("open", "ToolStripButton", DesignControlKind.MenuItem, "Text", "&Open"), Item("bold", "CheckBox", DesignControlKind.CheckBox, "Content", "Bold")]);
         var status = new DesignElement("status", "StatusBar", DesignControlKind.StatusStrip, new DesignRect(0, 176, 300, 24), props,
-            [Item("ready", "StatusBarItem", DesignControlKind.ToolStripMenuItem, "Content", "Ready")]);
+            [Item("ready", "StatusBarItem", DesignControlKind.ToolStripMenuItem, "Content", "Ready"), Item("idle", "TextBlock", DesignControlKind.Label, "Text", "Idle")]);
         var table = new DesignElement("table", "JTable", DesignControlKind.DataGrid, new DesignRect(10, 60, 200, 100), props,
             [Item("table/column0", "TableColumn", DesignControlKind.Column, "text", "Name")]);
         var surface = new DesignSurface { IsEditable = true, Document = new DesignDocument(new DesignElement("Form1", "Form", DesignControlKind.Window,
@@ -135,7 +135,7 @@ public sealed class DesignerTests
         using (var context = drawing.Open())
             surface.Render(context);
         var texts = Texts(drawing).ToList();
-        foreach (var text in new[] { "File", "Edit", "Open", "Ready", "Name" })
+        foreach (var text in new[] { "File", "Edit", "Open", "Bold", "Ready", "Idle", "Name" })
             Assert.Single(texts, text);
         Assert.DoesNotContain(texts, t => t is "MenuItem" or "JMenu" or "ToolStripButton" or "StatusBarItem" or "TableColumn");
 

@@ -360,11 +360,14 @@ internal static class BuiltInRenderer
         }
     }
 
-    /// <summary>Each item's text where <see cref="BarItems"/> places it; a separator is a vertical line.</summary>
+    /// <summary>Each bar item's text where <see cref="BarItems"/> places it; a separator is a vertical line. Any other
+    /// child draws itself there.</summary>
     private static void DrawBarItems(DrawingContext context, DesignElement bar, Rect bounds, Ambient ambient)
     {
         foreach (var (child, item) in BarItems(bar, bounds, ambient))
         {
+            if (child.Kind != DesignControlKind.BarItem)
+                continue;
             // Separators get a vertical line and no text.
             if (child.Type == "ToolStripSeparator")
             {
@@ -386,9 +389,11 @@ internal static class BuiltInRenderer
         foreach (var child in bar.Children)
         {
             // Separators are 6 px wide. Other items are their label width plus 12, matching the 6
-            // px side insets used when drawing. A 40 px label gives a 52 px item.
+            // px side insets used when drawing. A 40 px label gives a 52 px item. A check box or radio
+            // button takes 19, the room its box leaves before the label.
             var width = child.Type == "ToolStripSeparator" ? 6
-                      : Layout(Text(child), ambient.For(child), Colors.Black).Width + 12;
+                      : Layout(Text(child), ambient.For(child), Colors.Black).Width
+                        + (child.Kind is DesignControlKind.CheckBox or DesignControlKind.RadioButton ? 19 : 12);
             yield return (child, new Rect(x, bounds.Y + 1, width, Math.Max(0, bounds.Height - 2)));
             x += width;
         }
