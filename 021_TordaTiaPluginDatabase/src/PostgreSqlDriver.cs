@@ -38,15 +38,7 @@ sealed class PostgreSqlDriver : IDatabaseDriver {
             Timeout = 15,
             CommandTimeout = 30,
         };
-        var opened = new NpgsqlConnection(builder.ConnectionString);
-        try {
-            await opened.OpenAsync(cancellationToken);
-            return opened;
-        }
-        catch {
-            await opened.DisposeAsync();
-            throw;
-        }
+        return await DriverCommon.OpenedAsync(new NpgsqlConnection(builder.ConnectionString), cancellationToken);
     }
 
     public Task<string> ServerVersionAsync(DbConnection connection, CancellationToken cancellationToken)

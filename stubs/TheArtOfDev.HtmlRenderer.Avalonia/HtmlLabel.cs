@@ -73,12 +73,8 @@ public partial class HtmlLabel : Border
         _blocks.Children.Clear();
         _ids.Clear();
         // The text takes the colour of the page's body rule, else black, as an unstyled page is drawn.
-        _foreground = BodyColor().Match(html) is { Success: true } rule && Color.TryParse(rule.Groups["color"].Value.Trim(), out var color)
-            ? new SolidColorBrush(color)
-            : Brushes.Black;
-        Background = BodyBackground().Match(html) is { Success: true } fill && Color.TryParse(fill.Groups["color"].Value.Trim(), out var back)
-            ? new SolidColorBrush(back)
-            : null;
+        _foreground = BodyBrush(BodyColor(), html) ?? Brushes.Black;
+        Background = BodyBrush(BodyBackground(), html);
 
         var block = new Block();
         int bold = 0, italic = 0, code = 0, pre = 0, skip = 0, quote = 0;
@@ -274,6 +270,12 @@ public partial class HtmlLabel : Border
 
     [GeneratedRegex(@"(?<key>[a-zA-Z_:][-a-zA-Z0-9_:.]*)\s*=\s*(?:""(?<value>[^""]*)""|'(?<value>[^']*)'|(?<value>[^\s>]+))")]
     private static partial Regex Attributes();
+
+    /// <summary>The colour a body rule's property gives, found by <paramref name="property"/>; null without one.</summary>
+    private static IBrush? BodyBrush(Regex property, string html) =>
+        property.Match(html) is { Success: true } rule && Color.TryParse(rule.Groups["color"].Value.Trim(), out var color)
+            ? new SolidColorBrush(color)
+            : null;
 
     [GeneratedRegex(@"<style[^>]*>[^<]*?\bbody\s*\{[^}]*?(?<![-\w])color\s*:\s*(?<color>[^;}]+)", RegexOptions.IgnoreCase)]
     private static partial Regex BodyColor();

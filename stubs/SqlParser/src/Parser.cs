@@ -785,7 +785,6 @@ public sealed class Parser
     /// <summary>Checks INSERT / REPLACE, UPDATE or DELETE.</summary>
     private void ParseChange()
     {
-        bool mySqlOrMsSql = _dialect is MySqlDialect or MsSqlDialect or GenericDialect;
         if (Accept("UPDATE") || Accept("DELETE"))
         {
             bool update = _tokens[_at - 1].Is("UPDATE");
@@ -835,7 +834,8 @@ public sealed class Parser
             SkipWords("LOW_PRIORITY", "DELAYED", "HIGH_PRIORITY", "IGNORE");
             // SQLite's INSERT OR REPLACE / IGNORE / ABORT ….
             if (Accept("OR")) Next();
-            if (!Accept("INTO") && !mySqlOrMsSql) throw Expected("INTO");
+            // MySQL and SQL Server may leave INTO out.
+            if (!Accept("INTO") && _dialect is not (MySqlDialect or MsSqlDialect or GenericDialect)) throw Expected("INTO");
             ParseObjectName();
             if (Accept("AS")) ParseIdent();
             if (Peek.IsSymbol("(") && !PeekAt(1).Is("SELECT") && !PeekAt(1).Is("WITH") && !PeekAt(1).Is("VALUES")) ParseColumnList();
