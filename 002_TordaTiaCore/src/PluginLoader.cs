@@ -120,7 +120,7 @@ public sealed class PluginLoader
             using var fs = File.OpenRead(assembly);
             return PluginVersion.BuiltAgainst(fs);
         }
-        catch (IOException) { return null; }   // Load() reports the real failure
+        catch (Exception ex) when (ex is IOException or BadImageFormatException or UnauthorizedAccessException) { return null; }   // Load() reports the real failure
     }
 
     /// <summary>Loads the plugin's assembly into its own context and creates its

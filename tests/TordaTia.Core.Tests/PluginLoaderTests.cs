@@ -63,6 +63,8 @@ public sealed class PluginLoaderTests : IDisposable
     {
         AddPlugin("bad", "", json: "{ not json");
         AddPlugin("new", "test.new", minSdk: "99.0");
+        // A file that isn't an assembly fails its own plugin only; the folders before it are still read.
+        File.WriteAllText(Path.Combine(AddPlugin("torn", "test.torn"), "TestPlugin.dll"), "not an assembly");
         var plugins = new PluginLoader().Discover([_root], [], sdkVersion: new Version(1, 0));
         Assert.All(plugins, p => Assert.Equal(PluginState.Failed, p.State));
         Assert.StartsWith("Invalid plugin.json", plugins[0].Error);
