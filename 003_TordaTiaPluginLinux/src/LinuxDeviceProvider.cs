@@ -33,6 +33,8 @@ internal sealed class LinuxDeviceProvider : IDeviceProvider
     /// exits, so a key being present means starting, ready or stopping.
     /// </summary>
     private readonly ConcurrentDictionary<string, Running> _running = new();
+    /// <summary>One gate per phone, so only one start of it runs at a time.</summary>
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _starts = new();
 
     public LinuxDeviceProvider(IShell shell, IOutputService output, Qemu qemu, LinuxImages images, string devicesFolder)
     {
@@ -124,6 +126,20 @@ internal sealed class LinuxDeviceProvider : IDeviceProvider
     public Task StartAsync(DeviceInfo device, CancellationToken cancellationToken) => StartAsync(device.Id, cancellationToken);
 
     private async Task<Running> StartAsync(string id, CancellationToken cancellationToken)
+    {
+        var gate = _starts.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(cancellationToken);
+        try
+        {
+            return await StartOnceAsync(id, cancellationToken);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    private async Task<Running> StartOnceAsync(string id, CancellationToken cancellationToken)
     {
         // A second start of the same phone waits for the start already under way instead of
         // launching another QEMU.
