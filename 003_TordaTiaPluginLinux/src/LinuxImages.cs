@@ -188,6 +188,7 @@ internal sealed class LinuxImages
         string work = Path.Combine(folder, "preparing-" + architecture.DebianName());
         string target = BasePath(architecture);
         string disk = Path.Combine(work, "base.qcow2");
+        QemuMachine? machine = null;
         try
         {
             // Leftovers of an interrupted run, or of one whose cleanup failed, would be in the way
@@ -205,7 +206,7 @@ internal sealed class LinuxImages
             output.WriteLine("Setting up Debian 13 as a phone (" + architecture.DisplayName()
                 + "): installing Phosh and the rest from Debian. This takes 10 to 20 minutes, once.");
             shell.SetStatus("Setting up the Linux phone image (10 to 20 minutes, once)…");
-            QemuMachine machine = QemuMachine.Start(qemu, new QemuMachineOptions(architecture, disk, seed, work, "Ixsavia Linux setup")
+            machine = QemuMachine.Start(qemu, new QemuMachineOptions(architecture, disk, seed, work, "Ixsavia Linux setup")
             {
                 Headless = true,
                 Memory = 3072,
@@ -249,6 +250,8 @@ internal sealed class LinuxImages
         }
         finally
         {
+            // A setup machine still running after a failure is stopped before its folder is removed.
+            if (machine is { HasExited: false }) machine.Kill();
             // A failed delete mustn't replace the result already returned or thrown.
             try { if (Directory.Exists(work)) Directory.Delete(work, recursive: true); }
             catch (IOException) { /* the next preparation removes it */ }
