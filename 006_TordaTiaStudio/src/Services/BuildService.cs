@@ -107,6 +107,12 @@ internal sealed class BuildService(
 
         await _documents.SaveAllAsync(false); // build what's on screen, not what's on disk
 
+        // Another build/run may have started while the documents were being saved.
+        if (IsBusy)
+        {
+            return;
+        }
+
         var context = CreateContext();
         var pane = _output.GetPane(paneName);
         // The pane and problem list are reset before the provider lookup, so even "nothing to do"
