@@ -472,14 +472,15 @@ internal sealed class DockHost : IToolWindowRegistry
         }
 
         var tool = entry.Tool;
+        var root = FindRoot(tool) ?? Root;
         // A hidden tool is restored before the pinned check. A pinned tool is then only previewed,
         // not docked.
-        if (Root.HiddenDockables?.Contains(tool) == true)
+        if (root.HiddenDockables?.Contains(tool) == true)
         {
             Factory.RestoreDockable(tool);
         }
 
-        if (Factory.IsDockablePinned(tool, Root))
+        if (Factory.IsDockablePinned(tool, root))
         {
             Factory.PreviewPinnedDockable(tool);
             return;
