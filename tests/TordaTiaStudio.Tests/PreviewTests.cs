@@ -44,6 +44,10 @@ public sealed class PreviewTests
         Assert.Equal("<p>Hi</p>", page);
     }
 
+    [Fact]
+    public void MarkdownKeepsProseThatReadsLikeAHandler() =>
+        Assert.Contains("set online = 5 to", DocumentPreview.MarkdownToHtml("Then set online = 5 to go live."));
+
     [AvaloniaFact]
     public void SvgIsPreviewedAsAPicture()
     {

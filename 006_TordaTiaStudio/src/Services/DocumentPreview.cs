@@ -156,6 +156,6 @@ internal static partial class DocumentPreview
     [GeneratedRegex("</?noscript\\b[^>]*>", RegexOptions.IgnoreCase)]
     private static partial Regex NoScriptTag();
 
-    [GeneratedRegex("\\s+on[a-z]+\\s*=\\s*(?:\"[^\"]*\"|'[^']*'|[^\\s>]+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex("(?<=<[a-z](?:[^<>\"']|\"[^\"]*\"|'[^']*')*)\\s+on[a-z]+\\s*=\\s*(?:\"[^\"]*\"|'[^']*'|[^\\s>]+)", RegexOptions.IgnoreCase)]
     private static partial Regex EventAttribute();
 }
