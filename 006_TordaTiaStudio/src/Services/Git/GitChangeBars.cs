@@ -101,6 +101,7 @@ internal sealed class GitChangeBars : IDisposable
         /// <summary> The lines of the text as committed, diffed against the buffer whenever the buffer changes. Null until the first load returns, and for an untracked file. </summary>
         private IReadOnlyList<string>? _base;
         private int _version;
+        private int _baseVersion;
         private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(300) };
 
         /// <summary> Per line: whether it is added, modified or unchanged; and the lines a deletion sits just above. </summary>
@@ -109,13 +110,13 @@ internal sealed class GitChangeBars : IDisposable
 
         public async Task LoadBaseAsync()
         {
-            // The base load shares _version with UpdateAsync, so starting it also drops any diff
-            // already in flight.
-            int version = ++_version;
+            // The base load keeps its own counter, so typing does not drop it; the diff it starts
+            // at the end supersedes any diff already in flight.
+            int version = ++_baseVersion;
             string? path = _document.FilePath;
             // The file as it is in HEAD; null with no path, and for a file HEAD does not have.
             string? text = path is null ? null : await _owner._git.ShowAsync("HEAD", path);
-            if (version != _version) return; // the document was saved or moved on while `show` ran
+            if (version != _baseVersion) return; // a newer load (a rename or another commit) started while `show` ran
             _base = text is null ? null : LineDiff.Lines(text);
             await UpdateAsync();
         }
