@@ -342,7 +342,8 @@ internal sealed class CodeIntelligence
         var newName = (await _shell.PromptAsync("Rename", $"Rename '{oldName}' to:", oldName))?.Trim();
         // An empty or unchanged name ends quietly with no server request.
         if (string.IsNullOrEmpty(newName) || newName == oldName) return;
-        var edit = await _servers.RenameAsync(document, offset, newName, timeout.Token);
+        using var renaming = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var edit = await _servers.RenameAsync(document, offset, newName, renaming.Token);
         if (edit is null || edit.EditCount == 0)
         {
             _shell.SetStatus($"Nothing to rename for '{oldName}'.");
