@@ -17,6 +17,8 @@ public sealed class TestingTests
         public string Id => "fake";
         public string DisplayName => "Fake tests";
         public List<string> Asked { get; } = [];
+        /// <summary>When set, a run stays under way until it completes.</summary>
+        public TaskCompletionSource? Gate { get; set; }
 
         public Task<IReadOnlyList<TestCase>> DiscoverAsync(string workspaceRoot, IOutputPane output, CancellationToken cancellationToken) =>
             Task.FromResult<IReadOnlyList<TestCase>>(
@@ -35,7 +37,7 @@ public sealed class TestingTests
                 if (test.Id == "a") sink.Finished(new TestResult("a", TestOutcome.Passed));
                 if (test.Id == "b") sink.Finished(new TestResult("b", TestOutcome.Failed) { Message = "expected 2, got 3" });
             }
-            return Task.CompletedTask;
+            return Gate?.Task ?? Task.CompletedTask;
         }
     }
 
@@ -60,7 +62,8 @@ public sealed class TestingTests
         await tests.DiscoverAsync();
         Assert.False(tests.HasDiscovered);
 
-        workspace.Open(Directory.CreateTempSubdirectory("studio-tests-folder").FullName);
+        var folder = Directory.CreateTempSubdirectory("studio-tests-folder").FullName;
+        workspace.Open(folder);
         await tests.RunAsync(); // runs discover first
         Assert.True(tests.HasDiscovered);
         Assert.Equal(["a", "b", "c"], tests.Tests.Select(t => t.Case.Id));
@@ -76,5 +79,20 @@ public sealed class TestingTests
         Assert.Equal(TestOutcome.Failed, tests.Tests[1].Outcome);
         tests.Reset();
         Assert.Empty(tests.Tests);
+
+        // A second run asked for while the first waits on saving an edit doesn't run alongside it.
+        provider.Asked.Clear();
+        provider.Gate = new TaskCompletionSource();
+        File.WriteAllText(Path.Combine(folder, "math.test"), "");
+        var document = Assert.IsType<EditorDocument>(await documents.OpenAsync(Path.Combine(folder, "math.test")));
+        document.Editor.Document.Insert(0, "x");
+        var first = tests.RunAsync();
+        var second = tests.RunAsync();
+        for (var waited = 0; !first.IsCompleted && !second.IsCompleted && provider.Asked.Count < 6 && waited < 500; waited++)
+            await Task.Delay(10);
+        provider.Gate.SetResult();
+        await Task.WhenAll(first, second);
+        Assert.Equal(["a", "b", "c"], provider.Asked);
+        Assert.False(tests.IsBusy);
     }
 }

@@ -141,6 +141,7 @@ internal sealed class TestService
         // Running before searching is allowed, because it is the natural shortcut from the Test menu, but a
         // project cannot be run from a list that has never been filled.
         if (!HasDiscovered) await DiscoverAsync();
+        if (IsBusy) return;
 
         // A copy, because a discovery replaces _tests and the selection must not change during the
         // run.
