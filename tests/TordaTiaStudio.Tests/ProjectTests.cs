@@ -180,5 +180,7 @@ public sealed class ProjectTests
         Assert.True(result.Succeeded);
         Assert.Equal(Path.Combine(target, "Demo.proj"), result.FileToOpen);
         Assert.Equal("<Project Name=\"Demo\" Package=\"demo\" />", File.ReadAllText(result.FileToOpen!));
+        // A new name holding the old one in lower case is written once, not renamed again.
+        Assert.Equal("<Project Name=\"sample1Demo\" Package=\"sample1demo\" />", UserTemplates.Rename("<Project Name=\"Sample1\" Package=\"sample1\" />", "Sample1", "sample1Demo"));
     }
 }

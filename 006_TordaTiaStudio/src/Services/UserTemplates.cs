@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TordaTia.Sdk;
 
@@ -224,10 +225,11 @@ internal sealed class UserTemplates
         if (from.Length == 0 || from == to) return text;
         // With 'MyApp' renamed to 'Demo', 'MyApp' becomes 'Demo' and 'myapp' becomes 'demo';
         // 'MYAPP' is left as it is.
-        text = text.Replace(from, to, StringComparison.Ordinal);
         string lower = from.ToLowerInvariant();
-        // For a name that is already all lower, the second pass would find nothing new.
-        return lower == from ? text : text.Replace(lower, to.ToLowerInvariant(), StringComparison.Ordinal);
+        // For a name that is already all lower, there is only one spelling to replace.
+        if (lower == from) return text.Replace(from, to, StringComparison.Ordinal);
+        // Both spellings are replaced in one pass, so text the rename has written is not renamed again.
+        return Regex.Replace(text, Regex.Escape(from) + "|" + Regex.Escape(lower), m => m.Value == from ? to : to.ToLowerInvariant());
     }
 
     // The text of a file for renaming, or null for one that is not text: a file with a NUL in it cannot be edited
