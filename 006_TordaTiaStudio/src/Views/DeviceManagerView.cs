@@ -186,7 +186,7 @@ internal sealed class DeviceManagerView : DockPanel
                     children = [new Row("No devices", null, "info", null, Array.Empty<Row>())];
                 }
             }
-            catch (OperationCanceledException) when (refreshing.IsCancellationRequested)
+            catch (OperationCanceledException) when (!ReferenceEquals(refreshing, _refreshing))
             {
                 // Superseded: the newer reading is already on its way; painting this one now would show old
                 // rows (or an old error) for a moment before it.
