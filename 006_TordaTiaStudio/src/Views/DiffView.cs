@@ -97,8 +97,8 @@ internal sealed class DiffView : DockPanel
         if (_changeStarts.Count > 0)
         {
             // Deferred to Loaded priority so the first jump runs after the editors are attached
-            // and laid out. This happens on every attach.
-            AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => Move(1), DispatcherPriority.Loaded);
+            // and laid out. Only the first attach jumps; later attaches keep the current position.
+            AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => { if (_current < 0) Move(1); }, DispatcherPriority.Loaded);
         }
 
         return;
