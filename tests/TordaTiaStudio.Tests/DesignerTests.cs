@@ -142,4 +142,21 @@ public sealed class DesignerTests
         var edit = surface.PlacedElements.Single(p => p.Element.Id == "edit");
         Assert.Equal("edit", surface.HitTest(edit.Bounds.Center)?.Id);
     }
+
+    [Fact]
+    public void A_point_shown_with_decimal_commas_reads_back()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var point = new DesignPoint(1.5, 2);
+            Assert.Equal(point, TordaTia.Studio.Views.PropertiesView.ParseValue(point, TordaTia.Studio.Views.PropertiesView.Display(point)));
+            Assert.Equal(new DesignPoint(3, 4), TordaTia.Studio.Views.PropertiesView.ParseValue(point, "3,4"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

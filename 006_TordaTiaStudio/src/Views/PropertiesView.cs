@@ -332,13 +332,17 @@ sealed class PropertiesView : ScrollViewer
     }
 
     /// <summary>The text split on commas or semicolons and read as numbers in the current culture;
-    /// null when it isn't exactly count numbers.</summary>
+    /// null when it isn't exactly count numbers. Where the comma is also the decimal separator and
+    /// that gives the wrong count, only a comma followed by a space splits.</summary>
     static double[]? ParseNumbers(string text, int count)
     {
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         // Empty entries are kept, so "1,,2" or a trailing comma fails rather than being skipped.
         // Commas split the text before any number is read, so "3, 4" reads as 3 and 4.
         var parts = text.Split(new[] { ',', ';' }, StringSplitOptions.TrimEntries);
+        // Display writes 1.5 and 2 as "1,5, 2" there.
+        if (parts.Length != count && culture.NumberFormat.NumberDecimalSeparator == ",")
+            parts = text.Split(new[] { ", ", ";" }, StringSplitOptions.TrimEntries);
         if (parts.Length != count) return null;
         var numbers = new double[count];
         for (var i = 0; i < count; i++)
