@@ -67,7 +67,7 @@ internal sealed class RunSettingsDialog : Window
             string.Equals(i.Tag as string, project, DocumentService.PathComparison)) ?? targetItems[0];
         // With no runnable projects, only Automatic is listed.
         _target.IsEnabled = targetItems.Count > 1;
-        Show(project);
+        Show(((ComboBoxItem)_target.SelectedItem!).Tag as string);
         // The handler is attached after the first Show, so setting the initial selection never
         // runs Keep. When Keep fails it selects the previous item again, which fires this handler
         // once more. That nested Keep fails without reselecting, so the failed switch never
