@@ -111,8 +111,8 @@ internal sealed class GeckoDebuggee : IAsyncDisposable
                 }, cancellationToken: cancellationToken);
             }
 
-            // The thread counts as paused right after attaching.
-            var debugee = new GeckoDebuggee(connection, legacy, thread, console, origin) { _paused = true };
+            // The legacy thread counts as paused right after attaching; the modern one keeps running.
+            var debugee = new GeckoDebuggee(connection, legacy, thread, console, origin) { _paused = legacy };
 
             // The scripts that already exist; later ones arrive as newSource.
             var sources = await connection.RequestAsync(thread, "sources",

@@ -146,7 +146,8 @@ internal sealed class KaiOsDebugAdapter : IAsyncDisposable
                 return (null, false);
 
             case "configurationDone":
-                await Debuggee.ResumeAsync();
+                // Only the legacy thread is paused by the attach; the modern one is already running.
+                if (Debuggee.IsPaused) await Debuggee.ResumeAsync();
                 return (null, false);
 
             case "threads":

@@ -81,6 +81,8 @@ public sealed class GeckoTests
     {
         await using var gecko = new FakeGecko(KaiOs3);
         await using var debuggee = await GeckoDebuggee.AttachAsync("127.0.0.1", gecko.Port, legacy: false, "http://myapp.localhost/manifest.webmanifest", CancellationToken.None);
+        // KaiOS 3's attach doesn't pause the thread.
+        Assert.False(debuggee.IsPaused);
         var paused = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
         debuggee.Paused += packet => paused.TrySetResult(packet);
 
