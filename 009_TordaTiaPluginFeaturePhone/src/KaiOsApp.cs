@@ -154,7 +154,9 @@ internal sealed record KaiOsApp(string Folder, string Name, string LaunchPath, b
 		// The query and fragment are dropped, and leading slashes too, so Path.Combine keeps
 		// Folder. Example: "/js/app.js?v=2" gives Folder/js/app.js.
 		string relative = path.Split('?', '#')[0].TrimStart('/');
-		return Path.GetFullPath(Path.Combine(Folder,
+		string full = Path.GetFullPath(Path.Combine(Folder,
 			relative.Length == 0 ? "index.html" : relative.Replace('/', Path.DirectorySeparatorChar)));
+		string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Folder)) + Path.DirectorySeparatorChar;
+		return full.StartsWith(root, StringComparison.Ordinal) ? full : null;
 	}
 }
