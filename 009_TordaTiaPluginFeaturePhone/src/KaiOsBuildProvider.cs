@@ -109,6 +109,8 @@ internal sealed class KaiOsBuildProvider(IDeviceRegistry devices) : IBuildProvid
 
 		// Into a temp file first, moved over the old package once it's whole.
 		string target = app.Package + ".tmp";
+		// A temp file left by an earlier run that stopped midway is replaced.
+		File.Delete(target);
 		int files = 0;
 		using (ZipArchive zip = ZipFile.Open(target, ZipArchiveMode.Create))
 		{

@@ -100,7 +100,9 @@ internal sealed class FreeJ2meApis(FreeJ2meProvider freeJ2me, string folder)
             {
                 var target = PathOf(api)!;
                 var prefixes = api.Packages!.Select(p => p.Replace('.', '/') + "/").ToList();
-                // Written under a temporary name and moved into place once complete.
+                // Written under a temporary name and moved into place once complete; a partial file
+                // left by an earlier run that stopped midway is replaced.
+                File.Delete(target + ".partial");
                 using (var to = ZipFile.Open(target + ".partial", ZipArchiveMode.Create))
                 {
                     foreach (var entry in from.Entries.Where(e => e.Name.Length > 0 && prefixes.Any(p => e.FullName.StartsWith(p, StringComparison.Ordinal))))

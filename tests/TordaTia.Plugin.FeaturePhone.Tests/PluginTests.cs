@@ -43,6 +43,8 @@ public sealed class PluginTests
     {
         using var app = new TempFolder();
         Apps.WriteKaiOs2(app, "var title = document.querySelector('h1')?.textContent;\n");
+        // A build that stopped midway left its temporary zip behind.
+        app.Write("bin/application.zip.tmp", "left by a build that stopped midway");
         var output = new RecordingPane();
 
         var code = await Builder("featurephone.kaios").BuildAsync(Loaded.Folder(app.Path), output, CancellationToken.None);
