@@ -779,8 +779,10 @@ internal sealed class KaiOsDebugAdapter : IAsyncDisposable
 
         try { await _serving.WaitAsync(TimeSpan.FromSeconds(5)); }
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException) { }
-
-        var debuggee = _debuggee;
-        if (debuggee is not null) await debuggee.DisposeAsync();
+        finally
+        {
+            var debuggee = _debuggee;
+            if (debuggee is not null) await debuggee.DisposeAsync();
+        }
     }
 }

@@ -93,8 +93,14 @@ internal sealed class KaiOsDebugProvider : IDebugProvider
                 // The adapter is disposed before the run is stopped, so stopping the app doesn't
                 // also trigger the termination path above while the session is still being torn
                 // down.
-                await adapter.DisposeAsync();
-                await run.StopAsync();
+                try
+                {
+                    await adapter.DisposeAsync();
+                }
+                finally
+                {
+                    await run.StopAsync();
+                }
             },
         };
     }
