@@ -71,6 +71,11 @@ internal sealed record Widget(string Folder, string Name, string Url, string Ico
 	{
 		// The root is checked before the walk stops, so its own cloudphone.json still counts; with
 		// a null root the walk goes on to the file system root.
+		if (root != null && !Within(start, root))
+		{
+			return null;
+		}
+
 		for (string folder = start; folder != null; folder = Path.GetDirectoryName(folder))
 		{
 			if (Read(folder) is { } widget)
@@ -111,6 +116,18 @@ internal sealed record Widget(string Folder, string Name, string Url, string Ico
 		// Indented output uses the platform line ending, so CRLF becomes LF and one final LF is
 		// added.
 		return json.ToJsonString(new() { WriteIndented = true }).Replace("\r\n", "\n") + "\n";
+	}
+
+	/// <summary>Whether <paramref name="folder"/> is <paramref name="root"/> or lies under it, ignoring
+	/// case and a trailing separator like the walk's stop test.</summary>
+	private static bool Within(string folder, string root)
+	{
+		string top = Path.TrimEndingDirectorySeparator(root);
+		string path = Path.TrimEndingDirectorySeparator(folder);
+		return string.Equals(path, top, StringComparison.OrdinalIgnoreCase)
+			|| path.StartsWith(
+				Path.EndsInDirectorySeparator(top) ? top : top + Path.DirectorySeparatorChar,
+				StringComparison.OrdinalIgnoreCase);
 	}
 
 	/// <summary>
