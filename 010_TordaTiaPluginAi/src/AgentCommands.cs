@@ -189,9 +189,18 @@ internal sealed class AgentCommand : IDisposable
                 _stopped = reason; KillTree(); process.WaitForExit();
                 break;
             }
-            // The parameterless wait also waits for redirected output to drain, so Text is
-            // complete before Ending is reported.
-            process.WaitForExit(); _exitCode = process.ExitCode;
+            // Waiting for exit also waits for redirected output to drain, so Text is complete
+            // before Ending is reported. Output held open by a background child is not waited for
+            // past the timeout, a cancellation, lost permission or a Kill.
+            var drained = process.WaitForExitAsync();
+            while (!drained.Wait(CheckInterval))
+            {
+                var reason = _stopped ?? mustStop() ?? (stopwatch.Elapsed >= timeout ? $"Stopped after {timeout.TotalSeconds:0} seconds, its timeout." : null);
+                if (reason is null) continue;
+                _stopped = reason; process.CancelOutputRead(); process.CancelErrorRead();
+                break;
+            }
+            _exitCode = process.ExitCode;
             host?.Output(Ending);
         }, TaskCreationOptions.LongRunning);
     }

@@ -77,4 +77,19 @@ public sealed class PermissionTests
         Assert.Equal(("Exit code 0.\nhi", false), new WorkspaceTools(() => project.Path, permissions, commandHost: yes).Run("run_command", command));
         Assert.True(File.Exists(Path.Combine(project.Path, "out.txt")));
     }
+
+    [Fact]
+    public void A_command_that_leaves_a_child_running_still_stops_at_its_timeout()
+    {
+        using var project = new TempFolder();
+        var permissions = new AgentPermissions();
+        permissions.Unlock(AgentAbilities.Run, null, chatOnly: false, ask: false);
+        var command = new Dictionary<string, string> { ["command"] = "sleep 10 & echo hi", ["timeout_seconds"] = "1" };
+
+        var started = System.Diagnostics.Stopwatch.StartNew();
+        var result = new WorkspaceTools(() => project.Path, permissions).Run("run_command", command);
+
+        Assert.True(started.Elapsed < TimeSpan.FromSeconds(5));
+        Assert.Equal(("Stopped after 1 seconds, its timeout.\nhi", true), result);
+    }
 }
