@@ -502,6 +502,8 @@ internal sealed partial class AgentExplorerView : DockPanel
     public async Task SendAsync()
     {
         if (Selected is not { } agent) return;
+        // One answer at a time: a question asked while another is still coming stays in the box.
+        if (_running is not null) return;
         var message = _input.Text?.Trim();
         if (string.IsNullOrEmpty(message)) return;
         // An agent with tools of its own isn't sent anything while Agent Explorer is locked. The

@@ -83,6 +83,10 @@ public sealed class ExplorerTests
         for (var waited = 0; waited < 400 && (prompt = main.OwnedWindows.FirstOrDefault(w => w.Title == "Run Command")) is null; waited++)
             await Task.Delay(50);
         Assert.NotNull(prompt);
+        // A question asked while the answer is still coming stays in the box.
+        view.Ask("And another");
+        Assert.True(view.SendAsync().IsCompleted);
+        Assert.Equal("And another", view.Input.Text);
         prompt.GetLogicalDescendants().OfType<Button>().First(b => b.Content is AccessText { Text: "_Run" })
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await sending;
