@@ -79,7 +79,7 @@ internal sealed partial class AndroidXmlCompletion : TordaTia.Sdk.ICompletionPro
                 names.AddRange(attributes.Where(a => !names.Contains(a)));
         }
         if (IsManifest(path))
-            Add("AndroidManifest" + string.Concat(context.Element.Split('-', StringSplitOptions.RemoveEmptyEntries).Select(AndroidModule.Capitalize))
+            Add(("AndroidManifest" + string.Concat(context.Element.Split('-', StringSplitOptions.RemoveEmptyEntries).Select(AndroidModule.Capitalize)))
                                             .Replace("AndroidManifestManifest", "AndroidManifest"));
         else
         {
@@ -323,7 +323,7 @@ internal sealed partial class AndroidXmlCompletion : TordaTia.Sdk.ICompletionPro
     /// string-array and integer-array come before string and integer in the alternation, because \b
     /// also matches before the hyphen and the shorter name would otherwise win.
     /// </summary>
-    [GeneratedRegex("<(?<kind>string-array|integer-array|string|color|dimen|style|integer|bool|array|plurals|item)\\b[^>]*?\\bname\\s*=\\s*\"(?<name>[^\"]+)\"(?:[^>]*?\\btype\\s*=\\s*\"(?<type>[^\"]+)\")?")] private static partial Regex ValueEntry();
+    [GeneratedRegex("<(?<kind>string-array|integer-array|string|color|dimen|style|integer|bool|array|plurals|item)\\b(?:(?=[^>]*?\\btype\\s*=\\s*\"(?<type>[^\"]+)\"))?[^>]*?\\bname\\s*=\\s*\"(?<name>[^\"]+)\"(?:[^>]*?\\btype\\s*=\\s*\"(?<type>[^\"]+)\")?")] private static partial Regex ValueEntry();
     [GeneratedRegex("@\\+id/([\\w.]+)")] private static partial Regex NewId();
     [GeneratedRegex(@"^\s*sdk\.dir\s*=\s*(.+?)\s*$")] private static partial Regex SdkDir();
 }
