@@ -25,7 +25,8 @@ internal sealed class DescriptorCompletion : ICompletionProvider
     internal static IReadOnlyDictionary<string, DescriptorElement>? SchemaFor(string path)
         => Path.GetFileName(path).ToLowerInvariant() switch
         {
-            "web.xml" or "web-fragment.xml" => WebXml,
+            "web.xml" => WebXml,
+            "web-fragment.xml" => WebFragmentXml,
             "context.xml" => ContextXml,
             _ => null
         };
@@ -192,6 +193,12 @@ internal sealed class DescriptorCompletion : ICompletionProvider
         new("page-encoding", "The pages' character encoding.", TextValues: "UTF-8"),
         new("request-character-encoding", "The requests' default character encoding.", TextValues: "UTF-8"),
         new("response-character-encoding", "The responses' default character encoding.", TextValues: "UTF-8"));
+
+    /// A web-fragment.xml: the root <web-fragment> first, then web.xml's other elements.
+    internal static readonly IReadOnlyDictionary<string, DescriptorElement> WebFragmentXml = Schema([
+        new("web-fragment", "A web fragment's deployment descriptor.", "name display-name description ordering context-param filter filter-mapping listener servlet servlet-mapping session-config mime-mapping welcome-file-list error-page jsp-config security-constraint login-config security-role env-entry resource-ref distributable request-character-encoding response-character-encoding deny-uncovered-http-methods", "",
+            Attributes: [new("version", "The Servlet version it's written for.", ["6.1", "6.0"]), new("metadata-complete", "True: annotations (@WebServlet…) are ignored, and this file says everything.", ["true", "false"]), new("xmlns", "Jakarta EE's namespace.", ["https://jakarta.ee/xml/ns/jakartaee"])]),
+        .. WebXml.Values.Where(e => e.Name != "web-app")]);
 
     /// Tomcat's context.xml: its root element, the elements inside it, their attributes and the values some of them take.
     internal static readonly IReadOnlyDictionary<string, DescriptorElement> ContextXml = Schema(
