@@ -145,7 +145,7 @@ internal sealed class FxmlModel
             return [];
 
         // Only nodes inside the columns element count for tables. Other children are ignored.
-        if (element.LocalName is "TableView" or "TreeTableView")
+        if (element.LocalName is "TableView" or "TreeTableView" or "TableColumn" or "TreeTableColumn")
         {
             var columns = new List<TordaTia.Sdk.MarkupElement>();
             columns.AddRange(element.Children.Where(c => c.LocalName == "columns")
