@@ -479,8 +479,10 @@ internal static class FxmlWriter
                 case "GridPane":
                     if (slot.Row != 0) directAttributes["GridPane.rowIndex"] = slot.Row.ToString(CultureInfo.InvariantCulture);
                     if (slot.Column != 0) directAttributes["GridPane.columnIndex"] = slot.Column.ToString(CultureInfo.InvariantCulture);
-                    if (slot.HorizontalAlignment == DesignAlignment.Start) directAttributes["GridPane.halignment"] = "LEFT";
-                    if (slot.VerticalAlignment == DesignAlignment.Start) directAttributes["GridPane.valignment"] = "TOP";
+                    if (slot.RowSpan != 1) directAttributes["GridPane.rowSpan"] = slot.RowSpan.ToString(CultureInfo.InvariantCulture);
+                    if (slot.ColumnSpan != 1) directAttributes["GridPane.columnSpan"] = slot.ColumnSpan.ToString(CultureInfo.InvariantCulture);
+                    if (AlignmentKeyword(slot.HorizontalAlignment, true) is { } hAlign) directAttributes["GridPane.halignment"] = hAlign;
+                    if (AlignmentKeyword(slot.VerticalAlignment, false) is { } vAlign) directAttributes["GridPane.valignment"] = vAlign;
                     break;
                 case "AnchorPane" or "Pane" or "Group":
                     // In a free parent the position is always written, as 0.0 when Left or Top is
