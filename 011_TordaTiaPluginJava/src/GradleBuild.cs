@@ -201,9 +201,11 @@ internal static partial class GradleBuild
         foreach (Match m in NamedBlock().Matches(body))
         {
             var name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            // Only blocks directly inside the body count; ones nested in a named block are skipped.
+            var depthAt = body[..m.Index].Count(c => c == '{') - body[..m.Index].Count(c => c == '}');
             // Gradle container calls and defaultConfig are not taken as names; duplicates keep
             // their first occurrence.
-            if (!names.Contains(name) && name is not ("all" or "configureEach" or "named" or "defaultConfig"))
+            if (depthAt == 0 && !names.Contains(name) && name is not ("all" or "configureEach" or "named" or "defaultConfig"))
             {
                 names.Add(name);
             }
