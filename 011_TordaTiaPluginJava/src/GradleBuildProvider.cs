@@ -82,12 +82,18 @@ internal sealed partial class GradleBuildProvider(IPluginSettings settings) : IB
     /// <summary>
     /// The startup build file comes first. Otherwise the deepest module holding the active file is
     /// used, or the root when there is no active file. If the choice isn't an application, the
-    /// first application in root-then-modules order replaces it. Null means the message below was
+    /// first application in root-then-modules order replaces it. Null means a message below was
     /// written.
     /// </summary>
     internal static GradleModule? RunModule(BuildContext context, IOutputPane output)
     {
-        (string _, GradleModule root, IReadOnlyList<GradleModule> modules) = GradleBuild.Read(FindRoot(context));
+        if (FindRoot(context) is not { } buildRoot)
+        {
+            output.WriteLine(NoBuildRoot);
+            return null;
+        }
+
+        (string _, GradleModule root, IReadOnlyList<GradleModule> modules) = GradleBuild.Read(buildRoot);
         List<GradleModule> all = [root, .. modules];
 
         // The project the user explicitly chose wins.
@@ -129,15 +135,23 @@ internal sealed partial class GradleBuildProvider(IPluginSettings settings) : IB
 
     public IBuildOutputParser CreateOutputParser(BuildContext context) => new GradleOutputParser(FindRoot(context));
 
+    private const string NoBuildRoot = "No Gradle build root was found: there is no settings file above the active file, and the workspace isn't a Gradle build.";
+
     /// <summary>
-    /// Returns -1 when no Gradle is available, otherwise the process result; Gradle always runs in
-    /// the build root.
+    /// Returns -1 when no build root is found or no Gradle is available, otherwise the process
+    /// result; Gradle always runs in the build root.
     /// </summary>
     internal async Task<int> RunGradleAsync(BuildContext context, string[] tasks, IOutputPane output, CancellationToken cancellationToken,
         IReadOnlyDictionary<string, string>? environment = null)
     {
         string? root = FindRoot(context);
-        string? gradle = await EnsureGradleAsync(root!, output, cancellationToken);
+        if (root is null)
+        {
+            output.WriteLine(NoBuildRoot);
+            return -1;
+        }
+
+        string? gradle = await EnsureGradleAsync(root, output, cancellationToken);
         if (gradle is null)
         {
             return -1;
