@@ -387,6 +387,7 @@ internal sealed class JavaMeToolkit
         // Built under a temporary name and moved into place once complete, so
         // nothing reading the JAR sees one half written.
         var partial = project.JarPath + ".partial";
+        File.Delete(partial);
         using (var archive = ZipFile.Open(partial, ZipArchiveMode.Create))
         {
             void Add(string name, Stream content)
