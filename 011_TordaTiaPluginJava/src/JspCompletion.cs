@@ -142,9 +142,10 @@ internal sealed partial class JspCompletion : ICompletionProvider
     [GeneratedRegex("^<%@\\s*(\\w*)")] private static partial Regex DirectiveStart();
     [GeneratedRegex("<([\\w-]+):[\\w-]*$")] private static partial Regex TypedPrefix();
     /// <summary>
-    /// Singleline lets a directive span lines. The lazy match stops at the first "%&gt;".
+    /// Singleline lets a directive span lines. The lazy match stops at the first "%&gt;" and
+    /// never runs past another "&lt;%".
     /// </summary>
-    [GeneratedRegex("<%@\\s*taglib\\b.*?%>", RegexOptions.Singleline)] private static partial Regex TaglibDirective();
+    [GeneratedRegex("<%@\\s*taglib\\b(?:(?!<%).)*?%>", RegexOptions.Singleline)] private static partial Regex TaglibDirective();
     /// <summary>
     /// Either quote character is accepted, but the value cannot contain either one, e.g.
     /// uri='jakarta.tags.core'.

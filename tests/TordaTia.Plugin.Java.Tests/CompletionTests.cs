@@ -48,6 +48,9 @@ public sealed class CompletionTests : IDisposable
         Assert.Contains("jsp:include", await CompleteAsync("jsp", path, "<jsp:|"));
         var core = await CompleteAsync("jsp", path, "<%@ taglib prefix=\"c\" uri=\"jakarta.tags.core\" %>\n<c:|");
         Assert.Contains("c:forEach", core);
+        // A taglib still being typed above another one binds nothing, and the other still binds.
+        var typing = await CompleteAsync("jsp", path, "<%@ taglib prefix=\"fmt\" uri=\"jakarta.tags.fmt\"\n<%@ taglib prefix=\"c\" uri=\"jakarta.tags.core\" %>\n<c:|");
+        Assert.Contains("c:forEach", typing);
     }
 
     [Fact]
