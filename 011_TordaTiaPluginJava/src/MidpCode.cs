@@ -222,7 +222,25 @@ internal static partial class MidpCode
                 "}// </editor-fold>//GEN-END:initComponents"
             ]),
             className);
-        IReadOnlyList<string> listeners = Listeners(form);
+        int oldBegin = code.IndexOf("//GEN-BEGIN:listeners", StringComparison.Ordinal);
+        int oldEnd = code.IndexOf("//GEN-END:listeners", StringComparison.Ordinal);
+        string oldListeners = oldBegin >= 0 && oldEnd > oldBegin ? code[oldBegin..oldEnd] : "";
+        List<string> listeners = Listeners(form).ToList();
+        // A class that already implements a listener keeps an empty method for it once no handler is left.
+        if (oldListeners.Contains("void commandAction(", StringComparison.Ordinal)
+            && !form.Commands.Any(c => c.Handler is not null))
+        {
+            listeners.Add($"public void commandAction({Lcdui}Command command, {Lcdui}Displayable displayable) {{");
+            listeners.Add("}");
+        }
+
+        if (oldListeners.Contains("void itemStateChanged(", StringComparison.Ordinal)
+            && !form.Items.Any(i => i.Handler is not null))
+        {
+            listeners.Add($"public void itemStateChanged({Lcdui}Item item) {{");
+            listeners.Add("}");
+        }
+
         // A form that handles nothing still gets the empty fold markers, so the region is found
         // again next time.
         code = ReplaceBlock(code, "listeners", indent => Lines(indent,

@@ -159,5 +159,11 @@ public sealed class DesignerTests : IDisposable
         Assert.Equal("Bye", ((DesignText)midp.Parse(file, texts.DesignText).All().Single(e => e.Id == "greetingItem").Properties["text"]).Value);
         Assert.Contains("\"Bye\"", texts.CodeText);
         Assert.DoesNotContain("\"Hi\"", texts.CodeText);
+
+        // With its only handler's item removed, the class still implements ItemStateListener and so keeps the method.
+        var handled = midp.SetHandler(file, texts.DesignText!, texts.CodeText!, "greetingItem", "itemStateChanged", "greetingItemStateChanged");
+        var removed = midp.ApplyWithCode(file, handled.DesignText, handled.CodeText, [new RemoveElementEdit("greetingItem")]);
+        Assert.Contains("ItemStateListener", removed.CodeText);
+        Assert.Contains("public void itemStateChanged(javax.microedition.lcdui.Item item) {", removed.CodeText);
     }
 }
