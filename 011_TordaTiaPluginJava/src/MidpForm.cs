@@ -159,7 +159,7 @@ internal sealed class MidpForm
 
                     // Only Element children are kept. An Element without a text attribute becomes
                     // an empty entry.
-                    item.Elements.AddRange(element.Elements("Element").Select(e => (string?)e.Attribute("text") ?? ""));
+                    item.Elements.AddRange(element.Elements().Where(e => e.Name.LocalName == "Element").Select(e => (string?)e.Attribute("text") ?? ""));
                     form.Items.Add(item);
                     break;
                 case "Command":
