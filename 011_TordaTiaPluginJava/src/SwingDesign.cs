@@ -151,7 +151,7 @@ internal sealed class SwingDesign : IUiFramework
                 // it the leftover space.
                 return children.OrderBy(e => e.Slot is null ? 0 : Direction(form.ById[e.Id]) switch
                 {
-                    "North" or "First" or "South" or "After" or "Before" or "Last" => 0, // the top and bottom edges first
+                    "North" or "First" or "South" or "Last" => 0,                        // the top and bottom edges first
                     "Center" => 2,
                     _ => 1,                                                              // left and right between the two
                 });
@@ -221,8 +221,8 @@ internal sealed class SwingDesign : IUiFramework
                 // Children, and LastChildFill then makes it fill the remaining space.
                 slot = new DesignSlot { Dock = Direction(component) switch
                 {
-                    "North" or "First" or "Before" => DesignDock.Top, "South" or "After" or "Last" => DesignDock.Bottom,
-                    "East" => DesignDock.Right, _ => DesignDock.Left,
+                    "North" or "First" => DesignDock.Top, "South" or "Last" => DesignDock.Bottom,
+                    "East" or "After" => DesignDock.Right, _ => DesignDock.Left,
                 } };
                 break;
             case "org.netbeans.modules.form.compat2.layouts.DesignGridLayout":
@@ -561,9 +561,9 @@ internal sealed class SwingDesign : IUiFramework
     /// bean's own kind of change; a panel root and a bean of no such kind have none.</summary>
     internal static (IReadOnlyList<SwingEvent> Events, string? Default) EventsOf(string type, bool root)
     {
-        // A root lists its window events before the component ones. A panel root has no default
-        // event.
-        if (root) return (WindowEvents.Concat(ComponentEvents).ToArray(), type == "JPanel" ? null : "windowOpened");
+        // A frame root lists its window events before the component ones. A panel root has only
+        // the component ones and no default event.
+        if (root) return type == "JPanel" ? (ComponentEvents, (string?)null) : (WindowEvents.Concat(ComponentEvents).ToArray(), "windowOpened");
         return type switch
         {
             "JButton" or "JToggleButton" or "JCheckBox" or "JComboBox" or "JMenuItem" or "JRadioButton"
