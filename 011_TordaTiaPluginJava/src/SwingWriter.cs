@@ -1090,7 +1090,8 @@ static class SwingWriter
         var (constraint, statements) = Placement(model, target, move.ElementId, move.Bounds, null);
         // The old layout's constraint goes; the new one's follows the opening tag.
         string edited = Unindented(form, element);
-        edited = Regex.Replace(edited, @"\n[ \t]*<Constraints>[\s\S]*?</Constraints>", "");
+        if (element.Children.Any(c => c.LocalName == "Constraints"))
+            edited = new Regex(@"\n[ \t]*<Constraints>[\s\S]*?</Constraints>").Replace(edited, "", 1);
         if (constraint is not null)
         {
             int at = edited.IndexOf('\n');
