@@ -28,13 +28,17 @@ internal sealed class CacheConnectionStore(string directory)
     {
         // Reads and rewrites the whole file; an entry with the same id is replaced in place,
         // keeping its position.
-        var all = Load();
+        var all = LoadStrict();
         var index = all.FindIndex(c => c.Id == connection.Id);
         if (index >= 0) all[index] = connection; else all.Add(connection);
         Save(all);
     }
 
-    public void Remove(string id) => Save(Load().Where(c => c.Id != id));
+    public void Remove(string id) => Save(LoadStrict().Where(c => c.Id != id));
+
+    // Like Load, but a file that can't be read or parsed throws, so it is never rewritten.
+    private List<CacheConnection> LoadStrict() =>
+        File.Exists(FilePath) ? JsonSerializer.Deserialize<List<CacheConnection>>(File.ReadAllText(FilePath), Options) ?? [] : [];
 
     private void Save(IEnumerable<CacheConnection> connections)
     {

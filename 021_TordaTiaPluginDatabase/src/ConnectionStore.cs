@@ -48,7 +48,7 @@ internal sealed class ConnectionStore(string directory)
         if (connection.Platform == DatabasePlatform.Sqlite)
             TordaTia.Sdk.FileBookmarks.Remember(connection.Host);
 
-        var list = Load();
+        var list = LoadStrict();
         // An existing Id is replaced in place, keeping the list's order; a new one goes last.
         var index = list.FindIndex(c => c.Id == connection.Id);
         if (index >= 0)
@@ -62,6 +62,10 @@ internal sealed class ConnectionStore(string directory)
     public void Remove(string id)
     {
         // Only the list entry goes; the password in CredentialStore is left as it is.
-        Save(Load().Where(c => c.Id != id));
+        Save(LoadStrict().Where(c => c.Id != id));
     }
+
+    // Like Load, but a file that can't be read or parsed throws, so it is never rewritten.
+    private List<DatabaseConnection> LoadStrict() =>
+        File.Exists(FilePath) ? JsonSerializer.Deserialize<List<DatabaseConnection>>(File.ReadAllText(FilePath), Options) ?? [] : [];
 }

@@ -100,6 +100,18 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void PutLeavesAConnectionsFileItCantReadAsItIs()
+    {
+        var store = new CacheConnectionStore(Directory.CreateTempSubdirectory("tordatia-cache").FullName);
+        store.Put(new CacheConnection { Id = "a", Host = "one" });
+        var saved = File.ReadAllText(store.FilePath);
+        File.WriteAllText(store.FilePath, saved[..^3]);
+
+        Assert.ThrowsAny<Exception>(() => store.Put(new CacheConnection { Id = "b", Host = "two" }));
+        Assert.Equal(saved[..^3], File.ReadAllText(store.FilePath));
+    }
+
+    [Fact]
     public void MemcachedKeysAndPatternsFollowTheServersRules()
     {
         Assert.Null(MemcachedClient.KeyProblem("user:1"));
