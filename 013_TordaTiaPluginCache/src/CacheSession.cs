@@ -647,15 +647,18 @@ internal sealed class CacheSession : IAsyncDisposable
         return null;
     }
 
-    public Task<bool> DeleteAsync(int database, string key) =>
-        _memcached is { } memcached ? memcached.DeleteAsync(key) : Database(database).KeyDeleteAsync(key);
+    public Task<bool> DeleteAsync(int database, string key)
+    {
+        EnsureChangesAllowed();
+        return _memcached is { } memcached ? memcached.DeleteAsync(key) : Database(database).KeyDeleteAsync(key);
+    }
 
     public async Task FlushAsync(int database)
     {
+        EnsureChangesAllowed();
         if (_memcached is { } memcached)
         {
-            // Everything on the server, gone, so a read-only connection refuses it here.
-            EnsureChangesAllowed();
+            // Everything on the server, gone.
             await memcached.FlushAllAsync();
             return;
         }
