@@ -230,9 +230,14 @@ internal sealed class MemcachedClient : IAsyncDisposable
             bool more = false;
             while (true)
             {
-                string line = await ReadLineAsync(cancellationToken);
+                // Once sent, the dump is read to its END even when cancelled: lines left unread
+                // would be taken as the reply to the next request.
+                string line = await ReadLineAsync(CancellationToken.None);
                 if (line == "END")
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
                     return ((IReadOnlyList<string>)keys, more);
+                }
                 // The crawler can send OK before its dump, so OK is skipped rather than treated as
                 // the end.
                 if (line == "OK")

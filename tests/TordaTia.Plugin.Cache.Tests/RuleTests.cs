@@ -100,6 +100,37 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public async Task AKeyListingCancelledMidwayLeavesNoReplyForTheNextRequest()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var cancelled = new TaskCompletionSource();
+        _ = Task.Run(async () =>
+        {
+            using var socket = await listener.AcceptTcpClientAsync();
+            listener.Stop();
+            var stream = socket.GetStream();
+            var reader = new StreamReader(stream, Encoding.UTF8);
+            await reader.ReadLineAsync();
+            await stream.WriteAsync("key=a exp=-1\r\n"u8.ToArray());
+            await cancelled.Task;
+            await stream.WriteAsync("key=b exp=-1\r\nEND\r\n"u8.ToArray());
+            await reader.ReadLineAsync();
+            await stream.WriteAsync("VERSION 1.6.18\r\n"u8.ToArray());
+            await Task.Delay(1000);
+        });
+        await using var client = await MemcachedClient.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, null, null, CancellationToken.None);
+        using var cancellation = new CancellationTokenSource();
+
+        var listing = client.KeysAsync("*", 10, cancellation.Token);
+        await Task.Delay(200);
+        cancellation.Cancel();
+        cancelled.SetResult();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => listing);
+        Assert.Equal("1.6.18", await client.VersionAsync());
+    }
+
+    [Fact]
     public void PutLeavesAConnectionsFileItCantReadAsItIs()
     {
         var store = new CacheConnectionStore(Directory.CreateTempSubdirectory("tordatia-cache").FullName);
