@@ -40,6 +40,9 @@ internal sealed partial class NodeTestProvider : ITestProvider
     {
         List<TestPackage> packages = FindPackages(workspaceRoot);
         List<TestCase> tests = [];
+        // Two tests declared with the same suite and test names share an id; only the first is
+        // listed, since ids must be unique.
+        HashSet<string> ids = new(StringComparer.Ordinal);
         foreach (TestPackage package in packages)
         {
             foreach (string file in package.Files)
@@ -60,13 +63,19 @@ internal sealed partial class NodeTestProvider : ITestProvider
                 string local = Relative(package.Directory, file);
                 foreach (NodeTestDeclaration test in NodeTestSource.Parse(text))
                 {
+                    string id = IdFor(path, test.Names);
+                    if (!ids.Add(id))
+                    {
+                        continue;
+                    }
+
                     // The tree reads package (when there are several), file, then the enclosing suites.
                     List<string> tree = [
                         .. packages.Count > 1 ? [package.Name] : Array.Empty<string>(),
                         local,
                         .. test.Names.SkipLast(1),
                     ];
-                    tests.Add(new TestCase(IdFor(path, test.Names), test.Names[^1], tree) { File = file, Line = test.Line });
+                    tests.Add(new TestCase(id, test.Names[^1], tree) { File = file, Line = test.Line });
                 }
             }
         }

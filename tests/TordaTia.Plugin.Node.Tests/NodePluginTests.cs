@@ -67,12 +67,14 @@ public sealed class NodePluginTests : IDisposable
     public async Task NodeTestFindsAndRunsTheTests()
     {
         // Node 20's and 22's junit report names no test's file (24's does), so the names place each result.
+        // Two tests of one name share an id, and it is listed once.
         WritePackage("node --test");
         var file = Write("test/math.test.js", """
             const { describe, it } = require('node:test');
             const assert = require('node:assert');
             describe('math', () => {
               it('adds', () => assert.strictEqual(1 + 1, 2));
+              it('adds', () => assert.strictEqual(2 + 2, 4));
               it('is wrong', () => assert.strictEqual(1 + 1, 3));
             });
             """);
