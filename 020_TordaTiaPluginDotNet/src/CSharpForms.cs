@@ -356,7 +356,7 @@ internal sealed class CSharpForms : FormLanguage
 	/// round trip exactly.
 	/// </summary>
 	public override string Decimal(decimal value) =>
-		"new decimal(new int[] { " + string.Join(", ", decimal.GetBits(value)) + " })";
+		"new decimal(new int[] { " + string.Join(", ", decimal.GetBits(value).Select(b => b.ToString(CultureInfo.InvariantCulture))) + " })";
 
 	/// <summary>
 	/// "R" keeps enough digits to round-trip, so 0.5 becomes "0.5F".

@@ -394,7 +394,7 @@ internal sealed class VisualBasicForms : FormLanguage
 	/// <summary>
 	/// A decimal, written from its bits.
 	/// </summary>
-	public override string Decimal(decimal value) => "New Decimal(New Integer() {" + string.Join(", ", decimal.GetBits(value)) + "})";
+	public override string Decimal(decimal value) => "New Decimal(New Integer() {" + string.Join(", ", decimal.GetBits(value).Select(b => b.ToString(CultureInfo.InvariantCulture))) + "})";
 
 	/// <summary>
 	/// A Single literal; whole values keep a decimal point.
