@@ -145,7 +145,7 @@ namespace TordaTia.Plugin.DotNet
             string? line = output.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Xcode ", System.StringComparison.Ordinal));
             // Drops "Xcode" and the space, so "Xcode 15.1" gives "15.1". A version that doesn't
             // start with a digit gives null.
-            string? version = line?[5..].Trim();
+            string? version = line?[5..].Trim().Split(' ', '\t')[0];
             return version is { Length: > 0 } v && char.IsDigit(v[0]) ? v : null;
         }
 
