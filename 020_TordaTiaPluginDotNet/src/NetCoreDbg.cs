@@ -99,6 +99,8 @@ internal sealed class NetCoreDbg(IPluginContext context)
 
 	private async Task<string?> InstallAsync(IOutputPane output, CancellationToken cancellationToken)
 	{
+		// Always completes asynchronously, so _installing is assigned before the finally clears it.
+		await Task.Yield();
 		var (archive, sha256) = Archives[Platform];
 		var url = new Uri("https://github.com/Samsung/netcoredbg/releases/download/" + Version + "/" + archive);
 		var target = ManagedInstallDirectory;
