@@ -83,9 +83,10 @@ sealed class ProjectFile
             // The group's own leading whitespace is the base indent. A group preceded by "\n  "
             // gets its child at "\n    " and its closing tag at "\n  ".
             var indent = group.PreviousNode is XText { Value: var t } && string.IsNullOrWhiteSpace(t) ? t : "\n";
-            // Drops whitespace-only text, such as a line break between the tags, so it is not
-            // doubled.
-            group.RemoveNodes();
+            // Drops the whitespace-only text before the closing tag, such as a line break between
+            // the tags, so it is not doubled; a comment in the group stays where it is.
+            if (group.LastNode is XText { Value: var end } gap && string.IsNullOrWhiteSpace(end))
+                gap.Remove();
             group.Add(new XText(indent + "  "), added, new XText(indent));
         }
     }
