@@ -108,7 +108,7 @@ internal static class XamlLive
                 // A node from a foreign namespace becomes an empty `Border` keeping only its placement, drawn as a
                 // thin outline so it shows where it sits.
                 changes.Add((element.Start + 1, element.Name.Length, "Border"));
-                changes.Add((element.NameEnd, 0, " Background=\"#18808080\" BorderBrush=\"#909090\" BorderThickness=\"1\" MinHeight=\"20\""));
+                changes.Add((element.NameEnd, 0, " Background=\"#18808080\" BorderBrush=\"#909090\" BorderThickness=\"1\"" + (element.Attributes.Any(a => a.Name == "MinHeight") ? "" : " MinHeight=\"20\"")));
                 if (!element.SelfClosing)
                 {
                     changes.Add((element.StartTagEnd, element.ContentEnd - element.StartTagEnd, ""));
