@@ -66,7 +66,7 @@ internal static class XamlWriter
             var content = text[lead..trail];
             var shown = content.TrimStart();
             var leading = content.Length - shown.Length;
-            var trailing = content.Length - content.TrimEnd().Length;
+            var trailing = shown.Length - shown.TrimEnd().Length;
             // Only the trimmed text is replaced, so its surrounding whitespace stays. For "\n
             // Hi\n  " the leading 5 and trailing 3 characters are kept and "Hi" alone is swapped.
             text = text.Remove(lead + leading, trail - trailing - lead - leading);
