@@ -8,18 +8,18 @@ namespace TordaTia.Plugin.Database;
 internal static partial class PostgreSqlSchemaCompare
 {
     // The ordering of the plan: create schemas, extensions and types, drop what must be gone, create or alter what must exist
-    // with foreign keys after the tables they reference, and drop extensions and schemas last.
+    // with foreign keys after the tables they reference, then drop sequences and types, and drop extensions and schemas last.
     const int CreateSchemas = 0, CreateExtensions = 1, CreateTypes = 2;
     /// <summary>
     /// Drops run from dependents to what they depend on: triggers and views before routines and
     /// tables, foreign keys before the keys they reference, and types after the tables that use
     /// them.
     /// </summary>
-    const int DropTriggers = 3, DropViews = 4, DropRoutines = 5, DropIndexes = 6, DropForeignKeys = 7, DropConstraints = 8, DropTables = 9, DropSequences = 10, DropTypes = 11;
+    const int DropTriggers = 3, DropViews = 4, DropRoutines = 5, DropIndexes = 6, DropForeignKeys = 7, DropConstraints = 8, DropTables = 9, DropSequences = 18, DropTypes = 19;
     /// <summary>
     /// Sequences come before tables so column defaults can refer to them.
     /// </summary>
-    const int Sequences = 12, Tables = 13, Constraints = 14, ForeignKeys = 15, Indexes = 16, Routines = 17, Views = 18, Triggers = 19;
+    const int Sequences = 10, Tables = 11, Constraints = 12, ForeignKeys = 13, Indexes = 14, Routines = 15, Views = 16, Triggers = 17;
     const int DropExtensions = 20, DropSchemas = 21;
 
     public static SchemaComparison Compare(DatabaseSchema source, DatabaseSchema target, PublishOptions options)
@@ -64,10 +64,12 @@ internal static partial class PostgreSqlSchemaCompare
             }
 
         // The row guard is listed ahead of DROP TABLE in the same phase, so it runs against the
-        // table before the table is dropped.
+        // table before the table is dropped. Its foreign keys go first, so a table it references
+        // can be dropped too.
         foreach (var t in target.Tables.Where(t => !sourceTables.ContainsKey((t.Schema, t.Name))))
             Add(ChangeAction.Delete, "Table", Display(t.Schema, t.Name), null, CreateTable(t, true),
-                new List<PlannedStatement>(Guard(DropTables, t.Sql, options)) { new(DropTables, "DROP TABLE " + t.Sql) },
+                [.. t.Constraints.Where(c => c.Type == 'f').Select(c => new PlannedStatement(DropForeignKeys, "ALTER TABLE " + t.Sql + " DROP CONSTRAINT " + c.Sql)),
+                 .. Guard(DropTables, t.Sql, options), new(DropTables, "DROP TABLE " + t.Sql)],
                 "In the database only: dropped with \"Drop objects not in the project\". Possible data loss.", options.DropObjectsNotInSource);
 
         Pair(source.Sequences.ToList(), target.Sequences.ToList(), s => (s.Schema, s.Name), Sequence);
@@ -259,7 +261,13 @@ internal static partial class PostgreSqlSchemaCompare
             // A column cannot become generated, generated cannot become a plain column, and a generation expression cannot be changed.
             if (column.Generated != existingColumn.Generated || (column.Generated.Length > 0 && column.Default != existingColumn.Default))
             {
-                // Dropping and re-adding a column places it last in the table's column order.
+                // Dropping and re-adding a column places it last in the table's column order. Only a
+                // plain column holds values of its own to lose; a generated one is computed again.
+                if (existingColumn.Generated.Length == 0)
+                {
+                    dataLoss = true;
+                    statements.AddRange(Guard(Tables, table.Sql, options));
+                }
                 statements.Add(new(Tables, Alter("DROP COLUMN " + existingColumn.Sql)));
                 statements.Add(new(Tables, Alter("ADD COLUMN " + ColumnDefinition(column))));
                 continue;
@@ -274,6 +282,14 @@ internal static partial class PostgreSqlSchemaCompare
                 // statement fail.
                 statements.Add(new(Tables, Alter($"ALTER COLUMN {column.Sql} TYPE {column.Type} USING {column.Sql}::{column.Type}")));
             }
+            // A column becoming an identity must first lose its default and be NOT NULL.
+            if (column.Identity.Length > 0 && existingColumn.Identity.Length == 0)
+            {
+                if (existingColumn.Default != null)
+                    statements.Add(new(Tables, Alter("ALTER COLUMN " + column.Sql + " DROP DEFAULT")));
+                if (!existingColumn.NotNull)
+                    statements.Add(new(Tables, Alter($"ALTER COLUMN {column.Sql} SET NOT NULL")));
+            }
             // No identity to some identity is ADD, some identity to none is DROP IDENTITY, and a
             // switch between "a" and any other kind is SET GENERATED.
             if (column.Identity != existingColumn.Identity)
@@ -285,7 +301,7 @@ internal static partial class PostgreSqlSchemaCompare
             if (column.Identity.Length == 0 && column.Default != existingColumn.Default)
                 statements.Add(new(Tables, Alter(column.Default == null ? "ALTER COLUMN " + column.Sql + " DROP DEFAULT" : "ALTER COLUMN " + column.Sql + " SET DEFAULT " + column.Default)));
             // Identity columns are always NOT NULL in PostgreSQL, so their nullability is not
-            // touched.
+            // touched here.
             if (column.NotNull != existingColumn.NotNull && column.Identity.Length == 0)
                 statements.Add(new(Tables, Alter($"ALTER COLUMN {column.Sql} {(column.NotNull ? "SET" : "DROP")} NOT NULL")));
         }

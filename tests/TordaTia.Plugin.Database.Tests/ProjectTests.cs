@@ -132,6 +132,48 @@ public sealed class ProjectTests
     }
 
     [Fact]
+    public async Task PublishTurnsAColumnWithASequenceDefaultIntoAnIdentity()
+    {
+        var (connection, password) = Servers.Server(DatabasePlatform.PostgreSql);
+        var name = "tordatia_identity_" + Guid.NewGuid().ToString("N")[..8];
+        var driver = DatabaseDrivers.For(DatabasePlatform.PostgreSql);
+        var project = Servers.Project(DatabasePlatform.PostgreSql, ("items.sql", "CREATE TABLE items (id int GENERATED ALWAYS AS IDENTITY, name text);"));
+        var output = new RecordingPane();
+        var target = new DeploymentTarget(connection, password, name);
+        await using (var server = await driver.OpenAsync(connection, password, null, CancellationToken.None))
+        await using (var create = server.CreateCommand())
+        {
+            create.CommandText = driver.ScriptCreateDatabase(name);
+            await create.ExecuteNonQueryAsync();
+        }
+        try
+        {
+            await using (var database = await driver.OpenAsync(connection, password, name, CancellationToken.None))
+            await using (var old = database.CreateCommand())
+            {
+                old.CommandText = "CREATE SEQUENCE item_ids; CREATE TABLE items (id int DEFAULT nextval('item_ids'), name text);";
+                await old.ExecuteNonQueryAsync();
+            }
+            var options = new PublishOptions { DropObjectsNotInSource = true };
+
+            var plan = await DatabaseDeployer.PlanAsync(project, target, options, output, CancellationToken.None);
+            Assert.True(plan is not null, output.Text);
+            Assert.True(await DatabaseDeployer.PublishAsync(plan, output, CancellationToken.None), output.Text);
+
+            var again = await DatabaseDeployer.PlanAsync(project, target, options, output, CancellationToken.None);
+            Assert.True(again!.Comparison.IsEmpty, string.Join("\n", again.Comparison.Statements()));
+        }
+        finally
+        {
+            Npgsql.NpgsqlConnection.ClearAllPools();
+            await using var server = await driver.OpenAsync(connection, password, null, CancellationToken.None);
+            await using var drop = server.CreateCommand();
+            drop.CommandText = driver.ScriptDropDatabase(name);
+            await drop.ExecuteNonQueryAsync();
+        }
+    }
+
+    [Fact]
     public async Task ImportWritesAFilePerObjectIntoTheProject()
     {
         var file = await Servers.SqliteFileAsync(Customers + Orders + " CREATE INDEX by_total ON orders (total); CREATE VIEW big AS SELECT id FROM orders WHERE total > 100;");
