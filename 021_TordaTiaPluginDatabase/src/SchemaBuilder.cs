@@ -318,9 +318,10 @@ internal sealed partial class SchemaBuilder
             {
                 return true;
             }
-            // A platform's schema is out of reach only while the project doesn't declare a schema
-            // of that name.
+            // A platform's schema other than the default one is out of reach only while the project
+            // doesn't declare a schema of that name.
             if (name.Parts.Count == 2 && SystemSchemas.Contains(name.Parts[0].Value) &&
+                !string.Equals(name.Parts[0].Value, defaultSchema, StringComparison.OrdinalIgnoreCase) &&
                 !byKey.ContainsKey("schema:" + SqlNames.Key(_platform, name.Parts[0])))
             {
                 return true;
