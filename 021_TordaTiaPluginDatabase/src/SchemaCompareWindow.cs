@@ -34,6 +34,7 @@ internal sealed class SchemaCompareWindow : Window
     private readonly TextBlock _status;
     private DeploymentPlan? _plan;
     private bool _busy;
+    private int _changes;
 
     private SchemaCompareWindow(IPluginContext context, SqlProject project, DatabasePublishing publishing)
     {
@@ -69,8 +70,8 @@ internal sealed class SchemaCompareWindow : Window
         _update.Click += async (_, _) => await UpdateAsync();
         _script.Click += async (_, _) => await GenerateScriptAsync();
         // Any change to the server, database name or either option discards the plan, because it
-        // was computed for that exact target and those options. Clear does nothing while no plan
-        // exists.
+        // was computed for that exact target and those options. While no plan exists, Clear only
+        // counts the change, so a comparison still running discards its result.
         _target.Changed += Clear;
         _target.Database.TextChanged += (_, _) => Clear();
         _block.IsCheckedChanged += (_, _) => Clear();
@@ -182,10 +183,17 @@ internal sealed class SchemaCompareWindow : Window
             return;
         }
 
+        int changes = _changes;
         await RunAsync("Comparing…", async () =>
         {
             PublishOptions options = Options;
             DeploymentPlan? plan = await _publishing.PlanAsync(_project, target, options);
+            if (changes != _changes)
+            {
+                _status.Text = "The target or the options changed: Compare again.";
+                return;
+            }
+
             // The plan is stored before the null check, so a failed comparison also drops the
             // previous plan, and UpdateButtons in RunAsync's finally then disables Update and
             // Generate Script.
@@ -295,6 +303,7 @@ internal sealed class SchemaCompareWindow : Window
 
     private void Clear()
     {
+        _changes++;
         if (_plan is not null)
         {
             _plan = null;
