@@ -205,9 +205,9 @@ internal static partial class SqlCompletion
         if (clause == null) return Context.Columns;
         var last = before[^1];
         if (TableClauses.Contains(clause))
-            return clauseIndex == before.Count - 1 || last.IsSymbol(",")
-                ? Context.Tables
-                : InsertTarget(before) != null ? Context.Columns : Context.AfterName;
+            return InsertTarget(before) != null ? Context.Columns
+                : clauseIndex == before.Count - 1 || last.IsSymbol(",")
+                ? Context.Tables : Context.AfterName;
         if (ProcedureClauses.Contains(clause))
             return clauseIndex == before.Count - 1 ? Context.Procedures : Context.Columns;
         return clauseIndex == before.Count - 1 || (!last.IsName && last.Kind != SqlTokenKind.Number && !last.IsSymbol(")"))
