@@ -45,7 +45,7 @@ internal static class SqlItems
     internal static IEnumerable<SqlItemKind> Kinds(DatabasePlatform platform) =>
         Enum.GetValues<SqlItemKind>().Where(kind => kind switch
         {
-            SqlItemKind.Index => platform is not DatabasePlatform.Oracle,
+            SqlItemKind.Index => true,
             SqlItemKind.Sequence => platform is not (DatabasePlatform.MySql or DatabasePlatform.Sqlite),
             SqlItemKind.Schema => platform is DatabasePlatform.SqlServer or DatabasePlatform.PostgreSql or DatabasePlatform.Oracle,
             SqlItemKind.StoredProcedure or SqlItemKind.Function => platform is not DatabasePlatform.Sqlite,
