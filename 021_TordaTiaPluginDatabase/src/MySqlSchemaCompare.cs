@@ -59,14 +59,16 @@ internal static class MySqlSchemaCompare
         foreach (DbTable table in target.Tables.Where(t => !sourceTables.ContainsKey(t.Name)))
         {
             // Left out unless DropObjectsNotInSource is set; when included, the data-loss guard
-            // runs before the DROP TABLE.
+            // runs before the DROP TABLE. Its foreign keys go first, so a table it references can
+            // be dropped too.
             Record(
                 ChangeAction.Delete,
                 "Table",
                 table.Name,
                 null,
                 CreateTable(table, targetIndexes[table.Name], true),
-                [.. Check(table.Sql, options), new PlannedStatement(DropTables, $"DROP TABLE {table.Sql}")],
+                [.. table.Constraints.Where(c => c.Type == 'f').Select(c => new PlannedStatement(DropForeignKeys, $"ALTER TABLE {table.Sql} DROP FOREIGN KEY {c.Sql}")),
+                 .. Check(table.Sql, options), new PlannedStatement(DropTables, $"DROP TABLE {table.Sql}")],
                 "In the database only: dropped with \"Drop objects not in the project\". Possible data loss.",
                 options.DropObjectsNotInSource);
         }

@@ -12,8 +12,8 @@ internal static class SqlServerSchemaCompare
 {
     /// <summary>
     /// The values order the phases. Dependents are dropped (3–8) before the tables they rest on
-    /// (9), and tables before the sequences and types they may use (10, 11). Schemas are dropped
-    /// last (21). Creation runs the other way: schemas (0) and types (2) first, then sequences and
+    /// (9), and tables and columns (13) before the sequences and types they may use (20, 21).
+    /// Schemas are dropped last (22). Creation runs the other way: schemas (0) and types (2) first, then sequences and
     /// tables, keys (14) and foreign keys (15) after every table, and routines, views and triggers
     /// last.
     /// </summary>
@@ -26,8 +26,8 @@ internal static class SqlServerSchemaCompare
     private const int DropForeignKeys = 7;
     private const int DropConstraints = 8;
     private const int DropTables = 9;
-    private const int DropSequences = 10;
-    private const int DropTypes = 11;
+    private const int DropSequences = 20;
+    private const int DropTypes = 21;
     private const int Sequences = 12;
     private const int Tables = 13;
     private const int Constraints = 14;
@@ -36,7 +36,7 @@ internal static class SqlServerSchemaCompare
     private const int Routines = 17;
     private const int Views = 18;
     private const int Triggers = 19;
-    private const int DropSchemas = 21;
+    private const int DropSchemas = 22;
 
     public static SchemaComparison Compare(
         DatabaseSchema source,
@@ -177,6 +177,14 @@ internal static class SqlServerSchemaCompare
         foreach (DbTable table in target.Tables.Where(t => !sourceTables.ContainsKey((t.Schema, t.Name))))
         {
             List<PlannedStatement> plan = [];
+
+            // Its foreign keys go first, so another table it references can be dropped too.
+            plan.AddRange(
+                from c in table.Constraints
+                where c.Type == 'f'
+                select new PlannedStatement(
+                    DropForeignKeys,
+                    "ALTER TABLE " + table.Sql + " DROP CONSTRAINT " + c.Sql));
 
             // Any row check comes before DROP TABLE, in the same phase.
             plan.AddRange(Guard(DropTables, table.Sql, options));
@@ -506,6 +514,18 @@ internal static class SqlServerSchemaCompare
             {
                 // A computed column's expression, a stored one, or what one made from it is:
                 // SQL Server can't change any of those in place.
+                if (was.Generated.Length == 0)
+                {
+                    loseData = true;
+
+                    statements.AddRange(Guard(Tables, table.Sql, options));
+
+                    if (was.DefaultName is { } wasDefault)
+                    {
+                        Alter(Tables, "DROP CONSTRAINT " + Quote(wasDefault));
+                    }
+                }
+
                 Alter(Tables, "DROP COLUMN " + was.Sql);
                 Alter(Tables, "ADD " + ColumnDefinition(column, true));
 

@@ -119,6 +119,11 @@ public sealed class ProjectTests
             var schema = await driver.ReadSchemaAsync(database, CancellationToken.None);
             Assert.Equal(["customers", "orders"], schema.Tables.Select(t => t.Name).Order());
             Assert.Equal("big_orders", schema.Views.Single().Name);
+
+            // A project without the two related tables drops both; the parent is listed first.
+            var other = Servers.Project(platform, ("items.sql", "CREATE TABLE items (id int PRIMARY KEY);"));
+            var dropping = await DatabaseDeployer.PlanAsync(other, target, new PublishOptions { DropObjectsNotInSource = true }, output, CancellationToken.None);
+            Assert.True(await DatabaseDeployer.PublishAsync(dropping!, output, CancellationToken.None), output.Text);
         }
         finally
         {

@@ -137,6 +137,19 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void SqlServerDropsTheForeignKeysOfDroppedTablesBeforeTheTables()
+    {
+        DbColumn id = new("id", "[id]", "int", true, null, "", "");
+        var parent = Table("[s].[p]", [id], [new DbConstraint("p_pk", "[p_pk]", 'p', "PRIMARY KEY CLUSTERED ([id])")]);
+        var child = Table("[s].[c]", [id], [new DbConstraint("c_p", "[c_p]", 'f', "FOREIGN KEY ([id]) REFERENCES [s].[p] ([id])")]);
+
+        var statements = SqlServerSchemaCompare.Compare(new DatabaseSchema(), Schema(parent, child),
+            new PublishOptions { DropObjectsNotInSource = true, BlockOnPossibleDataLoss = false }).Statements();
+
+        Assert.Equal(["ALTER TABLE [s].[c] DROP CONSTRAINT [c_p]", "DROP TABLE [s].[p]", "DROP TABLE [s].[c]"], statements);
+    }
+
+    [Fact]
     public void OracleCreatesForeignKeysLastAndModifiesOnlyWhatChanged()
     {
         DbColumn Column(string name, string type, bool notNull = false) => new(name, name, type, notNull, null, "", "");
