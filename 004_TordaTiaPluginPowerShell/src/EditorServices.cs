@@ -84,7 +84,7 @@ internal sealed class EditorServices
     }
 
     /// The `powershell.*` workspace/configuration sections PSES reads —
-    /// formatting style (issue #141) and script analysis (issue #87).
+    /// formatting style and script analysis.
     public static Dictionary<string, object?> Settings(bool scriptAnalysis, string formattingStyle) => new()
     {
         ["powershell.scriptAnalysis.enable"] = scriptAnalysis,
@@ -113,7 +113,7 @@ internal sealed class EditorServices
         Start(script, bundle, dataDirectory, "-LanguageServiceOnly", "session.json");
 
     /// The Debug Adapter Protocol service, launched over stdio by
-    /// PowerShell Debugger (issue #120): breakpoints, stepping, the stack
+    /// PowerShell Debugger: breakpoints, stepping, the stack
     /// and the call output. Start-EditorServices rejects
     /// `-LanguageServiceOnly` and `-DebugServiceOnly` together, so the
     /// debug adapter gets its own launch.

@@ -16,8 +16,8 @@ namespace TordaTia.Sdk;
 /// account and supplies the Windows target/label prefixes so each app keeps
 /// its own look in the store.
 ///
-/// <para>macOS: secrets are saved with a comment that marks them as ours
-/// (#376), and reading one falls back to the <c>security</c> tool's entry,
+/// <para>macOS: secrets are saved with a comment that marks them as ours,
+/// and reading one falls back to the <c>security</c> tool's entry,
 /// moving it over, so an upgrade doesn't leave anyone logged out.</para>
 /// </summary>
 public sealed class SecretStore
@@ -34,7 +34,7 @@ public sealed class SecretStore
 	}
 
 	/// <summary>
-	/// The comment we give the secrets we save (#376) — also what marks them as
+	/// The comment we give the secrets we save — also what marks them as
 	/// ours (and not the <c>security</c> tool's) when we read and delete.
 	/// </summary>
 	internal const string MacComment = "Ixsavia.dev";
@@ -129,7 +129,7 @@ public sealed class SecretStore
 			return true;
 
 		// Couldn't save ours: the `security` tool's entry for the same account
-		// may be in the way (#376), so take it out and try once more.
+		// may be in the way, so take it out and try once more.
 		DeleteSavedBySecurityTool(account);
 		return MacKeychain.Save(Service, account, secret, MacComment);
 	}

@@ -27,13 +27,13 @@ public interface IShell
 	Task<string?> PromptAsync(string title, string label, string initialValue = "");
 
 	/// <summary>
-	/// The shell's UI services (#421), parented to the main window, with dialogs
+	/// The shell's UI services, parented to the main window, with dialogs
 	/// served by the shell's own <see cref="ShowMessageAsync"/> and
 	/// <see cref="PromptAsync"/>.
 	/// </summary>
 	RiverBirch.UiServices Ui => AvaloniaUi.For(() => MainWindow) with
 	{
-		// The shell's own styled dialogs, not the platform's. (#448)
+		// The shell's own styled dialogs, not the platform's.
 		Dialogs = new ShellDialogs(this),
 	};
 
@@ -44,7 +44,7 @@ public interface IShell
 	string ProductName => "TordaTia Studio";
 
 	/// <summary>
-	/// Puts up a list and takes the user's choice (#408). Null when the user
+	/// Puts up a list and takes the user's choice. Null when the user
 	/// cancelled, and always where the shell has no list to offer.
 	/// </summary>
 	Task<int?> ChooseAsync(string placeholder, IReadOnlyList<ChoiceItem> items)
@@ -52,44 +52,44 @@ public interface IShell
 
 	/// <summary>
 	/// Shows (or, with no text, clears) an item in the status bar under
-	/// <paramref name="id"/>, so two callers don't share a line (#428).
+	/// <paramref name="id"/>, so two callers don't share a line.
 	/// </summary>
 	/// <param name="commandId">What clicking the item runs. Null = no click behavior.</param>
 	void SetStatusItem(string id, string text, string? tooltip = null, string? commandId = null) { }
 
 	/// <summary>
-	/// Runs a process in a terminal beside the app and returns immediately
-	/// (#341). Does nothing where there are no terminals.
+	/// Runs a process in a terminal beside the app and returns immediately.
+	/// Does nothing where there are no terminals.
 	/// </summary>
 	void RunInTerminal(string title, string fileName, IReadOnlyList<string> arguments, string workingDirectory,
 		IReadOnlyDictionary<string, string>? environment = null) { }
 
 	/// <summary>
 	/// A control for an icon identifier from <see cref="ToolWindowDefinition.Icon"/>
-	/// (#394) — null when this shell has no icon to offer, which callers treat as
+	/// — null when this shell has no icon to offer, which callers treat as
 	/// "show the text instead".
 	/// </summary>
 	Control? CreateIcon(string icon) => null;
 
 	/// <summary>
 	/// A control that renders Markdown — null when there's no renderer here,
-	/// where callers show the text itself (#395).
+	/// where callers show the text itself.
 	/// </summary>
 	IMarkdownView? CreateMarkdownView() => null;
 
 	/// <summary>
-	/// New Project (#318), starting from <paramref name="templateId"/> when that
+	/// New Project, starting from <paramref name="templateId"/> when that
 	/// names a template.
 	/// </summary>
 	Task NewProjectAsync(string? templateId = null) => Task.CompletedTask;
 
 	/// <summary>
-	/// Opens the solution file at <paramref name="path"/> as the active one (#321).
+	/// Opens the solution file at <paramref name="path"/> as the active one.
 	/// </summary>
 	void OpenSolution(string path) { }
 
 	/// <summary>Runs the work as a task the shell may offer to cancel. True when it
-	/// ran to the end, false when it was cancelled (#441). Shells without a cancel
+	/// ran to the end, false when it was cancelled. Shells without a cancel
 	/// run the work to the end and answer true.</summary>
 	async Task<bool> RunStoppableAsync(Func<CancellationToken, Task> run)
 	{
@@ -106,7 +106,7 @@ public interface IShell
 }
 
 /// <summary>
-/// One entry in a <see cref="IShell.ChooseAsync"/> list (#408) — everything but
+/// One entry in a <see cref="IShell.ChooseAsync"/> list — everything but
 /// the title optional.
 /// </summary>
 public record ChoiceItem(string Title, string? Detail = null, string? Hint = null);

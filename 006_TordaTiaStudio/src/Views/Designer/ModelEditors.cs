@@ -4,7 +4,7 @@ using TordaTia.Sdk;
 
 namespace TordaTia.Studio.Views.Designer;
 
-/// Working-model editors for the items (enum) and table-row editors (#168).
+/// Working-model editors for the items (enum) and table-row editors.
 /// Both are pure edits of the configuration values — nothing is generated
 /// or saved until the Properties panel's own Save.
 
