@@ -255,7 +255,7 @@ internal static class MySqlSchemaCompare
     /// </summary>
     static (List<PlannedStatement> Statements, bool Destructive) AlterTable(DbTable table, DbTable existing, PublishOptions options)
     {
-        string table_ = table.Sql;
+        string tableSql = table.Sql;
         List<PlannedStatement> statements = [];
         bool destructive = false;
 
@@ -271,10 +271,10 @@ internal static class MySqlSchemaCompare
             // index drops; checks run at DropConstraints.
             statements.Add(constraint.Type switch
             {
-                'f' => new PlannedStatement(DropForeignKeys, $"ALTER TABLE {table_} DROP FOREIGN KEY {constraint.Sql}"),
-                'p' => new PlannedStatement(DropIndexes, $"ALTER TABLE {table_} DROP PRIMARY KEY"),
-                'u' => new PlannedStatement(DropIndexes, $"ALTER TABLE {table_} DROP INDEX {constraint.Sql}"),
-                _ => new PlannedStatement(DropConstraints, $"ALTER TABLE {table_} DROP CONSTRAINT {constraint.Sql}"),
+                'f' => new PlannedStatement(DropForeignKeys, $"ALTER TABLE {tableSql} DROP FOREIGN KEY {constraint.Sql}"),
+                'p' => new PlannedStatement(DropIndexes, $"ALTER TABLE {tableSql} DROP PRIMARY KEY"),
+                'u' => new PlannedStatement(DropIndexes, $"ALTER TABLE {tableSql} DROP INDEX {constraint.Sql}"),
+                _ => new PlannedStatement(DropConstraints, $"ALTER TABLE {tableSql} DROP CONSTRAINT {constraint.Sql}"),
             });
         }
 
@@ -285,7 +285,7 @@ internal static class MySqlSchemaCompare
         {
             destructive = true;
             statements.AddRange(Check(table.Sql, options));
-            statements.Add(new PlannedStatement(Tables, $"ALTER TABLE {table_} DROP COLUMN {column.Sql}"));
+            statements.Add(new PlannedStatement(Tables, $"ALTER TABLE {tableSql} DROP COLUMN {column.Sql}"));
         }
 
         // A new column is placed after the project column before it, or FIRST when it leads. For
@@ -296,7 +296,7 @@ internal static class MySqlSchemaCompare
             if (!existingColumns.TryGetValue(column.Name, out DbColumn? current))
             {
                 statements.Add(new PlannedStatement(Tables,
-                    $"ALTER TABLE {table_} ADD COLUMN {column.Sql} {column.Definition} {(predecessor is null ? "FIRST" : "AFTER " + predecessor)}"));
+                    $"ALTER TABLE {tableSql} ADD COLUMN {column.Sql} {column.Definition} {(predecessor is null ? "FIRST" : "AFTER " + predecessor)}"));
             }
             else if (column.Definition != current.Definition)
             {
@@ -308,7 +308,7 @@ internal static class MySqlSchemaCompare
                     statements.AddRange(Check(table.Sql, options));
                 }
 
-                statements.Add(new PlannedStatement(Tables, $"ALTER TABLE {table_} MODIFY COLUMN {column.Sql} {column.Definition}"));
+                statements.Add(new PlannedStatement(Tables, $"ALTER TABLE {tableSql} MODIFY COLUMN {column.Sql} {column.Definition}"));
             }
 
             // Updated for existing columns too, so a new column follows its project neighbour even
