@@ -8,7 +8,7 @@ using TordaTia.Sdk;
 namespace TordaTia.Plugin.DotNet.Tests;
 
 /// <summary>
-/// The WinForms design host (017) under Mono, fed the request the plug-in makes from a parsed form. It needs Debian's
+/// The WinForms design host under Mono, fed the request the plug-in makes from a parsed form. It needs Debian's
 /// mono-runtime (with its WinForms library and libgdiplus) and xvfb-run for a display.
 /// </summary>
 public sealed class DesignHostTests
@@ -24,8 +24,8 @@ public sealed class DesignHostTests
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var configuration = output.Parent!.Name;
         var repository = output;
-        while (!Directory.Exists(Path.Combine(repository.FullName, "020_TordaTiaPluginDotNet"))) repository = repository.Parent!;
-        return Path.Combine(repository.FullName, "020_TordaTiaPluginDotNet", "bin", configuration, "net10.0");
+        while (!Directory.Exists(Path.Combine(repository.FullName, "TordaTia.Plugin.DotNet"))) repository = repository.Parent!;
+        return Path.Combine(repository.FullName, "TordaTia.Plugin.DotNet", "bin", configuration, "net10.0");
     }
 
     private static string Helper() => Path.Combine(PluginOutput(), "design-host", "TordaTia.DesignHost.exe");

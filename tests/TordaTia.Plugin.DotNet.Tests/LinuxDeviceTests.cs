@@ -6,7 +6,7 @@ using TordaTia.Tests;
 namespace TordaTia.Plugin.DotNet.Tests;
 
 /// <summary>
-/// A program published for a Linux device and run there through the device's provider (003's runs it over ssh on
+/// A program published for a Linux device and run there through the device's provider (the Linux plug-in's runs it over ssh on
 /// a VM): here a provider that keeps what it's asked to run stands for the device.
 /// </summary>
 public sealed class LinuxDeviceTests(SampleSolution sample) : IClassFixture<SampleSolution>

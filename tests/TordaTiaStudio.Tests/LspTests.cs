@@ -40,7 +40,7 @@ public sealed class LspTests
     [Fact]
     public async Task ClientStartsAServerOpensADocumentAndGetsItsDiagnostics()
     {
-        // The VB language server (001), built beside the tests.
+        // The VB language server, built beside the tests.
         var server = Path.Combine(AppContext.BaseDirectory, "TordaTia.VbLanguageServer.dll");
         var folder = Directory.CreateTempSubdirectory("studio-lsp").FullName;
         File.WriteAllText(Path.Combine(folder, "Sample.vbproj"), """
