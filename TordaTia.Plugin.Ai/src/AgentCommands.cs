@@ -180,11 +180,12 @@ internal sealed class AgentCommand : IDisposable
         _watching = Task.Factory.StartNew(() =>
         {
             var stopwatch = Stopwatch.StartNew();
+            // A reason given to Kill wins over cancellation or lost permission, which win over the
+            // timeout.
+            string? StopReason() => _stopped ?? mustStop() ?? (stopwatch.Elapsed >= timeout ? $"Stopped after {timeout.TotalSeconds:0} seconds, its timeout." : null);
             while (!process.WaitForExit(CheckInterval))
             {
-                // A reason given to Kill wins over cancellation or lost permission, which win over
-                // the timeout.
-                var reason = _stopped ?? mustStop() ?? (stopwatch.Elapsed >= timeout ? $"Stopped after {timeout.TotalSeconds:0} seconds, its timeout." : null);
+                var reason = StopReason();
                 if (reason is null) continue;
                 _stopped = reason; KillTree(); process.WaitForExit();
                 break;
@@ -195,7 +196,7 @@ internal sealed class AgentCommand : IDisposable
             var drained = process.WaitForExitAsync();
             while (!drained.Wait(CheckInterval))
             {
-                var reason = _stopped ?? mustStop() ?? (stopwatch.Elapsed >= timeout ? $"Stopped after {timeout.TotalSeconds:0} seconds, its timeout." : null);
+                var reason = StopReason();
                 if (reason is null) continue;
                 _stopped = reason; process.CancelOutputRead(); process.CancelErrorRead();
                 break;
