@@ -20,7 +20,7 @@ internal sealed class CacheConnectionStore(string directory)
     public List<CacheConnection> Load()
     {
         // A file holding "null" gives no connections, as does one that can't be read or parsed.
-        try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<CacheConnection>>(File.ReadAllText(FilePath), Options) ?? [] : []; }
+        try { return LoadStrict(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return []; }
     }
 

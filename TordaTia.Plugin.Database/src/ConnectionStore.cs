@@ -24,11 +24,7 @@ internal sealed class ConnectionStore(string directory)
     {
         try
         {
-            if (!File.Exists(FilePath))
-                return [];
-
-            // A file holding the JSON literal null also loads as empty.
-            return JsonSerializer.Deserialize<List<DatabaseConnection>>(File.ReadAllText(FilePath), Options) ?? [];
+            return LoadStrict();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -65,7 +61,8 @@ internal sealed class ConnectionStore(string directory)
         Save(LoadStrict().Where(c => c.Id != id));
     }
 
-    // Like Load, but a file that can't be read or parsed throws, so it is never rewritten.
+    // Like Load, but a file that can't be read or parsed throws, so it is never rewritten. A file
+    // holding the JSON literal null loads as empty.
     private List<DatabaseConnection> LoadStrict() =>
         File.Exists(FilePath) ? JsonSerializer.Deserialize<List<DatabaseConnection>>(File.ReadAllText(FilePath), Options) ?? [] : [];
 }
