@@ -52,8 +52,8 @@ sealed class PostgreSqlDriver : IDatabaseDriver {
     public async Task<IReadOnlyList<CatalogObject>> ObjectsAsync(DbConnection connection, CatalogKind kind, CancellationToken cancellationToken) {
         string sql = kind switch {
             CatalogKind.Table => ObjectsByClass((
-                "'r'")),
-            CatalogKind.View => ObjectsByClass("'v'"),
+                "'r', 'p'")),
+            CatalogKind.View => ObjectsByClass("'v', 'm'"),
             CatalogKind.Sequence => ObjectsByClass("'S'")
                 .Replace("ORDER BY 2", "AND NOT EXISTS (SELECT 1 FROM pg_depend i WHERE i.objid = c.oid "
                     + "AND i.classid = 'pg_class'::regclass AND i.deptype = 'i')\nORDER BY 2"),

@@ -82,6 +82,14 @@ public sealed class ExplorerTests
             Assert.Equal(["id", "name"], columns.Children.Select(c => c.Text));
             Assert.Equal("(PK, integer, not null)", columns.Children[0].Detail);
             Assert.Contains("CREATE TABLE public.items (\n    id integer NOT NULL,", script);
+
+            // A partitioned table and a materialized view are listed with the tables and the views.
+            await using (var db = await driver.OpenAsync(connection, password, name, CancellationToken.None))
+            {
+                await Execute(db, "CREATE TABLE events (id int) PARTITION BY RANGE (id); CREATE MATERIALIZED VIEW counted AS SELECT count(*) FROM items");
+                Assert.Contains(("public.events", "partitioned"), (await driver.ObjectsAsync(db, CatalogKind.Table, CancellationToken.None)).Select(o => (o.Name, o.Detail)));
+                Assert.Equal([(CatalogKind.MaterializedView, "public.counted")], (await driver.ObjectsAsync(db, CatalogKind.View, CancellationToken.None)).Select(o => (o.Kind, o.Name)));
+            }
         }
         finally
         {
