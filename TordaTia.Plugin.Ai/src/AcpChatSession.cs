@@ -171,9 +171,20 @@ internal sealed partial class AcpChatSession : IChatSession, IAsyncDisposable
             _connection = Kind.Connect(executable, _key, _client,
                 new AcpLaunch(folder, _server));
 
-            var status = await _connection.InitializeAsync(
-                helperTools: true, answerInput: true,
-                cancellationToken: cancellationToken);
+            AcpStatus status;
+            try
+            {
+                status = await _connection.InitializeAsync(
+                    helperTools: true, answerInput: true,
+                    cancellationToken: cancellationToken);
+            }
+            catch
+            {
+                // A connection initializes once, so a program whose initialize failed or was
+                // stopped is ended; the next send finds it stopped and starts it again.
+                await _connection.DisposeAsync();
+                throw;
+            }
             // Whether HTTP MCP is accepted is learned only at initialize and holds for this
             // connection's life.
             _takesHttpMcp = status.TakesHttpMcp;

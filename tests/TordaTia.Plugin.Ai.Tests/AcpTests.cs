@@ -38,6 +38,19 @@ public sealed class AcpTests : IDisposable
         {
             await ((IAsyncDisposable)session).DisposeAsync();
         }
+
+        // A first message stopped while the agent starts leaves nothing half started: the next one gets its tools.
+        var stopped = new AgentStore(_home.Path).Open(agent, new WorkspaceTools(() => project.Path), false, true);
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stopped.SendAsync("Read hello.txt",
+                new ChatContext { ProjectRoot = project.Path }, _ => { }, new CancellationToken(true)));
+            Assert.Equal("Through fs: Hello over ACP Through ixsavia: Hello over ACP", Chat.Text(await Chat.SendAsync(stopped, "Read hello.txt", project.Path)));
+        }
+        finally
+        {
+            await ((IAsyncDisposable)stopped).DisposeAsync();
+        }
     }
 
     [Fact]
