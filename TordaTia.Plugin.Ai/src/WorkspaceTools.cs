@@ -133,7 +133,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
                 "list_files" => (List(input.GetValueOrDefault("path")!), false),
                 "read_file" => (Read(input.GetValueOrDefault("path") ?? "", Number(input, "start_line"), Number(input, "end_line")), false),
                 "search_files" => (Search(input.GetValueOrDefault("pattern") ?? "", input.GetValueOrDefault("path")!), false),
-                "write_file" => Change(AgentAbilities.Edit, () => WriteFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("content"))),
+                "write_file" => Change(AgentAbilities.Edit, () => WriteText(Resolve(input.GetValueOrDefault("path") ?? ""), input.GetValueOrDefault("content"))),
                 "edit_file" => Change(AgentAbilities.Edit, () => EditFile(input.GetValueOrDefault("path") ?? "", input.GetValueOrDefault("old_text"), input.GetValueOrDefault("new_text"))),
                 "delete_file" => Change(AgentAbilities.Delete, () => DeleteFile(input.GetValueOrDefault("path") ?? "")),
                 "run_command" => Permissions.Allows(AgentAbilities.Run)
@@ -142,7 +142,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
                 _ => ("There's no tool named " + name + ".", true)
             };
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or Win32Exception)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or Win32Exception or RegexMatchTimeoutException)
         {
             return (e.Message, true);
         }
@@ -336,7 +336,7 @@ internal sealed partial class WorkspaceTools : TordaTia.Sdk.IAgentTools
     public string Search(string pattern, string relative)
     {
         // An invalid pattern throws ArgumentException, which Run returns as an error message. The
-        // timeout bounds each line's match.
+        // timeout bounds each line's match, and a match that runs past it is returned the same way.
         var expression = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
         var project = this.Resolve("");
         var folder = this.Resolve(relative);

@@ -31,6 +31,9 @@ public sealed class WorkspaceRulesTests
         Assert.Contains("\"Password\": \"***\"", tools.Run("read_file", Path("appsettings.json")).Text);
         Assert.Contains("appsettings.json:1:", tools.Run("search_files", Input("pattern", "Host")).Text);
         Assert.DoesNotContain("hunter2", tools.Run("search_files", Input("pattern", "Password")).Text);
+        // A pattern that takes longer than the match timeout on a line is an error the agent is told.
+        project.Write("src/long.txt", new string('a', 40) + "!");
+        Assert.True(tools.Run("search_files", Input("pattern", "(a+)+$")).IsError);
 
         Assert.Equal((".agentignore says what agents may see, so agents don't change it.", true),
             tools.Run("write_file", Input("path", ".agentignore", "content", "")));
@@ -54,6 +57,8 @@ public sealed class WorkspaceRulesTests
         tools.WriteText(file, shown.Replace("name=a", "name=b"));
 
         Assert.Equal("password=hunter2\nname=b\n", File.ReadAllText(file).ReplaceLineEndings("\n"));
+        Assert.False(tools.Run("write_file", Input("path", "app.properties", "content", shown.Replace("name=a", "name=c"))).IsError);
+        Assert.Equal("password=hunter2\nname=c\n", File.ReadAllText(file).ReplaceLineEndings("\n"));
         Assert.Throws<InvalidOperationException>(() => tools.WriteText(file, "password=***\nother=***\n"));
     }
 }
